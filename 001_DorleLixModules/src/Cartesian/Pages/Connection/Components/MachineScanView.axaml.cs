@@ -1,0 +1,14 @@
+using DorleLix.Modules.Cartesian.ViewModels.Connection;
+using DorleLix.Modules.Cartesian.ViewModels.ViewForMachine;
+using Avalonia.Controls;
+
+namespace DorleLix.Modules.Cartesian.Pages.Connection.Components;
+
+public partial class MachineScanView : UserControl
+{
+    public MachineScanView()
+    {
+        // Loads the XAML; its compiled bindings expect a MachineScanViewModel DataContext.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+
+using Avalonia.Media.Imaging;
+using GalvoGarritixDLL;
+using DorleLix.Services;
+using DorleLix.Services.Hardware;
+using DorleLix.Core.Messaging;
+using Avalonia.Threading;
+
+namespace DorleLix.Modules.Cartesian.Pages.Connection.Components
+{
+    public partial class MachineSettingsView : UserControl
+    {
+        public MachineSettingsView()
+        {
+            // Loads the axaml layout; named controls stay null until this runs.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace DorleLix.Modules.Galvo.Pages.Connection.Components;
+
+public partial class MachineBluetoothSettingsView : UserControl
+{
+    /// <summary>
+    /// Holds no logic; every control binds to a ConnectionViewModel data context.
+    /// </summary>
+    public MachineBluetoothSettingsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using DorleLix.Common.ViewModels;
+using DorleLix.Controls;
+using DorleLix.Modules.Galvo.Controllers.Models;
+using DorleLix.Modules.Galvo.ViewModels;
+
+namespace DorleLix.Modules.Galvo.Pages.Connection.Components
+{
+    public partial class MachineSettingsView : UserControl
+    {
+
+        public MachineSettingsView()
+        {
+            // Builds the panel from its AXAML layout; named controls stay null until this runs.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using CameraDLL.Models.Filters;
+using ReactiveUI.Fody.Helpers;
+
+namespace DorleLix.Modules.Shared.Pages.Camera.ViewModels;
+
+public class DilateFilterViewModel : BaseFilterViewModel
+{
+	/// <summary>
+	/// The view clamps KSize to 3–99 and Iterations to 1–99; these setters don't.
+	/// </summary>
+	[Reactive]
+	public int? KSize { get; set; }
+
+	[Reactive]
+	public int? Iterations { get; set; }
+
+	public DilateFilterViewModel(DilateFilter filter) : base(filter)
+	{
+	}
+}

@@ -1,0 +1,103 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.ReactiveUI;
+using Avalonia.Interactivity;
+using DorleLix.Modules.Shared.Services.Plugins.Runtime;
+using DorleLix.VM.Modules.Plugins.Form;
+
+namespace DorleLix.Modules.Shared.Pages.Plugins.Form
+{
+    public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+    {
+        public PluginFormView()
+        {
+        }
+
+        /// <summary>
+        /// Bindings here have no source, so they resolve against the DataContext of the field view
+        /// model; that model must expose Label, HelpText, HasHelp and IsVisible, plus Choices and
+        /// SelectedChoice.
+        /// </summary>
+        private static Control BuildChoiceField()
+        {
+            var panel = new StackPanel
+            {
+                Spacing = 6,
+                Margin = new Thickness(0, 0, 0, 12)
+            };
+            // Hiding the panel hides label, input and help together.
+            panel.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+
+            panel.Children.Add(BuildFieldLabel());
+
+            var combo = new ComboBox
+            {
+                HorizontalAlignment = HorizontalAlignment.Left,
+                Width = 260
+            };
+            combo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+            combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
+            // Each item's DataContext is its PluginChoice, so "Label" binds to the choice, not the
+            // field.
+            combo.ItemTemplate = new FuncDataTemplate<PluginChoice>((choice, _) => BuildChoiceItem());
+            panel.Children.Add(combo);
+
+            panel.Children.Add(BuildFieldHelp());
+
+            return panel;
+        }
+
+        private static Control BuildChoiceItem()
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding("Label"));
+            return text;
+        }
+
+        private static Control BuildTextField()
+        {
+            var panel = new StackPanel
+            {
+                Spacing = 6,
+                Margin = new Thickness(0, 0, 0, 12)
+            };
+            panel.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+
+            panel.Children.Add(BuildFieldLabel());
+
+            var textBox = new TextBox();
+            textBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+            // When IsMultiline is false, Enter does not insert a line break.
+            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("IsMultiline"));
+            textBox.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(textBox);
+
+            panel.Children.Add(BuildFieldHelp());
+
+            return panel;
+        }
+
+        private static TextBlock BuildFieldLabel()
+        {
+            var label = new TextBlock();
+            label.Classes.Add("fieldLabel");
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            return label;
+        }
+
+        private static TextBlock BuildFieldHelp()
+        {
+            var help = new TextBlock();
+            help.Classes.Add("campoAjuda");
+            help.Bind(TextBlock.TextProperty, new Binding("HelpText"));
+            // Hidden when HasHelp is false, so an empty help line takes no room.
+            help.Bind(Visual.IsVisibleProperty, new Binding("HasHelp"));
+            return help;
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.ReactiveUI;
+using DorleLix.Modules.Shared.Converters;
+
+namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
+
+public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+{
+    /// <summary>
+    /// Returns a new converter on every call, typed as object, so callers cast it to whatever they
+    /// need.
+    /// </summary>
+    private static object CreateColorConverter()
+    {
+        return new HexStringToColorConverter();
+    }
+
+    /// <summary>
+    /// Builds one numeric field. None of the bindings sets a source, so they all resolve against
+    /// the DataContext the panel receives.
+    /// </summary>
+    private static Control BuildNumericField()
+    {
+        var panel = new StackPanel
+        {
+            Spacing = 6D,
+            Margin = new Thickness(0D, 0D, 0D, 12D)
+        };
+        // The whole field, message included, shows only while HasVisibilityCondition is true.
+        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasVisibilityCondition)));
+
+        var label = new TextBlock();
+        panel.Children.Add(label);
+        label.Classes.Add("fieldLabel");
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.Label)));
+
+        var stepper = new NumericUpDown();
+        panel.Children.Add(stepper);
+        stepper.Classes.Add("stepper");
+        stepper.HorizontalAlignment = HorizontalAlignment.Left;
+        stepper.Width = 180D;
+        stepper.Bind(Control.TagProperty, new Binding(nameof(PluginFormViewModel.BackwardCommand)));
+        stepper.Bind(NumericUpDown.MinimumProperty, new Binding(nameof(PluginFormViewModel.Minimum)));
+        stepper.Bind(NumericUpDown.MaximumProperty, new Binding(nameof(PluginFormViewModel.Maximum)));
+        stepper.Bind(NumericUpDown.IncrementProperty, new Binding(nameof(PluginFormViewModel.Increment)));
+        stepper.Bind(NumericUpDown.FormatStringProperty, new Binding(nameof(PluginFormViewModel.NumericFormat)));
+        // TwoWay so that stepper edits are written back to NumericValue.
+        stepper.Bind(NumericUpDown.ValueProperty, new Binding(nameof(PluginFormViewModel.NumericValue)) { Mode = BindingMode.TwoWay });
+
+        var help = new TextBlock();
+        panel.Children.Add(help);
+        help.Classes.Add("campoAjuda");
+        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.ValidationMessage)));
+        // The message text is always bound, but it shows only while HasValidationError is true.
+        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasValidationError)));
+
+        return panel;
+    }
+
+    /// <summary>
+    /// Builds a check box field. Like the numeric field, its bindings resolve against the inherited
+    /// DataContext.
+    /// </summary>
+    private static Control BuildBoolField()
+    {
+        var panel = new StackPanel
+        {
+            Spacing = 4D,
+            Margin = new Thickness(0D, 0D, 0D, 12D)
+        };
+        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasVisibilityCondition)));
+
+        var checkBox = new CheckBox();
+        panel.Children.Add(checkBox);
+        checkBox.Bind(ContentControl.ContentProperty, new Binding(nameof(PluginFormViewModel.Label)));
+        // TwoWay so that toggling the box updates BoolValue.
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(PluginFormViewModel.BoolValue)) { Mode = BindingMode.TwoWay });
+
+        var help = new TextBlock();
+        panel.Children.Add(help);
+        help.Classes.Add("campoAjuda");
+        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.ValidationMessage)));
+        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasValidationError)));
+        // Only the check box message is indented, which offsets it 28 units from the box's left
+        // edge.
+        help.Margin = new Thickness(28D, 0D, 0D, 0D);
+
+        return panel;
+    }
+}
