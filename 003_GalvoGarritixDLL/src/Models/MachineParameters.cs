@@ -34,7 +34,11 @@ public class MachineStatus
         Unknown,
         Disconnected,
         Idle,
-        Busy
+        Busy,
+        // Names the app uses for the same states
+        disconnected = Disconnected,
+        IDLE = Idle, NonExecuting = Idle, Ready = Idle,
+        MARKING = Busy, Executing = Busy, Working = Busy
     }
 
     [JsonProperty("status", NullValueHandling = NullValueHandling.Ignore)]
