@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using GalvoGarritixDLL.Models;
+using Newtonsoft.Json;
 
 namespace GalvoGarritixDLL.MarkingQueueService
 {
@@ -10,8 +11,8 @@ namespace GalvoGarritixDLL.MarkingQueueService
         /// <summary>
         /// Id and CreatedAt are fixed at construction; CreatedAt is in UTC.
         /// </summary>
-        public Guid Id { get; } = Guid.NewGuid();
-        public DateTime CreatedAt { get; } = DateTime.UtcNow;
+        [JsonProperty] public Guid Id { get; private set; } = Guid.NewGuid();
+        [JsonProperty] public DateTime CreatedAt { get; private set; } = DateTime.UtcNow;
         public string FilePath { get; set; }
         public string FileName => Path.GetFileName(FilePath);
         public string? DataPath { get; set; }

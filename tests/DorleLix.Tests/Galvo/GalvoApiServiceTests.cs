@@ -90,8 +90,9 @@ public class GalvoApiServiceTests : IAsyncLifetime
         Assert.Equal(new[] { first, second }, _svc.ListMarkedFiles().Select(j => j.FilePath));
         Assert.Equal(77, (await _svc.GetParameters()).Controller.Power);
 
+        var history = _svc.ListMarkedFiles().Select(j => (j.Id, j.CreatedAt, j.FilePath)).ToList();
         _svc.Restart();
-        Assert.Equal(new[] { "first.gcode", "second.gcode" }, _svc.ListMarkedFiles().Select(j => j.FileName));
+        Assert.Equal(history, _svc.ListMarkedFiles().Select(j => (j.Id, j.CreatedAt, j.FilePath)));
     }
 
     [Fact]
