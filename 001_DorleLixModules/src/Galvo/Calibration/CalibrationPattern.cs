@@ -97,7 +97,7 @@ public sealed record CalibrationPattern(
     /// Centro da marca (row, col) em coordenadas de projeto com o centro da matriz em (0, 0)
     /// (+X à direita = última coluna; +Y para cima = linha 0).
     /// </summary>
-    public (double x, double y) MarkPosition(int row, int col)
+    public (double XMm, double YMm) MarkPosition(int row, int col)
         => ((col - (Columns - 1) / 2.0) * PitchMm, ((Rows - 1) / 2.0 - row) * PitchMm);
 
     /// <summary>

@@ -21,7 +21,7 @@ public static class CaliperLineDetector
     {
         // Only the first two lines are used, and the result is their distance in pixels.
         var fits = target.Lines()
-            .Select(l => FitLine(gray, width, height, detection, pattern, l.A, l.B))
+            .Select(l => FitLine(gray, width, height, detection, pattern, l.from, l.to))
             .ToList();
         if (fits[0] is not var (c0, u0) || fits[1] is not var (c1, u1))
         {

@@ -26,7 +26,7 @@ public static class CorrectionSolver
         GridErrors errors,
         double gain = 1.0,
         double? falloffMm = null,
-        OutsideGridMode outside = OutsideGridMode.Fade,
+        OutsideGridMode outsideGrid = OutsideGridMode.Fade,
         PlateFrameCorrection? plate = null,
         GalvoFieldMapping? plateTarget = null)
     {
@@ -57,7 +57,7 @@ public static class CorrectionSolver
                 // centre as Sample expects.
                 var (x, y) = mapping.NodeToGcode(row, col);
                 (double dx, double dy) sampled;
-                switch (outside)
+                switch (outsideGrid)
                 {
                     case OutsideGridMode.Proportional:
                         sampled = SampleProportional(field, pattern, x, y);

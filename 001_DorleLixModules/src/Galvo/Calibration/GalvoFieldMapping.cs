@@ -81,7 +81,7 @@ public sealed record GalvoFieldMapping(
     /// Converte um erro medido na mesa (mm) no delta em bits de cada eixo, com a mesma
     /// inversão, espelho e correção de escala do mapeamento.
     /// </summary>
-    public (double XDelta, double YDelta) ErrorToTableDelta(double errorXMm, double errorYMm)
+    public (double Dx, double Dy) ErrorToTableDelta(double errorXMm, double errorYMm)
     {
         // No centre or offsets here: an error is a difference of two positions, so translations
         // cancel and only swap, mirror and scale apply.

@@ -31,8 +31,8 @@ public static class PlateAlignment
     {
         return Estimate(gray, width, height,
             pattern.Marks()
-                .Where(m => detection.Pixels[m.Xi, m.Yj] != null)
-                .Select(m => ((m.Rx, m.Ry), detection.Pixels[m.Xi, m.Yj]!.Value))
+                .Where(m => detection.Pixels[m.row, m.col] != null)
+                .Select(m => ((m.x, m.y), detection.Pixels[m.row, m.col]!.Value))
                 .ToList(),
             detection.Mirrored);
     }
@@ -102,8 +102,8 @@ public static class PlateAlignment
             // The side is named by the grid axis that the outward normal lies closest to, with +rx
             // as Right and +ry as Top.
             var axis = Math.Abs(cosU) >= Math.Abs(cosV)
-                ? cosU > 0 ? PlateAxisSide.Right : PlateAxisSide.Left
-                : cosV > 0 ? PlateAxisSide.Top : PlateAxisSide.Bottom;
+                ? cosU > 0 ? PlateAxisSide.PlusX : PlateAxisSide.MinusX
+                : cosV > 0 ? PlateAxisSide.PlusY : PlateAxisSide.MinusY;
 
             edges.Add(new PlateEdge(
                 side, line.Start, line.End, degrees, line.Inliers, line.RmsPx)

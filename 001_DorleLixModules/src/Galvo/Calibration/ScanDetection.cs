@@ -12,7 +12,7 @@ public sealed class ScanDetection
     /// <summary>
     /// Null entries are slots with no readable target; FoundCount counts the rest.
     /// </summary>
-    public (double Px, double Py)?[,] Pixels { get; }
+    public (double X, double Y)?[,] Pixels { get; }
     public (double X, double Y)[,] Predicted { get; }
     /// <summary>
     /// Whether the image needed a horizontal mirror to reach the real plate orientation.
