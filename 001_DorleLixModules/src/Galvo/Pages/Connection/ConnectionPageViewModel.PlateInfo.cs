@@ -4,6 +4,6 @@ namespace DorleLix.Modules.Galvo.Pages.Connection {
     /// </summary>
     /// <param name="Label">The displayed row label.</param>
     /// <param name="Value">The displayed row value.</param>
-    /// <param name="IsWarning">A value indicating whether the row should use warning color.</param>
-    public sealed record PlateInfoRow(string Label, string Value, bool IsWarning = false);
+    /// <param name="Alert">A value indicating whether the row should use warning color.</param>
+    public sealed record PlateInfoRow(string Label, string Value, bool Alert = false);
 }

@@ -1104,10 +1104,10 @@ M5 S0
         UpdateEspFirmwareCommand = ReactiveCommand.CreateFromTask(UpdateEspFirmwareAsync);
 
         FieldCalibration = new FieldCalibrationViewModel(
-            picker: new FileDialogPathPicker(fileDialogService),
-            buildContext: BuildFieldCalibrationContext,
-            applyCorrectionAsync: ApplyCalibratedCorrectionFileAsync,
-            suggestedDirectory: Path.Combine(CaminhosDiretorios.BaseAppData, "Galvo", "Calibration"));
+            files: new FileDialogPathPicker(fileDialogService),
+            context: BuildFieldCalibrationContext,
+            applyCorrectionFile: ApplyCalibratedCorrectionFileAsync,
+            sessionDirectory: Path.Combine(CaminhosDiretorios.BaseAppData, "Galvo", "Calibration"));
 
         ApplyAllCorCalibrationCommand = ReactiveCommand.CreateFromTask(ApplyAllCorCalibrationAsync);
 
@@ -1261,17 +1261,17 @@ M5 S0
             CorrectionFilePath, GetLocalCorrectionCachePath(), GalvoMachineFileResolver.Resolve(_currentMachineModel).CorrectionPath);
 
         return new FieldCalibrationContext(
-            CorrectionPath: correctionPath,
-            MachineKey: GalvoMachineFileResolver.CacheKey(_currentMachineModel),
+            CurrentCorrectionPath: correctionPath,
+            MachineLabel: GalvoMachineFileResolver.CacheKey(_currentMachineModel),
             AreaSizeMm: AreaSizeMm ?? 0,
-            InvertXY: InvertXY,
+            InvertXy: InvertXY,
             FlipX: FlipX,
             FlipY: FlipY,
-            MarkOffsetX: MarkOffsetX ?? 0,
-            MarkOffsetY: MarkOffsetY ?? 0,
+            MarkOffsetXMm: MarkOffsetX ?? 0,
+            MarkOffsetYMm: MarkOffsetY ?? 0,
             CorrectionX: CorrectionX is > 0 ? CorrectionX.Value : 1f,
             CorrectionY: CorrectionY is > 0 ? CorrectionY.Value : 1f,
-            IsConnected: IsGalvoConnected() && File.Exists(CorrectionFilePath))
+            IsCorrectionConfirmed: IsGalvoConnected() && File.Exists(CorrectionFilePath))
         {
             CurrentCorrectionSourcePath = TryGetCorrectionSourcePath()
         };
