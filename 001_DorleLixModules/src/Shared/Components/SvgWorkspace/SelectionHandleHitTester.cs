@@ -5,21 +5,6 @@ using Avalonia.Media;
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
 /// <summary>
-/// Alças da seleção (8 no conjunto completo, 4 nos cantos no modo mínimo).
-/// </summary>
-public enum HandlePosition
-{
-    TopLeft,
-    Top,
-    TopRight,
-    Left,
-    Right,
-    BottomLeft,
-    Bottom,
-    BottomRight
-}
-
-/// <summary>
 /// Testa alças de forma pura (coordenadas MM da seleção, contrato testável sem UI).
 /// Tolerância fixa de tela: 6 px divididos pelo zoom.
 /// </summary>

@@ -3,6 +3,7 @@ using Avalonia;
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
 /// <summary>Posição de cada uma das 8 alças de um objeto selecionado.</summary>
+/// <remarks>Alças da seleção (8 no conjunto completo, 4 nos cantos no modo mínimo).</remarks>
 public enum HandlePosition
 {
     /// <summary>

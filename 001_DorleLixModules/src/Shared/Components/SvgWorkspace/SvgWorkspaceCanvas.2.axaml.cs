@@ -358,7 +358,7 @@ public partial class SvgWorkspaceCanvas : UserControl
             var hit = editor.HitTestNodes(positionMm, Zoomable.CurrentZoom);
             canvas.Cursor = new Cursor(hit.Kind switch
             {
-                NodeHitKind.Anchor or NodeHitKind.Control => StandardCursorType.Cross,
+                NodeHitKind.Node or NodeHitKind.Handle => StandardCursorType.Cross,
                 NodeHitKind.Segment => StandardCursorType.Hand,
                 _ => StandardCursorType.Arrow,
             });

@@ -20,7 +20,7 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
 public partial class SvgWorkspaceEditorViewModel : ViewModelBase
 {
-    [Reactive] public SvgCanvasTool ActiveTool { get; set; } = SvgCanvasTool.Pointer;
+    [Reactive] public SvgCanvasTool ActiveTool { get; set; } = SvgCanvasTool.Select;
     [Reactive] public SelectionHandleMode HandleMode { get; set; } = SelectionHandleMode.Scale;
     [Reactive] public Rect? SelectionBoundsCanvasMm { get; private set; }
     [Reactive] public IBrush? SelectionLayerBrush { get; private set; }

@@ -539,7 +539,7 @@ public partial class SvgWorkspaceEditorViewModel : ViewModelBase
     {
         var dx = current.X - start.X;
         var dy = current.Y - start.Y;
-        if (tool is SvgCanvasTool.Rect or SvgCanvasTool.Ellipse or SvgCanvasTool.Polygon)
+        if (tool is SvgCanvasTool.Rectangle or SvgCanvasTool.Ellipse or SvgCanvasTool.Polygon)
         {
             // 外包框约束为正方形
             var side = Math.Max(Math.Abs(dx), Math.Abs(dy));

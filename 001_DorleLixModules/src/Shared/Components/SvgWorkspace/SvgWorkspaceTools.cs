@@ -1,23 +1,14 @@
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public enum SvgCanvasTool
-{
-    Select,
-    ResizeProportional,
-    ResizeFree,
-    RotateFlip,
-    RulerReference,
-    TileCut
-}
-
 public static class SvgCanvasToolExtensions
 {
     /// <summary>
-    /// Select and ResizeProportional are the only tools that are not shape tools.
+    /// Only the tools that draw a new shape by dragging are shape tools (Select, Pan, Text and
+    /// EditNodes are not).
     /// </summary>
     public static bool IsShapeTool(this SvgCanvasTool tool) => tool is
-        SvgCanvasTool.ResizeFree or
-        SvgCanvasTool.RotateFlip or
-        SvgCanvasTool.RulerReference or
-        SvgCanvasTool.TileCut;
+        SvgCanvasTool.Rectangle or
+        SvgCanvasTool.Ellipse or
+        SvgCanvasTool.Line or
+        SvgCanvasTool.Polygon;
 }

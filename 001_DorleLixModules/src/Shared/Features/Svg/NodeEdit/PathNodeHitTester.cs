@@ -3,8 +3,6 @@ using Avalonia;
 
 namespace DorleLix.Modules.Shared.Features.Svg.NodeEdit;
 
-public enum NodeHitKind { None, Node, Handle, Segment }
-
 /// <summary>
 /// Result of a canvas hit test. For Node/Handle hits the node and side are set; for a Segment
 /// hit the segment and curve parameter t are set. "What is under the cursor" belongs to the

@@ -9,23 +9,6 @@ using DorleLix.Modules.Shared.Utils.Common;
 namespace DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 
 /// <summary>
-/// Converte textos de um documento SVG em caminhos.
-/// </summary>
-public interface ITextToPathConverter
-{
-    /// <summary>
-    /// Converte, num único processo, os textos dados do documento informado.
-    ///
-    /// Uma entrada nula no resultado significa que o texto não pôde ser convertido;
-    /// o chamador mantém o elemento original e decide como reportar.
-    /// </summary>
-    /// <param name="documentXml">Documento SVG completo, já com as correções de fonte aplicadas.</param>
-    Task<IReadOnlyDictionary<string, TextOutline>> ConvertAsync(
-        string documentXml,
-        IReadOnlyList<string> textIds);
-}
-
-/// <summary>
 /// Converte com o Inkscape, passando por ações CLI explícitas: seleciona cada texto
 /// pelo <c>id</c> do próprio elemento, converte-o em caminho e exporta o resultado.
 /// </summary>
