@@ -13,6 +13,7 @@ public partial class SettingsView : ReactiveUserControl<SettingsViewModel>
 {
     public SettingsView()
     {
+        // Loads the paired XAML; named controls exist only after this call.
         InitializeComponent();
 
         // Persist the user settings whenever the view leaves the visual tree.

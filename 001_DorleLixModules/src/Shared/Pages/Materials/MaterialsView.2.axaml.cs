@@ -9,16 +9,8 @@ using DorleLix.Modules.Shared.Converters;
 
 namespace DorleLix.Modules.Shared.Pages.Materials;
 
-public class MaterialsView : ReactiveUserControl<MaterialsViewModel>
+public partial class MaterialsView
 {
-    public MaterialsView()
-    {
-        // Register the converters before loading, since the XAML resolves these resource keys
-        // while it loads.
-        AddResources();
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private void AddResources()
     {
         Resources["GcodeModeToGeometryConverter"] = new GcodeModeToGeometryConverter();
