@@ -15,13 +15,8 @@ using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins;
 
-public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
+public partial class PluginsView
 {
-    public PluginsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Styles are added before any child exists so the classes used below already match. The two
     /// data templates let the plugin host pick a view from the runtime type of ActivePlugin. The
@@ -35,8 +30,8 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
         DataTemplates.Add(new FuncDataTemplate<RecraftPluginViewModel>((_, _) => BuildRecraftPluginView()));
         DataTemplates.Add(new FuncDataTemplate<ScriptPluginViewModel>((_, _) => BuildScriptPluginView()));
 
-        var root = new Panel();
-        root.Bind(Panel.BackgroundProperty, new DynamicResourceExtension("DueBgBrush"));
+        var root = new Avalonia.Controls.Panel();
+        root.Bind(Avalonia.Controls.Panel.BackgroundProperty, new DynamicResourceExtension("DueBgBrush"));
         root.Children.Add(BuildComingSoon());
         root.Children.Add(BuildPluginsArea());
         Content = root;
@@ -181,9 +176,9 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
         return scrollViewer;
     }
 
-    private static Panel BuildPluginsArea()
+    private static Avalonia.Controls.Panel BuildPluginsArea()
     {
-        var area = new Panel();
+        var area = new Avalonia.Controls.Panel();
         area.Bind(Visual.IsVisibleProperty, new Binding("PluginsAvailable"));
         area.Children.Add(BuildCatalog());
         area.Children.Add(BuildActivePlugin());
@@ -256,7 +251,7 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
         // as its DataContext.
         var catalog = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildCatalogItemsPanel),
+            ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(BuildCatalogItemsPanel),
             ItemTemplate = new FuncDataTemplate<PluginCatalogEntry>((_, _) => BuildCatalogEntryCard())
         };
         catalog.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredPlugins"));
@@ -324,4 +319,12 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
 
         return panel;
     }
+
+    private static Avalonia.Controls.Panel? BuildCatalogItemsPanel() => PluginTemplates.CriarPainelItens();
+
+    private static Control BuildCatalogEntryCard() => PluginTemplates.CriarCartao();
+
+    private Control BuildRecraftPluginView() => BuildRecraftSection();
+
+    private static Control BuildScriptPluginView() => new ScriptPluginView();
 }

@@ -16,7 +16,7 @@ using System;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins;
 
-public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
+public partial class PluginsView
 {
     /// <summary>
     /// Every Binding here is a string path resolved at runtime against the DataContext, so renaming
@@ -288,7 +288,7 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
 
         var generationsList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildRecraftGenerationsPanel()),
+            ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(() => BuildRecraftGenerationsPanel()),
             ItemTemplate = new FuncDataTemplate<RecraftGenerationItem>((_, _) => BuildRecraftGenerationItem())
         };
         generationsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Generations"));
@@ -330,4 +330,8 @@ public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
             Content = card
         };
     }
+
+    private static Avalonia.Controls.Panel BuildRecraftGenerationsPanel() => PluginTemplates.CriarPainelItens();
+
+    private Control BuildRecraftGenerationItem() => BuildPluginCard();
 }

@@ -12,12 +12,12 @@ using SvgImage = Avalonia.Svg.Skia.Svg;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins;
 
-public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
+public partial class PluginsView
 {
     private static readonly Uri ViewUri = new("avares://DorleLix/Modules/Shared/Pages/Plugins/PluginsView.axaml");
 
-    private static ITemplate<Panel?> CreatePluginsPanelTemplate() =>
-        new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
+    private static ITemplate<Avalonia.Controls.Panel?> CreatePluginsPanelTemplate() =>
+        new FuncTemplate<Avalonia.Controls.Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
 
     /// <summary>
     /// Matches any item type and builds a new card each time it is applied.

@@ -10,11 +10,11 @@ using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins;
 
-public partial class PluginsView : ReactiveUserControl<PluginsViewModel>
+public partial class PluginsView
 {
     internal static class PluginTemplates
     {
-        public static Panel CriarPainelItens()
+        public static Avalonia.Controls.Panel CriarPainelItens()
         {
             return new WrapPanel
             {
