@@ -12,18 +12,14 @@ using DorleLix.VM.Modules.Plugins.Form;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 {
-    public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+        public partial class PluginFormView
     {
-        public PluginFormView()
-        {
-        }
-
         /// <summary>
         /// Bindings here have no source, so they resolve against the DataContext of the field view
         /// model; that model must expose Label, HelpText, HasHelp and IsVisible, plus Choices and
         /// SelectedChoice.
         /// </summary>
-        private static Control BuildChoiceField()
+        private static Control CreateChoiceField(PluginChoiceFieldViewModel field)
         {
             var panel = new StackPanel
             {
@@ -59,7 +55,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
             return text;
         }
 
-        private static Control BuildTextField()
+        private static Control CreateTextField(PluginTextFieldViewModel field)
         {
             var panel = new StackPanel
             {

@@ -12,13 +12,8 @@ using Avalonia.Styling;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
-    public PluginFormView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole view in code. Items under Sections get the nearer row templates, which take
     /// precedence over the view-level ones.

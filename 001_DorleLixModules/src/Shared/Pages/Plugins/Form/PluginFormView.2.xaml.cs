@@ -7,13 +7,13 @@ using Avalonia.ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 {
-    public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+    public partial class PluginFormView
     {
         /// <summary>
         /// Builds one row. Every path-based binding except the command resolves against the row
         /// item set as DataContext.
         /// </summary>
-        private static Control BuildFileFieldRow()
+        private static Control CreateFileFieldRow(PluginFileFieldViewModel field)
         {
             var row = new Border();
             row.Classes.Add("linha");

@@ -8,13 +8,13 @@ using DorleLix.Modules.Shared.Converters;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     /// <summary>
     /// Returns a new converter on every call, typed as object, so callers cast it to whatever they
     /// need.
     /// </summary>
-    private static object CreateColorConverter()
+    private static object CreateHexParaCorResource()
     {
         return new HexStringToColorConverter();
     }
@@ -23,7 +23,7 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
     /// Builds one numeric field. None of the bindings sets a source, so they all resolve against
     /// the DataContext the panel receives.
     /// </summary>
-    private static Control BuildNumericField()
+    private static Control CreateNumberField(PluginNumberFieldViewModel field)
     {
         var panel = new StackPanel
         {
@@ -65,7 +65,7 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
     /// Builds a check box field. Like the numeric field, its bindings resolve against the inherited
     /// DataContext.
     /// </summary>
-    private static Control BuildBoolField()
+    private static Control CreateBoolField(PluginBoolFieldViewModel field)
     {
         var panel = new StackPanel
         {

@@ -7,10 +7,10 @@ using Avalonia.ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     // Campo de cor: rótulo, seletor de cor e texto de ajuda
-    private Control BuildColorField()
+    private Control CreateColorField(PluginColorFieldViewModel field)
     {
         var panel = new StackPanel
         {
@@ -48,4 +48,7 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
 
         return panel;
     }
+
+    // Na seção, a cor usa o mesmo campo do topo do formulário.
+    private Control CreateColorFieldRow(PluginColorFieldViewModel field) => CreateColorField(field);
 }

@@ -10,12 +10,12 @@ using DorleLix.Modules.Shared.Pages.Plugins.Form;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 {
-    public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+    public partial class PluginFormView
     {
         /// <summary>
         /// All bindings have no source, so they read from the inherited DataContext.
         /// </summary>
-        private static Grid BuildSectionHeader()
+        private static Grid CreateGroupField(PluginGroupFieldViewModel field)
         {
             var root = new Grid();
             // A false IsVisible hides the whole section, header and button alike.
@@ -62,5 +62,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 
             return root;
         }
+
+        private static Grid CreateGroupFieldRow(PluginGroupFieldViewModel field) => CreateGroupField(field);
     }
 }

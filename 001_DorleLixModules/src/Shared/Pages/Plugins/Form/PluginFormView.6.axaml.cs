@@ -10,12 +10,12 @@ using ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     /// <summary>
     /// Linha de parâmetro numérico: rótulo, campo com stepper, botão de restaurar e texto de ajuda.
     /// </summary>
-    private static Control CriarLinhaNumerica()
+    private static Control CreateNumberFieldRow(PluginNumberFieldViewModel field)
     {
         // All bindings have no source, so they resolve against the row's DataContext.
         var linha = new Border();

@@ -11,13 +11,13 @@ using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     /// <summary>
     /// Builds one yes/no row. The bindings set no source, so they resolve against the DataContext
     /// the row inherits. Each path names a member of that row's item.
     /// </summary>
-    private static Control ConstruirLinhaBooleana()
+    private static Control CreateBoolFieldRow(PluginBoolFieldViewModel field)
     {
         var linha = new Border();
         linha.Classes.Add("linha");

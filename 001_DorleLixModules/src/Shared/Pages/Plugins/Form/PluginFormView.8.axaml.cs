@@ -16,13 +16,13 @@ using LucideKind = IconPacks.Avalonia.Lucide.PackIconLucideKind;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     /// <summary>
     /// All bindings here have no source, so they resolve against the field set as the row's
     /// DataContext.
     /// </summary>
-    private static Control BuildChoiceFieldRow()
+    private static Control CreateChoiceFieldRow(PluginChoiceFieldViewModel field)
     {
         var row = new Border();
         row.Classes.Add("linha");

@@ -11,13 +11,13 @@ using DorleLix.Modules.Shared.Pages.Plugins.Form;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 
-public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+public partial class PluginFormView
 {
     /// <summary>
     /// Builds one field row; every binding resolves against the row's DataContext, so one builder
     /// serves all fields.
     /// </summary>
-    private static Control CriarLinhaCampo()
+    private static Control CreateTextFieldRow(PluginTextFieldViewModel field)
     {
         var linha = new Border();
         linha.Classes.Add("linha");
@@ -117,7 +117,7 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
         busca.Bind(TextBox.TextProperty, new Binding("BuscaIcone", BindingMode.TwoWay));
         painelIcones.Children.Add(busca);
 
-        var categorias = new ListBox { ItemsPanel = new FuncTemplate<Panel?>(CriarPainelCategorias) };
+        var categorias = new ListBox { ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(CriarPainelCategorias) };
         categorias.Classes.Add("categorias");
         categorias.Bind(ItemsControl.ItemsSourceProperty, new Binding("CategoriasIcone"));
         categorias.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("CategoriaIconeSelecionada", BindingMode.TwoWay));
@@ -125,7 +125,7 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
 
         var listaIcones = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CriarPainelIcones),
+            ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(CriarPainelIcones),
             ItemTemplate = new FuncDataTemplate<PluginIcone>(CriarItemIcone)
         };
         listaIcones.Bind(ItemsControl.ItemsSourceProperty, new Binding("IconesFiltrados"));
@@ -168,5 +168,39 @@ public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
         grade.Children.Add(ajuda);
 
         return linha;
+    }
+
+    private static Avalonia.Controls.Panel? CriarPainelCategorias() => new WrapPanel();
+
+    private static Avalonia.Controls.Panel? CriarPainelIcones() => new WrapPanel();
+
+    /// <summary>
+    /// Um botão por ícone da galeria: mostra o glifo, dá o nome na dica e insere o ícone no texto
+    /// pelo comando do campo (o DataContext da lista).
+    /// </summary>
+    private static Control? CriarItemIcone(PluginIcone icone, INameScope _)
+    {
+        var botao = new Button
+        {
+            Width = 40,
+            Height = 40,
+            CommandParameter = icone,
+            Content = new TextBlock
+            {
+                Text = icone.Texto,
+                FontFamily = new FontFamily("Segoe UI Symbol"),
+                FontSize = 22,
+                FontWeight = FontWeight.Normal,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            }
+        };
+        botao.Classes.Add("iconGhost");
+        ToolTip.SetTip(botao, icone.Nome);
+        botao.Bind(Button.CommandProperty, new Binding("DataContext.InserirIconeCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+        });
+        return botao;
     }
 }

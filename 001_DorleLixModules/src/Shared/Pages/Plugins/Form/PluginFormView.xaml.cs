@@ -11,13 +11,13 @@ using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 {
-    public partial class PluginFormView : ReactiveUserControl<PluginFormViewModel>
+    public partial class PluginFormView
     {
         /// <summary>
         /// Builds the file field; every path-only binding resolves against the field item's
         /// DataContext, and the field shows only when IsFile is true.
         /// </summary>
-        private Control BuildFileField()
+        private Control CreateFileField(PluginFileFieldViewModel field)
         {
             var root = new StackPanel
             {
