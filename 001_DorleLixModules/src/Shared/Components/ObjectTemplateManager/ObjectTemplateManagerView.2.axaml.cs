@@ -4,7 +4,7 @@ using Avalonia.Interactivity;
 
 namespace DorleLix.Modules.Shared.Components.ObjectTemplateManager;
 
-public partial class ObjectTemplateManagerView : UserControl
+public partial class ObjectTemplateManagerView
 {
     private bool _subscribedLoaded;
 

@@ -19,11 +19,6 @@ public partial class ObjectTemplateManagerView : UserControl
     private bool _isStroking;
     private Polyline? _strokeTrail;
 
-    public ObjectTemplateManagerView()
-    {
-        InitializeComponent();
-    }
-
     private ObjectTemplateManagerViewModel? ViewModel => DataContext as ObjectTemplateManagerViewModel;
 
     /// <summary>

@@ -13,10 +13,8 @@ using DorleLix.Modules.HomePage.Models;
 
 namespace DorleLix.Modules.Shared.Components.ObjectTemplateManager;
 
-public partial class ObjectTemplateManagerView : UserControl
+public partial class ObjectTemplateManagerView
 {
-    public ObjectTemplateManagerView() { InitializeComponent(); }
-
     /// <summary>
     /// Builds one metric row. Every Binding resolves against the row's DataContext, which must
     /// expose Label, IsExpected, BarWidth, BarBrush, MarkerMargin, HasMarker and ValueText.
