@@ -11,7 +11,7 @@ using Svg;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager;
 
-public partial class SvgLayerManager : UserControl
+public partial class SvgLayerManager
 {
     private void LayersListBox_Drop(object? sender, DragEventArgs e)
     {

@@ -9,6 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -17,6 +18,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using DorleLix.Modules.Shared.Converters;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Utils;
 using IconPacks.Avalonia.Lucide;
@@ -25,11 +27,10 @@ using ReactiveUI.Fody.Helpers;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager;
 
-public partial class SvgLayerManager : UserControl
+public partial class SvgLayerManager
 {
     private Canvas DropInsertLayer;
     private Rectangle DropInsertLine;
-    private ItemsControl LayersListBox;
 
     /// <summary>
     /// Builds the whole view in code. Resources and data templates are registered before the
@@ -39,6 +40,11 @@ public partial class SvgLayerManager : UserControl
     /// </summary>
     private void InitializeComponent()
     {
+        // The layer list (LayersListBox) and its row template come from the markup; the panel
+        // around it is built here, so the list leaves the markup's content for the panel.
+        InitializeComponent(loadXaml: true);
+        Content = null;
+
         Resources.Add("ModeToGeometry", BuildModeToGeometry());
         Resources.Add("ModeToColorConverter", BuildModeToColorConverter());
         Resources.Add("ModeIsFill", BuildModeIsFill());
@@ -335,7 +341,6 @@ public partial class SvgLayerManager : UserControl
         nameScope.Register("DropInsertLine", DropInsertLine);
         root.Children.Add(DropInsertLayer);
 
-        LayersListBox = new ItemsControl { Name = "LayersListBox" };
         LayersListBox.Classes.Add("layerList");
         LayersListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Layers"));
         // Without AllowDrop the list raises no drop events, and rows could not be reordered by
@@ -496,4 +501,35 @@ public partial class SvgLayerManager : UserControl
         Grid.SetColumn(header, column);
         return header;
     }
+
+    private static IValueConverter BuildModeToGeometry() => new GcodeModeToGeometryConverter();
+
+    private static IValueConverter BuildModeToColorConverter() => new GcodeModeToColorConverter();
+
+    private static IValueConverter BuildModeIsFill() => new GcodeModeIsFillConverter();
+
+    private static IValueConverter BuildRasterConverter() => new Cartesian.Converters.RasterResolutionConverter();
+
+    private static IValueConverter BuildModeSupportsPasses() => new GcodeModeSupportsPassesConverter();
+
+    /// <summary>
+    /// Ícone do tipo do objeto na lista, pelo rótulo do tipo (grupo, imagem, texto); as demais
+    /// formas são traçados.
+    /// </summary>
+    private static IValueConverter BuildObjectTypeToIcon() =>
+        new FuncValueConverter<object?, PackIconLucideKind>(type => type?.ToString() switch
+        {
+            "Grupo" => PackIconLucideKind.Folder,
+            "Imagem" => PackIconLucideKind.Image,
+            "Texto" => PackIconLucideKind.PenLine,
+            _ => PackIconLucideKind.Spline
+        });
+
+    private Control BuildObjectTemplate() => BuildObjectRow();
+
+    /// <summary>A layer outside the list gets the same row as the list's item template.</summary>
+    private Control BuildLayerTemplate() => LayersListBox.ItemTemplate!.Build(null)!;
+
+    /// <summary>A new VirtualizingStackPanel each time, so only visible layer rows get containers.</summary>
+    private static Panel BuildLayersItemsPanel() => new VirtualizingStackPanel();
 }

@@ -9,7 +9,7 @@ using ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager;
 
-public partial class SvgLayerManager : UserControl
+public partial class SvgLayerManager
 {
     /// <summary>Where the dragged item(s) will land. Group = IntoGroup.</summary>
     private sealed record DropPlacement(

@@ -17,21 +17,13 @@ using DorleLix.Modules.Shared.SvgObjects.RasterClasses;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager
 {
-    public partial class SvgLayerManager : UserControl
+    public partial class SvgLayerManager
     {
         private Grid? _dragGhostBox;
         private Grid? _dropIndicatorLine;
         private TextBlock? _dropIndicatorText;
         private Border? _friction;
         private Border? _column;
-
-        public SvgLayerManager()
-        {
-            InitializeComponent();
-            // Tunnel routing delivers releases to this control before its children. That keeps
-            // drag handling working even when a row button later marks the event handled.
-            this.AddHandler(PointerReleasedEvent, this.OnPointerReleased, RoutingStrategies.Tunnel);
-        }
 
         /// <summary>
         /// Builds one row whose bindings resolve against the item set as its DataContext. Command

@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace DorleLix.Modules.Shared.Components.SvgLayerManager
-{
-    public partial class SvgLayerManager : UserControl
-    {
-    }
-}
