@@ -22,7 +22,7 @@ using SkiaSharp;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceCanvas : UserControl
+public partial class SvgWorkspaceCanvas
 {
     public static readonly StyledProperty<double> CanvasWidthProperty =
         AvaloniaProperty.Register<SvgWorkspaceCanvas, double>(nameof(CanvasWidth), 600);

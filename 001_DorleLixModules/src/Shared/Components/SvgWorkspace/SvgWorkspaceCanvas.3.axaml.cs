@@ -4,7 +4,7 @@ using Avalonia.Input;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceCanvas : UserControl
+public partial class SvgWorkspaceCanvas
 {
     #region UpdateCanvasHeightMm
     private void UpdateCanvasHeightMm(double h)

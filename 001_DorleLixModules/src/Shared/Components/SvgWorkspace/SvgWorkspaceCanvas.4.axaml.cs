@@ -22,7 +22,7 @@ using MessageBox = DorleLix.Modules.Shared.Components.Windows.MessageBox;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceCanvas : UserControl
+public partial class SvgWorkspaceCanvas
 
 {
     public SvgWorkspaceCanvas()

@@ -17,7 +17,7 @@ using Svg.Model;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceCanvas : UserControl
+public partial class SvgWorkspaceCanvas
 {
     /// <summary>
     /// NumericUpDown looks up PART_Spinner and PART_TextBox by name when its template is applied,
