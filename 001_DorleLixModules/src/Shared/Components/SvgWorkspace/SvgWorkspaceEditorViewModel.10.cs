@@ -4,7 +4,7 @@ using DorleLix.Modules.Shared.ViewModels;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     private readonly partial record struct NodeSnapshot;
 

@@ -18,7 +18,7 @@ using DorleLix.Modules.Shared.ViewModels;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     [Reactive] public SvgCanvasTool ActiveTool { get; set; } = SvgCanvasTool.Select;
     [Reactive] public SelectionHandleMode HandleMode { get; set; } = SelectionHandleMode.Scale;

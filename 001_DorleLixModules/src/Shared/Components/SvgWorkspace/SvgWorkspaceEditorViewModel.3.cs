@@ -17,7 +17,7 @@ using Svg;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     [Reactive] public bool CanUngroupSelection { get; private set; }
     [Reactive] public bool CanFillSelection { get; private set; }

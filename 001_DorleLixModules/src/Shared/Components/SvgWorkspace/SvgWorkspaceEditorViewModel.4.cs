@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     // Devolve o caminho do SVG pronto, ou null quando o PDF não pode ser importado ou o usuário desiste da escolha da página.
     private async Task<string> PreparePdfSourceAsync(string path)

@@ -22,7 +22,7 @@ using Svg.Transforms;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     /// <summary>
     /// A plain polygon is editable with radius 0. A path is editable only when it reads back as a

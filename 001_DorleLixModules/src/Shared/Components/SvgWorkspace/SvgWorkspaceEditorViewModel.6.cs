@@ -22,7 +22,7 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 /// <see cref="ApplyDeltaToSelection"/>, or not at all on cancel (e.g. Escape).
 /// </summary>
 #pragma warning disable CS1591
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
 	private void UpdatePreviewTransform(Matrix deltaCanvas)
 	{

@@ -17,7 +17,7 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 /// Camada de workspace sobre <see cref="SvgLayerManagerViewModel"/>: o documento no disco permanece
 /// inalterado até salvar/aplicar (apenas o preview é atualizado).
 /// </summary>
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     /// <summary>
     /// Usa o stroke-width declarado do desenho quando existir; senão cai

@@ -16,7 +16,7 @@ using DorleLix.Modules.Shared.ViewModels;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     #region Edição de nós (subpasta NodeEdit)
 

@@ -19,7 +19,7 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 /// Svg editing workspace: keeps a hidden <see cref="SvgLayerManagerViewModel"/> as the SVG data model
 /// (edits flow through its invalidation), while exposing canvas tools, object methods and workspace rendering.
 /// </summary>
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     /// <summary>
     /// When merge is true the selected nodes are joined into one. Otherwise they are connected with
