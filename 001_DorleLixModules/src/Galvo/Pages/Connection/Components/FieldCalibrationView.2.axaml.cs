@@ -9,7 +9,7 @@ using System;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection.Components
 {
-    public partial class FieldCalibrationView : UserControl
+    public partial class FieldCalibrationView
     {
         private void OnCanvasBackgroundPressed(object? sender, PointerPressedEventArgs e)
         {

@@ -8,7 +8,7 @@ using Avalonia.Layout;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection.Components;
 
-public partial class FieldCalibrationView : UserControl
+public partial class FieldCalibrationView
 {
     /// <summary>
     /// Builds one mark. The path bindings resolve against the item's DataContext, so each mark
