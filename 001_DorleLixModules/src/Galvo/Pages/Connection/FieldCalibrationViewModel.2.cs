@@ -11,7 +11,7 @@ using ReactiveUI.Fody.Helpers;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     /// <summary>
     /// ReactiveUI.Fody weaves change notification into each [Reactive] setter, so these must stay

@@ -12,7 +12,7 @@ using ReactiveUI;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     public FieldCalibrationViewModel(
         IFieldCalibrationFilePicker files,
@@ -69,7 +69,7 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
 
         // ----- Etapa 2: scan revelado ----------------------------------------
 
-        OpenScanCommand = ReactiveCommand.CreateFromTask(() => Guard(OpenScanAsync), notDetecting);
+        OpenScanCommand = ReactiveCommand.CreateFromTask(() => Guard(OpenScanImageAsync), notDetecting);
         // Shares the detection gate with opening a scan, so the scan cannot be replaced
         // mid-computation.
         ComputeCommand = ReactiveCommand.CreateFromTask(() => Guard(ComputeAsync), notDetecting);

@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     private async Task SaveTemplateAsync()
     {

@@ -9,7 +9,7 @@ using DorleLix.Modules.Shared.ViewModels;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     private async Task RecalculatePlateAsync()
     {
@@ -434,4 +434,16 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
             note += " Máquina não conectada: o .cor e a configuração vêm do gabarito, sem conferir com a máquina.";
         ResultSummary = note + ScaleNote(scale);
     }
+
+    /// <summary>As marcas apontadas (linha e coluna contadas de 1) com o motivo de cada uma.</summary>
+    private static string Describe(IReadOnlyList<(int R, int C, double ErrorMm, string Reason, bool Absurd)> marks, int count)
+        => string.Join("; ", marks.Take(count).Select(m => $"linha {m.R + 1}, coluna {m.C + 1} ({m.Reason})"));
+
+    private static string SideName(PlateSide side) => side switch
+    {
+        PlateSide.Left => "esquerda",
+        PlateSide.Right => "direita",
+        PlateSide.Top => "topo",
+        _ => "base"
+    };
 }

@@ -16,7 +16,7 @@ using DorleLix.Modules.Galvo.Calibration;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection
 {
-    public sealed partial class FieldCalibrationViewModel : ViewModelBase
+    public sealed partial class FieldCalibrationViewModel
     {
         /// <summary>
         /// Fits the production plate onto the marks measured in the scan: each mark's nominal
@@ -508,5 +508,57 @@ namespace DorleLix.Modules.Galvo.Pages.Connection
         /// </summary>
         private bool ResultIsPlateAligned
             => !_resultCenteredOnPlate && (_resultPlate.Item2 || _session.BasePlateAligned);
-    }
+    
+
+        /// <summary>
+        /// Centro, na imagem do scan (já no sentido da medida), da marca da linha e coluna dadas.
+        /// Os cantos precisam de marca utilizável: sem ela não há como medir a peça.
+        /// </summary>
+        private (double X, double Y) MarkCenter(int row, int col)
+        {
+            var mark = Marks.FirstOrDefault(m => m.Row == row && m.Col == col && m.IsUsable)
+                ?? throw new InvalidOperationException($"Falta a marca do canto (linha {row + 1}, coluna {col + 1}) no scan: marque-a antes de medir.");
+            return _detection!.ForMeasurement((mark.X, mark.Y));
+        }
+
+        /// <summary>
+        /// Vão entre as duas retas de um par do paquímetro, em pixels do scan; null quando os traços
+        /// não foram achados.
+        /// </summary>
+        private double? MeasureCaliperSpan(CaliperTarget caliper, CalibrationPattern pattern,
+            (double X, double Y) tl, (double X, double Y) tr, (double X, double Y) br, (double X, double Y) bl, double dpi)
+            => _scanGray is null || _detection is null
+                ? null
+                : CaliperLineDetector.MeasurePx(_scanGray, _scanGrayWidth, _scanGrayHeight, _detection, pattern, caliper);
+
+        /// <summary>
+        /// Turns the px/mm given by a reference (caliper or plate) into the scan's scale against
+        /// the nominal dpi. A scanner is off by a few tenths of a percent, so a scale more than
+        /// MaxScannerScaleDeviation away from 1 means a wrong reading and is refused with the
+        /// hint. An accepted scale is kept for later scans at the same dpi.
+        /// </summary>
+        private (double ScaleX, double ScaleY, string Note) CheckedScale(double pxPerMmX, double pxPerMmY, string reference, string hint,
+            (double X, double Y) tl, (double X, double Y) tr, (double X, double Y) br, (double X, double Y) bl, double dpi)
+        {
+            // 600 dpi is 23.62 px/mm; a scan that gives 23.55 px/mm is 0.3% small, scale 1.003.
+            var nominal = dpi / 25.4;
+            var scaleX = nominal / pxPerMmX;
+            var scaleY = nominal / pxPerMmY;
+            if (Math.Abs(scaleX - 1) > MaxScannerScaleDeviation || Math.Abs(scaleY - 1) > MaxScannerScaleDeviation)
+            {
+                throw new InvalidOperationException(
+                    $"Pela {reference} o scan sai {Signed(-(scaleX - 1) * 100)}% em X e {Signed(-(scaleY - 1) * 100)}% em Y de {F(dpi)} dpi, " +
+                    $"mais que os {F(MaxScannerScaleDeviation * 100)}% que um scanner erra. {hint}");
+            }
+
+            _session.ScannerScaleX = scaleX;
+            _session.ScannerScaleY = scaleY;
+            _session.ScannerScaleDpi = dpi;
+            return (scaleX, scaleY,
+                $"Escala do scan pela {reference}: {Signed(-(scaleX - 1) * 100)}% em X, {Signed(-(scaleY - 1) * 100)}% em Y da imagem, a {F(dpi)} dpi.");
+        }
+
+        internal static double Distance((double X, double Y) a, (double X, double Y) b, double mmPerPxX, double mmPerPxY)
+            => Math.Sqrt(Math.Pow((b.X - a.X) * mmPerPxX, 2) + Math.Pow((b.Y - a.Y) * mmPerPxY, 2));
+}
 }

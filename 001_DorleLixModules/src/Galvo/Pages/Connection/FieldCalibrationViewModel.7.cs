@@ -12,7 +12,7 @@ namespace DorleLix.Modules.Galvo.Pages.Connection;
 /// and how it is marked (step 1), then the printed drawing is loaded back in — by photo or
 /// photocopier scan — to be measured and turned into the correction, all on one screen.
 /// </summary>
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     /// <summary>Writes the .cor in Downloads, and its companions next to it: which grid was
     /// used and the printable template. Without them, the next applications could not tell

@@ -13,7 +13,7 @@ using ReactiveUI.Fody.Helpers;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection
 {
-    public sealed partial class FieldCalibrationViewModel : ViewModelBase
+    public sealed partial class FieldCalibrationViewModel
     {
         private static readonly FilePickerFileType GcodeFileType = new FilePickerFileType("G-code")
         {

@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 
-public sealed partial class FieldCalibrationViewModel : ViewModelBase
+public sealed partial class FieldCalibrationViewModel
 {
     async Task OpenScanImageAsync()
     {
