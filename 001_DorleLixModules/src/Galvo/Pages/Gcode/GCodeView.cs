@@ -25,7 +25,7 @@ using Shape = Avalonia.Controls.Shapes.Shape;
 
 namespace DorleLix.Modules.Galvo.Pages.Gcode;
 
-public partial class GCodeView : ReactiveUserControl<GCodeViewModel>
+public partial class GCodeView
 {
     private static object CreateZoomToPreviewStrokeThicknessConverter() => new ZoomToPreviewStrokeThicknessConverter();
 

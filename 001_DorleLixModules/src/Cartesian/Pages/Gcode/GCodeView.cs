@@ -29,7 +29,7 @@ using DorleLix.Modules.Shared.Converters;
 
 namespace DorleLix .Modules .Cartesian .Pages .Gcode ;
 
-public partial class GCodeView : ReactiveUserControl<GCodeViewModel >
+public partial class GCodeView
 {
     private void AddPreviewConverters()
     {
