@@ -8,13 +8,8 @@ using DorleLix.Modules.Shared.Pages.Camera.Converters;
 using DorleLix.Modules.Shared.Pages.Camera.ViewModels;
 namespace DorleLix.Modules.Shared.Pages.Camera.Components
 {
-    public partial class CameraFiltersView : ReactiveUserControl<CameraFiltersViewModel>
+    public partial class CameraFiltersView
     {
-        public CameraFiltersView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// The converter is registered here so that CreateFilterNameText can look it up later by
         /// the same key.

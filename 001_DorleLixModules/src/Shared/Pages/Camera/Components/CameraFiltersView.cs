@@ -10,7 +10,7 @@ using SvgImage = Avalonia.Svg.Skia.Svg;
 
 namespace DorleLix.Modules.Shared.Pages.Camera.Components
 {
-    public partial class CameraFiltersView : ReactiveUserControl<CameraFiltersViewModel>
+    public partial class CameraFiltersView
     {
         private static readonly Uri ViewBaseUri =
             new Uri("avares://DorleLix/Modules/Shared/Pages/Camera/Components/CameraFiltersView.axaml");
