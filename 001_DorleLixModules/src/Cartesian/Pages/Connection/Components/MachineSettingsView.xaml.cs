@@ -11,7 +11,7 @@ using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Cartesian.Pages.Connection.Components
 {
-    public partial class MachineSettingsView : UserControl
+    public partial class MachineSettingsView
     {
         public static readonly CountIsZeroConverter CountIsZero = new CountIsZeroConverter();
 
@@ -25,11 +25,6 @@ namespace DorleLix.Modules.Cartesian.Pages.Connection.Components
 
         public static readonly IDataTemplate PowerRowTemplate =
             new FuncDataTemplate<object>((_, _) => BuildPowerRow());
-
-        public MachineSettingsView()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
 
         private static Control BuildSettingRow()
         {
