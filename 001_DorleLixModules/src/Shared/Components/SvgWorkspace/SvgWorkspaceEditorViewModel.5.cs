@@ -22,7 +22,7 @@ using Svg.Transforms;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
     /// <summary>
     /// A plain polygon is editable with radius 0. A path is editable only when it reads back as a
@@ -539,7 +539,7 @@ public partial class SvgWorkspaceEditorViewModel : ViewModelBase
     {
         var dx = current.X - start.X;
         var dy = current.Y - start.Y;
-        if (tool is SvgCanvasTool.Rect or SvgCanvasTool.Ellipse or SvgCanvasTool.Polygon)
+        if (tool is SvgCanvasTool.Rectangle or SvgCanvasTool.Ellipse or SvgCanvasTool.Polygon)
         {
             // 外包框约束为正方形
             var side = Math.Max(Math.Abs(dx), Math.Abs(dy));
