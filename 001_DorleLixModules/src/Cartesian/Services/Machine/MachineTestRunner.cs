@@ -307,9 +307,9 @@ public static class MachineTestRunner
         api.EnableMist(true);
         return Task.FromResult(MachineTestOutcome.NeedsConfirmation(
             "Comando para ligar o exaustor foi enviado. Observe a máquina: o exaustor ligou?",
-            confirmedMessage: "Comando para ligar o exaustor foi enviado e o usuário observou que o exaustor ligou.",
-            rejectedMessage: "Comando para ligar o exaustor foi enviado, mas o usuário observou que o exaustor não ligou.",
-            revert: () =>
+            passedDetail: "Comando para ligar o exaustor foi enviado e o usuário observou que o exaustor ligou.",
+            failedDetail: "Comando para ligar o exaustor foi enviado, mas o usuário observou que o exaustor não ligou.",
+            onConfirmed: () =>
             {
                 api.EnableMist(wasOn);
                 return Task.CompletedTask;
@@ -354,9 +354,9 @@ public static class MachineTestRunner
 
         return MachineTestOutcome.NeedsConfirmation(
             "Disparo da mira enviado. Observe a máquina: o ponto do laser de mira acendeu?",
-            confirmedMessage: "Disparo da mira enviado e o usuário observou que o ponto do laser de mira acendeu.",
-            rejectedMessage: "Disparo da mira enviado, mas o usuário observou que o ponto do laser de mira não acendeu.",
-            revert: controller.Api is Api.RalneLinApi or Api.LandeVoApi ? () => FireWhenIdleAsync(api, states) : null);
+            passedDetail: "Disparo da mira enviado e o usuário observou que o ponto do laser de mira acendeu.",
+            failedDetail: "Disparo da mira enviado, mas o usuário observou que o ponto do laser de mira não acendeu.",
+            onConfirmed: controller.Api is Api.RalneLinApi or Api.LandeVoApi ? () => FireWhenIdleAsync(api, states) : null);
     }
 
     /// <summary>

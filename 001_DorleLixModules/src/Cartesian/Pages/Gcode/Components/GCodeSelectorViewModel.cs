@@ -313,7 +313,7 @@ public class GCodeSelectorViewModel : ReactiveObject
         return controller.Context.Interpreter.ReadSdFileAsync(
             () => api.SD_ShowFiles(sdFile.FileName),
             progress: progress,
-            totalBytes: sdFile.Size);
+            expectedSize: sdFile.Size);
     }
 
     private async Task ExecuteSdFileAsync(SdFileInfo sdFile)

@@ -283,7 +283,7 @@ public class LandeVoApi : CartesianApi
 
     private async Task RunFrameLoopAsync(FrameRect rect, DateTime deadline)
     {
-        var streamer = new GrblJobStreamer(Connection, ackTimeout: FrameAckStallTimeout);
+        var streamer = new GrblJobStreamer(Connection, ackStallTimeout: FrameAckStallTimeout);
         ActiveStream = streamer;
         var timeoutRemaining = deadline - DateTime.UtcNow;
         // A negative delay would throw, so a deadline already past becomes zero and cancels at
