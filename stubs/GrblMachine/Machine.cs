@@ -414,7 +414,7 @@ public sealed class Machine
                 _current.Elapsed += step.TotalMilliseconds;
                 var f = _current.Duration <= 0 ? 1 : Math.Min(1, _current.Elapsed / _current.Duration);
                 for (int i = 0; i < 4; i++) _mpos[i] = _current.Start[i] + (_current.Target[i] - _current.Start[i]) * f;
-                if (f >= 1) { _current = null; Monitor.PulseAll(_gate); continue; }
+                if (f >= 1) { _current = null; Monitor.PulseAll(_gate); }
             }
             Thread.Sleep(step);
         }

@@ -44,6 +44,7 @@ _ = Task.Run(() =>
 try { await Task.Delay(Timeout.Infinite, stop.Token); } catch (OperationCanceledException) { }
 // The link is removed only while it still points at this run's terminal.
 if (serial != null && new FileInfo(opt.SerialPath!).LinkTarget == serial.PtyPath) File.Delete(opt.SerialPath!);
+Environment.Exit(0);
 
 namespace GrblMachine
 {
@@ -58,7 +59,7 @@ namespace GrblMachine
         public int SensorError { get; set; }
         public bool NoSd { get; set; }
         /// <summary>How many times faster than a real machine moves run (each move is capped at 2 s).</summary>
-        public double Speed { get; set; } = 20;
+        public double Speed { get; set; } = 10;
 
         public static Options Parse(string[] args)
         {

@@ -228,7 +228,7 @@ public class UsbConnection : IConnection, IDisposable
                 () => Task.Delay(XmodemSafeResumeDelayMs),
                 (number, why) => { });
 
-            if (outcome != XModemOutcome.Success)
+            if (outcome != XModemOutcome.Completed)
                 throw new UploadFailedException(XModemMessages.Failure(outcome, attempts, data.Length));
 
             transferCompleted = true;

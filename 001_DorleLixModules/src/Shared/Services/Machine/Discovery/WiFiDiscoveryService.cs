@@ -195,7 +195,7 @@ public class WiFiDiscoveryService : IConnections
                 model,
                 ConnectionType.WiFi,
                 2000000,
-                HasOutdatedFirmware: Common.IsOutdatedFirmware(firmwareInfo));
+                OutdatedFirmware: Common.IsOutdatedFirmware(firmwareInfo));
 
             // Locked because up to five checks can add at the same time.
             lock (_available)
