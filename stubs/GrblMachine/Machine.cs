@@ -248,7 +248,11 @@ public sealed class Machine
         var feed = words.LastOrDefault(w => w.Letter == 'F').Value;
         if (feed <= 0) return "error:22";
         lock (_gate)
+        {
             if (_alarm || _door || _homing) return "error:9";
+            // Jogs run only from Idle or behind other jogs.
+            if (_jobActive || (_current ?? _planner.LastOrDefault()) is { Jog: false }) return "error:8";
+        }
         return Queue(TargetFrom(words, relative), feed, jog: true);
     }
 
@@ -472,7 +476,7 @@ public sealed class Machine
             case "568":
                 lock (_gate) for (int i = 0; i < 2; i++) _g54[i] = _mpos[i] - _g92[i];
                 return (true, "");
-            case "569": return Line("$J=G90 G21 F5000 X0 Y0") == "ok" ? (true, "") : (false, "error:9");
+            case "569": return Line("$J=G90 G21 F5000 X0 Y0") is "ok" or null ? (true, "") : (false, "error:8");
             case "570": return Frame(arg) ? (true, "") : (false, "error:3");
             case "571": return (true, MachineInfoJson());
             case "572": lock (_gate) _mist = true; return (true, "");
