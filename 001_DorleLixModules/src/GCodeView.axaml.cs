@@ -1,7 +1,7 @@
 using Avalonia.Controls .Shapes ;
 using Avalonia.ReactiveUI ;
 using DorleLix .Modules .Cartesian .Pages .Settings ;
-using Svg.Controls .Skia .Avalonia ;
+using Avalonia .Svg .Skia ;
 using System .Collections .ObjectModel ;
 using System .ComponentModel ;
 using System .Threading.Tasks ;

@@ -37,7 +37,6 @@ using DorleLix.Modules.Shared.Pages.Camera;
 using DorleLix.Modules.Shared.Pages.Materials;
 using DorleLix.Modules.Shared.Pages.Projects;
 using IconPacks.Avalonia.Lucide;
-using IconPacks.Avalonia.RadixIcons;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

@@ -2,8 +2,6 @@ using System.Reactive;
 using Avalonia.Media;
 using DorleLix.Models.Account;
 using DorleLix.Services;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Enums;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using DorleLix.Services.Account;

@@ -17,7 +17,6 @@ using DorleLix.Modules.Shared.Components.SvgWorkspace.Guides;
 using DorleLix.Modules.Shared.Utility;
 using DorleLix.Modules.Shared.Workspaces;
 using ReactiveUI;
-using Svg.Custom;
 using MessageBox = DorleLix.Modules.Shared.Components.Windows.MessageBox;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;

@@ -5,7 +5,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using IconPacks.Avalonia.Lucide;
-using IconPacks.Avalonia.RadixIcons;
 using Avalonia.Controls.Templates;
 
 namespace DorleLix.Modules.Shared.Components.Updates;

@@ -24,7 +24,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Svg.Controls.Skia;
+using Avalonia.Svg.Skia;
 
 namespace DorleLix.Modules.Shared.Pages.Camera.Components;
 
