@@ -85,6 +85,7 @@ public class XModemCommunicator
             beforeWrite?.Invoke();
             if (_cancelRequested)
             {
+                // Read sees the request first: it sends the CAN bytes and raises Aborted.
                 Read(0);
                 return false;
             }
