@@ -48,7 +48,7 @@ public partial class SvgWorkspaceEditorViewModel
                 path,
                 page,
                 pageCount: info?.PageCount,
-                useCanvasFallback: null,
+                tempRoot: null,
                 converter: PdfConverter);
 
             // Avisos da conversão vão para o mesmo diálogo da importação.

@@ -77,7 +77,7 @@ public class RasterConverter
                 ? Globals.GCodeSettings.ResolucaoHorizontalPreenchimentoMm.Value
                 : 0.01f;
             var imageFilter = Parametros.imageFilter;
-            imageFilter.Threshold = _threshold;
+            imageFilter = imageFilter with { Threshold = _threshold };
             var resolvedImageFilter = imageFilter;
             bool rasterFill = _fillAngleDeg == 0f && !RasterFillProcessor.NeedsSquarePixels(Parametros.type)
                                                   && !resolvedImageFilter.NeedsSquarePixels;
@@ -159,7 +159,7 @@ public class RasterConverter
     {
         byte[] burnLevels = Parametros.type switch
         {
-            GCodeCommon.RasterMode.Threshold => null,
+            GCodeCommon.RasterMode.PretoEBranco => null,
             _ => RasterFillProcessor.ComputeBurnLevels(bitmapBW, Parametros.type, _threshold,
                 RasterFillProcessor.PixelPitchMm(_dpi))
         };
