@@ -63,7 +63,7 @@ namespace DorleLix.Modules.Shared.Features.Gcode
             reader.Close();
             reader.Dispose();
             sw.Stop();
-            Utils.DebugLog.WriteLine("GcodeParser time (ms): {0}", sw.ElapsedMilliseconds);
+            Utils.DebugLog.WriteLine($"GcodeParser time (ms): {sw.ElapsedMilliseconds}");
             return PreviewLines;
         }
 

@@ -1,6 +1,6 @@
 using Avalonia.Media;
 using Avalonia;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 
 namespace DorleLix.Modules.Shared.Features.Gcode;
 

@@ -240,7 +240,7 @@ namespace DorleLix.Modules.Shared.Features.Svg
 
             foreach (var subfolder in Directory.GetDirectories(folder))
             {
-                SvgModuleFacade.ClearDirectory(subfolder, recursive: true);
+                SvgModuleFacade.ClearDirectory(subfolder, deleteFolder: true);
             }
 
             // Something could not be deleted, for example a locked file. Keep the marker so the
@@ -251,7 +251,7 @@ namespace DorleLix.Modules.Shared.Features.Svg
             }
 
             SvgModuleFacade.DeleteFileBestEffort(removalMarker);
-            SvgModuleFacade.ClearDirectory(folder, recursive: true);
+            SvgModuleFacade.ClearDirectory(folder, deleteFolder: true);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ public static class TutorialStatusTexts
     /// </summary>
     public static TutorialStatus Connection(MachineStatusType status, string? machineName)
     {
-        if (status is MachineStatusType.Connected or MachineStatusType.Ready)
+        if (status is MachineStatusType.Operational or MachineStatusType.Working)
             return new(TutorialStatusKind.Ok,
                 string.IsNullOrWhiteSpace(machineName) ? "Máquina conectada." : $"Máquina conectada: {machineName}.");
 

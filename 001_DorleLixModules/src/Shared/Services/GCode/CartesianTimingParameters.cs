@@ -4,7 +4,7 @@ namespace DorleLix.Modules.Shared.Services.GCode;
 /// Feed and acceleration settings for estimating Cartesian job time. The infinite axis maxima put
 /// no per-axis cap on the feed.
 /// </summary>
-public sealed class CartesianTimingParameters
+public sealed record CartesianTimingParameters
 {
     public double DefaultFeedMmPerMinute { get; init; } = 1000;
     public double RapidFeedMmPerMinute { get; init; } = 5000;

@@ -231,7 +231,7 @@ public class GCodeLayerService
         }
 
         public List<LayerQueueItem> BuildLayerQueueItems(string gcodePath,
-            IReadOnlyCollection<SvgFormatter.LayerParameters> svgLayerParameters, float defaultPowerPercent,
+            IReadOnlyCollection<Features.Svg.SvgFormatter.LayerParameters> svgLayerParameters, float defaultPowerPercent,
             float defaultMarkSpeed, IReadOnlyList<GCodeLayerParameterSummary> visibilityLayers = null)
         {
             var queue = new List<LayerQueueItem>();

@@ -20,7 +20,7 @@ internal class LayerGcodeParameters
     /// <summary>
     /// Modo de operação (Vectorizing, CrossFilling, etc.)
     /// </summary>
-    public GcodeMode? Mode { get; init; }
+    public GcodeMode? Mode { get; set; }
 
     /// <summary>
     /// Número de passes

@@ -11,7 +11,7 @@ public enum HandleSide
 
 public enum NodeAlignAxis
 {
-    Horizontal,
+    AlongX,
     Vertical
 }
 

@@ -131,31 +131,32 @@ public sealed class SvgLayerRasterizer
     public static SKRect? ComputeVisualBounds(DrawableBase drawable)
     {
         SKRect? result = null;
-        void Visit(DrawableBase node)
+        // Each drawable's own transform is applied on top of its parents'; the leaves' geometry
+        // bounds are local, so they go through the whole chain.
+        void Visit(DrawableBase node, SKMatrix parent)
         {
+            var t = node.Transform;
+            SKMatrix matrix = SKMatrix.Concat(parent, new SKMatrix(t.ScaleX, t.SkewX, t.TransX, t.SkewY, t.ScaleY, t.TransY, 0, 0, 1));
             if (node is DrawableContainer container)
             {
                 foreach (DrawableBase child in container.ChildrenDrawables)
-                    Visit(child);
+                    Visit(child, matrix);
                 return;
             }
             if (!node.IsDrawable)
                 return;
 
-            var b = node.TransformedBounds;
-            var rect = new SKRect(b.Left, b.Top, b.Right, b.Bottom);
+            var g = node.GeometryBounds;
+            var local = new SKRect(g.Left, g.Top, g.Right, g.Bottom);
             if (node.Stroke is { } stroke && stroke.StrokeWidth > 0)
-            {
-                var m = node.TotalTransform;
-                float half = stroke.StrokeWidth / 2 * (float)Math.Sqrt(Math.Abs(m.ScaleX * m.ScaleY - m.SkewX * m.SkewY));
-                rect.Inflate(half, half);
-            }
+                local.Inflate(stroke.StrokeWidth / 2, stroke.StrokeWidth / 2);
+            SKRect rect = matrix.MapRect(local);
             if (rect.Width <= 0 && rect.Height <= 0)
                 return;
             result = result is { } r ? SKRect.Union(r, rect) : rect;
         }
 
-        Visit(drawable);
+        Visit(drawable, SKMatrix.Identity);
         return result;
     }
 
