@@ -5,7 +5,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Projects;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Cartesian.Pages.Svg;

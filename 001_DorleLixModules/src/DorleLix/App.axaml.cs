@@ -10,7 +10,7 @@ using DorleLix.Modules.Shared.Services.Feedback;
 using DorleLix.Modules.Shared.Services.FileDialog;
 using DorleLix.Views;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Projects;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Services.Updates;

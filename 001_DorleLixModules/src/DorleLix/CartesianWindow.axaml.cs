@@ -8,7 +8,7 @@ using DorleLix.Modules.Shared.Components.Tutorial;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 
 namespace DorleLix;

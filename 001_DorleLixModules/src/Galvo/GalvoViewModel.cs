@@ -23,7 +23,7 @@ using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.CircuitCanvas.Embedded;
 using DorleLix.Modules.Shared.Services.Projects;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.ViewModels;
 using DorleLix.Modules.Shared.Views;

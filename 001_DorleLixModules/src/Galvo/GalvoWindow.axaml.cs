@@ -5,7 +5,7 @@ using Avalonia.Controls.Notifications;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services.Machine.Features.Galvo.ViewModels;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Features.Projects;
 using DorleLix.Modules.Shared.Services.Printers;
 using DorleLix.Modules.Shared.Utils;

@@ -1,6 +1,6 @@
 using System;
 using Avalonia.Data.Converters;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using IconPacks.Avalonia.Lucide;
 
 namespace DorleLix.Modules.Cartesian.Converters

@@ -2,7 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 
 namespace DorleLix.Modules.Cartesian.Converters
 {

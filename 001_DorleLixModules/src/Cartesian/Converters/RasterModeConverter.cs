@@ -1,5 +1,5 @@
 using Avalonia.Data.Converters;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using System;
 using System.ComponentModel;
 using System.Globalization;

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using Avalonia.Data.Converters;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 
 namespace DorleLix.Modules.Shared.Converters;
 

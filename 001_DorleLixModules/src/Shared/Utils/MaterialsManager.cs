@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using DorleLix.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using DorleLix.Modules.Shared.Pages.Materials;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Utils;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Controls;
-using DorleLix.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using DorleLix.Modules.Shared.Features.Tutorial;
 
@@ -143,8 +143,8 @@ namespace DorleLix.Modules.Shared.Utils
       public float? AjusteLinha { get; set; } = 0.0f;
       public bool UtilizarOverscanning { get; set; } = false;
       public float? Overscanning { get; set; } = 0.0f;
-      public GCodeCommon.GcodeMode DefaultMode { get; set; } = GCodeCommon.GcodeMode.Raster;
-      public GCodeCommon.RasterMode DefaultFillingType { get; set; } = GCodeCommon.RasterMode.Y;
+      public GCodeCommon.GcodeMode DefaultMode { get; set; } = GCodeCommon.GcodeMode.Preenchimento;
+      public GCodeCommon.RasterMode DefaultFillingType { get; set; } = GCodeCommon.RasterMode.PretoEBranco;
       public float? ResolucaoHorizontalPreenchimentoMm { get; set; } = 0.01f;
       public int? DefaultPasses { get; set; } = 1;
       public GCodeCommon.RasterResolution DefaultFillingResolution { get; set; } = GCodeCommon.RasterResolution.Media;

@@ -19,7 +19,7 @@ using DorleLix.Modules.Cartesian.Services.Machine;
 using DorleLix.Modules.Cartesian.Services.Machine.Api;
 using DorleLix.Modules.Cartesian.Services.Machine.Constants;
 using DorleLix.Modules.Cartesian.Services.Machine.Context;
-using DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.DependencyInjection;
 using DorleLix.Modules.Shared.Components.CameraExecutionSettings;
 using DorleLix.Modules.Shared.Components.Dialog;

@@ -17,7 +17,7 @@ using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.SettingsManager;
+using static DorleLix.Modules.Shared.Utils.SettingsManager;
 using DorleLix.Modules.Shared.ViewModels;
 using GalvoGarritixDLL;
 using ReactiveUI;

@@ -12,7 +12,7 @@ using DorleLix.Modules.Shared.Pages.Plugins;
 using DorleLix.Modules.Shared.Pages.Plugins.Recraft;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.FileTransformation;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Projects;
 using DorleLix.Modules.Shared.ViewModels;
 using DorleLix.Modules.Shared.Utils;

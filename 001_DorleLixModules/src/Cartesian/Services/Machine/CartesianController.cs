@@ -2,7 +2,7 @@ using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
 using DorleLix.Modules.Cartesian.Services.Machine.Context;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Cartesian.Services.Machine;
 

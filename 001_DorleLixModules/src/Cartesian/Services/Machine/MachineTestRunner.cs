@@ -8,7 +8,7 @@ using System.Reactive.Threading.Tasks;
 using DorleLix.Modules.Cartesian.Services.Machine;
 using DorleLix.Modules.Cartesian.Services.Machine.Api;
 using DorleLix.Modules.Cartesian.Services.Machine.Context;
-using DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Components.MachineTests;

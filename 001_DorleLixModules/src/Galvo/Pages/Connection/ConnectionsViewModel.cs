@@ -6,7 +6,7 @@ using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
 using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.ViewModels;

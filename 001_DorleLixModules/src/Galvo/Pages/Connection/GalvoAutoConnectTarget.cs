@@ -1,6 +1,6 @@
 using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection;
 

@@ -13,7 +13,7 @@ using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Camera;
 using DorleLix.Modules.Shared.Services.Conveyor;
 using DorleLix.Modules.Shared.Services.FileDialog;

@@ -12,7 +12,7 @@ using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.ViewModels;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Components.Dialog;
 using System.Threading.Tasks;
 using DorleLix.Modules.Shared.Components.Updates;

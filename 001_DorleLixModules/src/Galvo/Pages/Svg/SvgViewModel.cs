@@ -13,7 +13,7 @@ using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Pages.Plugins;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.FileTransformation;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Projects;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.Components.SvgWorkspace;

@@ -2,7 +2,7 @@ using DorleLix.Modules.Galvo.ViewModels;
 using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 

@@ -12,7 +12,7 @@ using DorleLix.Modules.Shared.Services.Camera;
 using DorleLix.Modules.Shared.Services.Conveyor;
 using DorleLix.Modules.Shared.Services.FileTransformation;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.SettingsManager;
+using static DorleLix.Modules.Shared.Utils.SettingsManager;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Avalonia.Collections;
 using DorleLix.Modules.Shared.Features.Svg;
-using DorleLix.Modules.Shared.Utils.SettingsManager;
+using static DorleLix.Modules.Shared.Utils.SettingsManager;
 
 namespace DorleLix.Modules.Shared.Components.LayerColorSettings
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Avalonia.Media;
 using DorleLix.Modules.Shared.Features.Svg;
-using DorleLix.Modules.Shared.Utils.SettingsManager;
+using static DorleLix.Modules.Shared.Utils.SettingsManager;
 using ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Components.LayerColorSettings

@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 
 namespace DorleLix.Modules.Shared.Components.Shell;

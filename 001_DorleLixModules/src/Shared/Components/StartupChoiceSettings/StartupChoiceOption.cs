@@ -1,5 +1,5 @@
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using IconPacks.Avalonia.Lucide;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

@@ -5,7 +5,7 @@ using System.Reactive;
 using System.Reactive.Subjects;
 using DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Utils;
 using ReactiveUI;

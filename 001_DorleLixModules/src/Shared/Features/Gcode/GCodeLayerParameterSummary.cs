@@ -1,4 +1,4 @@
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 using ReactiveUI;
 using System.Globalization;
 
@@ -86,7 +86,7 @@ public class GCodeLayerParameterSummary : ReactiveObject {
     /// <summary>
     /// These flags depend only on the layer mode, not on whether values are present.
     /// </summary>
-    public bool SupportsPasses => LayerMode is GcodeMode.Vazado or GcodeMode.Preenchimento or GcodeMode.Marcacao;
+    public bool SupportsPasses => LayerMode is GcodeMode.Corte or GcodeMode.Preenchimento or GcodeMode.Contorno;
     public bool SupportsFillingParameters => LayerMode is GcodeMode.Preenchimento;
     public bool SupportsAdvancedParameters => SupportsPasses || SupportsFillingParameters;
     public string PassesDisplay => Passes is { } v ? v.ToString(CultureInfo.InvariantCulture) : "-";

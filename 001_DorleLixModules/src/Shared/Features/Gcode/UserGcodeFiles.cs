@@ -1,6 +1,6 @@
 using DorleLix.Modules.Shared.Features.Svg;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Utils.Common;
 using Avalonia.Collections;
 
 namespace DorleLix.Modules.Shared.Features.Gcode;

@@ -1,5 +1,5 @@
 using System;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 using static DorleLix.Modules.Shared.Utils.Globals;
 using ReactiveUI;

@@ -3,8 +3,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Features.Svg;
 

@@ -3,7 +3,7 @@ using DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Services;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 using ReactiveUI.Fody.Helpers;
 using SkiaSharp;

@@ -1,6 +1,6 @@
 using Avalonia.Collections;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Utils.Common;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 
 namespace DorleLix.Modules.Shared.Services.Account;
 

@@ -4,7 +4,7 @@ using CameraDLL;
 using CameraDLL.Models;
 using CameraDLL.Models.Filters;
 using DorleLix.Modules.Shared.Utils.Camera;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

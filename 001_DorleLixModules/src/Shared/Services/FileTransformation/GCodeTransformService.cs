@@ -3,7 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 
 namespace DorleLix.Modules.Shared.Services.FileTransformation;
 

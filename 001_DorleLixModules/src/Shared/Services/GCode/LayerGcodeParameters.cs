@@ -1,4 +1,4 @@
-using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
+using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
 
 namespace DorleLix.Modules.Shared.Services.GCode;
 

@@ -7,7 +7,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using DorleLix.Modules.Shared.Services.Account;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Services.Projects

@@ -4,8 +4,8 @@ using System.Reactive;
 using System.Threading.Tasks;
 
 using DorleLix.Modules.Shared.Features.Tutorial;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
-using DorleLix.Modules.Shared.Utils.SettingsManager;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Utils.SettingsManager;
 
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

@@ -8,7 +8,7 @@ using Avalonia.Threading;
 using DorleLix.Modules.Cartesian.Services.Machine;
 using DorleLix.Modules.Cartesian.Services.Machine.Api;
 using DorleLix.Modules.Cartesian.Services.Machine.Context;
-using DorleLix.Modules.Cartesian.Services.Machine.Context.SdFileList;
+using static DorleLix.Modules.Cartesian.Services.Machine.Context.SdFileList;
 using DorleLix.Modules.Shared.Components.Dialog;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Session;

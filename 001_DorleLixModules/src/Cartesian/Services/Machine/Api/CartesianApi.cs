@@ -1,7 +1,7 @@
 using System.Globalization;
 using DorleLix.Modules.Cartesian.Services.Machine.Api;
 using DorleLix.Modules.Cartesian.Services.Machine.Utils;
-using DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Connection;

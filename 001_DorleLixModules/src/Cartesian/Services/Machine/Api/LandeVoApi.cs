@@ -1,7 +1,7 @@
 using DorleLix.Modules.Cartesian.Services.Machine.Utils;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 using System;
 using System.Collections.Generic;

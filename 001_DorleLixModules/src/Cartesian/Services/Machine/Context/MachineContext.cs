@@ -1,4 +1,4 @@
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
 using ReactiveUI.Fody.Helpers;
 

@@ -1,4 +1,4 @@
-using DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 

@@ -159,7 +159,7 @@ public class RasterConverter
     {
         byte[] burnLevels = Parametros.type switch
         {
-            GCodeCommon.RasterMode.Threshold => null,
+            GCodeCommon.RasterMode.PretoEBranco => null,
             _ => RasterFillProcessor.ComputeBurnLevels(bitmapBW, Parametros.type, _threshold,
                 RasterFillProcessor.PixelPitchMm(_dpi))
         };

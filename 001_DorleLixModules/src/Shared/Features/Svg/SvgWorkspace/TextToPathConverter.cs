@@ -4,7 +4,7 @@ using System.Text;
 using System.Xml.Linq;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 
 namespace DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 

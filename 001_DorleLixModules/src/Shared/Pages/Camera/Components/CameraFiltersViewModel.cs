@@ -12,7 +12,7 @@ using CameraDLL.Models.Filters;
 using DorleLix.Modules.Shared.Components.Dialog;
 using DorleLix.Modules.Shared.Pages.Camera.ViewModels;
 using DorleLix.Modules.Shared.Services.Camera;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using DorleLix.Modules.Shared.ViewModels;
 using DynamicData;
 using IconPacks.Avalonia.Lucide;

@@ -15,7 +15,7 @@ public class FiltersConverter : IValueConverter
     {
         { FilterType.Canny, "Canny" },
         { FilterType.Sobel, "Sobel" },
-        { FilterType.Grayscale, "Escala de Cinza" },
+        { FilterType.GrayScale, "Escala de Cinza" },
         { FilterType.GaussianBlur, "Desfoque Gaussiano" },
         { FilterType.Blur, "Desfoque" },
         { FilterType.Dilate, "Dilatar" },

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using DorleLix.Modules.Shared.Services.Plugins;
 using DorleLix.Modules.Shared.Services.Plugins.Recraft;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using DorleLix.Modules.Shared.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;

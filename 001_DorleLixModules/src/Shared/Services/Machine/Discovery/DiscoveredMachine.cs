@@ -3,7 +3,7 @@ using Avalonia.Media;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
 using DorleLix.Modules.Shared.Services.Machine.Factory;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Discovery;
 

@@ -2,7 +2,7 @@ using Serilog;
 using System.IO.Ports;
 using System.Runtime.Versioning;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Discovery;
 

@@ -1,7 +1,7 @@
 using System;
 using DorleLix.Modules.Galvo.Services.Machine;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Factory;
 

@@ -4,7 +4,7 @@ using DorleLix.Modules.Cartesian.Services.Machine.Context;
 using DorleLix.Modules.Galvo.Services.Machine;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Factory;
 

@@ -1,0 +1,11 @@
+using System.Diagnostics;
+
+namespace DorleLix.Modules.Shared.Utils;
+
+/// <summary>
+/// Diagnostic trace of machine traffic and background work, written to the debug output.
+/// </summary>
+public static class DebugLog
+{
+    public static void WriteLine(object? message) => Debug.WriteLine(message);
+}
