@@ -20,6 +20,7 @@ using DorleLix.Modules.Shared.Components.Tutorial;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Features.Tutorial;
+using DorleLix.Modules.Shared.ViewModels.Tutorial;
 using DorleLix.Modules.Shared.Pages.Camera;
 using DorleLix.Modules.Shared.Pages.Materials;
 using DorleLix.Modules.Shared.Pages.Plugins;

@@ -29,6 +29,7 @@ using DorleLix.Modules.Shared.Components.Feedback;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Components.NavigationHeader;
 using DorleLix.Modules.Shared.Components.Tutorial;
+using DorleLix.Modules.Shared.ViewModels.Tutorial;
 using DorleLix.Modules.Shared.Services.Plugins.Recraft;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
 using DorleLix.Modules.Shared.Services.Startup;

@@ -1,15 +1,10 @@
 using System;
 using Avalonia.Controls;
-using SvgViewModel = DorleLix.Modules.Shared.Features.Svg.SvgViewModel;
 using Avalonia.Controls.Notifications;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
-using DorleLix.Modules.Shared.Services.Machine.Features.Galvo.ViewModels;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
-using DorleLix.Modules.Shared.Features.Projects;
-using DorleLix.Modules.Shared.Services.Printers;
 using DorleLix.Modules.Shared.Utils;
-using DorleLix.Modules.Shared.Utils.Shortcuts;
 using System.Threading.Tasks;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.ViewModels;

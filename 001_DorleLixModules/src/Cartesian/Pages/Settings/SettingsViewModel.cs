@@ -6,6 +6,7 @@ using DorleLix.Modules.Cartesian.Services.Machine;
 using DorleLix.Modules.Shared.Components.Dialog;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Components.Tutorial;
+using DorleLix.Modules.Shared.ViewModels.Tutorial;
 using DorleLix.Modules.Shared.Components.LayerColorSettings;
 using System.Collections.ObjectModel;
 using System.Linq;

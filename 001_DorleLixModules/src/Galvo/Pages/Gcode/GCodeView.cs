@@ -14,7 +14,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media.Immutable;
 using Avalonia.ReactiveUI;
-using DorleLix.Modules.Galvo.Pages.BufferEditor;
 using DorleLix.Modules.Shared.Services.Machine.Converters;
 using DorleLix.Modules.Shared.Converters;
 using DorleLix.Modules.Shared.Components.ZoomableCanvas;

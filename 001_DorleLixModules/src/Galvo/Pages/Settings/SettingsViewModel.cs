@@ -17,6 +17,7 @@ using DorleLix.Modules.Shared.Components.Dialog;
 using System.Threading.Tasks;
 using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Components.Tutorial;
+using DorleLix.Modules.Shared.ViewModels.Tutorial;
 using DorleLix.Modules.Shared.Components.LayerColorSettings;
 using DorleLix.Modules.Shared.Components.StartupChoiceSettings;
 using IconPacks.Avalonia.Lucide;

@@ -1,4 +1,3 @@
-using DorleLix.Modules.Galvo.ViewModels;
 using DorleLix.Modules.Shared.Services.Machine.Api;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Controller;

@@ -8,7 +8,7 @@ namespace DorleLix.Modules.Shared.Components.LayerColorSettings
 {
     /// <summary>
     /// ViewModel da seção "Cores das camadas" das Preferências — sempre
-    /// exatamente <see cref="SvgWorkspace.LayerColorPalette.PaletteSize"/>
+    /// exatamente <see cref="Features.Svg.SvgWorkspace.LayerColorPalette.PaletteSize"/>
     /// slots, um por posição de camada (1ª, 2ª, 3ª...), do mesmo jeito que a
     /// paleta em si usa essa ordem.
     /// </summary>
@@ -22,7 +22,7 @@ namespace DorleLix.Modules.Shared.Components.LayerColorSettings
             // Orders run from 1 to PaletteSize. The lambda reads ColorsChanged when invoked, so
             // handlers added later still fire.
             Slots = new AvaloniaList<LayerColorSlotViewModel>(
-                System.Linq.Enumerable.Range(1, SvgWorkspace.LayerColorPalette.PaletteSize)
+                System.Linq.Enumerable.Range(1, Features.Svg.SvgWorkspace.LayerColorPalette.PaletteSize)
                     .Select(order => new LayerColorSlotViewModel(settings, order, () => ColorsChanged?.Invoke())));
         }
 

@@ -9,7 +9,7 @@ namespace DorleLix.Modules.Shared.Components.LayerColorSettings
 {
     /// <summary>
     /// Cor de UMA camada, pela posição dela. Exibe sempre a cor atual dessa
-    /// posição (ver <see cref="SvgWorkspace.LayerColorPalette.GetColor"/> para
+    /// posição (ver <see cref="Features.Svg.SvgWorkspace.LayerColorPalette.GetColor"/> para
     /// o que vale quando não há personalização) e, ao receber uma cor nova,
     /// grava na posição em <c>AppSettings.CoresCamadas</c> (string ARGB).
     /// </summary>
@@ -31,7 +31,7 @@ namespace DorleLix.Modules.Shared.Components.LayerColorSettings
 
         public Color Color
         {
-            get => SvgWorkspace.LayerColorPalette.GetColor(Order);
+            get => Features.Svg.SvgWorkspace.LayerColorPalette.GetColor(Order);
             set
             {
                 List<string> coresCamadas = _settings.AppSettings.CoresCamadas;

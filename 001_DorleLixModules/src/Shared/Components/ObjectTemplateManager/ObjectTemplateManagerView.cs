@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using ReactiveUI;
-using DorleLix.Modules.HomePage.Models;
 
 namespace DorleLix.Modules.Shared.Components.ObjectTemplateManager;
 

@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using IconPacks.Avalonia.Lucide;
 using DorleLix.Modules.Shared.Features.Tutorial;
+using DorleLix.Modules.Shared.ViewModels.Tutorial;
 
 namespace DorleLix.Modules.Shared.Components.Tutorial;
 

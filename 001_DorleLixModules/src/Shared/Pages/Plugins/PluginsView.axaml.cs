@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.ReactiveUI;
 using ReactiveUI;
-using DorleLix.Services;
 using Avalonia;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;

@@ -1,5 +1,3 @@
-using DorleLix.Modules.Cartesian.ViewModels.Connection;
-using DorleLix.Modules.Cartesian.ViewModels.ViewForMachine;
 using Avalonia.Controls;
 
 namespace DorleLix.Modules.Cartesian.Pages.Connection.Components;

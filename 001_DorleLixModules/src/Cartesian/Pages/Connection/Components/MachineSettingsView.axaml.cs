@@ -2,9 +2,6 @@ using Avalonia.Controls;
 
 using Avalonia.Media.Imaging;
 using GalvoGarritixDLL;
-using DorleLix.Services;
-using DorleLix.Services.Hardware;
-using DorleLix.Core.Messaging;
 using Avalonia.Threading;
 
 namespace DorleLix.Modules.Cartesian.Pages.Connection.Components

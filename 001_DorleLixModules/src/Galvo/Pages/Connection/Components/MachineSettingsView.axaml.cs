@@ -1,9 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using DorleLix.Common.ViewModels;
-using DorleLix.Controls;
-using DorleLix.Modules.Galvo.Controllers.Models;
-using DorleLix.Modules.Galvo.ViewModels;
 
 namespace DorleLix.Modules.Galvo.Pages.Connection.Components
 {

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 
-using DorleLix.Modules.Galvo.ViewModels;
 
 /// <summary>
 /// View que representa a aba "G-Code Generation" da modal Galvo Settings.

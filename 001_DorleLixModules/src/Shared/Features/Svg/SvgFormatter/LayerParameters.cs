@@ -9,7 +9,7 @@ using System.ComponentModel;
 using System;
 using System.Linq;
 using static DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon;
-using GCodeSettings = DorleLix.Modules.Shared.Utils.Globals.GCodeSettings;
+using static DorleLix.Modules.Shared.Utils.Globals;
 
 namespace DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.ReactiveUI;
 using Avalonia.Interactivity;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
-using DorleLix.VM.Modules.Plugins.Form;
 
 namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 {

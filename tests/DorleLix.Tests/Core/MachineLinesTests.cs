@@ -1,0 +1,32 @@
+using DorleLix.Modules.Shared.Services.Account;
+using DorleLix.Modules.Shared.Services.Machine.Utils;
+using Xunit;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+
+namespace DorleLix.Tests.Core;
+
+public class MachineLinesTests
+{
+    [Fact]
+    public void Galvo_lines_open_only_with_their_account_feature()
+    {
+        Assert.True(MachineLines.IsAvailable(MachineLine.Start, FeatureSet.Empty));
+        Assert.True(MachineLines.IsAvailable(MachineLine.Flow, FeatureSet.Empty));
+        Assert.False(MachineLines.IsAvailable(MachineLine.Pulsa, FeatureSet.Empty));
+        Assert.False(MachineLines.IsAvailable(MachineLine.Ultra, FeatureSet.Of("linha-pulsa", "camera-galvo")));
+        Assert.True(MachineLines.IsAvailable(MachineLine.Pulsa, FeatureSet.Of("linha-pulsa")));
+        Assert.True(MachineLines.IsAvailable(MachineLine.Ultra, FeatureSet.Of("LINHA-ULTRA")));
+    }
+
+    [Fact]
+    public void A_line_lists_only_its_models_and_no_line_lists_all()
+    {
+        Assert.True(MachineLines.AllowsModel(MachineLine.None, MachineModel.DueUltra));
+        Assert.True(MachineLines.AllowsModel(MachineLine.Pulsa, MachineModel.LMW200));
+        Assert.False(MachineLines.AllowsModel(MachineLine.Pulsa, MachineModel.DueUltra));
+        Assert.Equal(MachineLine.Start, MachineLines.Of(MachineModel.RalneLinMini));
+        Assert.Equal(MachineLine.None, MachineLines.Of(MachineModel.DueMax));
+        Assert.Equal(MachineLine.Ultra, MachineLines.Parse("ultra"));
+        Assert.Equal(MachineLine.None, MachineLines.Parse("Ask"));
+    }
+}
