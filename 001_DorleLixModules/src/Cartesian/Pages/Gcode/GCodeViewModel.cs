@@ -45,6 +45,8 @@ using Avalonia.Threading;
 using IconPacks.Avalonia.Lucide;
 using DorleLix.Modules.Shared.Components.SvgWorkspace;
 using Avalonia.Collections;
+using SvgFormatter = DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
+using SvgGcodeConverter = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 
 namespace DorleLix.Modules.Cartesian.Pages.Gcode
 {

@@ -40,6 +40,7 @@ using Svg.Skia;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using ShimSkiaSharp;
+using SvgFormatter = DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 
 namespace DorleLix.Modules.Galvo.Pages.Gcode
 {

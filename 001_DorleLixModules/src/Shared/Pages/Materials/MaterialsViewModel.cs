@@ -20,6 +20,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using GcodeMode = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon.GcodeMode;
 using RasterResolution = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon.RasterResolution;
+using SvgGcodeConverter = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 
 namespace DorleLix.Modules.Shared.Pages.Materials;
 

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
+using SvgFormatter = DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 
 namespace DorleLix.Modules.Shared.Services.GCode;
 
