@@ -22,7 +22,7 @@ using SkiaSharp;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceCanvas : UserControl
+public partial class SvgWorkspaceCanvas
 {
     public static readonly StyledProperty<double> CanvasWidthProperty =
         AvaloniaProperty.Register<SvgWorkspaceCanvas, double>(nameof(CanvasWidth), 600);
@@ -358,7 +358,7 @@ public partial class SvgWorkspaceCanvas : UserControl
             var hit = editor.HitTestNodes(positionMm, Zoomable.CurrentZoom);
             canvas.Cursor = new Cursor(hit.Kind switch
             {
-                NodeHitKind.Anchor or NodeHitKind.Control => StandardCursorType.Cross,
+                NodeHitKind.Node or NodeHitKind.Handle => StandardCursorType.Cross,
                 NodeHitKind.Segment => StandardCursorType.Hand,
                 _ => StandardCursorType.Arrow,
             });

@@ -18,9 +18,9 @@ using DorleLix.Modules.Shared.ViewModels;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
-public partial class SvgWorkspaceEditorViewModel : ViewModelBase
+public partial class SvgWorkspaceEditorViewModel
 {
-    [Reactive] public SvgCanvasTool ActiveTool { get; set; } = SvgCanvasTool.Pointer;
+    [Reactive] public SvgCanvasTool ActiveTool { get; set; } = SvgCanvasTool.Select;
     [Reactive] public SelectionHandleMode HandleMode { get; set; } = SelectionHandleMode.Scale;
     [Reactive] public Rect? SelectionBoundsCanvasMm { get; private set; }
     [Reactive] public IBrush? SelectionLayerBrush { get; private set; }
