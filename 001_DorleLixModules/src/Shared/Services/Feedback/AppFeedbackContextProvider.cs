@@ -5,6 +5,7 @@ using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Controller;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
+using ControllerModel = DorleLix.Modules.Shared.Services.Machine.Utils.Enums.MachineModel;
 
 namespace DorleLix.Modules.Shared.Services.Feedback
 {
