@@ -13,13 +13,14 @@ using DorleLix.Modules.Shared.Components.Dialog;
 using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
-using DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using GcodeMode = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon.GcodeMode;
 using RasterResolution = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon.RasterResolution;
+using SvgGcodeConverter = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 
 namespace DorleLix.Modules.Shared.Pages.Materials;
 
