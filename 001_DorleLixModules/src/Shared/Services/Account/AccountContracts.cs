@@ -39,7 +39,8 @@ public enum SessionEndReason
 {
     None,
     SignedOut,
-    Rejected,
+    ServerRejected,
+    LocalExpired,
     EndedElsewhere
 }
 

@@ -102,7 +102,7 @@ namespace DorleLix.Modules.Shared.Services.Account
             SessionRecord? record = read.Record;
 
             // Versões anteriores guardavam o par em `AccountSettings`.
-            if (read.Status == SessionFileStatus.Missing && legacy != null)
+            if (read.Status == SessionFileStatus.None && legacy != null)
             {
                 // These checks run before and after Take, so legacy settings are saved only when
                 // the migration actually cleared their auth fields.
@@ -299,7 +299,7 @@ namespace DorleLix.Modules.Shared.Services.Account
                     // is skipped.
                     if (_savePending)
                         SaveOrLog(current);
-                    else if (file.Status == SessionFileStatus.Missing)
+                    else if (file.Status == SessionFileStatus.None)
                     {
                         // Apagado por OUTRO processo: ele deixou a sessão terminada, então herda o
                         // encerramento.
@@ -337,7 +337,7 @@ namespace DorleLix.Modules.Shared.Services.Account
                     catch (ApoloApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         if (IsStale(generation)) return CurrentOutcome();
-                        End(SessionEndReason.Rejected);
+                        End(SessionEndReason.ServerRejected);
                         return new SessionRenewResult(SessionRenewal.Ended, EndedMessage);
                     }
                     catch (ApoloApiException ex)
@@ -401,7 +401,7 @@ namespace DorleLix.Modules.Shared.Services.Account
             catch (ApoloApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
             {
                 if (IsStale(generation)) return CurrentOutcome();
-                End(SessionEndReason.Rejected);
+                End(SessionEndReason.ServerRejected);
                 return new SessionRenewResult(SessionRenewal.Ended, EndedMessage);
             }
             catch (ApoloApiException ex)

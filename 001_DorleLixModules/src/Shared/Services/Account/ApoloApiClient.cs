@@ -20,7 +20,8 @@ namespace DorleLix.Modules.Shared.Services.Account
         public const string BaseUrlVariable = "DORLELIX_APOLO_URL";
 
         /// <summary>Fonte única do endereço do serviço.</summary>
-        public static string ResolveBaseUrl() => BaseUrl;
+        public static string ResolveBaseUrl() =>
+            Environment.GetEnvironmentVariable(BaseUrlVariable) is { Length: > 0 } url ? url : BaseUrl;
 
         /// <summary>Prazo de cada chamada. 20s cobre uma resposta lenta sem travar a tela para sempre.</summary>
         public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);

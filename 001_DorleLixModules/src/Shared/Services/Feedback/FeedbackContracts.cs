@@ -5,19 +5,13 @@ using System.Threading.Tasks;
 
 namespace DorleLix.Modules.Shared.Services.Feedback;
 
+/// <summary>
+/// Only Bug goes out as "bug". Every other value is sent as "feature".
+/// </summary>
 public enum FeedbackKind
 {
     Bug,
     Feature
-}
-
-public enum FeedbackFailure
-{
-    Validation,
-    Unauthorized,
-    RateLimited,
-    Server,
-    Network
 }
 
 public interface IFeedbackAccount

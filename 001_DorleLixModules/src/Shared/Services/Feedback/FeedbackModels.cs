@@ -3,11 +3,6 @@ using System;
 namespace DorleLix.Modules.Shared.Services.Feedback
 {
     /// <summary>
-    /// Only Bug goes out as "bug". Every other value is sent as "feature".
-    /// </summary>
-    public enum FeedbackKind { Bug, FeatureSuggestion }
-
-    /// <summary>
     /// The connection names sent with a ticket.
     /// </summary>
     public static class FeedbackConnection
