@@ -475,7 +475,7 @@ public class FeedbackViewModel : ViewModelBase
 
         // The field flags change only for Rejected. For other failures they stay false, as the
         // ClearError call before sending left them.
-        if (ex.Failure == FeedbackFailure.Rejected)
+        if (ex.Failure == FeedbackFailure.Validation)
         {
             // The field name is compared case-insensitively, so "Summary" and "summary" both mark
             // the summary field.
