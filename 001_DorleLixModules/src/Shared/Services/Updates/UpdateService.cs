@@ -26,7 +26,8 @@ public class UpdateService : IUpdateService
     public UpdateService(HttpMessageHandler? handler = null, string? currentVersion = null, string? downloadDirectory = null)
     {
         _http = handler != null ? new HttpClient(handler) : new HttpClient();
-        // The download is streamed, so the timeout only bounds each read of the manifest and headers.
+        // The download is streamed, so the timeout bounds the manifest and the download's headers,
+        // not the whole file.
         _http.Timeout = TimeSpan.FromMinutes(2);
         _baseUrl = UpdateConfig.ResolveBaseUrl();
         _currentVersion = currentVersion ?? AppInfo.Version;
@@ -113,6 +114,10 @@ public class UpdateService : IUpdateService
         catch (HttpRequestException ex)
         {
             throw new UpdateException("A conexão caiu durante o download. Tente novamente.", ex);
+        }
+        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            throw new UpdateException("O servidor de atualização demorou para responder. Tente novamente.", ex);
         }
         catch (IOException ex)
         {
