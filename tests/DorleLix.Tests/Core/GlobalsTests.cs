@@ -6,6 +6,7 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
+[Collection("Globals")]
 public class GlobalsTests
 {
     [Fact]

@@ -8,6 +8,7 @@ using Xunit;
 namespace DorleLix.Tests.Workspace;
 
 /// <summary>SVG to G-code through GCodeFromSVG, on a 10 mm square at (10, 10) mm.</summary>
+[Collection("Globals")]
 public class SvgToGcodeTests
 {
     private static string Svg(string mode, string extra = "") =>
