@@ -218,7 +218,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins
                 AccentColor = plugin.Manifesto.CorDestaque,
                 Versao = plugin.Manifesto.Versao,
                 Origem = plugin.Origem,
-                SomenteContaDue = plugin.Manifesto.RestritoAContaDue,
+                SomenteDralaRo = plugin.Manifesto.RestritoAContaDue,
                 Pagina = pagina
             };
         }
