@@ -12,7 +12,7 @@ using DorleLix.Modules.Shared.Pages.Plugins.Form;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Plugins;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using EnvGlobals = DorleLix.Modules.Shared.Utils.Globals;

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
+using Avalonia.Platform.Storage;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
 using DorleLix.Modules.Shared.ViewModels;

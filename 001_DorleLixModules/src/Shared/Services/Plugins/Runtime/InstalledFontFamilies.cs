@@ -164,6 +164,54 @@ namespace DorleLix.Modules.Shared.Services.Plugins.Runtime
             return familias.Count > 0 ? familias : outros;
         }
 
+        /// <summary>
+        /// Famílias de um arquivo de fonte; numa coleção (.ttc/.otc), de cada fonte dela. Arquivo
+        /// ilegível ou fora do formato não tem família.
+        /// </summary>
+        private static IEnumerable<string> FamiliasDoArquivo(string caminho)
+        {
+            try
+            {
+                using var arquivo = File.OpenRead(caminho);
+                var cabecalho = new TabelaNoHeap { tabela = LerBytes(arquivo, 0, 12) };
+
+                // Coleção: "ttcf", versão, quantidade de fontes e um offset por fonte.
+                var inicios = new List<long> { 0 };
+                if (cabecalho.LerUInt32(0) == TagColecao)
+                {
+                    var quantidade = (int)cabecalho.LerUInt32(2);
+                    var offsets = new TabelaNoHeap { tabela = LerBytes(arquivo, 12, checked(quantidade * 4)) };
+                    inicios = Enumerable.Range(0, quantidade).Select(i => (long)offsets.LerUInt32(i)).ToList();
+                }
+
+                var familias = new List<string>();
+                foreach (var inicio in inicios)
+                {
+                    // Tabela de offsets: numTables em +4 e, a partir de +12, registros de 16 bytes
+                    // (tag, checksum, offset, tamanho).
+                    var numTabelas = BinaryPrimitives.ReadUInt16BigEndian(LerBytes(arquivo, inicio + 4, 2));
+                    var registros = new TabelaNoHeap { tabela = LerBytes(arquivo, inicio + 12, numTabelas * 16) };
+                    for (var t = 0; t < numTabelas; t++)
+                    {
+                        if (registros.LerUInt32(t * 4) != TagName)
+                        {
+                            continue;
+                        }
+
+                        familias.AddRange(FamiliasDaTabela(
+                            LerBytes(arquivo, registros.LerUInt32(t * 4 + 2), checked((int)registros.LerUInt32(t * 4 + 3)))));
+                        break;
+                    }
+                }
+
+                return familias;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OverflowException)
+            {
+                return [];
+            }
+        }
+
         private static byte[] LerBytes(FileStream arquivo, long posicao, int quantidade)
         {
             // The range is checked against the file length before seeking, so a bad offset throws
@@ -200,6 +248,8 @@ namespace DorleLix.Modules.Shared.Services.Plugins.Runtime
         private const ushort IdiomaIngles = 1033;
         private const ushort IdFamilia = 1;
         private const ushort IdFamiliaTipografica = 16;
+        private const uint TagColecao = 0x74746366; // "ttcf"
+        private const uint TagName = 0x6E616D65; // "name"
         private static readonly string[] Extensoes = [".ttf", ".otf", ".ttc", ".otc"];
         // Cabeçalho da tabela 'name' e tamanho de cada registro de nome.
         private const int HeaderLength = 6;

@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.Json;
 using CliWrap;
 using CliWrap.Buffered;
-using DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Common;
 
 namespace DorleLix.Modules.Shared.Services.Plugins.Runtime;
 
