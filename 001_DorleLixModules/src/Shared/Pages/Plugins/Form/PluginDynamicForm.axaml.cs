@@ -16,8 +16,8 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
     {
         /// <summary>
         /// Bindings here have no source, so they resolve against the DataContext of the field view
-        /// model; that model must expose Label, HelpText, HasHelp and IsVisible, plus Choices and
-        /// SelectedChoice.
+        /// model; that model must expose Rotulo, Ajuda, TemAjuda and Visivel, plus Opcoes and
+        /// Selecionada.
         /// </summary>
         private static Control CreateChoiceField(PluginChoiceFieldViewModel field)
         {
@@ -27,7 +27,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 Margin = new Thickness(0, 0, 0, 12)
             };
             // Hiding the panel hides label, input and help together.
-            panel.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+            panel.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
             panel.Children.Add(BuildFieldLabel());
 
@@ -36,9 +36,9 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Width = 260
             };
-            combo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
-            combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
-            // Each item's DataContext is its PluginChoice, so "Label" binds to the choice, not the
+            combo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Opcoes"));
+            combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selecionada") { Mode = BindingMode.TwoWay });
+            // Each item's DataContext is its PluginChoice, so "Rotulo" binds to the choice, not the
             // field.
             combo.ItemTemplate = new FuncDataTemplate<PluginChoice>((choice, _) => BuildChoiceItem());
             panel.Children.Add(combo);
@@ -51,7 +51,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
         private static Control BuildChoiceItem()
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new Binding("Label"));
+            text.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
             return text;
         }
 
@@ -62,14 +62,14 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 Spacing = 6,
                 Margin = new Thickness(0, 0, 0, 12)
             };
-            panel.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+            panel.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
             panel.Children.Add(BuildFieldLabel());
 
             var textBox = new TextBox();
-            textBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+            textBox.Bind(TextBox.TextProperty, new Binding("Valor") { Mode = BindingMode.TwoWay });
             // When IsMultiline is false, Enter does not insert a line break.
-            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("IsMultiline"));
+            textBox.Bind(TextBox.AcceptsReturnProperty, new Binding("MultiLinha"));
             textBox.TextWrapping = TextWrapping.Wrap;
             panel.Children.Add(textBox);
 
@@ -82,7 +82,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
         {
             var label = new TextBlock();
             label.Classes.Add("fieldLabel");
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
             return label;
         }
 
@@ -90,9 +90,9 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
         {
             var help = new TextBlock();
             help.Classes.Add("campoAjuda");
-            help.Bind(TextBlock.TextProperty, new Binding("HelpText"));
+            help.Bind(TextBlock.TextProperty, new Binding("Ajuda"));
             // Hidden when HasHelp is false, so an empty help line takes no room.
-            help.Bind(Visual.IsVisibleProperty, new Binding("HasHelp"));
+            help.Bind(Visual.IsVisibleProperty, new Binding("TemAjuda"));
             return help;
         }
     }

@@ -15,7 +15,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form;
 public partial class PluginFormView
 {
     /// <summary>
-    /// Builds the whole view in code. Items under Sections get the nearer row templates, which take
+    /// Builds the whole view in code. Items under CamposDoEstiloLinhas get the nearer row templates, which take
     /// precedence over the view-level ones.
     /// </summary>
     private void InitializeComponent()
@@ -51,15 +51,15 @@ public partial class PluginFormView
             Margin = new Thickness(0d, 0d, 0d, 8d),
         };
         emptyText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DueTextFaintBrush"));
-        emptyText.Bind(Visual.IsVisibleProperty, new Binding("!HasFields"));
+        emptyText.Bind(Visual.IsVisibleProperty, new Binding("!TemCampos"));
         root.Children.Add(emptyText);
 
         var topFields = new ItemsControl();
-        topFields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
+        topFields.Bind(ItemsControl.ItemsSourceProperty, new Binding("CamposDoEstiloPadrao"));
         root.Children.Add(topFields);
 
         var sections = new ItemsControl();
-        sections.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
+        sections.Bind(ItemsControl.ItemsSourceProperty, new Binding("CamposDoEstiloLinhas"));
         root.Children.Add(sections);
 
         sections.Styles.Add(new Style(x => x.OfType<TextBlock>().Class("linhaRotulo"))

@@ -13,11 +13,11 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
         /// Builds one row. Every path-based binding except the command resolves against the row
         /// item set as DataContext.
         /// </summary>
-        private static Control CreateFileFieldRow(PluginFileFieldViewModel field)
+        private static Control CreateFileFieldRow(PluginFileFieldViewModel viewModel)
         {
             var row = new Border();
             row.Classes.Add("linha");
-            row.BindClass("recuado", new Binding("Recuado"), null);
+            row.BindClass("recuado", new Binding("EmGrupoAvancado"), null);
             row.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
             // The fixed 118 label column keeps values aligned across rows. The second grid row
@@ -57,7 +57,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 12
             };
-            value.Bind(TextBlock.TextProperty, new Binding("ValorExibido"));
+            value.Bind(TextBlock.TextProperty, new Binding("NomeExibido"));
             field.Child = value;
 
             var chooseButton = new Button
@@ -69,7 +69,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
             chooseButton.Classes.Add("sm");
             // The row's DataContext is the row item, so the command is taken from the enclosing
             // ItemsControl's DataContext. Outside an ItemsControl the binding finds no command.
-            chooseButton.Bind(Button.CommandProperty, new Binding("DataContext.EscolherCommand")
+            chooseButton.Bind(Button.CommandProperty, new Binding("DataContext.EscolherArquivoCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

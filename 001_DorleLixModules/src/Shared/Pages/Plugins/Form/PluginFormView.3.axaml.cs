@@ -30,33 +30,33 @@ public partial class PluginFormView
             Spacing = 6D,
             Margin = new Thickness(0D, 0D, 0D, 12D)
         };
-        // The whole field, message included, shows only while HasVisibilityCondition is true.
-        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasVisibilityCondition)));
+        // The whole field, message included, shows only while Visivel is true.
+        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFieldViewModel.Visivel)));
 
         var label = new TextBlock();
         panel.Children.Add(label);
         label.Classes.Add("fieldLabel");
-        label.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.Label)));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFieldViewModel.Rotulo)));
 
         var stepper = new NumericUpDown();
         panel.Children.Add(stepper);
         stepper.Classes.Add("stepper");
         stepper.HorizontalAlignment = HorizontalAlignment.Left;
         stepper.Width = 180D;
-        stepper.Bind(Control.TagProperty, new Binding(nameof(PluginFormViewModel.BackwardCommand)));
-        stepper.Bind(NumericUpDown.MinimumProperty, new Binding(nameof(PluginFormViewModel.Minimum)));
-        stepper.Bind(NumericUpDown.MaximumProperty, new Binding(nameof(PluginFormViewModel.Maximum)));
-        stepper.Bind(NumericUpDown.IncrementProperty, new Binding(nameof(PluginFormViewModel.Increment)));
-        stepper.Bind(NumericUpDown.FormatStringProperty, new Binding(nameof(PluginFormViewModel.NumericFormat)));
-        // TwoWay so that stepper edits are written back to NumericValue.
-        stepper.Bind(NumericUpDown.ValueProperty, new Binding(nameof(PluginFormViewModel.NumericValue)) { Mode = BindingMode.TwoWay });
+        stepper.Bind(Control.TagProperty, new Binding(nameof(PluginFieldViewModel.Id)));
+        stepper.Bind(NumericUpDown.MinimumProperty, new Binding(nameof(PluginNumberFieldViewModel.MinimoControle)));
+        stepper.Bind(NumericUpDown.MaximumProperty, new Binding(nameof(PluginNumberFieldViewModel.MaximoControle)));
+        stepper.Bind(NumericUpDown.IncrementProperty, new Binding(nameof(PluginNumberFieldViewModel.Incremento)));
+        stepper.Bind(NumericUpDown.FormatStringProperty, new Binding(nameof(PluginNumberFieldViewModel.Formato)));
+        // TwoWay so that stepper edits are written back to Valor.
+        stepper.Bind(NumericUpDown.ValueProperty, new Binding(nameof(PluginNumberFieldViewModel.Valor)) { Mode = BindingMode.TwoWay });
 
         var help = new TextBlock();
         panel.Children.Add(help);
         help.Classes.Add("campoAjuda");
-        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.ValidationMessage)));
-        // The message text is always bound, but it shows only while HasValidationError is true.
-        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasValidationError)));
+        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFieldViewModel.Ajuda)));
+        // The message text is always bound, but it shows only while TemAjuda is true.
+        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFieldViewModel.TemAjuda)));
 
         return panel;
     }
@@ -72,19 +72,19 @@ public partial class PluginFormView
             Spacing = 4D,
             Margin = new Thickness(0D, 0D, 0D, 12D)
         };
-        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasVisibilityCondition)));
+        panel.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFieldViewModel.Visivel)));
 
         var checkBox = new CheckBox();
         panel.Children.Add(checkBox);
-        checkBox.Bind(ContentControl.ContentProperty, new Binding(nameof(PluginFormViewModel.Label)));
-        // TwoWay so that toggling the box updates BoolValue.
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(PluginFormViewModel.BoolValue)) { Mode = BindingMode.TwoWay });
+        checkBox.Bind(ContentControl.ContentProperty, new Binding(nameof(PluginFieldViewModel.Rotulo)));
+        // TwoWay so that toggling the box updates Valor.
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(PluginBoolFieldViewModel.Valor)) { Mode = BindingMode.TwoWay });
 
         var help = new TextBlock();
         panel.Children.Add(help);
         help.Classes.Add("campoAjuda");
-        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFormViewModel.ValidationMessage)));
-        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFormViewModel.HasValidationError)));
+        help.Bind(TextBlock.TextProperty, new Binding(nameof(PluginFieldViewModel.Ajuda)));
+        help.Bind(Visual.IsVisibleProperty, new Binding(nameof(PluginFieldViewModel.TemAjuda)));
         // Only the check box message is indented, which offsets it 28 units from the box's left
         // edge.
         help.Margin = new Thickness(28D, 0D, 0D, 0D);

@@ -18,11 +18,11 @@ public partial class PluginFormView
             Margin = new Thickness(0, 0, 0, 12)
         };
         // Hiding the panel hides the label, picker and help text together.
-        panel.Bind(IsVisibleProperty, new Binding("IsVisible"));
+        panel.Bind(IsVisibleProperty, new Binding("Visivel"));
 
         var label = new TextBlock();
         label.Classes.Add("fieldLabel");
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         panel.Children.Add(label);
 
         var colorPicker = new ColorPicker
@@ -31,7 +31,7 @@ public partial class PluginFormView
         };
         // Two-way so picker edits write back to the hex Value through the converter. If no
         // "HexParaCor" resource is found, the cast yields null and the binding has no converter.
-        colorPicker.Bind(ColorView.ColorProperty, new Binding("Value")
+        colorPicker.Bind(ColorView.ColorProperty, new Binding("Valor")
         {
             Mode = BindingMode.TwoWay,
             Converter = this.FindResource("HexParaCor") as IValueConverter
@@ -41,9 +41,9 @@ public partial class PluginFormView
         // Texto de ajuda abaixo
         var helpTextBlock = new TextBlock();
         helpTextBlock.Classes.Add("campoAjuda");
-        helpTextBlock.Bind(TextBlock.TextProperty, new Binding("HelperText"));
-        // The help text shows only when HasHelperText is true.
-        helpTextBlock.Bind(IsVisibleProperty, new Binding("HasHelperText"));
+        helpTextBlock.Bind(TextBlock.TextProperty, new Binding("Ajuda"));
+        // The help text shows only when TemAjuda is true.
+        helpTextBlock.Bind(IsVisibleProperty, new Binding("TemAjuda"));
         panel.Children.Add(helpTextBlock);
 
         return panel;

@@ -18,28 +18,28 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
         private static Grid CreateGroupField(PluginGroupFieldViewModel field)
         {
             var root = new Grid();
-            // A false IsVisible hides the whole section, header and button alike.
-            root.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+            // A false Visivel hides the whole section, header and button alike.
+            root.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
             var header = new StackPanel
             {
                 Spacing = 6,
                 Margin = new Thickness(0, 8, 0, 10)
             };
-            // Header and button bind IsCollapsed in opposite senses, so only one of them shows.
+            // Header and button bind Aberto in opposite senses, so only one of them shows.
             // Both sit in the same single grid cell, which is why they never overlap on screen.
-            header.Bind(Visual.IsVisibleProperty, new Binding("IsCollapsed") { Converter = BoolConverters.Not });
+            header.Bind(Visual.IsVisibleProperty, new Binding("!Aberto") { Converter = BoolConverters.Not });
             root.Children.Add(header);
 
             var title = new TextBlock { FontSize = 13 };
             title.Classes.Add("sectionTitle");
-            title.Bind(TextBlock.TextProperty, new Binding("SectionTitle"));
+            title.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
             header.Children.Add(title);
 
             var help = new TextBlock();
             help.Classes.Add("campoAjuda");
-            help.Bind(TextBlock.TextProperty, new Binding("SectionHelp"));
-            help.Bind(Visual.IsVisibleProperty, new Binding("HasSectionHelp"));
+            help.Bind(TextBlock.TextProperty, new Binding("Ajuda"));
+            help.Bind(Visual.IsVisibleProperty, new Binding("TemAjuda"));
             header.Children.Add(help);
 
             var divider = new Rectangle { Height = 1 };
@@ -55,9 +55,9 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
             };
             toggleButton.Classes.Add("default");
             toggleButton.Classes.Add("sm");
-            toggleButton.Bind(Visual.IsVisibleProperty, new Binding("IsCollapsed"));
-            toggleButton.Bind(ContentControl.ContentProperty, new Binding("ToggleLabel"));
-            toggleButton.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
+            toggleButton.Bind(Visual.IsVisibleProperty, new Binding("!Aberto"));
+            toggleButton.Bind(ContentControl.ContentProperty, new Binding("TextoDoBotao"));
+            toggleButton.Bind(Button.CommandProperty, new Binding("AlternarCommand"));
             root.Children.Add(toggleButton);
 
             return root;

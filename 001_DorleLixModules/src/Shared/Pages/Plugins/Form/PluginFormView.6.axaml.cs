@@ -20,7 +20,7 @@ public partial class PluginFormView
         // All bindings have no source, so they resolve against the row's DataContext.
         var linha = new Border();
         linha.Classes.Add("linha");
-        linha.BindClass("recuado", new Binding("Recuado"), null);
+        linha.BindClass("recuado", new Binding("EmGrupoAvancado"), null);
         linha.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
         // The fixed 118-wide label column lines up fields across rows. The second row is left for
@@ -39,7 +39,7 @@ public partial class PluginFormView
         grade.Children.Add(rotulo);
 
         // The fixed 28-wide second column keeps room for the restore button even while it is
-        // hidden, so the field's width does not change when Alterado toggles.
+        // hidden, so the field's width does not change when AlteradoDoPadrao toggles.
         var gradeCampo = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,28"),
@@ -50,15 +50,15 @@ public partial class PluginFormView
 
         var campo = new Border();
         campo.Classes.Add("campo");
-        campo.BindClass("alterado", new Binding("Alterado"), null);
+        campo.BindClass("alterado", new Binding("AlteradoDoPadrao"), null);
         gradeCampo.Children.Add(campo);
 
         var stepper = new NumericUpDown();
         stepper.Classes.Add("stepper");
-        stepper.Bind(Control.TagProperty, new Binding("Chave"));
-        stepper.Bind(NumericUpDown.MinimumProperty, new Binding("Minimo"));
-        stepper.Bind(NumericUpDown.MaximumProperty, new Binding("Maximo"));
-        stepper.Bind(NumericUpDown.IncrementProperty, new Binding("Passo"));
+        stepper.Bind(Control.TagProperty, new Binding("Id"));
+        stepper.Bind(NumericUpDown.MinimumProperty, new Binding("MinimoControle"));
+        stepper.Bind(NumericUpDown.MaximumProperty, new Binding("MaximoControle"));
+        stepper.Bind(NumericUpDown.IncrementProperty, new Binding("Incremento"));
         stepper.Bind(NumericUpDown.FormatStringProperty, new Binding("Formato"));
         // Only Valor is two-way, so edits flow back to the view model. Limits, step and format are
         // read from it.
@@ -69,7 +69,7 @@ public partial class PluginFormView
         Grid.SetColumn(restaurar, 1);
         restaurar.Classes.Add("iconGhost");
         restaurar.Classes.Add("restaurar");
-        restaurar.Bind(Visual.IsVisibleProperty, new Binding("Alterado"));
+        restaurar.Bind(Visual.IsVisibleProperty, new Binding("AlteradoDoPadrao"));
         restaurar.Bind(Button.CommandProperty, new Binding("RestaurarCommand"));
         ToolTip.SetTip(restaurar, "Restaurar o valor padrão");
         restaurar.Content = new PackIconLucide

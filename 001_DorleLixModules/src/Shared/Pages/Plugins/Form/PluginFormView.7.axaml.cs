@@ -21,7 +21,7 @@ public partial class PluginFormView
     {
         var linha = new Border();
         linha.Classes.Add("linha");
-        linha.BindClass("recuado", new Binding("Recuado"), null);
+        linha.BindClass("recuado", new Binding("EmGrupoAvancado"), null);
         linha.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
         var grade = new Grid
@@ -53,15 +53,15 @@ public partial class PluginFormView
             MinHeight = 38,
             Margin = new Thickness(2, 0, 0, 0)
         };
-        // TwoWay, so ticking the box writes back to ValorBooleano.
-        caixa.Bind(CheckBox.IsCheckedProperty, new Binding("ValorBooleano") { Mode = BindingMode.TwoWay });
+        // TwoWay, so ticking the box writes back to Valor.
+        caixa.Bind(CheckBox.IsCheckedProperty, new Binding("Valor") { Mode = BindingMode.TwoWay });
         gradeValor.Children.Add(caixa);
 
         var restaurar = new Button();
         Grid.SetColumn(restaurar, 1);
         restaurar.Classes.Add("iconGhost");
         restaurar.Classes.Add("restaurar");
-        restaurar.Bind(Visual.IsVisibleProperty, new Binding("PodeRestaurar"));
+        restaurar.Bind(Visual.IsVisibleProperty, new Binding("AlteradoDoPadrao"));
         restaurar.Bind(Button.CommandProperty, new Binding("RestaurarCommand"));
         ToolTip.SetTip(restaurar, "Restaurar o valor padrão");
         restaurar.Content = new PackIconLucide

@@ -22,12 +22,12 @@ public partial class PluginFormView
     /// All bindings here have no source, so they resolve against the field set as the row's
     /// DataContext.
     /// </summary>
-    private static Control CreateChoiceFieldRow(PluginChoiceFieldViewModel field)
+    private static Control CreateChoiceFieldRow(PluginChoiceFieldViewModel viewModel)
     {
         var row = new Border();
         row.Classes.Add("linha");
-        row.BindClass("recuado", new Binding("IsIndented"), null);
-        row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        row.BindClass("recuado", new Binding("EmGrupoAvancado"), null);
+        row.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
         var layout = new Grid
         {
@@ -39,7 +39,7 @@ public partial class PluginFormView
 
         var label = new TextBlock();
         label.Classes.Add("linhaRotulo");
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         layout.Children.Add(label);
 
         // The second column is a fixed 28, so the drop-down keeps its width whether or not the
@@ -54,7 +54,7 @@ public partial class PluginFormView
 
         var field = new Border();
         field.Classes.Add("campo");
-        field.BindClass("alterado", new Binding("IsModified"), null);
+        field.BindClass("alterado", new Binding("AlteradoDoPadrao"), null);
         editor.Children.Add(field);
 
         var choices = new ComboBox
@@ -63,16 +63,16 @@ public partial class PluginFormView
             ItemTemplate = new FuncDataTemplate<PluginChoice>((choice, _) =>
             {
                 var text = new TextBlock();
-                // Inside the item template, "Label" resolves against the PluginChoice item, not
-                // against the row's own Label.
-                text.Bind(TextBlock.TextProperty, new Binding("Label"));
+                // Inside the item template, "Rotulo" resolves against the PluginChoice item, not
+                // against the row's own Rotulo.
+                text.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
                 return text;
             })
         };
-        choices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        choices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Opcoes"));
         // TwoWay, so picking an entry writes SelectedChoice back to the field. The value set from
         // the model should be one of the Choices items for the drop-down to show it.
-        choices.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
+        choices.Bind(ComboBox.SelectedItemProperty, new Binding("Selecionada") { Mode = BindingMode.TwoWay });
         field.Child = choices;
 
         var restore = new Button
@@ -87,8 +87,8 @@ public partial class PluginFormView
         Grid.SetColumn(restore, 1);
         restore.Classes.Add("iconGhost");
         restore.Classes.Add("restaurar");
-        restore.Bind(Visual.IsVisibleProperty, new Binding("IsModified"));
-        restore.Bind(Button.CommandProperty, new Binding("RestoreDefaultCommand"));
+        restore.Bind(Visual.IsVisibleProperty, new Binding("AlteradoDoPadrao"));
+        restore.Bind(Button.CommandProperty, new Binding("RestaurarCommand"));
         ToolTip.SetTip(restore, "Restaurar o valor padrão");
         editor.Children.Add(restore);
 
@@ -100,8 +100,8 @@ public partial class PluginFormView
         Grid.SetRow(help, 1);
         Grid.SetColumn(help, 1);
         help.Classes.Add("campoAjuda");
-        help.Bind(TextBlock.TextProperty, new Binding("Help"));
-        help.Bind(Visual.IsVisibleProperty, new Binding("HasHelp"));
+        help.Bind(TextBlock.TextProperty, new Binding("Ajuda"));
+        help.Bind(Visual.IsVisibleProperty, new Binding("TemAjuda"));
         layout.Children.Add(help);
 
         return row;

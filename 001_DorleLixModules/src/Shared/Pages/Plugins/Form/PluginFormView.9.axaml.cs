@@ -21,7 +21,7 @@ public partial class PluginFormView
     {
         var linha = new Border();
         linha.Classes.Add("linha");
-        linha.BindClass("recuado", new Binding("Recuado"), null);
+        linha.BindClass("recuado", new Binding("EmGrupoAvancado"), null);
         linha.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
 
         // The fixed 118 label column keeps values aligned across rows; the second row holds the
@@ -51,7 +51,7 @@ public partial class PluginFormView
 
         var campo = new Border();
         campo.Classes.Add("campo");
-        campo.BindClass("alterado", new Binding("Alterado"), null);
+        campo.BindClass("alterado", new Binding("AlteradoDoPadrao"), null);
         areaValor.Children.Add(campo);
 
         var conteudoCampo = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -68,9 +68,9 @@ public partial class PluginFormView
         };
         valor.Bind(TextBox.TextProperty, new Binding("Valor", BindingMode.TwoWay));
         // The two-way binding lets the view model both read and move the caret.
-        valor.Bind(TextBox.CaretIndexProperty, new Binding("PosicaoCursor", BindingMode.TwoWay));
+        valor.Bind(TextBox.CaretIndexProperty, new Binding("CaretIndex", BindingMode.TwoWay));
         // Enter inserts a line break only when the field is multiline.
-        valor.Bind(TextBox.AcceptsReturnProperty, new Binding("Multilinha"));
+        valor.Bind(TextBox.AcceptsReturnProperty, new Binding("MultiLinha"));
         conteudoCampo.Children.Add(valor);
 
         var botaoIcones = new Button
@@ -82,8 +82,8 @@ public partial class PluginFormView
         };
         Grid.SetColumn(botaoIcones, 1);
         botaoIcones.Classes.Add("iconGhost");
-        botaoIcones.Bind(Visual.IsVisibleProperty, new Binding("AceitaIcone"));
-        botaoIcones.Bind(Button.CommandProperty, new Binding("AbrirIconesCommand"));
+        botaoIcones.Bind(Visual.IsVisibleProperty, new Binding("IconesDisponiveis"));
+        botaoIcones.Bind(Button.CommandProperty, new Binding("AlternarSeletorCommand"));
         ToolTip.SetTip(botaoIcones, "Inserir ícone");
         conteudoCampo.Children.Add(botaoIcones);
 
@@ -96,8 +96,8 @@ public partial class PluginFormView
             IsLightDismissEnabled = true,
             OverlayInputPassThroughElement = botaoIcones
         };
-        // Two-way, so a light dismiss writes false back to IconesAbertos.
-        seletorIcones.Bind(Popup.IsOpenProperty, new Binding("IconesAbertos", BindingMode.TwoWay));
+        // Two-way, so a light dismiss writes false back to SeletorAberto.
+        seletorIcones.Bind(Popup.IsOpenProperty, new Binding("SeletorAberto", BindingMode.TwoWay));
         areaValor.Children.Add(seletorIcones);
 
         var cartao = new Border
@@ -114,13 +114,13 @@ public partial class PluginFormView
 
         var busca = new TextBox { Watermark = "Buscar ícone (ex.: gato, coração)" };
         busca.Classes.Add("compact");
-        busca.Bind(TextBox.TextProperty, new Binding("BuscaIcone", BindingMode.TwoWay));
+        busca.Bind(TextBox.TextProperty, new Binding("Busca", BindingMode.TwoWay));
         painelIcones.Children.Add(busca);
 
         var categorias = new ListBox { ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(CriarPainelCategorias) };
         categorias.Classes.Add("categorias");
-        categorias.Bind(ItemsControl.ItemsSourceProperty, new Binding("CategoriasIcone"));
-        categorias.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("CategoriaIconeSelecionada", BindingMode.TwoWay));
+        categorias.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categorias"));
+        categorias.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Categoria", BindingMode.TwoWay));
         painelIcones.Children.Add(categorias);
 
         var listaIcones = new ItemsControl
@@ -128,7 +128,7 @@ public partial class PluginFormView
             ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(CriarPainelIcones),
             ItemTemplate = new FuncDataTemplate<PluginIcone>(CriarItemIcone)
         };
-        listaIcones.Bind(ItemsControl.ItemsSourceProperty, new Binding("IconesFiltrados"));
+        listaIcones.Bind(ItemsControl.ItemsSourceProperty, new Binding("Resultados"));
 
         // Past 224 the icon grid scrolls instead of stretching the popup.
         var rolagem = new ScrollViewer
@@ -141,7 +141,7 @@ public partial class PluginFormView
 
         var semIcones = new TextBlock { Text = "Nenhum ícone encontrado." };
         semIcones.Classes.Add("campoAjuda");
-        semIcones.Bind(Visual.IsVisibleProperty, new Binding("NenhumIconeEncontrado"));
+        semIcones.Bind(Visual.IsVisibleProperty, new Binding("SemResultados"));
         painelIcones.Children.Add(semIcones);
 
         var botaoRestaurar = new Button
@@ -153,8 +153,8 @@ public partial class PluginFormView
         botaoRestaurar.Classes.Add("restaurar");
         // The restore button shows only once the value differs, matching the "alterado" class on
         // the field.
-        botaoRestaurar.Bind(Visual.IsVisibleProperty, new Binding("Alterado"));
-        botaoRestaurar.Bind(Button.CommandProperty, new Binding("RestaurarPadraoCommand"));
+        botaoRestaurar.Bind(Visual.IsVisibleProperty, new Binding("AlteradoDoPadrao"));
+        botaoRestaurar.Bind(Button.CommandProperty, new Binding("RestaurarCommand"));
         ToolTip.SetTip(botaoRestaurar, "Restaurar o valor padrão");
         areaValor.Children.Add(botaoRestaurar);
 

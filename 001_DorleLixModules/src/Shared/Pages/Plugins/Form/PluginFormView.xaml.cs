@@ -24,11 +24,11 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 Spacing = 6,
                 Margin = new Thickness(0, 0, 0, 12)
             };
-            root.Bind(IsVisibleProperty, new Binding("IsFile"));
+            root.Bind(IsVisibleProperty, new Binding("Visivel"));
 
             var label = new TextBlock();
             label.Classes.Add("fieldLabel");
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
             root.Children.Add(label);
 
             // The star column takes the leftover width, so long file names trim instead of pushing
@@ -60,7 +60,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 12
             };
-            fileName.Bind(TextBlock.TextProperty, new Binding("FileDisplay"));
+            fileName.Bind(TextBlock.TextProperty, new Binding("NomeExibido"));
             fileBox.Child = fileName;
             row.Children.Add(fileBox);
 
@@ -79,8 +79,8 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
                 VerticalAlignment = VerticalAlignment.Center
             };
             clearButton.Classes.Add("iconGhost");
-            clearButton.Bind(IsVisibleProperty, new Binding("HasValue"));
-            clearButton.Bind(Button.CommandProperty, new Binding("ClearFileCommand"));
+            clearButton.Bind(IsVisibleProperty, new Binding("TemArquivo"));
+            clearButton.Bind(Button.CommandProperty, new Binding("LimparCommand"));
             ToolTip.SetTip(clearButton, "Remover arquivo");
             AutomationProperties.SetName(clearButton, "Remover arquivo");
             clearButton.Content = new PackIconLucide
@@ -99,7 +99,7 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
             pickButton.Classes.Add("sm");
             // The form owns the pick command, so it is taken from the DataContext of the nearest
             // ItemsControl ancestor rather than from the field item.
-            pickButton.Bind(Button.CommandProperty, new Binding("DataContext.PickFileCommand")
+            pickButton.Bind(Button.CommandProperty, new Binding("DataContext.EscolherArquivoCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -113,8 +113,8 @@ namespace DorleLix.Modules.Shared.Pages.Plugins.Form
 
             var help = new TextBlock();
             help.Classes.Add("campoAjuda");
-            help.Bind(TextBlock.TextProperty, new Binding("Help"));
-            help.Bind(IsVisibleProperty, new Binding("HasHelp"));
+            help.Bind(TextBlock.TextProperty, new Binding("Ajuda"));
+            help.Bind(IsVisibleProperty, new Binding("TemAjuda"));
             root.Children.Add(help);
 
             return root;
