@@ -1,0 +1,51 @@
+using DorleLix.Modules.Shared.Pages.Plugins;
+using DorleLix.Modules.Shared.Pages.Plugins.Form;
+using DorleLix.Modules.Shared.Services.Plugins.Runtime;
+using System.Reactive.Linq;
+using Xunit;
+
+namespace DorleLix.Tests.Plugins;
+
+/// <summary>
+/// O exemplo roda de verdade: PythonPluginHost com o python.exe e o ds5_host.py que o build copia
+/// para Resources/ (fora do Windows, python.exe roda o python3 do PATH).
+/// </summary>
+public class ScriptPluginRunTests
+{
+    private static ScriptPluginViewModel Pagina(decimal largura)
+    {
+        var plugin = PluginCatalog.Descobrir(pastasDesenvolvimento: [PluginFolders.Sample()]).Plugins.Single();
+        var pagina = new ScriptPluginViewModel(plugin, new PythonPluginHost(), provedorDeContexto: () => new PluginRunContext());
+        var campos = pagina.Formulario.Campos.OfType<PluginNumberFieldViewModel>().ToList();
+        campos[0].Valor = largura;
+        campos[1].Valor = 12.5m;
+        return pagina;
+    }
+
+    [Fact]
+    public async Task Form_values_go_in_and_the_svg_comes_out_and_goes_to_the_workspace()
+    {
+        var pagina = Pagina(30);
+        string enviado = null;
+        pagina.EnviarParaAreaSolicitado += caminho => enviado = caminho;
+
+        await pagina.GerarCommand.Execute();
+
+        Assert.Equal(string.Empty, pagina.ErroMensagem);
+        Assert.Contains("<rect x=\"0\" y=\"0\" width=\"30.0\" height=\"12.5\"", File.ReadAllText(pagina.CaminhoSvgGerado));
+        await pagina.EnviarParaAreaCommand.Execute();
+        Assert.Equal(pagina.CaminhoSvgGerado, enviado);
+    }
+
+    [Fact]
+    public async Task A_script_that_raises_reports_its_error_and_no_svg()
+    {
+        var pagina = Pagina(0);
+
+        await pagina.GerarCommand.Execute();
+
+        Assert.Equal("ValueError: largura e altura precisam ser maiores que zero", pagina.ErroMensagem);
+        Assert.Null(pagina.CaminhoSvgGerado);
+        Assert.Contains("Traceback", pagina.Log);
+    }
+}
