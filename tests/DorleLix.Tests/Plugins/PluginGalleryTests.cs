@@ -1,8 +1,19 @@
+using DorleLix.Modules.Shared.Components.Account;
+using DorleLix.Modules.Shared.Pages.Plugins;
+using DorleLix.Modules.Shared.Pages.Plugins.Recraft;
+using DorleLix.Modules.Shared.Services.Account;
+using DorleLix.Modules.Shared.Services.Plugins.Recraft;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
+using System.Reactive.Linq;
+using DorleLix.Tests.Cloud;
 using Xunit;
+using static DorleLix.Modules.Shared.Utils.Common;
+using static DorleLix.Modules.Shared.Utils.Globals;
 
 namespace DorleLix.Tests.Plugins;
 
+// The gate test signs in through the sign-in stand-in, whose address is a process-wide variable.
+[Collection("Cloud")]
 public class PluginGalleryTests
 {
     [Fact]
@@ -24,5 +35,31 @@ public class PluginGalleryTests
             p => Assert.Equal(("1.2", PluginOrigem.Instalado), (p.Manifesto.Versao, p.Origem)),
             p => Assert.Equal((dev, PluginOrigem.Desenvolvimento), (p.PastaRaiz, p.Origem)));
         Assert.EndsWith("sem-manifesto", Assert.Single(resultado.Falhas).Caminho);
+    }
+
+    [Fact]
+    public async Task A_plugin_restricted_to_the_company_account_is_offered_to_that_account_only()
+    {
+        var raiz = PluginFolders.Temp();
+        CaminhosDiretorios.PluginsEmbutidos = Path.Combine(raiz, "embutidos");
+        CaminhosDiretorios.PluginsInstalados = Path.Combine(raiz, "instalados");
+        UserSettings.PluginsSettings.PastasDeDesenvolvimento = [];
+        PluginFolders.Copy(Path.Combine(CaminhosDiretorios.PluginsEmbutidos, "livre"));
+        PluginFolders.Copy(Path.Combine(CaminhosDiretorios.PluginsEmbutidos, "restrito"), ("id", "exemplo.restrito"), ("restritoAContaDue", true));
+        using var apolo = new StandIn("apolo", "--user", "ana@nimbus.example:s3nha:Ana");
+        Environment.SetEnvironmentVariable(ApoloApiClient.BaseUrlVariable, apolo.Url);
+        var api = new ApoloApiClient();
+        var conta = new AccountViewModel(new AccountSession(api, new MemoryStore()), api);
+        var galeria = new PluginsViewModel(new RecraftPluginViewModel(new RecraftApiClient()), conta, new PythonPluginHost());
+
+        // Sem a conta: fica fora da lista e não abre nem se pedido direto.
+        Assert.Equal(["recraft", "exemplo.retangulo"], galeria.FilteredCatalog.Select(e => e.Id));
+        await galeria.OpenPluginCommand.Execute(galeria.Catalog.Single(e => e.Id == "exemplo.restrito"));
+        Assert.Null(galeria.SelectedEntry);
+
+        conta.Email = "ana@nimbus.example";
+        conta.Password = "s3nha";
+        await conta.LoginCommand.Execute();
+        Assert.Contains(galeria.FilteredCatalog, e => e.Id == "exemplo.restrito");
     }
 }
