@@ -48,9 +48,7 @@ public class PluginGalleryTests
         PluginFolders.Copy(Path.Combine(CaminhosDiretorios.PluginsEmbutidos, "restrito"), ("id", "exemplo.restrito"), ("restritoAContaDue", true));
         using var apolo = new StandIn("apolo", "--user", "ana@nimbus.example:s3nha:Ana");
         Environment.SetEnvironmentVariable(ApoloApiClient.BaseUrlVariable, apolo.Url);
-        var api = new ApoloApiClient();
-        var conta = new AccountViewModel(new AccountSession(api, new MemoryStore()), api);
-        var galeria = new PluginsViewModel(new RecraftPluginViewModel(new RecraftApiClient()), conta, new PythonPluginHost());
+        var (galeria, conta) = Galeria();
 
         // Sem a conta: fica fora da lista e não abre nem se pedido direto.
         Assert.Equal(["recraft", "exemplo.retangulo"], galeria.FilteredCatalog.Select(e => e.Id));
@@ -61,5 +59,32 @@ public class PluginGalleryTests
         conta.Password = "s3nha";
         await conta.LoginCommand.Execute();
         Assert.Contains(galeria.FilteredCatalog, e => e.Id == "exemplo.restrito");
+    }
+
+    [Fact]
+    public async Task Insert_reaches_the_open_document_or_fails_with_a_message_when_none_is_open()
+    {
+        CaminhosDiretorios.PluginsEmbutidos = CaminhosDiretorios.PluginsInstalados = PluginFolders.Temp();
+        UserSettings.PluginsSettings.PastasDeDesenvolvimento = [PluginFolders.Sample()];
+        var (galeria, _) = Galeria();
+        var pagina = (ScriptPluginViewModel)galeria.Catalog.Single(e => e.Id == "exemplo.retangulo").Pagina;
+        await pagina.GerarCommand.Execute();
+
+        await pagina.InserirNoDocumentoCommand.Execute();
+        Assert.Equal("Não foi possível inserir o desenho no documento atual.", pagina.ErroMensagem);
+
+        string inserido = null;
+        var concluidas = 0;
+        galeria.InsertIntoDocumentRequested += pedido => { inserido = pedido.Caminho; pedido.Concluido!(true); };
+        galeria.InsertedIntoDocument += () => concluidas++;
+        await pagina.InserirNoDocumentoCommand.Execute();
+        Assert.Equal((pagina.CaminhoSvgGerado, 1), (inserido, concluidas));
+    }
+
+    private static (PluginsViewModel, AccountViewModel) Galeria()
+    {
+        var api = new ApoloApiClient();
+        var conta = new AccountViewModel(new AccountSession(api, new MemoryStore()), api);
+        return (new PluginsViewModel(new RecraftPluginViewModel(new RecraftApiClient()), conta, new PythonPluginHost()), conta);
     }
 }

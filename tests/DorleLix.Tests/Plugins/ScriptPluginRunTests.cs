@@ -2,6 +2,7 @@ using DorleLix.Modules.Shared.Pages.Plugins;
 using DorleLix.Modules.Shared.Pages.Plugins.Form;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
 using System.Reactive.Linq;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace DorleLix.Tests.Plugins;
@@ -47,5 +48,27 @@ public class ScriptPluginRunTests
         Assert.Equal("ValueError: largura e altura precisam ser maiores que zero", pagina.ErroMensagem);
         Assert.Null(pagina.CaminhoSvgGerado);
         Assert.Contains("Traceback", pagina.Log);
+    }
+
+    [Fact]
+    public async Task The_secret_reaches_only_a_script_that_declares_segredos_and_never_the_input_file()
+    {
+        var com = PluginFolders.Copy(Path.Combine(PluginFolders.Temp(), "com"), ("permissoes", new JsonArray("segredos")));
+        var sem = PluginFolders.Copy(Path.Combine(PluginFolders.Temp(), "sem"));
+        foreach (var pasta in new[] { com, sem })
+            File.WriteAllText(Path.Combine(pasta, "main.py"),
+                "def gerar(parametros, contexto):\n    return '<svg><desc>%s</desc></svg>' % contexto.get('segredo')\n");
+
+        async Task<string> Rodar(string pasta)
+        {
+            var plugin = PluginCatalog.Descobrir(pastasDesenvolvimento: [pasta]).Plugins.Single();
+            var resultado = await new PythonPluginHost().ExecutarAsync(
+                plugin, new Dictionary<string, object>(), new PluginRunContext { Segredo = "chave-123" });
+            Assert.DoesNotContain("chave-123", File.ReadAllText(Path.Combine(Path.GetDirectoryName(resultado.CaminhoSvg)!, "entrada.json")));
+            return File.ReadAllText(resultado.CaminhoSvg);
+        }
+
+        Assert.Contains("<desc>chave-123</desc>", await Rodar(com));
+        Assert.Contains("<desc>None</desc>", await Rodar(sem));
     }
 }
