@@ -8,6 +8,7 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
+[Collection("Globals")]
 public class MachineFeaturesTests
 {
     private sealed class Controller(MachineModel model) : IMachineController
@@ -40,6 +41,7 @@ public class MachineFeaturesTests
         Assert.False(features.UsesPulseWidth);
         session.GalvoMachineProfile = GalvoMachineProfile.UV;
         Assert.True(features.UsesPulseWidth);
+        MachineFeatures.Initialize(new Session());
     }
 
     [Fact]
