@@ -45,7 +45,7 @@ namespace DorleLix.Modules.Shared.Utils
         /// The line last opened from the choice screen, when it belongs to the given module;
         /// otherwise None.
         /// </summary>
-        public static MachineLine MachineLineOf(MachineType machineType)
+        public static MachineLine MachineLineOf(this MachineType machineType)
         {
             var line = MachineLines.Parse(UserSettings.AppSettings.StartupLine);
             return MachineLines.TypeOf(line) == machineType ? line : MachineLine.None;

@@ -570,7 +570,7 @@ public class ConnectionsViewModel : ViewModelBase
             .Where(received => received.Contains("FW version:", StringComparison.OrdinalIgnoreCase))
             .Subscribe(received =>
             {
-                if (Shared.Services.Machine.Utils.Common.IsClassicLandeVoFirmware(received))
+                if (Shared.Utils.Common.IsClassicLandeVoFirmware(received))
                 {
                     // Classic firmware also ends the probe timer through its TakeWhile.
                     classicFirmware = true;

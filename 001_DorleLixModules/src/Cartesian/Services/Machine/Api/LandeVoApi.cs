@@ -1,4 +1,5 @@
 using DorleLix.Modules.Cartesian.Services.Machine.Utils;
+using Common = DorleLix.Modules.Cartesian.Services.Machine.Utils.Common;
 using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;

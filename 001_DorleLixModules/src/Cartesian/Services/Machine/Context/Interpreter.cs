@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DorleLix.Modules.Cartesian.Services.Machine.Utils;
+using Common = DorleLix.Modules.Cartesian.Services.Machine.Utils.Common;
 using static DorleLix.Modules.Cartesian.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Machine.Grbl;
 using DorleLix.Modules.Shared.Utils;

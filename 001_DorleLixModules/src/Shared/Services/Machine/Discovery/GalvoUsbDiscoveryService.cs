@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Serilog;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using DorleLix.Modules.Shared.Utils;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Discovery;
 

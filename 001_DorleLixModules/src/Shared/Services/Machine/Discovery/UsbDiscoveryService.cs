@@ -3,6 +3,7 @@ using System.IO.Ports;
 using System.Runtime.Versioning;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using DorleLix.Modules.Shared.Utils;
 
 namespace DorleLix.Modules.Shared.Services.Machine.Discovery;
 

@@ -58,7 +58,7 @@ public static class MachineLines
     /// <summary>
     /// With no line every model is listed; with a line, only that line's models.
     /// </summary>
-    public static bool AllowsModel(MachineLine line, MachineModel model) =>
+    public static bool AllowsModel(this MachineLine line, MachineModel model) =>
         line == MachineLine.None || Of(model) == line;
 
     public static string Title(MachineLine line) => line == MachineLine.None ? string.Empty : "LINHA " + ShortTitle(line);
