@@ -8,4 +8,6 @@ namespace DorleLix.Modules.Shared.Utils;
 public static class DebugLog
 {
     public static void WriteLine(object? message) => Debug.WriteLine(message);
+
+    public static void WriteLine(string format, params object?[] args) => Debug.WriteLine(format, args);
 }

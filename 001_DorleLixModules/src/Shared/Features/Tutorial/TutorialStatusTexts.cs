@@ -12,12 +12,12 @@ namespace DorleLix.Modules.Shared.Features.Tutorial;
 public static class TutorialStatusTexts
 {
     /// <summary>
-    /// Both Connected and Ready count as OK. Any other status gives the warning, and a blank or
+    /// Both Operational and Working mean a machine is connected and count as OK. Any other status gives the warning, and a blank or
     /// whitespace name is left out of the text.
     /// </summary>
     public static TutorialStatus Connection(MachineStatusType status, string? machineName)
     {
-        if (status is MachineStatusType.Connected or MachineStatusType.Ready)
+        if (status is MachineStatusType.Operational or MachineStatusType.Working)
             return new(TutorialStatusKind.Ok,
                 string.IsNullOrWhiteSpace(machineName) ? "Máquina conectada." : $"Máquina conectada: {machineName}.");
 
