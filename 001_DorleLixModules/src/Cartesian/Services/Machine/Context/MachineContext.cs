@@ -1,10 +1,11 @@
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 namespace DorleLix.Modules.Cartesian.Services.Machine.Context;
 
-public class MachineContext
+public class MachineContext : ReactiveObject
 {
     [Reactive] public Actuators Actuators { get; set; }
     [Reactive] public MachineCapabilities Capabilities { get; set; }
