@@ -12,7 +12,7 @@ namespace DorleLix.Modules.Shared.Features.Tutorial;
 public static class TutorialStatusTexts
 {
     /// <summary>
-    /// Both Connected and Ready count as OK. Any other status gives the warning, and a blank or
+    /// Both Operational and Working mean a machine is connected and count as OK. Any other status gives the warning, and a blank or
     /// whitespace name is left out of the text.
     /// </summary>
     public static TutorialStatus Connection(MachineStatusType status, string? machineName)
