@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace DorleLix.Modules.Shared.Services.Camera
 {
-    public interface ICameraService
+    public interface ICameraService : ICameraTrackingService
     {
         IObservable<Bitmap> RawImageStream { get; }
         IObservable<Bitmap> CalibratedImageStream { get; }
