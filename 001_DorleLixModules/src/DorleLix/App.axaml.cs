@@ -55,6 +55,8 @@ public class App : Application
     /// </summary>
     public static ServiceProvider Services { get; private set; } = null!;
 
+    private string? _installerOnExit;
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -95,7 +97,23 @@ public class App : Application
         services.AddSingleton<IFeedbackAccount, AccountFeedbackAccount>();
         services.AddSingleton<FeedbackViewModel>();
         services.AddSingleton<UpdateService>();
-        services.AddSingleton<UpdatesViewModel>();
+        // The updates view model takes its collaborators in full: the live settings through a
+        // delegate, and the downloaded installer handed to the system now (closing the app) or when
+        // the app closes.
+        services.AddSingleton(sp => new UpdatesViewModel(
+            sp.GetRequiredService<UpdateService>(),
+            new UpdateAttemptLog(System.IO.Path.Combine(Common.CaminhosDiretorios.BaseAppData, "update_attempt.json")),
+            () => Globals.UserSettings.AppSettings,
+            (installer, _) =>
+            {
+                RunInstaller(installer);
+                (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+            },
+            (installer, _) => _installerOnExit = installer,
+            AppInfo.Version,
+            null,
+            automaticAllowed: true,
+            channelOverride: Environment.GetEnvironmentVariable(UpdateConfig.ChannelVariable)));
         // Settings are read and saved through delegates, so the tutorial always sees the current
         // Globals.UserSettings.
         services.AddSingleton(_ => new TutorialViewModel(
@@ -173,6 +191,12 @@ public class App : Application
             desktop.Exit += (_, _) => localApi.Stop();
             // Writes pending settings changes before the process ends.
             desktop.Exit += (_, _) => SettingsAutoSave.Flush();
+            // An update chosen to install on exit starts once the app has closed its windows.
+            desktop.Exit += (_, _) =>
+            {
+                if (_installerOnExit is not null)
+                    RunInstaller(_installerOnExit);
+            };
 
             Services.GetRequiredService<UpdatesViewModel>().Start();
 
@@ -198,4 +222,10 @@ public class App : Application
         
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>
+    /// The installer is opened by the system, as a double click would.
+    /// </summary>
+    private static void RunInstaller(string installer) =>
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer) { UseShellExecute = true });
 }

@@ -687,7 +687,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Settings
 
         #region Construtor
 
-        public SettingsViewModel()
+        public SettingsViewModel(UpdatesViewModel updates, TutorialViewModel tutorial, Modules.Shared.Components.Account.AccountViewModel account)
         {
             RestartConfirmationDialog = new PopupDialogViewModel();
             RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
@@ -737,21 +737,15 @@ namespace DorleLix.Modules.Cartesian.Pages.Settings
 
             // The layer color component works directly on the same cartesian G-code settings
             // object.
-            LayerColorSettings = new LayerColorSettingsViewModel(Settings.GCodeSettingsCartesian);
+            LayerColorSettings = new LayerColorSettingsViewModel(Settings);
 
-            // Null stored values are passed to the component as empty strings.
-            StartupChoiceSettings = new StartupChoiceSettingsViewModel(
-                Settings.AppSettings.StartupChoice ?? "",
-                Settings.AppSettings.StartupLine ?? "",
-                ApplyStartupSelection);
+            // The component reads the stored choice itself; the account decides which lines it offers.
+            StartupChoiceSettings = new StartupChoiceSettingsViewModel(ApplyStartupSelection, account);
 
-            // Changes made in the updates component are written back through this callback into
-            // the shared settings.
-            Updates = new UpdatesViewModel(
-                Settings.AppSettings.VerificarAtualizacoesAutomaticamente,
-                enabled => Settings.AppSettings.VerificarAtualizacoesAutomaticamente = enabled);
+            // The same updates and tutorial the shell shows; both read and write the shared settings.
+            Updates = updates;
 
-            Tutorial = new TutorialViewModel();
+            Tutorial = tutorial;
 
             #region Status dos campos
 

@@ -160,7 +160,7 @@ public class SettingsViewModel : ViewModelBase
     public bool IsCenterSvgOnOpenOptionVisible => Globals.CurrentMachineTypeEnum == MachineType.Galvo;
 
     // -------------------- Propriedades relacionadas ao SVG --------------------
-    public LayerColorSettingsViewModel LayerColorSettings { get; } = new LayerColorSettingsViewModel();
+    public LayerColorSettingsViewModel LayerColorSettings { get; } = new LayerColorSettingsViewModel(Globals.UserSettings);
 
     // Área de trabalho do Galvo. Usa o mesmo objeto global do resto do app.
     public Modules.Shared.Features.Svg.GalvoWorkArea WorkArea => Modules.Shared.Features.Svg.GalvoWorkArea.Instance;
