@@ -196,7 +196,7 @@ public partial class SplashScreen : Window
     {
         // Lookup is against the effective variant. ApplyTheme sets RequestedThemeVariant before
         // calling RefreshBackgroundPattern so the new theme's brushes are found.
-        return TryFindResource(key, ActualThemeVariant, out var value)
+        return this.TryFindResource(key, ActualThemeVariant, out var value)
             ? value as IBrush
             : null;
     }
