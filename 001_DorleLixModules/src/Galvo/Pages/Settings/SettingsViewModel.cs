@@ -506,6 +506,61 @@ public class SettingsViewModel : ViewModelBase
     public SettingsSection GCodeGenerationSection { get; }
 
     /// <summary>
+    /// Built like the Cartesian settings page: the same sections and dialogs over the shared
+    /// settings, with the shell's updates and tutorial and the account for the startup choice.
+    /// </summary>
+    public SettingsViewModel(UpdatesViewModel updates, TutorialViewModel tutorial, Modules.Shared.Components.Account.AccountViewModel account)
+    {
+        RestartConfirmationDialog = new PopupDialogViewModel();
+        RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
+
+        GeneralSection = BuildSection("Geral", PackIconLucideKind.Settings, ApplyGeneralDefaults);
+        MachineConnectionSection = BuildSection("Máquina / Conexão", PackIconLucideKind.Cable, ApplyMachineConnectionDefaults);
+        WorkAreaSection = BuildSection("Área de Trabalho", PackIconLucideKind.SquareDashed, ApplyWorkAreaDefaults);
+        ViewSection = BuildSection("Visualização", PackIconLucideKind.Eye, ApplyViewDefaults);
+        LayerDefaultsSection = BuildSection("Configurações Padrão de Camada", PackIconLucideKind.Layers, ApplyLayerDefaults);
+        GCodeGenerationSection = BuildSection("Geração de G-Code", PackIconLucideKind.FileCode, ApplyGCodeGenerationDefaults);
+        foreach (var section in new[] { GeneralSection, WorkAreaSection, MachineConnectionSection, LayerDefaultsSection, GCodeGenerationSection, ViewSection })
+            Sections.Add(section);
+
+        // The first emission comes from the initial value; only later section changes save.
+        var firstSelection = true;
+        this.WhenAnyValue(vm => vm.SelectedSection)
+            .Subscribe(selected =>
+            {
+                foreach (var section in Sections)
+                    section.IsSelected = ReferenceEquals(section, selected);
+
+                if (!firstSelection)
+                    SettingsManager.Instance.Save(Globals.UserSettings);
+
+                firstSelection = false;
+            });
+
+        // Settings is set before the status subscriptions, which emit at once and read through it.
+        Settings = Globals.UserSettings;
+        StartupChoiceSettings = new StartupChoiceSettingsViewModel(ApplyStartupSelection, account);
+        Updates = updates;
+        Tutorial = tutorial;
+
+        this.WhenAnyValue(vm => vm.IsRotaryAxisEnabled).Subscribe(OnStatusChanged);
+        this.WhenAnyValue(vm => vm.IsDynamicAccelerationEnabled).Subscribe(OnAccelerationStatusChanged);
+        this.WhenAnyValue(vm => vm.IsLimitCuttingSpeed).Subscribe(OnLimitCuttingSpeedStatusChanged);
+        this.WhenAnyValue(vm => vm.IsLimitOutlineSpeed).Subscribe(OnLimitOutlineSpeedStatusChanged);
+        this.WhenAnyValue(vm => vm.IsLimitLineAdjustment).Subscribe(OnLimitLineAdjustmentsStatusChanged);
+        this.WhenAnyValue(vm => vm.IsOverscanningEnabled).Subscribe(OnUseOverscanningStatusChanged);
+        this.WhenAnyValue(vm => vm.IsGenerationOrderByOperationType).Subscribe(OnGenerationOrderStatusChanged);
+        this.WhenAnyValue(vm => vm.IsGenerateOnlySelectedObjects).Subscribe(OnGenerateOnlySelectedObjectsStatusChanged);
+        this.WhenAnyValue(vm => vm.IsCrossHatchEnabledByDefault).Subscribe(OnCrossHatchDefaultStatusChanged);
+        this.WhenAnyValue(vm => vm.IsObjectHighlightEnabled).Subscribe(OnObjectHighlightStatusChanged);
+        this.WhenAnyValue(vm => vm.IsShowAllObjectsOutlineEnabled).Subscribe(OnShowAllObjectsOutlineStatusChanged);
+        this.WhenAnyValue(vm => vm.IsShowAllObjectsFillEnabled).Subscribe(OnShowAllObjectsFillStatusChanged);
+        this.WhenAnyValue(vm => vm.IsCenterSvgOnOpenEnabled).Subscribe(OnCenterSvgOnOpenStatusChanged);
+        this.WhenAnyValue(vm => vm.UseMachineWorkArea).Subscribe(OnUseMachineWorkAreaChanged);
+        this.WhenAnyValue(vm => vm.WorkAreaWidth, vm => vm.WorkAreaHeight).Subscribe(OnMachineWorkAreaChanged);
+    }
+
+    /// <summary>
     /// The title is captured for the restore command, so the confirmation message names the section
     /// being reset.
     /// </summary>
