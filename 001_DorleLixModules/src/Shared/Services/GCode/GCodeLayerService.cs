@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
+using SvgFormatter = DorleLix.Modules.Shared.Features.Svg.SvgFormatter;
 
 namespace DorleLix.Modules.Shared.Services.GCode;
 
@@ -231,7 +232,7 @@ public class GCodeLayerService
         }
 
         public List<LayerQueueItem> BuildLayerQueueItems(string gcodePath,
-            IReadOnlyCollection<SvgFormatter.LayerParameters> svgLayerParameters, float defaultPowerPercent,
+            IReadOnlyCollection<Features.Svg.SvgFormatter.LayerParameters> svgLayerParameters, float defaultPowerPercent,
             float defaultMarkSpeed, IReadOnlyList<GCodeLayerParameterSummary> visibilityLayers = null)
         {
             var queue = new List<LayerQueueItem>();
