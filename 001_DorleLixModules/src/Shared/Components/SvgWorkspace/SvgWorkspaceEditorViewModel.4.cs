@@ -474,7 +474,7 @@ public partial class SvgWorkspaceEditorViewModel
         }
     }
 
-    private void ApplyFieldPosition(double? x, double? y)
+    private void ApplyFieldPosition(double? x = null, double? y = null)
     {
         if (_syncingFields || SelectionBoundsCanvasMm is not Rect b)
             return;
@@ -487,7 +487,7 @@ public partial class SvgWorkspaceEditorViewModel
         ApplyFieldDelta(Matrix.CreateTranslation(dx, dy));
     }
 
-    private void ApplyFieldSize(double? width, double? height)
+    private void ApplyFieldSize(double? width = null, double? height = null)
     {
         if (_syncingFields || SelectionBoundsCanvasMm is not Rect b)
             return;

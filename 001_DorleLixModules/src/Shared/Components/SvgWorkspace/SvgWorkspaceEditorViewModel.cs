@@ -88,6 +88,137 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace
         private Point _nodeDragGrab;
         private readonly List<NodeSnapshot> _nodeDragSnapshot;
 
+        /// <summary>
+        /// The workspace edits the document of <paramref name="layerManager"/>: its selection and
+        /// history drive the toolbar, and object bounds and outlines are measured in content mm
+        /// from the selected document.
+        /// </summary>
+        public SvgWorkspaceEditorViewModel(SvgLayerManagerViewModel layerManager)
+        {
+            _layerManager = layerManager;
+            _boundsProvider = obj => BuildObjectGeometry(obj) is { } geometry ? geometry.Bounds : null;
+            _geometryProvider = BuildObjectParts;
+            _nodeDragSnapshot = new List<NodeSnapshot>();
+
+            BooleanLayersDialog = new PopupDialogViewModel { Title = BooleanTitle, Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
+            DistributeOverflowDialog = new PopupDialogViewModel { Title = "Distribuir camadas", Buttons = PopupDialogButtons.Ok };
+            MissingFontsDialog = new PopupDialogViewModel { Title = "Fontes ausentes", Buttons = PopupDialogButtons.Ok };
+            DxfImportDialog = new PopupDialogViewModel { Title = "Importar DXF", Buttons = PopupDialogButtons.Ok };
+            PdfImportDialog = new PopupDialogViewModel { Title = "Importar PDF", Buttons = PopupDialogButtons.Ok };
+            PdfPageDialog = new PopupDialogViewModel { Title = "Página do PDF", Buttons = PopupDialogButtons.Ok | PopupDialogButtons.Cancelar };
+            ImageTraceDialog = new ImageTraceDialogViewModel { OnPreview = GenerateImageTracePreviewAsync, OnConfirm = ApplyImageTraceAsync };
+            ReplicateDialog = new ReplicateDialogViewModel { OnConfirm = ReplicateSelectionAsTiles };
+            DistributeDialog = new DistributeDialogViewModel { OnConfirm = DistributeLayersForSheetUsage };
+
+            IObservable<bool> hasSelection = this.WhenAnyValue(x => x.HasSelection);
+            ToggleKeepProportionsCommand = ReactiveCommand.Create(ToggleProportions);
+            ToggleFontBoldCommand = ReactiveCommand.Create(ToggleFontBold);
+            ToggleFontItalicCommand = ReactiveCommand.Create(ToggleFontItalic);
+            SetToolCommand = ReactiveCommand.Create<SvgCanvasTool>(SelectTool);
+            DeleteSelectionCommand = ReactiveCommand.Create(DeleteSelection, this.WhenAnyValue(x => x.CanDeleteSelection));
+            ToggleSelectionLockCommand = ReactiveCommand.Create(ToggleSelectionLock, hasSelection);
+            GroupSelectionCommand = ReactiveCommand.Create(GroupSelection, this.WhenAnyValue(x => x.CanGroupSelection));
+            UngroupSelectionCommand = ReactiveCommand.Create(UngroupSelection, this.WhenAnyValue(x => x.CanUngroupSelection));
+            ToggleFillCommand = ReactiveCommand.Create(ToggleSelectionFill, this.WhenAnyValue(x => x.CanFillSelection));
+            ToggleStrokeCommand = ReactiveCommand.Create(ToggleSelectionStroke, this.WhenAnyValue(x => x.CanStrokeSelection));
+            InvertColorsCommand = ReactiveCommand.Create(InvertSelectionColors, hasSelection);
+            ResetSelectionTransformsCommand = ReactiveCommand.Create(ResetSelectionTransforms, hasSelection);
+            UndoCommand = ReactiveCommand.Create(Undo, this.WhenAnyValue(x => x.CanUndo));
+            RedoCommand = ReactiveCommand.Create(Redo, this.WhenAnyValue(x => x.CanRedo));
+            ImportImageCommand = ReactiveCommand.CreateFromTask(ImportImageAsync);
+            ImportSvgCommand = ReactiveCommand.CreateFromTask(ImportSvgAsync);
+            AlignSelectionCommand = ReactiveCommand.Create<SvgAlignEdge>(AlignSelection, hasSelection);
+            CenterSelectionOnPageCommand = ReactiveCommand.Create(CenterSelectionOnPage, hasSelection);
+            MirrorSelectionCommand = ReactiveCommand.Create<SvgMirrorAxis>(MirrorSelection, hasSelection);
+            TraceImageCommand = ReactiveCommand.Create(ImageTraceDialog.Open, this.WhenAnyValue(x => x.CanTraceSelectedImage));
+            ReplicateSelectionCommand = ReactiveCommand.Create(ReplicateDialog.Open, hasSelection);
+            DistributeLayersCommand = ReactiveCommand.Create(OpenDistributeDialog);
+
+            IObservable<SvgCanvasTool> tool = this.WhenAnyValue(x => x.ActiveTool);
+            _isSelectToolActive = tool.Select(t => t == SvgCanvasTool.Select).ToProperty(this, x => x.IsSelectToolActive);
+            _isPanToolActive = tool.Select(t => t == SvgCanvasTool.Pan).ToProperty(this, x => x.IsPanToolActive);
+            _isRectangleToolActive = tool.Select(t => t == SvgCanvasTool.Rectangle).ToProperty(this, x => x.IsRectangleToolActive);
+            _isEllipseToolActive = tool.Select(t => t == SvgCanvasTool.Ellipse).ToProperty(this, x => x.IsEllipseToolActive);
+            _isLineToolActive = tool.Select(t => t == SvgCanvasTool.Line).ToProperty(this, x => x.IsLineToolActive);
+            _isPolygonToolActive = tool.Select(t => t == SvgCanvasTool.Polygon).ToProperty(this, x => x.IsPolygonToolActive);
+            _isTextToolActive = tool.Select(t => t == SvgCanvasTool.Text).ToProperty(this, x => x.IsTextToolActive);
+
+            // The toolbar shows the transform fields for any selection, the font fields for text and
+            // the shape fields where the selected shape has them. A compact toolbar shows one group of
+            // transform fields at a time, picked by its group selector, with narrower fields.
+            _showTransformFields = hasSelection.ToProperty(this, x => x.ShowTransformFields);
+            _showFontFields = this.WhenAnyValue(x => x.IsTextSelection).ToProperty(this, x => x.ShowFontFields);
+            _showPolygonSides = this.WhenAnyValue(x => x.CanEditPolygonSides).ToProperty(this, x => x.ShowPolygonSides);
+            _showShapeCornerRadius = this.WhenAnyValue(x => x.CanEditShapeCornerRadius).ToProperty(this, x => x.ShowShapeCornerRadius);
+            _hasToolbarContent = this.WhenAnyValue(x => x.ShowTransformFields, x => x.ShowFontFields, x => x.ShowPolygonSides, x => x.ShowShapeCornerRadius,
+                    (transform, font, sides, radius) => transform || font || sides || radius)
+                .ToProperty(this, x => x.HasToolbarContent);
+            IObservable<bool> compact = this.WhenAnyValue(x => x.IsCompactToolbar);
+            IObservable<SvgToolbarGroup> group = this.WhenAnyValue(x => x.ActiveToolbarGroup);
+            _showToolbarGroupSelector = compact.CombineLatest(hasSelection, (isCompact, selected) => isCompact && selected)
+                .ToProperty(this, x => x.ShowToolbarGroupSelector);
+            _isSizeGroupActive = group.Select(g => g == SvgToolbarGroup.Size).ToProperty(this, x => x.IsSizeGroupActive);
+            _isPositionGroupActive = group.Select(g => g == SvgToolbarGroup.Position).ToProperty(this, x => x.IsPositionGroupActive);
+            _isRotationGroupActive = group.Select(g => g == SvgToolbarGroup.Rotation).ToProperty(this, x => x.IsRotationGroupActive);
+            _showSizeFields = ShowsGroup(x => x.IsSizeGroupActive).ToProperty(this, x => x.ShowSizeFields);
+            _showPositionFields = ShowsGroup(x => x.IsPositionGroupActive).ToProperty(this, x => x.ShowPositionFields);
+            _showRotationFields = ShowsGroup(x => x.IsRotationGroupActive).ToProperty(this, x => x.ShowRotationFields);
+            _toolbarFieldWidth = compact.Select(c => c ? 56d : 72d).ToProperty(this, x => x.ToolbarFieldWidth);
+            _toolbarSmallFieldWidth = compact.Select(c => c ? 44d : 56d).ToProperty(this, x => x.ToolbarSmallFieldWidth);
+            _toolbarCountFieldWidth = compact.Select(c => c ? 40d : 48d).ToProperty(this, x => x.ToolbarCountFieldWidth);
+            _toolbarComboWidth = compact.Select(c => c ? 120d : 160d).ToProperty(this, x => x.ToolbarComboWidth);
+
+            InitializeBooleanOperations();
+            InitializeConvertToPath();
+            InitializeNodeEditing();
+
+            _layerManager.SelectionChanged += OnSelectionSyncComplete;
+            _layerManager.HistoryChanged += RefreshHistoryFlags;
+            this.WhenAnyValue(x => x.ContentOffsetX, x => x.ContentOffsetY).Subscribe(TriggerUpdate);
+
+            // Edits of the toolbar fields reach the selection; each handler ignores the values the
+            // selection itself writes into the fields (_syncingFields).
+            FieldChanges(x => x.FieldXMm).Subscribe(ApplyFieldX);
+            FieldChanges(x => x.FieldYMm).Subscribe(ApplyFieldY);
+            FieldChanges(x => x.FieldWidthMm).Subscribe(ApplyFieldWidth);
+            FieldChanges(x => x.FieldHeightMm).Subscribe(ApplyFieldHeight);
+            FieldChanges(x => x.FieldScalePercent).Subscribe(ApplyFieldScalePercent);
+            FieldChanges(x => x.FieldRotationDeg).Subscribe(ApplyFieldRotation);
+            FieldChanges(x => x.FieldSkewDeg).Subscribe(ApplyFieldSkew);
+            FieldChanges(x => x.FieldFontSizeMm).Subscribe(ApplyFieldFontSize);
+            FieldChanges(x => x.FieldFontBold).Subscribe(ApplyFieldFontBold);
+            FieldChanges(x => x.FieldFontItalic).Subscribe(ApplyFieldFontItalic);
+            FieldChanges(x => x.FieldFontFamily).Where(family => !string.IsNullOrWhiteSpace(family)).Subscribe(family => ApplyFieldFontFamily(family!));
+            FieldChanges(x => x.FieldTextContent).Subscribe(content => PreviewTextContentEdit(content!));
+            FieldChanges(x => x.PolygonSides).Subscribe(ApplyPolygonSides);
+            FieldChanges(x => x.ShapeCornerRadiusMm).Subscribe(ApplyShapeCornerRadius);
+            FieldChanges(x => x.FillColor).Subscribe(ApplyFillColor);
+            FieldChanges(x => x.FillOpacityPercent).Subscribe(ApplyFillOpacity);
+            FieldChanges(x => x.StrokeColor).Subscribe(ApplyStrokeColor);
+            FieldChanges(x => x.StrokeOpacityPercent).Subscribe(ApplyStrokeOpacity);
+            FieldChanges(x => x.StrokeWidthMm).Subscribe(ApplyStrokeWidth);
+        }
+
+        /// <summary>
+        /// Later values of a field, without the initial one and without those the selection writes.
+        /// </summary>
+        private IObservable<T> FieldChanges<T>(System.Linq.Expressions.Expression<Func<SvgWorkspaceEditorViewModel, T>> field)
+            => this.WhenAnyValue(field).Skip(1).Where(_ => !_syncingFields);
+
+        private IObservable<bool> ShowsGroup(System.Linq.Expressions.Expression<Func<SvgWorkspaceEditorViewModel, bool>> isGroupActive)
+            => this.WhenAnyValue(x => x.ShowTransformFields, x => x.IsCompactToolbar, isGroupActive,
+                (transform, isCompact, active) => transform && (!isCompact || active));
+
+        private Geometry? BuildObjectGeometry(SvgWorkspaceObject obj)
+            => _layerManager.SelectedSvg?.Formatter is { SvgDoc: { } document } formatter
+                ? SvgElementGeometryBuilder.Build(obj.Element, SvgElementGeometryBuilder.ComputeDocumentToMmMatrix(document, formatter.SvgPath))
+                : null;
+
+        private IReadOnlyList<Geometry> BuildObjectParts(SvgWorkspaceObject obj)
+            => _layerManager.SelectedSvg?.Formatter is { SvgDoc: { } document } formatter
+                ? SvgElementGeometryBuilder.BuildParts(obj.Element, SvgElementGeometryBuilder.ComputeDocumentToMmMatrix(document, formatter.SvgPath))
+                : Array.Empty<Geometry>();
+
         [Reactive] public bool CanApplyBooleanOperation { get; private set; }
 
         // Caixa modal que pergunta em qual camada ficará o resultado de uma combinação de formas de camadas diferentes.
