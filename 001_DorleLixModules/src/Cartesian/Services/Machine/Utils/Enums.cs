@@ -67,7 +67,10 @@ public class Enums
         Home,
 
         [Description("Fechado")]
-        Closed
+        Closed,
+
+        [Description("Medindo kerf")]
+        MeasuringKerf
     }
 
     public enum SensorType
