@@ -1,0 +1,19 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.ReactiveUI;
+using Avalonia.Themes.Fluent;
+using DorleLix.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(HeadlessApp))]
+
+namespace DorleLix.Tests;
+
+/// <summary>The UI thread for tests of view models that post to it (the app's own App class does
+/// not build yet): a plain application with the Fluent theme.</summary>
+public class HeadlessApp : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
+}
