@@ -318,13 +318,13 @@ public class MaterialsViewModel : ViewModelBase
         SpeedColumnHeaderShort = $"VEL. ({SpeedUnit})";
 
         // Trocar de modelo já aplica os materiais e o modo QPulse desse modelo.
-        var line = machineType.MachineLineOf();
+        var line = Globals.MachineLineOf(machineType);
         // Keeps the models of this machine type that its line allows, minus None, LMW200 and
         // DueFlow2ProSS. ModelDisplayNames follows the same order, so one index serves both.
         _availableModels = Enum.GetValues<MachineModel>()
             .Where(m => m is not (MachineModel.None or MachineModel.LMW200 or MachineModel.DueFlow2ProSS)
                         && MaterialsManager.GetMachineType(m) == machineType
-                        && line.AllowsModel(m))
+                        && MachineLines.AllowsModel(line, m))
             .ToList();
         ModelDisplayNames = _availableModels.Select(m => m.GetDescription()).ToList();
         // WhenAnyValue emits at once, so the first model's materials load during construction.
