@@ -5,24 +5,19 @@ using ReactiveUI;
 namespace DorleLix.Modules.Shared.Components.SettingsNavigation;
 
 /// <summary>
-/// Uma seção da navegação lateral da tela de Configurações.
+/// One entry of the settings page's side list: its title and icon, the command that restores the
+/// section's factory values, and whether it is the entry shown.
 /// </summary>
-public class SettingsSection : ReactiveObject
+public sealed class SettingsSection : ReactiveObject
 {
     private bool _isSelected;
 
-    public string Title { get; init; } = string.Empty;
+    public required string Title { get; init; }
 
-    public PackIconLucideKind Icon { get; init; }
+    public required PackIconLucideKind Icon { get; init; }
 
-    /// <summary>
-    /// Restores this section's settings to their defaults, after the page's confirmation.
-    /// </summary>
-    public ReactiveCommand<Unit, Unit>? RestoreDefaultsCommand { get; init; }
+    public required ReactiveCommand<Unit, Unit> RestoreDefaultsCommand { get; init; }
 
-    /// <summary>
-    /// Set by the page for the section on screen; its content is shown while it is true.
-    /// </summary>
     public bool IsSelected
     {
         get => _isSelected;
