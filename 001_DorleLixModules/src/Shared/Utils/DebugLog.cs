@@ -9,5 +9,8 @@ public static class DebugLog
 {
     public static void WriteLine(object? message) => Debug.WriteLine(message);
 
+    // A lone string (a received reply may hold braces) is written as is, never taken as a format.
+    public static void WriteLine(string? message) => Debug.WriteLine(message);
+
     public static void WriteLine(string format, params object?[] args) => Debug.WriteLine(format, args);
 }

@@ -1,0 +1,77 @@
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using DorleLix.Modules.Cartesian.Pages.Connection;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using DorleLix.Modules.Shared.Services.Session;
+using DorleLix.Modules.Shared.Utils;
+using Xunit;
+using static DorleLix.Tests.Cartesian.CartesianPages;
+
+namespace DorleLix.Tests.Cartesian;
+
+/// <summary>The machine settings page of a machine connected over WiFi (stubs/GrblMachine).</summary>
+[Collection("GrblMachine")]
+public class MachineSettingsTests
+{
+    private static async Task<MachineSettingsViewModel> OpenAsync(ConnectionsViewModel page)
+    {
+        var reconnect = Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma;
+        Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = true;
+        try { await page.InitializeAsync(); }
+        finally { Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect; }
+        await page.OpenMachineSettingsCommand.Execute(page.Machines[0]);
+        return page.MachineSettings;
+    }
+
+    // The board restarts after a WiFi change: its status is asked again until it answers.
+    private static MachineSettingsViewModel Refreshed(MachineSettingsViewModel settings)
+    {
+        settings.RefreshWifiStatusCommand.Execute().Subscribe();
+        return settings;
+    }
+
+    [AvaloniaFact]
+    public async Task Grbl_settings_are_read_and_changed_and_the_terminal_shows_the_answer()
+    {
+        using var machine = new GrblStandIn();
+        var page = Connections(new AppSession());
+        var settings = await OpenAsync(page);
+
+        await settings.RefreshGrblCommand.Execute();
+        await Until(() => settings.GrblSettings.Any(s => s.Key == "$110"));
+        var speed = settings.GrblSettings.First(s => s.Key == "$110");
+        speed.Value = "4321";
+        await settings.SetGrblParameterCommand.Execute(speed);
+        await settings.RefreshGrblCommand.Execute();
+        await Until(() => settings.GrblSettings.FirstOrDefault(s => s.Key == "$110")?.Value == "4321");
+
+        settings.TerminalInput = "$I";
+        await settings.SendTerminalCommandCommand.Execute();
+        await Until(() => settings.Terminal.Text.Contains("[VER:"));
+        Assert.Contains("> $I", settings.Terminal.Text);
+        Assert.Equal("", settings.TerminalInput);
+        await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+
+    [AvaloniaFact]
+    public async Task Machine_wifi_status_is_read_and_the_wifi_applied_and_forgotten()
+    {
+        using var machine = new GrblStandIn();
+        var page = Connections(new AppSession());
+        var settings = await OpenAsync(page);
+
+        await settings.RefreshWifiStatusCommand.Execute();
+        await Until(() => settings.FirmwareVersion != "--");
+        Assert.Equal(WifiRadioMode.AccessPoint, settings.CurrentWifiMode);
+
+        settings.WifiSsid = "Oficina";
+        settings.WifiPassword = "segredo1";
+        await settings.ApplyWifiCommand.Execute();
+        await Until(() => Refreshed(settings).CurrentWifiMode == WifiRadioMode.Station);
+        Assert.Equal("Oficina", settings.CurrentWifiSsid);
+
+        await settings.ForgetWifiCommand.Execute();
+        await Until(() => Refreshed(settings).CurrentWifiMode == WifiRadioMode.AccessPoint);
+        await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+}
