@@ -3,7 +3,7 @@ using Avalonia.Threading;
 using CameraDLL;
 using CameraDLL.Models;
 using CameraDLL.Models.Filters;
-using DorleLix.Modules.Shared.Utils.Camera;
+using static DorleLix.Modules.Shared.Utils.Camera;
 using static DorleLix.Modules.Shared.Utils.Common;
 using Newtonsoft.Json;
 using System;
