@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using CameraDLL.Models;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
@@ -664,6 +665,18 @@ public class ObjectTemplateManagerViewModel : ViewModelBase
                         : (score >= threshold ? ShapeScoreExpectedBrush : ShapeScoreBelowThresholdBrush);
             }
       }
+
+      /// <summary>Relê os templates salvos, mantendo a seleção pelo nome.</summary>
+      public Task LoadAsync() => LoadTemplatesAsync();
+
+      /// <summary>Inspeciona o último objeto selecionado na lista; sem seleção, volta ao automático.</summary>
+      public void ApplySelectedIds(System.Collections.IList selectedItems)
+      {
+            PickedObjectUniqueId = selectedItems.OfType<DetectedObjectSummary>().LastOrDefault()?.UniqueId;
+            RefreshAll();
+      }
+
+      public void ClearSelection() => ClearPickedObjectCommand.Execute().Subscribe();
 
       public void PickDetectedObject(DetectedObjectSummary? summary)
       {
@@ -2019,12 +2032,12 @@ public class ObjectTemplateManagerViewModel : ViewModelBase
             var angle = ComputeGroupAngle(members, group, centroidX, centroidY);
             if (angle != null)
             {
-                  target.Angle = angle;
+                  target = target with { Angle = angle };
             }
             else
             {
                   // Sem referência de rotação: ângulo do membro principal.
-                  target.Angle = members[0].Angle;
+                  target = target with { Angle = members[0].Angle };
             }
 
             return target;
