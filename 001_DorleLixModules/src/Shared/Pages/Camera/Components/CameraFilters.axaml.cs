@@ -16,6 +16,7 @@ namespace DorleLix.Modules.Shared.Pages.Camera.Components
         /// </summary>
         private void InitializeComponent()
         {
+            InitializeComponent(loadXaml: true);
             Resources["FiltersConverter"] = new FiltersConverter();
         }
 
