@@ -228,9 +228,6 @@ namespace DorleLix.Modules.Shared.Services.Camera
 
         public CameraService()
         {
-            // Tracked objects reported by the native detection.
-            Service.OnObjectsDetected += HandleObjectsDetected;
-
             // Kick off initialization in the background so the service is usable immediately.
             InitializationTask = InitializeAsync();
 
@@ -246,6 +243,9 @@ namespace DorleLix.Modules.Shared.Services.Camera
         {
             try
             {
+                // Tracked objects reported by the native detection.
+                Service.OnObjectsDetected += HandleObjectsDetected;
+
                 // Cameras are listed before settings are read. The saved camera id is applied
                 // either here, if the camera is already listed, or later in LoadCamerasAsync.
                 await StartAsync();
