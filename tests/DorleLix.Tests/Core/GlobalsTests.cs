@@ -6,6 +6,13 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
+/// <summary>
+/// Tests that change process-wide state run alone.
+/// </summary>
+[CollectionDefinition(nameof(GlobalState), DisableParallelization = true)]
+public class GlobalState;
+
+[Collection(nameof(GlobalState))]
 public class GlobalsTests
 {
     [Fact]

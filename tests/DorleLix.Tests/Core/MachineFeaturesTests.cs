@@ -8,6 +8,7 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
+[Collection(nameof(GlobalState))]
 public class MachineFeaturesTests
 {
     private sealed class Controller(MachineModel model) : IMachineController
