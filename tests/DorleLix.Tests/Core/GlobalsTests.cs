@@ -6,13 +6,7 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
-/// <summary>
-/// Tests that change process-wide state run alone.
-/// </summary>
-[CollectionDefinition(nameof(GlobalState), DisableParallelization = true)]
-public class GlobalState;
-
-[Collection(nameof(GlobalState))]
+[Collection("Globals")]
 public class GlobalsTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 
 namespace DorleLix.Tests.Core;
 
-[Collection(nameof(GlobalState))]
+[Collection("Globals")]
 public class MachineFeaturesTests
 {
     private sealed class Controller(MachineModel model) : IMachineController
@@ -41,6 +41,7 @@ public class MachineFeaturesTests
         Assert.False(features.UsesPulseWidth);
         session.GalvoMachineProfile = GalvoMachineProfile.UV;
         Assert.True(features.UsesPulseWidth);
+        MachineFeatures.Initialize(new Session());
     }
 
     [Fact]

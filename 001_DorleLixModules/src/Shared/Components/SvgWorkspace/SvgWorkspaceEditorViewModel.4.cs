@@ -48,7 +48,7 @@ public partial class SvgWorkspaceEditorViewModel
                 path,
                 page,
                 pageCount: info?.PageCount,
-                useCanvasFallback: null,
+                tempRoot: null,
                 converter: PdfConverter);
 
             // Avisos da conversão vão para o mesmo diálogo da importação.
@@ -474,7 +474,7 @@ public partial class SvgWorkspaceEditorViewModel
         }
     }
 
-    private void ApplyFieldPosition(double? x, double? y)
+    private void ApplyFieldPosition(double? x = null, double? y = null)
     {
         if (_syncingFields || SelectionBoundsCanvasMm is not Rect b)
             return;
@@ -487,7 +487,7 @@ public partial class SvgWorkspaceEditorViewModel
         ApplyFieldDelta(Matrix.CreateTranslation(dx, dy));
     }
 
-    private void ApplyFieldSize(double? width, double? height)
+    private void ApplyFieldSize(double? width = null, double? height = null)
     {
         if (_syncingFields || SelectionBoundsCanvasMm is not Rect b)
             return;
