@@ -1,4 +1,5 @@
 using DorleLix.Modules.Shared.Services.Account;
+using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using DorleLix.Modules.Shared.Services.Machine.Utils;
 using Xunit;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
@@ -28,5 +29,20 @@ public class MachineLinesTests
         Assert.Equal(MachineLine.None, MachineLines.Of(MachineModel.DueMax));
         Assert.Equal(MachineLine.Ultra, MachineLines.Parse("ultra"));
         Assert.Equal(MachineLine.None, MachineLines.Parse("Ask"));
+    }
+
+    [Fact]
+    public async Task Galvo_search_lists_the_line_models_and_LMW200_only_when_allowed()
+    {
+        async Task<MachineModel[]> Found(bool internalModels, MachineLine line)
+        {
+            var search = new GalvoUsbDiscoveryService(() => internalModels, () => line);
+            await search.Search();
+            return search.AvailableMachines.Select(m => m.Model).ToArray();
+        }
+
+        Assert.Equal(new[] { MachineModel.DuePulsa, MachineModel.DueUltra }, await Found(false, MachineLine.None));
+        Assert.Equal(new[] { MachineModel.DuePulsa }, await Found(false, MachineLine.Pulsa));
+        Assert.Equal(new[] { MachineModel.DuePulsa, MachineModel.LMW200 }, await Found(true, MachineLine.Pulsa));
     }
 }
