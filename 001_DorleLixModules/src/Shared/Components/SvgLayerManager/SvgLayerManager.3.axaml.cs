@@ -276,7 +276,7 @@ public partial class SvgLayerManager
 
     private Control BuildPanel(NameScope nameScope)
     {
-        var panel = new CollapsiblePanel.CollapsiblePanel
+        var panel = new CollapsibleSidePanel.CollapsibleSidePanel
         {
             Header = "CAMADAS DO TRABALHO",
             ContentPadding = new Thickness(8)

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Svg;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
-using DorleLix.Modules.Shared.Features.Svg.CodeGeneration.CustomSerialize;
-using DorleLix.Modules.Shared.Features.Svg.Utils;
 using ReactiveUI;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager;

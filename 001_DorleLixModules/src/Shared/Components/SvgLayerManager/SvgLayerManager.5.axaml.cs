@@ -9,11 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using IconPacks.Avalonia.Lucide;
 using Microsoft.Extensions.DependencyInjection;
-using DorleLix.Modules.Shared.SvgObjects;
-using DorleLix.Modules.Shared.SvgObjects.PathClasses;
-using DorleLix.Modules.Shared.SvgObjects.TextClasses;
-using DorleLix.Modules.Shared.SvgObjects.CodeClasses;
-using DorleLix.Modules.Shared.SvgObjects.RasterClasses;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager
 {

@@ -355,7 +355,7 @@ public partial class SvgLayerManager : UserControl {
             this.SetDropTarget(placement?.IntoGroup);
             this.UpdateInsertLine(placement);
         } else if (draggedLayer != null) {
-            SvgWorkspaceLayer? targetLayer = this.FindLayerUnderPointer(e.Source as Visual);
+            SvgWorkspaceLayer? targetLayer = FindLayerUnderPointer(e.Source as Visual);
             // A layer hovering over itself shows no highlight.
             this.SetDropTarget(ReferenceEquals(targetLayer, draggedLayer) ? null : targetLayer);
             this.UpdateInsertLine(null);

@@ -23,7 +23,7 @@ public static class SelectionHandleHitTester
     public static IReadOnlyList<HandlePosition> GetActiveHandles(
         SelectionHandleMode mode,
         bool cornersOnly = false)
-        => mode == SelectionHandleMode.Full && !cornersOnly ? AllHandles : CornerHandles;
+        => mode == SelectionHandleMode.Scale && !cornersOnly ? AllHandles : CornerHandles;
 
     /// <summary>
     /// Clockwise from TopLeft, not in enum order. HitTest keeps the first handle on a tie, so this

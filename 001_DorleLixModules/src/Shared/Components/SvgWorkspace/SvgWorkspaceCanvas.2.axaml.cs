@@ -11,7 +11,6 @@ using Avalonia.Media;
 using DorleLix.Modules.Shared.Components.SvgLayerManager;
 using DorleLix.Modules.Shared.Features.Svg.NodeEdit;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
-using DorleLix.Modules.Shared.Infrastructure;
 using Serilog;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
@@ -136,7 +135,7 @@ public partial class SvgWorkspaceCanvas
             case Key.Delete:
             case Key.Back:
                 // Without Ctrl only the selected subpath is affected; Ctrl widens the delete.
-                editor.DeleteNodes(selectedSubpathOnly: !ctrlHeld);
+                editor.DeleteNodes(preserveShape: !ctrlHeld);
                 return true;
             case Key.Insert:
                 editor.InsertNodes();
@@ -152,7 +151,7 @@ public partial class SvgWorkspaceCanvas
                 if (!ctrlHeld)
                 {
                     // Shift switches the join to the not-in-place variant.
-                    editor.JoinNodes(joinInPlace: !shiftHeld);
+                    editor.JoinNodes(merge: !shiftHeld);
                     return true;
                 }
                 break;

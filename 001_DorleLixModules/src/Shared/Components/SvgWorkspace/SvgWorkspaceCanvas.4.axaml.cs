@@ -13,11 +13,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Metadata;
 using Avalonia.Threading;
-using DorleLix.Modules.Shared.Components.SvgWorkspace.Guides;
-using DorleLix.Modules.Shared.Utility;
-using DorleLix.Modules.Shared.Workspaces;
 using ReactiveUI;
-using MessageBox = DorleLix.Modules.Shared.Components.Windows.MessageBox;
 
 namespace DorleLix.Modules.Shared.Components.SvgWorkspace;
 
@@ -27,6 +23,21 @@ public partial class SvgWorkspaceCanvas
     public SvgWorkspaceCanvas()
     {
         this.InitializeComponent();
+        // The markup cannot call methods: zoom and interaction changes are followed here.
+        Zoomable.GetObservable(ZoomableCanvas.ZoomableCanvas.CurrentZoomProperty).Subscribe(UpdateStrokeThicknesses);
+        Zoomable.GetObservable(ZoomableCanvas.ZoomableCanvas.IsInteractingProperty).Subscribe(UpdateSvgFreeze);
+    }
+
+    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+    {
+        base.OnPropertyChanged(change);
+        if (change.Property == EditorProperty) OnEditorChanged(Editor);
+        else if (change.Property == SvgSourceProperty) ReloadSvgPicture(SvgSource);
+        else if (change.Property == CanvasWidthProperty && Editor is { } editor) editor.CanvasWidthMm = CanvasWidth;
+        else if (change.Property == CanvasHeightProperty) UpdateCanvasHeightMm(CanvasHeight);
+        else if (change.Property == ContentOffsetXProperty) SyncEditorContentOffsetX(ContentOffsetX);
+        else if (change.Property == ContentOffsetYProperty) SyncEditorContentOffsetY(ContentOffsetY);
+        else if (change.Property == BoundsProperty) OnToolbarBoundsChanged(Bounds);
     }
 
     private static Control BuildLayerSwatchEdit()

@@ -281,7 +281,7 @@ public partial class SvgWorkspaceEditorViewModel
         _layerManager.RebuildLayers();
 
         // Remapeia a selecao dos elementos antigos para os caminhos novos.
-        Dictionary<SvgElement, SvgElement> replacement = entries.ToDictionary(e => e.Before, e => e.After);
+        Dictionary<SvgElement, SvgElement> replacement = entries.ToDictionary(e => e.Before, e => (SvgElement)e.After);
         // Example: with selection {text A, group G} and A replaced by path P, the new selection is
         // {P, G}.
         HashSet<SvgElement> reselect = new(originalSelection.Select(e => replacement.GetValueOrDefault(e) ?? e));

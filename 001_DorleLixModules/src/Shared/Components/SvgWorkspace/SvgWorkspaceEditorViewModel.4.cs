@@ -128,9 +128,9 @@ public partial class SvgWorkspaceEditorViewModel
 
     // Alterna as alças entre escala e rotação.
     public void ToggleHandleMode() =>
-        HandleMode = HandleMode == SelectionHandleMode.ScaleSkew
-            ? SelectionHandleMode.RotateSkew
-            : SelectionHandleMode.ScaleSkew;
+        HandleMode = HandleMode == SelectionHandleMode.Scale
+            ? SelectionHandleMode.Rotate
+            : SelectionHandleMode.Scale;
 
     public bool IsSelected(SvgWorkspaceObject obj) => _layerManager.SelectedObjects.Contains(obj);
 

@@ -133,7 +133,7 @@ public partial class SvgWorkspaceEditorViewModel
 			return;
 
 		// Font size (and family/weight/style) live on the wrapped leaf run, not the <text> container.
-		var run = SvgElementGeometryBuilder.EnumerateTextRuns(textElement, excludePlaceholder: false).FirstOrDefault().Run ?? (SvgTextBase)textElement;
+		var run = SvgElementGeometryBuilder.EnumerateTextRuns(textElement).FirstOrDefault().Run ?? (SvgTextBase)textElement;
 
 		// The guard keeps the FieldTextContent assignment below from being fed back through
 		// PreviewTextContentEdit as a keystroke.
@@ -566,7 +566,7 @@ public partial class SvgWorkspaceEditorViewModel
 		if (_layerManager.SelectedObjects.Count != 1 || _layerManager.SelectedObjects[0].Element is not SvgText text)
 			return false;
 
-		var runs = SvgElementGeometryBuilder.EnumerateTextRuns(text, excludePlaceholder: false).ToList();
+		var runs = SvgElementGeometryBuilder.EnumerateTextRuns(text).ToList();
 		if (runs.Count == 0)
 		{
 			// No runs found: fall back to a single leaf text element.
@@ -583,7 +583,7 @@ public partial class SvgWorkspaceEditorViewModel
 		if (runs.Count == 1)
 		{
 			lines = new SvgTextBase[] { runs[0].Run };
-			content = runs[0].Text;
+			content = runs[0].Content;
 			return true;
 		}
 
@@ -592,7 +592,7 @@ public partial class SvgWorkspaceEditorViewModel
 			return false;
 
 		lines = runs.Select(r => r.Run).ToList();
-		content = string.Join("\n", runs.Select(r => r.Text));
+		content = string.Join("\n", runs.Select(r => r.Content));
 
 		return true;
 	}

@@ -83,7 +83,7 @@ public partial class SvgWorkspaceEditorViewModel
         // node becomes Smooth, and any other kind becomes Corner.
         session.Selected.Clear();
         session.Selected.Add(node);
-        SetNodeKind(node.Kind == PathNodeKind.Corner ? PathNodeKind.Smooth : PathNodeKind.Corner);
+        SetNodeKind(node.Kind == PathNodeKind.Cusp ? PathNodeKind.Smooth : PathNodeKind.Cusp);
     }
 
     private void ApplyNodeOperation(Func<PathModel, HashSet<PathNode>, bool> operation)
@@ -137,7 +137,7 @@ public partial class SvgWorkspaceEditorViewModel
             var oldPath = livePath.PathData;
             livePath.PathData = segments;
             layerManager.RecordHistory(new PathDataOperation(livePath, oldPath, segments));
-            CommitGeometryMutation(svg, workspaceObject);
+            CommitGeometryMutation(svg, [workspaceObject]);
             RefreshNodeEditState();
             return;
         }
@@ -174,7 +174,7 @@ public partial class SvgWorkspaceEditorViewModel
         }
 
         session.Rebind(selectedObject);
-        CommitGeometryMutation(svg, selectedObject);
+        CommitGeometryMutation(svg, [selectedObject]);
         RefreshNodeEditState();
     }
 
@@ -189,7 +189,7 @@ public partial class SvgWorkspaceEditorViewModel
         var workspaceObject = _layerManager.AllObjectsRecursive.FirstOrDefault(o => ReferenceEquals(o.Element, element));
         if (workspaceObject != null)
         {
-            _layerManager.ReplaceSelection(workspaceObject);
+            _layerManager.ReplaceSelection([workspaceObject]);
         }
     }
 

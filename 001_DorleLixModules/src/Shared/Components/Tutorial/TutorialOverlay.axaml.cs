@@ -112,7 +112,7 @@ public partial class TutorialOverlay : UserControl
     }
 
     private IBrush? FindBrush(string key)
-        => TryFindResource(key, ActualThemeVariant, out var hit) && hit is IBrush b ? b : null;
+        => this.TryFindResource(key, ActualThemeVariant, out var hit) && hit is IBrush b ? b : null;
 
     private void Refresh()
     {
@@ -133,7 +133,7 @@ public partial class TutorialOverlay : UserControl
         if (step.Targets.Count > 0 && (_target == null || !StillUsable(_target))
             && DateTime.UtcNow >= _nextSearchAt)
         {
-            _target = TutorialTarget.Find(TopLevel.GetTopLevel(this) ?? this, step.Targets, this);
+            _target = TutorialTarget.Find((Visual?)TopLevel.GetTopLevel(this) ?? this, step.Targets, this);
             // Before TargetPatience runs out, a missing target is searched on every tick (150 ms).
             // After that, searches are spaced SlowSearchEvery (500 ms) apart.
             if (_target == null && DateTime.UtcNow - _shownAt >= TargetPatience)

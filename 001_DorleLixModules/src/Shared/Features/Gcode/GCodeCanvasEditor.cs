@@ -283,7 +283,7 @@ public sealed class GCodeCanvasEditor : ReactiveObject {
             return null;
         }
         return SelectionHandleHitTester.HitTest(
-            bounds, HandleMode, canvasMm, zoom > 0.0 ? zoom : 1.0, editable: true);
+            bounds, HandleMode, canvasMm, zoom > 0.0 ? zoom : 1.0);
     }
 
     #endregion

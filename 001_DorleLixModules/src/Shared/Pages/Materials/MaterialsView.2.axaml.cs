@@ -6,6 +6,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.ReactiveUI;
 using DorleLix.Modules.Shared.Converters;
+using RasterResolutionConverter = DorleLix.Modules.Cartesian.Converters.RasterResolutionConverter;
 
 namespace DorleLix.Modules.Shared.Pages.Materials;
 
