@@ -159,7 +159,7 @@ public sealed partial class FieldCalibrationViewModel
             TemplateShiftXMm = shift.X,
             TemplateShiftYMm = shift.Y,
         };
-        var solved = CorrectionSolver.Solve(baseCor, mapping, errors, Gain, outsideGrid: ExtendOutsideGrid ? OutsideGridMode.Extend : OutsideGridMode.Hold);
+        var solved = CorrectionSolver.Solve(baseCor, mapping, errors, Gain, outsideGrid: ExtendOutsideGrid ? OutsideGridMode.Proportional : OutsideGridMode.Fade);
         _result = solved;
         _resultContext = (geometry, found, false);
         _resultExtendedOutside = ExtendOutsideGrid;

@@ -311,8 +311,8 @@ public sealed partial class FieldCalibrationViewModel
             Marks.First(m => m.Row == row && m.Col == col).SetProblem(problem);
         // Confident outliers (over 10 mm, as the summary states) always block. The others can be
         // accepted by the user in the dialog.
-        var gabarito = scanOutliers.Where(o => o.Confident).ToList();
-        var deviating = scanOutliers.Where(o => !o.Confident).ToList();
+        var gabarito = scanOutliers.Where(o => o.Absurd).ToList();
+        var deviating = scanOutliers.Where(o => !o.Absurd).ToList();
         if (scanOutliers.Count > 0)
         {
             RefreshSelectedMarkText();
@@ -369,7 +369,7 @@ public sealed partial class FieldCalibrationViewModel
         };
         CorrectionSolveResult result = CorrectionSolver.Solve(
             basis, mapping, errors, Gain, null,
-            ExtendOutsideGrid ? OutsideGridMode.HoldSlope : OutsideGridMode.HoldEnd,
+            ExtendOutsideGrid ? OutsideGridMode.Proportional : OutsideGridMode.Fade,
             AlignToProductionPlate ? plateFit!.Correction : null);
 
         // MaxDeltaBits is converted to millimetres with the basis file's bits per mm.
@@ -405,7 +405,7 @@ public sealed partial class FieldCalibrationViewModel
 
         // A tolerance of zero or below falls back to 0.05 mm.
         double tolerance = ToleranceMm > 0 ? ToleranceMm : 0.05;
-        var dists = errors.Present().Select(e => Math.Sqrt(e.ErrorXMm * e.ErrorXMm + e.ErrorYMm * e.ErrorYMm)).ToList();
+        var dists = errors.Present().Select(e => Math.Sqrt(e.DX * e.DX + e.DY * e.DY)).ToList();
         int within = dists.Count(d => d <= tolerance);
         string note = $"Erro medido: RMS {F3(result.InputRmsMm)} mm, máximo {F3(result.InputMaxMm)} mm " +
                       $"({usable.Count} marcas" + (result.FilledMissingMarks > 0

@@ -41,8 +41,9 @@ namespace DorleLix.Modules.Galvo.Pages.Connection
 
             // Edges are found in scan pixels. Mapping them through the scan scale puts them in the
             // same mm space as the measured marks.
+            (double X, double Y) Mm((double X, double Y) p) { var m = detection.ForMeasurement(p); return scale.ToMm(m.X, m.Y); }
             var axes = alignment.Edges
-                .Select(e => (e.Side, From: scale.Map(e.FromX, e.FromY), To: scale.Map(e.ToX, e.ToY)))
+                .Select(e => (e.Axis, From: Mm(e.Start), To: Mm(e.End)))
                 .ToList();
 
             return ProductionPlate.Fit(correspondences, axes, alignment.PinSide);

@@ -359,7 +359,7 @@ public sealed partial class FieldCalibrationViewModel
 
         // Outliers are flagged only when the plate was found strongly. Otherwise the old outlier
         // texts are cleared and nothing new is raised.
-        if (alignment.Mode != CheckAlignmentMode.StrongPlate)
+        if (alignment.Mode != CheckAlignMode.Plate)
         {
             RefreshSelectedCheckMarkText();
             return;
@@ -460,8 +460,8 @@ public sealed partial class FieldCalibrationViewModel
         // group is barred here; rings that only deviate from their neighbours may be
         // calculated anyway, once the operator confirms.
         var suspicious = ErrorOutliers.Find(errors);
-        var barred = suspicious.Where(o => o.Blocks).ToList();
-        var deviating = suspicious.Where(o => !o.Blocks).ToList();
+        var barred = suspicious.Where(o => o.Absurd).ToList();
+        var deviating = suspicious.Where(o => !o.Absurd).ToList();
         if (barred.Count > 0)
         {
             // A barred calculation still shows the error map, so the operator can see which rings
@@ -500,9 +500,9 @@ public sealed partial class FieldCalibrationViewModel
         var baseMapping = mapping with { TemplateShiftXMm = 0d, TemplateShiftYMm = 0d };
         var result = CorrectionSolver.Solve(
             baseFile, mapping, errors, Gain,
-            outsideGrid: ExtendOutsideGrid ? OutsideGridMode.Extend : OutsideGridMode.Keep,
-            landing: measurement.Landing,
-            targetMapping: baseMapping);
+            outsideGrid: ExtendOutsideGrid ? OutsideGridMode.Proportional : OutsideGridMode.Fade,
+            plate: measurement.Landing,
+            plateTarget: baseMapping);
 
         // The table's largest change, converted to mm, e.g. 500 bits at 50 bits/mm → 10 mm.
         var maxAdjustMm = result.MaxDeltaBits / baseFile.BitsPerMm;
@@ -559,7 +559,7 @@ public sealed partial class FieldCalibrationViewModel
         // Each ring's error is measured as a Euclidean distance, e.g. dx 0.03 and dy 0.04 give
         // 0.05, which counts at a 0.05 mm tolerance.
         var withinTolerance = measurement.ShapeErrors.Present()
-            .Select(e => Math.Sqrt(e.DeltaXMm * e.DeltaXMm + e.DeltaYMm * e.DeltaYMm))
+            .Select(e => Math.Sqrt(e.DX * e.DX + e.DY * e.DY))
             .Count(m => m <= toleranceMm);
 
         var text =

@@ -104,14 +104,14 @@ namespace DorleLix.Modules.Galvo.Pages.Connection
             }
             else
             {
-                notes.Add(_checkAlignment.Mode == TheoreticalOverlay.AlignMode.Plate
+                notes.Add(_checkAlignment.Mode == CheckAlignMode.Plate
                     ? $"Desenho encaixado pelas bordas da placa ({F(drawing.WidthMm)} × {F(drawing.HeightMm)} mm): " +
                       "o erro abaixo é o do gabarito em relação à placa."
                     : "Desenho encaixado pelos anéis (melhor encaixe): deslocamento, giro e escala do " +
                       "gabarito inteiro somem, só sobra o erro local.");
                 // In plate mode, an unknown pin side gets the "assumed +Y" note instead of the
                 // rotation note.
-                if (_checkAlignment.Mode == TheoreticalOverlay.AlignMode.Plate &&
+                if (_checkAlignment.Mode == CheckAlignMode.Plate &&
                     _checkPlate?.PinSide == null)
                     notes.Add("Entalhes dos pinos não identificados: supondo-os no lado +Y (o dos traços).");
                 else if (_checkAlignment.PinSide != PlateAxisSide.PlusY)

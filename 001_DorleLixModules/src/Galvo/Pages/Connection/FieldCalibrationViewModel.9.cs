@@ -104,7 +104,7 @@ public sealed partial class FieldCalibrationViewModel
             // The oversized-lattice warning goes in front of the count so it is read first.
             if (detection.IsLargerThanPattern(pattern.Columns, pattern.Rows))
             {
-                result = $"ATENÇÃO: a imagem tem uma rede de {detection.LatticeExtent.columns}×{detection.LatticeExtent.rows} " +
+                result = $"ATENÇÃO: a imagem tem uma rede de {detection.LatticeExtent.X}×{detection.LatticeExtent.Y} " +
                          $"anéis, maior que o gabarito de {pattern.Label} dos campos. Confira as marcas em X e em Y " +
                          $"(e passo/raio) e abra o scan de novo. " + result;
             }

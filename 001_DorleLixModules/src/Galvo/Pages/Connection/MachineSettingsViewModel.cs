@@ -23,6 +23,7 @@ using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Session;
+using DorleLix.Modules.Shared.Utils;
 using static DorleLix.Modules.Shared.Utils.Common;
 using static DorleLix.Modules.Shared.Utils.Globals;
 using DorleLix.Modules.Shared.ViewModels;
@@ -1775,7 +1776,7 @@ M5 S0
         items.Add(new("atuadores.light", MachineTestCategory.Atuadores, "Light (laser guia)",
             "Liga o Light num quadrado de 10 x 10 mm no centro do campo e pede confirmação visual.",
             () => GalvoMachineTestRunner.RunLightAsync(getApi(), getLightGcodePath()),
-            isActuator: true));
+            firesLaser: true));
 
         items.Add(new("atuadores.esteira", MachineTestCategory.Atuadores, "Esteira",
             "Confere a comunicação com a esteira (acessório opcional: sem esteira, o resultado é aviso).",
@@ -1790,12 +1791,12 @@ M5 S0
             items.Add(new("movimentacao.homing-z", MachineTestCategory.Movimentacao, "Homing do eixo Z",
                 "Executa o homing do eixo Z e confere se termina na posição 0.",
                 () => GalvoMachineTestRunner.RunZHomingAsync(getApi()),
-                isMovement: true));
+                requiresPhysicalMotion: true));
 
             items.Add(new("movimentacao.eixo-z", MachineTestCategory.Movimentacao, "Eixo Z",
                 "Sobe e desce o eixo Z 5 mm e confere se retorna à posição inicial.",
                 () => GalvoMachineTestRunner.RunZJogAsync(getApi()),
-                isMovement: true));
+                requiresPhysicalMotion: true));
         }
 
         return items;

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace DorleLix.Modules.Galvo.Pages.Settings.Components
 {
-    public class WorkAreaSettingsView : UserControl
+    public partial class WorkAreaSettingsView : UserControl
     {
         public WorkAreaSettingsView()
         {
