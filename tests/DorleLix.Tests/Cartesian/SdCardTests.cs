@@ -34,6 +34,9 @@ public class SdCardTests
 
         await selector.UploadOpenGcodeCommand.Execute();
         Assert.Equal("quadrado.gc foi enviado para o cartão SD.", selector.StatusMessage);
+        // A refresh asked while the page's first listing still runs is dropped: list again.
+        await Until(() => !selector.IsRefreshingFiles);
+        await selector.RefreshSdFilesCommand.Execute();
         var file = Assert.Single(selector.AvailableSdFiles, f => f.FileName.EndsWith("quadrado.gc"));
 
         await selector.OpenSdFileCommand.Execute(file);
