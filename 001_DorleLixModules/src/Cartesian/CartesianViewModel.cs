@@ -361,7 +361,7 @@ namespace DorleLix.Modules.Cartesian
         /// <summary>
         /// Async void, so a load exception after the finally reaches the UI synchronization
         /// context, and the view does not change. The finally always clears the overlay. Test files
-        /// are loaded with preserveSvgCoordinates false, unlike project and plugin SVGs.
+        /// are loaded fitted to the area, unlike project and plugin SVGs.
         /// </summary>
         private async void OpenSvgTestFile(string filePath)
         {
@@ -369,7 +369,7 @@ namespace DorleLix.Modules.Cartesian
             try
             {
                 SvgViewModel.SelectedSvg = await UserSvgFiles.Instance.LoadSvgFileAsync(
-                    filePath, MachineType.Cartesian, preserveSvgCoordinates: false);
+                    filePath, MachineType.Cartesian, fitContentToArea: true);
             }
             finally
             {
@@ -388,7 +388,7 @@ namespace DorleLix.Modules.Cartesian
             // A load failure propagates through the returned Task to the import service. In that
             // case nothing is selected, the view does not change, and no activation is requested.
             var svg = await UserSvgFiles.Instance.LoadSvgFileAsync(
-                filePath, MachineType.Cartesian, preserveSvgCoordinates: true);
+                filePath, MachineType.Cartesian, fitContentToArea: false);
             SvgViewModel.SelectedSvg = svg;
             NavigateToView("SvgView");
             // The window is only asked to come forward after the SVG is selected and the workspace
@@ -405,7 +405,7 @@ namespace DorleLix.Modules.Cartesian
             try
             {
                 SvgViewModel.SelectedSvg = await UserSvgFiles.Instance.LoadSvgFileAsync(
-                    filePath, MachineType.Cartesian, preserveSvgCoordinates: true);
+                    filePath, MachineType.Cartesian, fitContentToArea: false);
             }
             finally
             {

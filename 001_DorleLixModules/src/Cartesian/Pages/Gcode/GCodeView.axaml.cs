@@ -11,6 +11,12 @@ public partial class GCodeView : ReactiveUserControl<GCodeViewModel>
 {
     private readonly GCodeCanvasInteraction _canvasInteraction;
 
+    public GCodeView()
+    {
+        InitializeComponent();
+        _canvasInteraction = new GCodeCanvasInteraction(ZoomableCanvas, () => CanvasEditor);
+    }
+
     private void ZoomIn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ZoomableCanvas.ZoomInStep();
     private void ZoomOut_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ZoomableCanvas.ZoomOutStep();
     private void FitCanvas_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ZoomableCanvas.FitCanvas();

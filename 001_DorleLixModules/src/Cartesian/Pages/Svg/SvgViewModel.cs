@@ -161,10 +161,10 @@ namespace DorleLix.Modules.Cartesian.Pages.Svg
             CameraExecutionSettings = cameraExecFactory.Invoke(new GCodeTransformService());
             ConvertSvgToGcodeCommand = ReactiveCommand.Create(ConvertSvgToGcode);
             OpenGcodeCommand = ReactiveCommand.Create<SvgModuleFacade>(OpenGcode);
-            SaveSvgCommand = ReactiveCommand.CreateFromTask(() => SaveSvg(SelectedSvg));
+            SaveSvgCommand = ReactiveCommand.CreateFromTask(async () => { await SaveSvg(SelectedSvg); });
             // Unlike SaveSvgCommand, this saves only through the formatter and opens no file
             // dialog.
-            SaveChangesCommand = ReactiveCommand.CreateFromTask(() => SaveSvg(SelectedSvg, false));
+            SaveChangesCommand = ReactiveCommand.CreateFromTask(async () => { await SaveSvg(SelectedSvg, false); });
             NewSvgCommand = ReactiveCommand.Create(() => { CreateBlankDocument(); });
             OpenSvgCommand = ReactiveCommand.CreateFromTask(OpenSvg);
             DeleteSvgCommand = ReactiveCommand.CreateFromTask<SvgModuleFacade>(DeleteSvg);
@@ -355,7 +355,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Svg
             }
 
             SelectedSvg.GcodeOffsetStrategy = StartWorkAtObjectOrigin
-                ? GcodeOffsetStrategy.StartAtSelectionMinimum
+                ? GcodeOffsetStrategy.ObjectOrigin
                 : GcodeOffsetStrategy.None;
 
             // Selected objects are mapped to their top-level ancestors and deduplicated. Several
