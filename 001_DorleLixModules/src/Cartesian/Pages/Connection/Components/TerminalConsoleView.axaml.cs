@@ -6,7 +6,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Connection.Components
     {
         /// <summary>
         /// Loads the XAML layout, where Enter in the input box and the send button both run
-        /// SendCommand.
+        /// SendTerminalCommandCommand.
         /// </summary>
         public TerminalConsoleView()
         {

@@ -7,7 +7,7 @@ public partial class ViewSettingsView : UserControl
 {
     public ViewSettingsView()
     {
-        // Compiled bindings in the markup expect a ViewSettingsViewModel DataContext.
+        // Compiled bindings in the markup expect a SettingsViewModel DataContext.
         InitializeComponent();
     }
 }

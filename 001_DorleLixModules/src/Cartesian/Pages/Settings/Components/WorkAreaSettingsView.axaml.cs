@@ -6,7 +6,7 @@ public partial class WorkAreaSettingsView : UserControl
 {
     public WorkAreaSettingsView()
     {
-        // Loads the AXAML, whose compiled bindings expect a CartesianSettingsViewModel
+        // Loads the AXAML, whose compiled bindings expect a SettingsViewModel
         // DataContext.
         InitializeComponent();
     }
