@@ -6,7 +6,7 @@ public partial class MachineScanView : UserControl
 {
     public MachineScanView()
     {
-        // Loads the XAML; its compiled bindings expect a MachineScanViewModel DataContext.
+        // Loads the XAML; its compiled bindings expect a ConnectionsViewModel DataContext.
         InitializeComponent();
     }
 }
