@@ -1,6 +1,12 @@
 using System.Reactive.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DorleLix.Modules.Cartesian.Pages.Connection;
+using DorleLix.Modules.Cartesian.Pages.Connection.Components;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
@@ -72,6 +78,35 @@ public class MachineSettingsTests
 
         await settings.ForgetWifiCommand.Execute();
         await Until(() => Refreshed(settings).CurrentWifiMode == WifiRadioMode.AccessPoint);
+        await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_page_lists_the_grbl_settings_and_a_row_sets_its_value_on_the_machine()
+    {
+        using var machine = new GrblStandIn();
+        var page = Connections(new AppSession());
+        var settings = await OpenAsync(page);
+        settings.SelectedSettingsTabIndex = 1;
+        // The app's own resources that the terminal view looks up (App does not build yet).
+        Application.Current!.Resources["AccentColor"] = Colors.SteelBlue;
+        Application.Current.Resources["FontMono"] = FontFamily.Default;
+        var window = new Window { Content = new MachineSettingsView { DataContext = settings } };
+        window.Show();
+
+        await settings.RefreshGrblCommand.Execute();
+        await Until(() => settings.GrblSettings.Any(s => s.Key == "$110"));
+        Dispatcher.UIThread.RunJobs();
+        var row = window.GetVisualDescendants().OfType<Grid>().First(g => (g.DataContext as GrblSetting)?.Key == "$110");
+        row.GetVisualDescendants().OfType<TextBox>().Single().Text = "4321";
+        var set = row.GetVisualDescendants().OfType<Button>().Single();
+        set.Command!.Execute(set.CommandParameter);
+
+        await Task.Delay(300);
+        settings.GrblSettings.Clear();
+        await settings.RefreshGrblCommand.Execute();
+        await Until(() => settings.GrblSettings.FirstOrDefault(s => s.Key == "$110")?.Value == "4321");
+        window.Close();
         await page.DisconnectCommand.Execute(page.Machines[0]);
     }
 }
