@@ -1,5 +1,8 @@
 using CameraDLL.Models.Filters;
 using DorleLix.Modules.Shared.Pages.Camera.ViewModels;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace DorleLix.Tests.Reactive;
@@ -22,5 +25,18 @@ public class ReactivePropertyTests
         vm.KSize = 7;
 
         Assert.Equal(new int?[] { 5, 7 }, changes);
+    }
+
+    [AvaloniaFact]
+    public void The_view_shows_the_new_value_when_the_view_model_changes()
+    {
+        var vm = new DilateFilterViewModel(new DilateFilter { KSize = 3 });
+        var window = new Window { Content = new DilateFilterView { DataContext = vm } };
+        window.Show();
+        var kernel = window.GetVisualDescendants().OfType<NumericUpDown>().First();
+
+        vm.KSize = 9;
+
+        Assert.Equal(9m, kernel.Value);
     }
 }
