@@ -100,7 +100,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             visibilityButton.Classes.Add("objectVisibilityBtn");
             // The row's DataContext is the item, so the command is taken from the list box's
             // DataContext instead.
-            visibilityButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleVisibilityCommand") { Source = LayersListBox });
+            visibilityButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleObjectVisibilityCommand") { Source = LayersListBox });
             // A path-less binding passes the row's own item as the parameter.
             visibilityButton.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(visibilityButton, "Ocultar/mostrar objeto");
@@ -121,7 +121,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             grid.Children.Add(lockButton);
             Grid.SetColumn(lockButton, 4);
             lockButton.Classes.Add("objectVisibilityBtn");
-            lockButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleLockCommand") { Source = LayersListBox });
+            lockButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleObjectLockCommand") { Source = LayersListBox });
             lockButton.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(lockButton, "Bloquear/desbloquear objeto");
 
