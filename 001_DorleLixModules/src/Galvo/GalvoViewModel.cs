@@ -330,7 +330,7 @@ public class GalvoViewModel : ViewModelBase, IShellViewModel
     private async Task OpenProjectSvg(string filePath)
     {
         var svg = await UserSvgFiles.Instance
-            .LoadSvgFileAsync(filePath, MachineType.Galvo, addToSession: true);
+            .LoadSvgFileAsync(filePath, MachineType.Galvo);
         SvgViewModel.SelectedSvg = svg;
         NavigateToView("SvgView");
         ActivationRequested?.Invoke();
@@ -344,7 +344,7 @@ public class GalvoViewModel : ViewModelBase, IShellViewModel
         try
         {
             var svg = await UserSvgFiles.Instance
-                .LoadSvgFileAsync(filePath, MachineType.Galvo, addToSession: true);
+                .LoadSvgFileAsync(filePath, MachineType.Galvo);
             SvgViewModel.SelectedSvg = svg;
         }
         finally

@@ -19,6 +19,12 @@ public partial class GCodeView : ReactiveUserControl<GCodeViewModel>
 {
     private readonly GCodeCanvasInteraction _canvasInteraction;
 
+    public GCodeView()
+    {
+        InitializeComponent();
+        _canvasInteraction = new GCodeCanvasInteraction(ZoomableCanvas, GetCanvasEditor);
+    }
+
     private void GCodeView_AttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
     {
         // Runs each time the view enters the visual tree, so showing the page again refreshes the

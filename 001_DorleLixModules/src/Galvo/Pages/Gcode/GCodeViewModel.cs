@@ -160,7 +160,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
         /// </summary>
         private bool _cancelRequestedByUser;
         private int? _configuredConveyorSpeedHz;
-        private readonly CommandThrottler _conveyorSpeedThrottler = new CommandThrottler(intervalMs: 300, maxConcurrency: 1);
+        private readonly CommandThrottler _conveyorSpeedThrottler = new CommandThrottler(minIntervalMs: 300, maxQueueSize: 1);
         /// <summary>
         /// The latest speed asked for but not yet written to the board; it is cleared once the
         /// board holds it.
@@ -298,9 +298,9 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             _gcodeLayerService = gcodeLayerService;
             _frameRefresher = new GalvoFrameRefresher(
                 PrepareFrameTarget,
-                restartFrameAsync: RestartFrameAsync,
-                stopFrameAsync: StopFrameOnMachineAsync,
-                canAnimate: () => !IsMachineCommandInProgress);
+                restartAsync: RestartFrameAsync,
+                stopAsync: StopFrameOnMachineAsync,
+                canRefresh: () => !IsMachineCommandInProgress);
             _gcodeTimingService = new GCodeTimingService(gcodeLayerService);
             _gcodeFileDialogService = gcodeFileDialogService;
 

@@ -161,13 +161,13 @@ public class SvgViewModel : ViewModelBase
         }
         CameraExecutionSettings = cameraExecFactory(new SvgTransformService());
         
-        SaveSvgCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () => await SaveSvg(SelectedSvg));
+        SaveSvgCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () => { await SaveSvg(SelectedSvg); });
         NewSvgCommand = ReactiveUI.ReactiveCommand.Create(() => { CreateBlankDocument(); });
         OpenSvgCommand = ReactiveUI.ReactiveCommand.CreateFromTask(OpenSvg);
         DeleteSvgCommand = ReactiveUI.ReactiveCommand.CreateFromTask<global::DorleLix.Modules.Shared.Features.Svg.SvgModuleFacade>(DeleteSvg);
         RenameSvgCommand = ReactiveUI.ReactiveCommand.Create<string>(RenameSelectedSvg);
         ConvertSvgToGcodeCommand = ReactiveUI.ReactiveCommand.Create(ConvertSvgToGcode);
-        SaveChangesCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () => await SaveSvg(SelectedSvg, false));
+        SaveChangesCommand = ReactiveUI.ReactiveCommand.CreateFromTask(async () => { await SaveSvg(SelectedSvg, false); });
         CleanListCommand = ReactiveUI.ReactiveCommand.Create(CleanList);
         // Every preview refresh, including the one after a refit, recomputes the preview size for
         // the current file.
