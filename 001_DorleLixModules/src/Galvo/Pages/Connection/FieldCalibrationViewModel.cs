@@ -73,11 +73,11 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
     /// Get-only: each dialog view model is created once during construction and stays the same
     /// instance for the life of this view model.
     /// </summary>
-    public PopupDialogViewModel BaseMismatchDialog { get; }
-    public PopupDialogViewModel UnconfirmedBaseDialog { get; }
-    public PopupDialogViewModel OutliersDialog { get; }
-    public PopupDialogViewModel GeometryMismatchDialog { get; }
-    public PopupDialogViewModel ErrorDialog { get; }
+    public PopupDialogViewModel BaseMismatchDialog { get; } = new();
+    public PopupDialogViewModel UnconfirmedBaseDialog { get; } = new();
+    public PopupDialogViewModel OutliersDialog { get; } = new();
+    public PopupDialogViewModel GeometryMismatchDialog { get; } = new();
+    public PopupDialogViewModel ErrorDialog { get; } = new();
 
     // ---- Run state ---------------------------------------------------------
 
@@ -106,7 +106,7 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
     /// Get-only and set once during construction, so views bind to this one instance. Refresh it by
     /// mutating the collection, not by replacing it.
     /// </summary>
-    public ObservableCollection<ScanMarkItem> Marks { get; }
+    public ObservableCollection<ScanMarkItem> Marks { get; } = [];
 
     // ---- Plate check (cartography overlay + residual table) ----------------
 
@@ -116,7 +116,7 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
     /// Get-only like Marks: bound views keep this instance, so edges must be added or removed in
     /// place.
     /// </summary>
-    public ObservableCollection<PlateEdgeLine> PlateEdges { get; }
+    public ObservableCollection<PlateEdgeLine> PlateEdges { get; } = [];
     [Reactive] public double PlateWidthMm { get; set; }
     [Reactive] public double PlateHeightMm { get; set; }
     [Reactive] public bool IsPlateStale { get; private set; }
@@ -146,7 +146,7 @@ public sealed partial class FieldCalibrationViewModel : ViewModelBase
     [Reactive] public string? CaliperHintText { get; private set; }
     [Reactive] public string? ExpectedSidesText { get; private set; }
 
-    [Reactive] public double Gain { get; set; }
+    [Reactive] public double Gain { get; set; } = 1.0;
 
     [Reactive] public bool AlignToProductionPlate { get; set; }
 
