@@ -284,7 +284,7 @@ public partial class SvgLayerManager
 
         var countText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
         countText.Classes.Add("mono");
-        countText.Bind(TextBlock.TextProperty, new Binding("Workspace.LayerCount"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Layers.Count"));
         countText.Bind(TextBlock.ForegroundProperty, Dynamic("DueTextMutedBrush"));
 
         // A radius far larger than the height rounds the ends fully at any font size, giving a

@@ -77,7 +77,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             typeIcon.Height = 12;
             typeIcon.Margin = new Thickness(0, 0, 6, 0);
             typeIcon.VerticalAlignment = VerticalAlignment.Center;
-            typeIcon.Bind(PackIconLucide.KindProperty, new Binding("ObjectType")
+            typeIcon.Bind(PackIconLucide.KindProperty, new Binding("ElementTypeLabel")
             {
                 Converter = this.FindResource("ObjectTypeToIcon") as IValueConverter
             });
@@ -139,7 +139,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
                 Bindings =
                 {
                     new Binding("IsLocked"),
-                    new Binding("ParentGroup.Model.IsLocked")
+                    new Binding("ParentObject.IsLocked") { FallbackValue = false }
                 }
             });
 
@@ -153,7 +153,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
                 Bindings =
                 {
                     new Binding("!IsLocked"),
-                    new Binding("!ParentGroup.Model.IsLocked")
+                    new Binding("!ParentObject.IsLocked") { FallbackValue = true }
                 }
             });
 

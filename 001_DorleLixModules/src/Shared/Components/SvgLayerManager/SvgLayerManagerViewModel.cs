@@ -41,6 +41,7 @@ public class SvgLayerManagerViewModel : ViewModelBase
     private const double PasteOffsetMm = 2d;
 
     [Reactive] public ObservableCollection<SvgWorkspaceLayer> Layers { get; set; } = new();
+    public bool HasLayers => Layers.Count > 0;
 
     public SvgWorkspaceLayer? SelectedLayer
     {
@@ -378,6 +379,7 @@ public class SvgLayerManagerViewModel : ViewModelBase
         // RebuildLayers does, closes the reorder editor, since the draft holds layers from the old
         // tree.
         this.WhenAnyValue(x => x.Layers).Skip(1).Subscribe(_ => EndLayerReorder());
+        this.WhenAnyValue(x => x.Layers.Count).Subscribe(_ => this.RaisePropertyChanged(nameof(HasLayers)));
     }
 
     /// <summary>
