@@ -9,11 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using IconPacks.Avalonia.Lucide;
 using Microsoft.Extensions.DependencyInjection;
-using DorleLix.Modules.Shared.SvgObjects;
-using DorleLix.Modules.Shared.SvgObjects.PathClasses;
-using DorleLix.Modules.Shared.SvgObjects.TextClasses;
-using DorleLix.Modules.Shared.SvgObjects.CodeClasses;
-using DorleLix.Modules.Shared.SvgObjects.RasterClasses;
 
 namespace DorleLix.Modules.Shared.Components.SvgLayerManager
 {
@@ -82,7 +77,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             typeIcon.Height = 12;
             typeIcon.Margin = new Thickness(0, 0, 6, 0);
             typeIcon.VerticalAlignment = VerticalAlignment.Center;
-            typeIcon.Bind(PackIconLucide.KindProperty, new Binding("ObjectType")
+            typeIcon.Bind(PackIconLucide.KindProperty, new Binding("ElementTypeLabel")
             {
                 Converter = this.FindResource("ObjectTypeToIcon") as IValueConverter
             });
@@ -105,7 +100,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             visibilityButton.Classes.Add("objectVisibilityBtn");
             // The row's DataContext is the item, so the command is taken from the list box's
             // DataContext instead.
-            visibilityButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleVisibilityCommand") { Source = LayersListBox });
+            visibilityButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleObjectVisibilityCommand") { Source = LayersListBox });
             // A path-less binding passes the row's own item as the parameter.
             visibilityButton.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(visibilityButton, "Ocultar/mostrar objeto");
@@ -126,7 +121,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
             grid.Children.Add(lockButton);
             Grid.SetColumn(lockButton, 4);
             lockButton.Classes.Add("objectVisibilityBtn");
-            lockButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleLockCommand") { Source = LayersListBox });
+            lockButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleObjectLockCommand") { Source = LayersListBox });
             lockButton.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(lockButton, "Bloquear/desbloquear objeto");
 
@@ -144,7 +139,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
                 Bindings =
                 {
                     new Binding("IsLocked"),
-                    new Binding("ParentGroup.Model.IsLocked")
+                    new Binding("ParentObject.IsLocked") { FallbackValue = false }
                 }
             });
 
@@ -158,7 +153,7 @@ namespace DorleLix.Modules.Shared.Components.SvgLayerManager
                 Bindings =
                 {
                     new Binding("!IsLocked"),
-                    new Binding("!ParentGroup.Model.IsLocked")
+                    new Binding("!ParentObject.IsLocked") { FallbackValue = true }
                 }
             });
 
