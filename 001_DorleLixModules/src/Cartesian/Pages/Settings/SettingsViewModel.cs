@@ -690,6 +690,11 @@ namespace DorleLix.Modules.Cartesian.Pages.Settings
 
         public SettingsViewModel(UpdatesViewModel updates, TutorialViewModel tutorial, Modules.Shared.Components.Account.AccountViewModel account)
         {
+            GcodeModeList = Enum.GetValues<GcodeMode>().ToList();
+            FillingTypeList = Enum.GetValues<RasterMode>().ToList();
+            FillingResolutionList = Enum.GetValues<RasterResolution>().ToList();
+            WindowStateList = Enum.GetValues<WindowState>().ToList();
+            AppThemeList = new() { "Light", "Dark" };
             RestartConfirmationDialog = new PopupDialogViewModel();
             RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
 

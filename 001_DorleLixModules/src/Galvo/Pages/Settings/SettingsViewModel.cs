@@ -512,6 +512,11 @@ public class SettingsViewModel : ViewModelBase
     /// </summary>
     public SettingsViewModel(UpdatesViewModel updates, TutorialViewModel tutorial, Modules.Shared.Components.Account.AccountViewModel account)
     {
+        GcodeModeList = Enum.GetValues<GcodeMode>().ToList();
+        FillingTypeList = Enum.GetValues<RasterMode>().ToList();
+        FillingResolutionList = Enum.GetValues<RasterResolution>().ToList();
+        WindowStateList = Enum.GetValues<WindowState>().ToList();
+        AppThemeList = new() { "Light", "Dark" };
         RestartConfirmationDialog = new PopupDialogViewModel();
         RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
 
