@@ -7,7 +7,7 @@ using DorleLix.Modules.Shared.Services.Machine.Discovery;
 public partial class MachineScanView : UserControl
 {
     /// <summary>
-    /// Loads the markup only; the ConnectionViewModel DataContext must be set from outside.
+    /// Loads the markup only; the ConnectionsViewModel DataContext must be set from outside.
     /// </summary>
     public MachineScanView() => InitializeComponent();
 }
