@@ -6,7 +6,7 @@ namespace DorleLix.Modules.Galvo.Pages.Connection.Components;
 public partial class MachineBluetoothSettingsView : UserControl
 {
     /// <summary>
-    /// Holds no logic; every control binds to a ConnectionViewModel data context.
+    /// Holds no logic; every control binds to a MachineSettingsViewModel data context.
     /// </summary>
     public MachineBluetoothSettingsView()
     {
