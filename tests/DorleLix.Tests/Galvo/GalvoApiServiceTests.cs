@@ -83,6 +83,8 @@ public class GalvoApiServiceTests : IAsyncLifetime
         _svc.AddFileToMarkQueue(second, "", new MachineParameters { Controller = new ControllerParameters { Power = 77 } });
 
         await _svc.MarkQueue();
+        // The backend's log lines arrive through its output pipe, after its answers.
+        for (int i = 0; i < 50 && marked.Count < 2; i++) await Task.Delay(100);
         _svc.OnLog -= OnLog;
 
         Assert.True(_svc.IsFilesToMarkQueueEmpty());
