@@ -15,6 +15,11 @@ public class AppServicesTests
     {
         new App().Initialize();
         var provider = App.Services;
+        // The Galvo connection page resolved below would otherwise start its own backend on the
+        // shared galvo service, under the tests that drive it.
+        var appSettings = DorleLix.Modules.Shared.Utils.Globals.UserSettings.AppSettings;
+        appSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = false;
+        appSettings.BuscarMaquinasAutomaticamenteAoAbrirPrograma = false;
 
         // The provider keeps the registrations it was built from.
         var factory = typeof(ServiceProvider).GetProperty("CallSiteFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(provider)!;
