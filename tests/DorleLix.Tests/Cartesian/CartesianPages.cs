@@ -22,6 +22,17 @@ public static class CartesianPages
             new IConnections[] { new WiFiDiscoveryService(), new UsbDiscoveryService() });
     }
 
+    /// <summary>Opens the page as the app does with "reconnect on start" set, which connects the
+    /// last machine; the setting is restored afterwards.</summary>
+    public static async Task ReconnectOnStartAsync(ConnectionsViewModel page)
+    {
+        var app = DorleLix.Modules.Shared.Utils.Globals.UserSettings.AppSettings;
+        var reconnect = app.ReestabelecerConexaoGalvoAoAbrirPrograma;
+        app.ReestabelecerConexaoGalvoAoAbrirPrograma = true;
+        try { await page.InitializeAsync(); }
+        finally { app.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect; }
+    }
+
     public static async Task Until(Func<bool> condition, int seconds = 15)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);

@@ -21,10 +21,7 @@ public class MachineSettingsTests
 {
     private static async Task<MachineSettingsViewModel> OpenAsync(ConnectionsViewModel page)
     {
-        var reconnect = Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma;
-        Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = true;
-        try { await page.InitializeAsync(); }
-        finally { Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect; }
+        await ReconnectOnStartAsync(page);
         await page.OpenMachineSettingsCommand.Execute(page.Machines[0]);
         return page.MachineSettings;
     }

@@ -26,10 +26,7 @@ public class ManualControlTests
         using var machine = new GrblStandIn();
         var session = new AppSession();
         var page = Connections(session);
-        var reconnect = Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma;
-        Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = true;
-        try { await page.InitializeAsync(); }
-        finally { Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect; }
+        await ReconnectOnStartAsync(page);
         var camera = new CameraService();
         var gcode = new GCodeViewModel(session, new ProgressService(), t => new CameraExecutionSettingsViewModel(t, camera, camera),
             new GCodeSelectorViewModel(session), new GCodeLayerService(), new GcodeFileDialogService(new FileDialogService()));

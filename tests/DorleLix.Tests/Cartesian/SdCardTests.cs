@@ -19,10 +19,7 @@ public class SdCardTests
         using var machine = new GrblStandIn();
         var session = new AppSession();
         var page = Connections(session);
-        var reconnect = Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma;
-        Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = true;
-        try { await page.InitializeAsync(); }
-        finally { Globals.UserSettings.AppSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect; }
+        await ReconnectOnStartAsync(page);
 
         var job = Path.Combine(Path.GetTempPath(), "quadrado.gc");
         File.WriteAllText(job, "G21 G90\nM4 S300\nG1 X10 Y0 F3000\nG1 X10 Y10\nM5\n");
