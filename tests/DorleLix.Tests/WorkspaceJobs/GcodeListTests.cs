@@ -1,0 +1,90 @@
+using Avalonia.Headless.XUnit;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using DorleLix.Modules.Shared.Features.Gcode;
+using DorleLix.Modules.Shared.Features.Svg;
+using DorleLix.Modules.Shared.Services.FileDialog;
+using DorleLix.Modules.Shared.Services.GCode;
+using Xunit;
+
+namespace DorleLix.Tests.WorkspaceJobs;
+
+[Collection("Globals")]
+public class GcodeListTests
+{
+    private sealed class GcodeDialog : IGcodeFileDialogService
+    {
+        public string OpenPath, Saved;
+        public Task<string> OpenGcodeFileAsync() => Task.FromResult(OpenPath);
+        public Task<bool> SaveGcodeFileAsync(string fileName, string gcodeContent) { Saved = gcodeContent; return Task.FromResult(true); }
+    }
+
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task Workspace_generates_a_job_that_the_list_keeps_tiles_edits_saves_and_removes()
+    {
+        var dialog = new GcodeDialog();
+        var shell = Shell.Cartesian(dialog);
+        var gcode = shell.GCodeViewModel;
+        string toast = null;
+        shell.ToastRequested += m => toast = m;
+        shell.SvgViewModel.SelectedSvg = await Shell.OpenAsync(Shell.SquareSvg());
+
+        // Generate from the selected objects (the default): the job opens on the execution page with its layer and travel paths.
+        shell.SvgViewModel.LayerManager.ReplaceSelection(shell.SvgViewModel.LayerManager.AllObjects);
+        shell.SvgViewModel.ConvertSvgToGcodeCommand.Execute().Subscribe();
+        await Shell.Until(() => gcode.ActiveGcodeLayers.Count == 1 || gcode.ErrorDialog.IsOpen);
+        Assert.False(gcode.ErrorDialog.IsOpen, gcode.ErrorDialog.Message);
+        Assert.Same(gcode, shell.CurrentView);
+        var job = gcode.SelectedSvg;
+        // The 10 mm square at 50% (S555) and speed 20 (F1050), placed on the work area.
+        string generated = File.ReadAllText(job.TempGcodePath);
+        Assert.Contains("S555", generated);
+        Assert.Contains("F1050", generated);
+        var (x0, _, x1, _) = Frame(generated);
+        Assert.Equal(10, x1 - x0, 3);
+        Assert.NotNull(gcode.LaserTravelPathGeometry);
+        gcode.ToggleLaserTravelPathCommand.Execute().Subscribe();
+        Assert.True(gcode.ShowLaserTravelPath);
+
+        // Layer parameters are written into the job.
+        gcode.ActiveGcodeLayers[0].PowerPercent = 80;
+        await gcode.ApplyLayerParametersCommand.Execute(gcode.ActiveGcodeLayers[0]);
+        Assert.Equal(80, new GCodeLayerService().ReadLayerParameterSummary(job.TempGcodePath).Single().PowerPercent);
+
+        // Tile 1 x 2 with a 5 mm gap: the job grows to 25 mm wide.
+        gcode.ReplicateGcodeCommand.Execute().Subscribe();
+        Assert.True(gcode.ReplicateDialog.IsOpen);
+        (gcode.ReplicateDialog.Rows, gcode.ReplicateDialog.Columns, gcode.ReplicateDialog.GapMm) = (1, 2, 5);
+        gcode.ReplicateDialog.ConfirmCommand.Execute().Subscribe();
+        Assert.Contains("2 ladrilhos", toast);
+        Assert.Equal(x0 + 25, Frame(File.ReadAllText(job.TempGcodePath)).X1, 3);
+
+        // Keep it in the list, rename it, save it through the dialog, remove it.
+        await gcode.SaveToGcodeListCommand.Execute();
+        var listed = Assert.Single(gcode.GcodeFiles);
+        gcode.RenameGcodeCommand.Execute("Tampa").Subscribe();
+        Assert.Equal("Tampa", listed.Name);
+        gcode.SaveGcodeCommand.Execute().Subscribe();
+        await Shell.Until(() => dialog.Saved != null);
+        Assert.Equal(x0 + 25, Frame(dialog.Saved).X1, 3);
+        var removing = gcode.RemoveGcodeCommand.Execute(listed).ToTask();
+        gcode.UnsavedChangesDialog.FecharSemSalvarCommand.Execute().Subscribe();
+        await removing;
+        Assert.Empty(gcode.GcodeFiles);
+
+        // Load the saved job back from a file.
+        dialog.OpenPath = Path.Combine(Directory.CreateTempSubdirectory("gcode").FullName, "Tampa.g");
+        File.WriteAllText(dialog.OpenPath, dialog.Saved);
+        await gcode.LoadGcodeCommand.Execute();
+        Assert.Equal("Tampa", Assert.Single(gcode.GcodeFiles).Name);
+        UserGcodeFiles.Instance.ClearAll();
+        await UserSvgFiles.Instance.UnloadAllSvgFiles();
+    }
+
+    private static (double X0, double Y0, double X1, double Y1) Frame(string gcode)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(gcode, @"; Frame: X0=(\S+) Y0=(\S+) X1=(\S+) Y1=(\S+)");
+        double D(int i) => double.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+        return (D(1), D(2), D(3), D(4));
+    }
+}
