@@ -3,16 +3,16 @@ using Avalonia.Controls;
 namespace DorleLix.Modules.Shared.Pages.Projects;
 
 /// <summary>
-/// The projects portal page. No embedded browser is available to this build, so the page tells
-/// the view model so (which keeps the browser hidden) and offers the system browser instead.
+/// The projects portal page: the embedded browser shows the portal, and what the portal posts
+/// (open a project) goes to the view model. This build's browser control draws no page, so the
+/// system browser is offered as well.
 /// </summary>
 public partial class ProjectsView : UserControl
 {
     public ProjectsView()
     {
         InitializeComponent();
-        DataContextChanged += (_, _) =>
-            (DataContext as ProjectsViewModel)?.ReportBrowserFailure(
-                "O portal de projetos abre no navegador do sistema.");
+        Navegador.InitializationFailed += message => (DataContext as ProjectsViewModel)?.ReportBrowserFailure(message);
+        Navegador.WebMessageReceived += json => (DataContext as ProjectsViewModel)?.HandleWebMessage(json);
     }
 }
