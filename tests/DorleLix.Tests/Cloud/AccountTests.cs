@@ -1,4 +1,6 @@
 using System.Net;
+using System.Reactive.Linq;
+using DorleLix.Modules.Shared.Components.Account;
 using DorleLix.Modules.Shared.Services.Account;
 using Xunit;
 
@@ -32,6 +34,32 @@ public class AccountTests : IDisposable
         Assert.Equal("Ana", (await session.LoginAsync("ana@example.com", "s3nha")).Name);
         Assert.Equal(SessionState.Active, session.State);
         Assert.Same(FeatureSet.Empty, FeatureSet.FromToken(session.Current.Token));
+    }
+
+    [Fact]
+    public async Task Login_wall_holds_until_sign_in_is_skipped_on_the_next_start_and_returns_on_logout()
+    {
+        var account = new AccountViewModel(new AccountSession(_api, _store), _api);
+        Assert.True(account.LoginRequired);
+        await account.CloseModalCommand.Execute();
+        Assert.True(account.IsModalOpen);
+
+        account.Email = "ana@example.com";
+        account.Password = "errada";
+        await Assert.ThrowsAsync<ApoloApiException>(async () => await account.LoginCommand.Execute());
+        Assert.Equal(("E-mail ou senha incorretos.", true), (account.ErrorMessage, account.LoginRequired));
+        account.Password = "s3nha";
+        await account.LoginCommand.Execute();
+        await account.CloseModalCommand.Execute();
+        Assert.Equal((true, false, "Ana"), (account.IsLoggedIn, account.IsModalOpen, account.UserName));
+
+        var nextStart = new AccountViewModel(new AccountSession(_api, _store), _api);
+        Assert.Equal((true, false), (nextStart.IsLoggedIn, nextStart.LoginRequired));
+        await nextStart.RefreshProfileCommand.Execute();
+        Assert.Equal(("", "ana@example.com"), (nextStart.ErrorMessage, nextStart.UserEmail));
+
+        await nextStart.LogoutCommand.Execute();
+        Assert.Equal((false, true, true), (nextStart.IsLoggedIn, nextStart.LoginRequired, nextStart.IsModalOpen));
     }
 
     [Fact]
