@@ -1,5 +1,10 @@
+using System.Reactive.Linq;
+using DorleLix.Modules.Shared.Components.Updates;
 using DorleLix.Modules.Shared.Services.Updates;
+using DorleLix.Modules.Shared.Utils;
+using ReactiveUI;
 using Xunit;
+using static DorleLix.Tests.Cartesian.CartesianPages;
 
 namespace DorleLix.Tests.Cloud;
 
@@ -32,6 +37,53 @@ public class UpdateTests
         var error = await Assert.ThrowsAsync<UpdateException>(() => service.DownloadAsync(check.Manifest, check.Package));
         Assert.Contains("não confere", error.Message);
         Assert.Null(await service.FindDownloadedAsync(check.Manifest, check.Package));
+    }
+
+    [Fact]
+    public async Task Update_panel_checks_changes_channel_downloads_and_installs_on_exit_or_now()
+    {
+        using var server = new StandIn("updates", "--version", "2.1.0");
+        Environment.SetEnvironmentVariable(UpdateConfig.BaseUrlVariable, server.Url);
+        var settings = new SettingsManager.AppSettings();
+        var installs = new List<string>();
+        UpdatesViewModel Panel(string channelOverride, bool selectable) => new(
+            new UpdateService(currentVersion: "2.0.0", downloadDirectory: Directory.CreateTempSubdirectory("updates").FullName),
+            new UpdateAttemptLog(Path.GetTempFileName()), () => settings, (path, v) => installs.Add($"now {v} {File.Exists(path)}"),
+            (path, v) => installs.Add($"exit {v} {File.Exists(path)}"), "2.0.0", null, false, channelOverride, selectable);
+
+        // A channel choice asks for a settings save; the user's settings file is left alone.
+        SettingsAutoSave.SaveOverride = () => { };
+        try
+        {
+            var panel = Panel(null, selectable: true);
+            panel.Start();
+            await panel.CheckNowCommand.Execute();
+            Assert.Equal((UpdateState.Available, "Versão 2.1.0 do canal stable."), (panel.State, panel.Notes));
+            panel.SelectedChannel = panel.ChannelOptions.Single(o => o.Value == "beta");
+            await Until(() => panel.Notes.Contains("canal beta"));
+            Assert.Equal("beta", settings.CanalAtualizacao);
+
+            await panel.DownloadCommand.Execute();
+            Assert.Equal(UpdateState.Ready, panel.State);
+            await panel.InstallOnExitCommand.Execute();
+            panel.InstallConfirmationDialog.WhenAnyValue(d => d.IsOpen).Where(open => open)
+                .Subscribe(_ => panel.InstallConfirmationDialog.YesCommand.Execute().Subscribe());
+            await panel.InstallNowCommand.Execute();
+            Assert.Equal(["exit 2.1.0 True", "now 2.1.0 True"], installs);
+
+            // The channel of the environment variable wins over the saved one, and the choice is locked.
+            var qa = Panel(" QA-1 ", selectable: true);
+            qa.Start();
+            qa.SelectedChannel = qa.ChannelOptions[0];
+            Assert.Equal(("qa-1", "beta"), (qa.EffectiveChannel, settings.CanalAtualizacao));
+            await qa.CheckNowCommand.Execute();
+            Assert.Contains("canal qa-1", qa.Notes);
+        }
+        finally
+        {
+            SettingsAutoSave.Flush();
+            SettingsAutoSave.SaveOverride = null;
+        }
     }
 
     private sealed class InlineProgress(Action<double> report) : IProgress<double>
