@@ -1,10 +1,13 @@
 #nullable enable
 using System.Reactive.Linq;
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using DorleLix.Modules.Galvo.Calibration;
 using DorleLix.Modules.Galvo.Pages.Connection;
+using DorleLix.Modules.Galvo.Pages.Connection.Components;
 using SkiaSharp;
 using Xunit;
 
@@ -77,5 +80,25 @@ public class FieldCalibrationJobTests
         await vm.SaveAndApplyCorrectionCommand.Execute();
         Assert.Equal(Path.Combine(dir, "novo.cor"), applied);
         Assert.Equal(CorrectionFile.Load(baseCor).BitsPerMm, CorrectionFile.Load(applied!).BitsPerMm);
+    }
+
+    [AvaloniaFact]
+    public async Task The_screen_fits_an_opened_scan_and_shows_its_marks()
+    {
+        var dir = Directory.CreateTempSubdirectory("fieldcal").FullName;
+        var paths = new Queue<string>([Path.Combine(dir, "scan.png")]);
+        var vm = new FieldCalibrationViewModel(new Picker(paths),
+            () => new FieldCalibrationContext(Path.Combine(dir, "base.cor"), "Teste", 110, false, false, false, 0, 0, 0, 0),
+            _ => Task.CompletedTask, Path.Combine(dir, "session"))
+        { GridSize = 5, GridRows = 5, PitchMm = 15, ScannerDpi = 25.4 * PxPerMm };
+        var view = new FieldCalibrationView { DataContext = vm };
+        new Window { Width = 1400, Height = 900, Content = view }.Show();
+        DrawScan(new CalibrationPattern(5, 15, vm.MarkRadiusMm, 1.0, 5), paths.Peek());
+
+        await vm.OpenScanCommand.Execute().Timeout(TimeSpan.FromSeconds(60));
+        Dispatcher.UIThread.RunJobs();
+        // The 90 mm scan is zoomed to fill the canvas, and each mark is drawn on the marks layer.
+        Assert.True(view.ScanCanvas.CurrentZoom > 3, $"zoom {view.ScanCanvas.CurrentZoom}");
+        Assert.Equal(25, view.MarksLayer.GetRealizedContainers().Count());
     }
 }

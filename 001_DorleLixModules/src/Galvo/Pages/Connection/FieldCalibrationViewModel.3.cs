@@ -37,6 +37,8 @@ public sealed partial class FieldCalibrationViewModel
         PowerPercent = _session.PowerPercent;
         SpeedMmPerSecond = _session.SpeedMmPerSecond;
         AlignToProductionPlate = _session.AlignToProductionPlate;
+        PlateWidthMm = DefaultPlateWidthMm;
+        PlateHeightMm = DefaultPlateHeightMm;
         RefreshBaseCorrectionText();
 
         // Skip(1) ignores the value loaded from the session, so opening the screen neither
@@ -162,6 +164,13 @@ public sealed partial class FieldCalibrationViewModel
             CheckOffsetYMm = 0;
             CheckRotationDeg = 0;
         });
+
+        // The check's combos list the drawing colours and the CheckAlignMode values in order; the
+        // photo and the drawing start shown whole.
+        CheckColorNames = CheckColors.Select(c => c.Label).ToArray();
+        CheckAlignModeNames = ["Pelas bordas da placa", "Pelos anéis"];
+        ShowCheckPhoto = true;
+        CheckPhotoOpacity = CheckDrawingOpacity = 1.0;
 
         this.WhenAnyValue(x => x.CheckColorIndex).Subscribe(i =>
             CheckDrawingColor = CheckColors[Math.Clamp(i, 0, CheckColors.Count - 1)].Item2);

@@ -17,8 +17,8 @@ public partial class FieldCalibrationView
     private Canvas BuildCheckMark()
     {
         var canvas = new Canvas();
-        canvas.Bind(Layoutable.WidthProperty, new Binding("Size"));
-        canvas.Bind(Layoutable.HeightProperty, new Binding("Size"));
+        canvas.Bind(Layoutable.WidthProperty, new Binding("Diameter"));
+        canvas.Bind(Layoutable.HeightProperty, new Binding("Diameter"));
         // The canvas is only Size by Size and the caption sits to its right, so clipping would
         // hide the caption.
         canvas.ClipToBounds = false;
@@ -29,10 +29,10 @@ public partial class FieldCalibrationView
         mark.BindClass("adjusted", new Binding("IsAdjusted"), null);
         mark.BindClass("missing", new Binding("IsMissing"), null);
         mark.BindClass("excluded", new Binding("IsExcluded"), null);
-        mark.BindClass("problem", new Binding("HasProblem"), null);
+        mark.BindClass("problem", new Binding("IsProblem"), null);
         mark.BindClass("selected", new Binding("IsSelected"), null);
-        mark.Bind(Layoutable.WidthProperty, new Binding("Size"));
-        mark.Bind(Layoutable.HeightProperty, new Binding("Size"));
+        mark.Bind(Layoutable.WidthProperty, new Binding("Diameter"));
+        mark.Bind(Layoutable.HeightProperty, new Binding("Diameter"));
         mark.Bind(Shape.StrokeThicknessProperty, new Binding("StrokeThickness"));
         mark.AddHandler(InputElement.PointerPressedEvent, CheckMark_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         mark.AddHandler(InputElement.PointerMovedEvent, CheckMark_PointerMoved, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
@@ -41,11 +41,10 @@ public partial class FieldCalibrationView
         var label = new TextBlock();
         canvas.Children.Add(label);
         label.Classes.Add("markLabel");
-        label.BindClass("problem", new Binding("HasProblem"), null);
+        label.BindClass("problem", new Binding("IsProblem"), null);
         label.Bind(TextBlock.TextProperty, new Binding("Label"));
-        label.Bind(TextBlock.FontSizeProperty, new Binding("LabelFontSize"));
         // Setting the caption's left edge to Size puts it just past the circle's right edge.
-        label.Bind(Canvas.LeftProperty, new Binding("Size"));
+        label.Bind(Canvas.LeftProperty, new Binding("Diameter"));
         label.Bind(Canvas.TopProperty, new Binding("LabelTop"));
         // The caption ignores pointer input, so press, drag and release start only on the circle.
         label.IsHitTestVisible = false;

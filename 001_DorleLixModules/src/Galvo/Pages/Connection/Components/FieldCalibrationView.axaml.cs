@@ -26,6 +26,7 @@ public partial class FieldCalibrationView : UserControl
     public FieldCalibrationView()
     {
         InitializeComponent();
+        CheckLayer.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ScanMarkItem>((_, _) => BuildCheckMark());
 
         // =====================================================================
         //  Scan editor - wheel events that reach the canvas are marked handled
