@@ -42,7 +42,7 @@ public partial class FieldCalibrationView
         canvas.Children.Add(label);
         label.Classes.Add("markLabel");
         label.BindClass("problem", new Binding("IsProblem"), null);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("ShortLabel"));
         // Setting the caption's left edge to Size puts it just past the circle's right edge.
         label.Bind(Canvas.LeftProperty, new Binding("Diameter"));
         label.Bind(Canvas.TopProperty, new Binding("LabelTop"));
