@@ -1,7 +1,9 @@
 #nullable enable
 using System.Reactive.Linq;
 using System.Text;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -91,6 +93,7 @@ public class FieldCalibrationJobTests
             () => new FieldCalibrationContext(Path.Combine(dir, "base.cor"), "Teste", 110, false, false, false, 0, 0, 0, 0),
             _ => Task.CompletedTask, Path.Combine(dir, "session"))
         { GridSize = 5, GridRows = 5, PitchMm = 15, ScannerDpi = 25.4 * PxPerMm };
+        Application.Current!.Resources["FontUi"] = FontFamily.Default;   // as App holds it
         var view = new FieldCalibrationView { DataContext = vm };
         new Window { Width = 1400, Height = 900, Content = view }.Show();
         DrawScan(new CalibrationPattern(5, 15, vm.MarkRadiusMm, 1.0, 5), paths.Peek());
