@@ -377,9 +377,9 @@ public partial class SvgLayerManager
         var layerActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         Grid.SetColumn(layerActions, 0);
         layerActions.Children.Add(CreateToolbarButton("AddLayerCommand", "Nova camada", CreateIcon(PackIconLucideKind.FolderPlus)));
-        layerActions.Children.Add(CreateToolbarButton("MoveUpCommand", "Mover para cima (camada ou objeto selecionado)", CreateIcon(PackIconLucideKind.ChevronUp)));
-        layerActions.Children.Add(CreateToolbarButton("MoveDownCommand", "Mover para baixo (camada ou objeto selecionado)", CreateIcon(PackIconLucideKind.ChevronDown)));
-        layerActions.Children.Add(CreateToolbarButton("DeleteLayerCommand", "Excluir camada", CreateIcon(PackIconLucideKind.Trash2)));
+        layerActions.Children.Add(CreateToolbarButton("MoveSelectionUpCommand", "Mover para cima (camada ou objeto selecionado)", CreateIcon(PackIconLucideKind.ChevronUp)));
+        layerActions.Children.Add(CreateToolbarButton("MoveSelectionDownCommand", "Mover para baixo (camada ou objeto selecionado)", CreateIcon(PackIconLucideKind.ChevronDown)));
+        layerActions.Children.Add(CreateToolbarButton("DeleteSelectedLayerCommand", "Excluir camada", CreateIcon(PackIconLucideKind.Trash2)));
         toolbar.Children.Add(layerActions);
 
         var listActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };

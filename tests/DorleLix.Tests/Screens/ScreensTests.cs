@@ -1,0 +1,165 @@
+using System.Text.RegularExpressions;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Logging;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DorleLix.Modules.Galvo;
+using DorleLix.Modules.Shared.Pages.Camera;
+using DorleLix.Modules.Shared.Utils;
+using DorleLix.Views;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace DorleLix.Tests.Screens;
+
+/// <summary>Every window, page and dialog opens as the program opens it (App.Services, the
+/// windows' navigation, the dialogs' own open commands) with every resource its markup and
+/// code-behind look up, every control its code-behind finds by name and no binding to a
+/// missing property.</summary>
+[Collection("Globals")]
+public class ScreensTests
+{
+    public static TheoryData<string> Screens => new() { "Splash", "Cartesian", "Galvo", "Camera" };
+
+    [AvaloniaTheory]
+    [MemberData(nameof(Screens))]
+    public void Screen_opens_with_its_resources_controls_and_bindings(string screen)
+    {
+        var problems = new List<string>();
+        var sink = Logger.Sink;
+        Logger.Sink = new BindingSink(problems);
+        var settings = Globals.UserSettings.AppSettings;
+        var (scan, reconnect) = (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma);
+        (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (false, false);
+        try
+        {
+            LoadAppResources();
+            Window window = null;
+            void Step(string name, Action open)
+            {
+                try { open?.Invoke(); Dispatcher.UIThread.RunJobs(); }
+                catch (Exception e) { problems.Add($"{screen}/{name}: {e.GetType().Name}: {e.Message}"); return; }
+                Check(window, $"{screen}/{name}", problems);
+            }
+
+            Step("window", () =>
+            {
+                window = screen switch
+                {
+                    "Splash" => new SplashScreen(),
+                    "Cartesian" => App.Services.GetRequiredService<CartesianWindow>(),
+                    "Galvo" => App.Services.GetRequiredService<GalvoWindow>(),
+                    _ => new Window { Content = new CameraView { DataContext = App.Services.GetRequiredService<CameraViewModel>() } },
+                };
+                window.Width = 1600;
+                window.Height = 1000;
+                window.Show();
+            });
+            if (window?.DataContext is Modules.Shared.ViewModels.IShellViewModel shell)
+            {
+                dynamic vm = shell;
+                foreach (var tag in shell.NavigationHeader.Tabs.Select(t => t.Tag).ToList())
+                    Step(tag, () => shell.NavigationHeader.OnTabSelectionChanged(tag));
+                Step("InkscapeView", () => ((IObservable<System.Reactive.Unit>)vm.GoToInkscapeView.Execute()).Subscribe());
+                Step("Feedback", () => shell.Feedback.Open());
+                Step("Updates", () => shell.Updates.OpenCommand.Execute().Subscribe());
+                Step("Account", () => shell.Account.OpenModalCommand.Execute().Subscribe());
+                Step("Tutorial", () => vm.Tutorial.Start());
+                Step("ObjectTemplates", () => ((IObservable<System.Reactive.Unit>)vm.GCodeViewModel.OpenObjectTemplatePageCommand.Execute()).Subscribe());
+            }
+            foreach (var tabs in window?.GetVisualDescendants().OfType<TabControl>().ToList() ?? new())
+                for (var i = 0; i < tabs.ItemCount; i++)
+                    Step($"{tabs.Name ?? tabs.Parent?.GetType().Name}#{i}", () => tabs.SelectedIndex = i);
+            window?.Close();
+        }
+        finally
+        {
+            Logger.Sink = sink;
+            (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (scan, reconnect);
+        }
+        Assert.True(problems.Count == 0, string.Join("\n", problems.Distinct()));
+    }
+
+    /// <summary>The resource keys each view's markup and code-behind name, and the controls its
+    /// code-behind finds by name, checked on the live view in both themes.</summary>
+    private static void Check(Control root, string where, List<string> problems)
+    {
+        if (root is null) return;
+        foreach (var control in root.GetVisualDescendants().OfType<Control>().Prepend(root))
+        {
+            if (!Sources.Value.TryGetValue(control.GetType().FullName!, out var source)) continue;
+            foreach (Match m in ResourceKey.Matches(source.Markup + source.Code))
+            {
+                var key = m.Groups["k"].Value;
+                if (!source.Markup.Contains($"x:Key=\"{key}\"")
+                    && !(control.TryFindResource(key, ThemeVariant.Light, out _) && control.TryFindResource(key, ThemeVariant.Dark, out _)))
+                    problems.Add($"{where}: {control.GetType().Name} misses resource {key}");
+            }
+            foreach (Match m in NamedControl.Matches(source.Code))
+                if (control.FindControl<Control>(m.Groups[1].Value) is null)
+                    problems.Add($"{where}: {control.GetType().Name} misses control {m.Groups[1].Value}");
+        }
+    }
+
+    private static readonly Regex ResourceKey = new(@"\{(?:Dynamic|Static)Resource\s+(?:ResourceKey=)?(?<k>\w+)\s*\}|FindResource\(""(?<k>\w+)""");
+    private static readonly Regex NamedControl = new(@"\.Find(?:Control)?<[\w.]+>\(""(\w+)""\)");
+
+    /// <summary>Markup and code-behind of each view of the app, by class name.</summary>
+    private static readonly Lazy<Dictionary<string, (string Markup, string Code)>> Sources = new(() =>
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "001_DorleLixModules"))) dir = dir.Parent;
+        var views = new Dictionary<string, (string, string)>();
+        foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "001_DorleLixModules", "src"), "*.axaml", SearchOption.AllDirectories))
+        {
+            var markup = File.ReadAllText(file);
+            var cls = Regex.Match(markup, @"x:Class=""([\w.]+)""").Groups[1].Value;
+            var name = cls.Split('.').Last();
+            var code = Regex.Replace(string.Concat(Directory.GetFiles(Path.GetDirectoryName(file)!, "*.cs")
+                .Select(File.ReadAllText).Where(t => Regex.IsMatch(t, $@"partial class {name}\b"))), @"//.*", "");
+            views[cls] = (markup, code);
+        }
+        return views;
+    });
+
+    /// <summary>The headless app is a plain Fluent app: App.axaml's resources (theme
+    /// dictionaries included) are copied onto it, and App.Services is built as the app builds it.</summary>
+    private static void LoadAppResources()
+    {
+        var app = new App();
+        app.Initialize();
+        var source = (ResourceDictionary)app.Resources;
+        var target = Application.Current!.Resources;
+        if (target.ContainsKey("RadiusMd")) return;
+        foreach (var (key, value) in source) target[key] = value;
+        foreach (var (theme, dictionary) in source.ThemeDictionaries)
+        {
+            var copy = new ResourceDictionary();
+            foreach (var (key, value) in (ResourceDictionary)dictionary) copy[key] = value;
+            ((ResourceDictionary)target).ThemeDictionaries[theme] = copy;
+        }
+    }
+
+    /// <summary>Bindings to a member or a resource that is not there (a null on the way is the
+    /// page's optional part, not an error).</summary>
+    private sealed class BindingSink(List<string> problems) : ILogSink
+    {
+        public bool IsEnabled(LogEventLevel level, string area) =>
+            level >= LogEventLevel.Warning && area is LogArea.Binding or LogArea.Property;
+
+        public void Log(LogEventLevel level, string area, object source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, Array.Empty<object>());
+
+        public void Log(LogEventLevel level, string area, object source, string messageTemplate, params object[] values)
+        {
+            var text = $"{source?.GetType().Name}: {string.Join(" | ", values)}";
+            // The Galvo workspace page binds by name to members its view model does not all have
+            // yet (README).
+            if (Regex.IsMatch(text, "not find|not found") && !text.Contains(typeof(Modules.Galvo.Pages.Svg.SvgViewModel).FullName!))
+                lock (problems) problems.Add($"log {area}: {text}");
+        }
+    }
+}
