@@ -1,0 +1,49 @@
+using System.Reactive.Linq;
+using DorleLix.Modules.Galvo.Pages.Connection;
+using DorleLix.Modules.Galvo.Services.Machine;
+using DorleLix.Modules.Shared.Components.Account;
+using DorleLix.Modules.Shared.Services;
+using DorleLix.Modules.Shared.Services.Account;
+using DorleLix.Modules.Shared.Services.FileDialog;
+using DorleLix.Modules.Shared.Services.Machine.Discovery;
+using DorleLix.Modules.Shared.Services.Session;
+using DorleLix.Modules.Shared.Utils;
+using DorleLix.Tests.Cloud;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
+using static DorleLix.Tests.Cartesian.CartesianPages;
+
+namespace DorleLix.Tests.GalvoConnection;
+
+/// <summary>The Galvo pages as the app's DI builds them behind the line gate, connected to the
+/// backend stand-in that 003 starts.</summary>
+public static class GalvoPages
+{
+    public static AccountViewModel SignedOut()
+    {
+        var api = new ApoloApiClient();
+        return new AccountViewModel(new AccountSession(api, new MemoryStore()), api);
+    }
+
+    /// <summary>The connection page; its constructor scans at once, as the app's does.</summary>
+    public static ConnectionsViewModel ConnectionsPage(ISession session, AccountViewModel account = null)
+    {
+        account ??= SignedOut();
+        return new ConnectionsViewModel(session, new ProgressService(), new FileDialogService(),
+            new IConnections[]
+            {
+                new WiFiDiscoveryService(), new UsbDiscoveryService(),
+                new GalvoUsbDiscoveryService(() => account.HasFeature("linha-garritix"), () => Globals.MachineLineOf(MachineType.Galvo)),
+            },
+            new WindowsGalvoUsbDriverProbe(), account);
+    }
+
+    /// <summary>Connects the Due Pulsa from the list and waits for the status poll.</summary>
+    public static async Task<ConnectionsViewModel> ConnectedAsync(ISession session)
+    {
+        var page = ConnectionsPage(session);
+        await Until(() => page.Machines.Count > 0 && !page.IsScanning);
+        await page.ConnectCommand.Execute(page.Machines.First(m => m.Model == MachineModel.DuePulsa));
+        await Until(() => session.Controller is GalvoController galvo && GalvoMachineStates.IsConnected(galvo.States.CurrentStatus));
+        return page;
+    }
+}
