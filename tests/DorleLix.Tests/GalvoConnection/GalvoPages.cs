@@ -1,4 +1,5 @@
 using System.Reactive.Linq;
+using Avalonia.Platform.Storage;
 using DorleLix.Modules.Galvo.Pages.Connection;
 using DorleLix.Modules.Galvo.Services.Machine;
 using DorleLix.Modules.Shared.Components.Account;
@@ -25,10 +26,10 @@ public static class GalvoPages
     }
 
     /// <summary>The connection page; its constructor scans at once, as the app's does.</summary>
-    public static ConnectionsViewModel ConnectionsPage(ISession session, AccountViewModel account = null)
+    public static ConnectionsViewModel ConnectionsPage(ISession session, IFileDialogService files = null, AccountViewModel account = null)
     {
         account ??= SignedOut();
-        return new ConnectionsViewModel(session, new ProgressService(), new FileDialogService(),
+        return new ConnectionsViewModel(session, new ProgressService(), files ?? new FileDialogService(),
             new IConnections[]
             {
                 new WiFiDiscoveryService(), new UsbDiscoveryService(),
@@ -38,12 +39,36 @@ public static class GalvoPages
     }
 
     /// <summary>Connects the Due Pulsa from the list and waits for the status poll.</summary>
-    public static async Task<ConnectionsViewModel> ConnectedAsync(ISession session)
+    public static async Task<ConnectionsViewModel> ConnectedAsync(ISession session, IFileDialogService files = null)
     {
-        var page = ConnectionsPage(session);
+        var page = ConnectionsPage(session, files);
         await Until(() => page.Machines.Count > 0 && !page.IsScanning);
         await page.ConnectCommand.Execute(page.Machines.First(m => m.Model == MachineModel.DuePulsa));
         await Until(() => session.Controller is GalvoController galvo && GalvoMachineStates.IsConnected(galvo.States.CurrentStatus));
         return page;
+    }
+
+    /// <summary>The app's data folder (machine file caches, calibration) moved to a fresh folder
+    /// until disposed.</summary>
+    public static IDisposable FreshAppData()
+    {
+        var before = Common.CaminhosDiretorios.BaseAppData;
+        Common.CaminhosDiretorios.BaseAppData = Directory.CreateTempSubdirectory("galvo-appdata").FullName;
+        return System.Reactive.Disposables.Disposable.Create(() => Common.CaminhosDiretorios.BaseAppData = before);
+    }
+
+    /// <summary>The file a user picks in each dialog, in order.</summary>
+    public sealed class Picks : Queue<string>, IFileDialogService, IZipDialogService
+    {
+        public Task<IStorageFile> OpenFilePickerAsync(FilePickerOpenOptions options) => Next();
+        public Task<IStorageFile> SaveFilePickerAsync(FilePickerSaveOptions options) => Next();
+        public Task<IStorageFile> OpenZipPickerAsync() => Next();
+
+        private async Task<IStorageFile> Next()
+        {
+            var path = Dequeue();
+            if (!File.Exists(path)) File.WriteAllText(path, "");
+            return await new Avalonia.Controls.Window().StorageProvider.TryGetFileFromPathAsync(path);
+        }
     }
 }
