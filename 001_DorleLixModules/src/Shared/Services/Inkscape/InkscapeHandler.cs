@@ -28,9 +28,11 @@ public sealed class InkscapeHandler
     /// <summary>
     /// Executa o Inkscape com a linha de argumentos dada (por exemplo a de
     /// <see cref="InkscapeActionsBuilder.Build"/>) e espera ele terminar.
+    /// A espera roda fora do contexto de quem chama: na thread da interface, uma continuação
+    /// devolvida a ela travaria a espera.
     /// </summary>
     public void ExecuteCommand(string arguments) =>
-        ExecuteCommandAsync(arguments, null).GetAwaiter().GetResult();
+        Task.Run(() => ExecuteCommandAsync(arguments, null)).GetAwaiter().GetResult();
 
     /// <summary>
     /// Executa o Inkscape com a linha de argumentos dada; <paramref name="standardInput"/>, quando
