@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorleLix.Modules.Cartesian.Pages.Connection;
 using DorleLix.Modules.Cartesian.Pages.Connection.Components;
+using DorleLix.Modules.Cartesian.Services.Machine;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
@@ -104,6 +105,28 @@ public class MachineSettingsTests
         await settings.RefreshGrblCommand.Execute();
         await Until(() => settings.GrblSettings.FirstOrDefault(s => s.Key == "$110")?.Value == "4321");
         window.Close();
+        await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task Air_cooler_pointer_and_rotary_axis_are_set_from_the_page_and_read_back_from_the_machine()
+    {
+        using var machine = new GrblStandIn();
+        var session = new AppSession();
+        var page = Connections(session);
+        var settings = await OpenAsync(page);
+        var machineSettings = ((CartesianController)session.Controller).Context.Settings;
+        await Until(() => machineSettings.Info != null);
+
+        await settings.ToggleMistCommand.Execute();
+        await settings.ToggleCoolerPointerCommand.Execute();
+        settings.RotaryAxis.RequestedEnabled = true;
+        settings.RotaryAxis.DiameterMm = 50;
+        await settings.SaveSettingsCommand.Execute();
+
+        await Until(() => machineSettings.Info is { Pump: "1", Cooler: "1", RotaryAxisEnabled: "1" } && settings.RotaryAxis.IsEnabled);
+        Assert.Equal(50m, settings.RotaryAxis.DiameterMm);
+        Assert.True(settings.MistOn && settings.IsCoolerPointerInJobMode);
         await page.DisconnectCommand.Execute(page.Machines[0]);
     }
 }
