@@ -171,15 +171,19 @@ object? Handle(string route, JsonObject body)
             return EspStatus();
         case "POST /esp/bluetooth/disconnect": espConnected = false; return EspStatus();
         case "GET /esp/bluetooth/status": return EspStatus();
-        case "GET /esp/bluetooth/scan": return new { devices = new[] { new { name = "ESP32-STANDIN", address = "02:00:00:00:00:01" } } };
+        // The machine's ESP32 (the Z axis module) advertises under its Bluetooth name.
+        case "GET /esp/bluetooth/scan": return new { devices = new[] { new { name = zName is { Length: > 0 } ? zName : "Due Pulsa", address = "02:00:00:00:00:01" } } };
         case "POST /esp/firmware/ota":
             var firmware = Text(body, "filePath");
+            if (!espConnected)
+                throw new ApiError(409, "ESP32 not connected.", "esp_not_connected");
             if (!File.Exists(firmware))
                 throw new ApiError(400, "Firmware file not found.", "firmware_not_found");
             var size = new FileInfo(firmware).Length;
             var chunk = body["chunk_size"]?.GetValue<int>() ?? 244;
             otaStatus = new JsonObject { ["bytes_sent"] = size, ["total_bytes"] = size, ["percent"] = 100.0, ["elapsed_seconds"] = 0.0, ["stage"] = "done", ["error"] = "" };
             Log($"firmware {firmware} sent ({size} bytes)");
+            espConnected = false; // the ESP32 restarts into the new firmware
             return new { firmware_size = size, chunk_size = chunk, chunks_sent = (size + chunk - 1) / chunk, elapsed_seconds = 0.0, crc32 = "" };
         case "GET /esp/firmware/ota/status": return otaStatus;
 

@@ -1,6 +1,10 @@
 using System.Reactive.Linq;
 using Avalonia.Platform.Storage;
 using DorleLix.Modules.Galvo.Pages.Connection;
+using DorleLix.Modules.Galvo.Pages.Gcode;
+using DorleLix.Modules.Shared.Components.CameraExecutionSettings;
+using DorleLix.Modules.Shared.Services.Camera;
+using DorleLix.Modules.Shared.Services.GCode;
 using DorleLix.Modules.Galvo.Services.Machine;
 using DorleLix.Modules.Shared.Components.Account;
 using DorleLix.Modules.Shared.Services;
@@ -46,6 +50,14 @@ public static class GalvoPages
         await page.ConnectCommand.Execute(page.Machines.First(m => m.Model == MachineModel.DuePulsa));
         await Until(() => session.Controller is GalvoController galvo && GalvoMachineStates.IsConnected(galvo.States.CurrentStatus));
         return page;
+    }
+
+    /// <summary>The execution page over the same session, as the Galvo window holds it.</summary>
+    public static GCodeViewModel Execution(ISession session, AccountViewModel account = null)
+    {
+        var camera = new CameraService();
+        return new GCodeViewModel(session, new ProgressService(), t => new CameraExecutionSettingsViewModel(t, camera, camera),
+            new GCodeLayerService(), new GcodeFileDialogService(new FileDialogService()), account ?? SignedOut());
     }
 
     /// <summary>The app's data folder (machine file caches, calibration) moved to a fresh folder
