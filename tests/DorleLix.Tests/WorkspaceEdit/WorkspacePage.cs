@@ -1,0 +1,56 @@
+using DorleLix.Modules.Cartesian.Pages.Svg;
+using DorleLix.Modules.Shared.Components.SvgLayerManager;
+using DorleLix.Modules.Shared.Components.SvgWorkspace;
+using DorleLix.Modules.Shared.Features.Svg;
+using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
+using DorleLix.Modules.Shared.Services;
+using DorleLix.Modules.Shared.Utils;
+using Microsoft.Extensions.DependencyInjection;
+using Svg;
+
+namespace DorleLix.Tests.WorkspaceEdit;
+
+/// <summary>The Cartesian SVG page as the window builds it (the app's services), with the file
+/// dialogs answering the file the test names and the canvas's size handed to the editor, as the
+/// canvas does. Disposing unloads the page's documents.</summary>
+internal sealed class WorkspacePage : ISvgFileDialogService, IAsyncDisposable
+{
+    private readonly string _machineType = Globals.CurrentMachineType;
+    public string Folder { get; } = Directory.CreateTempSubdirectory("workspace").FullName;
+    public string Picked { get; set; }
+    public SvgViewModel Page { get; }
+    public SvgWorkspaceEditorViewModel Editor => Page.Workspace;
+    public SvgLayerManagerViewModel Layers => Page.LayerManager;
+    public SvgDocument Document => Page.SelectedSvg.Formatter.SvgDoc;
+
+    public WorkspacePage()
+    {
+        Globals.CurrentMachineType = "Cartesiano";
+        new App().Initialize();
+        Page = ActivatorUtilities.CreateInstance<SvgViewModel>(App.Services, this);
+        Editor.CanvasWidthMm = Page.WorkArea.WidthMm;
+        Editor.CanvasHeightMm = Page.WorkArea.HeightMm;
+        Page.NewSvgCommand.Execute().Subscribe();
+    }
+
+    public string Write(string name, string text)
+    {
+        string path = Path.Combine(Folder, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    /// <summary>The objects of the document's layers, the top-level ones first.</summary>
+    public List<SvgWorkspaceObject> Objects => Layers.AllObjectsRecursive.ToList();
+
+    public Task<string> OpenDrawingFileAsync() => Task.FromResult(Picked);
+    public Task<string> OpenImageFileAsync() => Task.FromResult(Picked);
+    public Task<bool> SaveSvgFileAsync(string fileName, string svgContent) => Task.FromResult(true);
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var svg in SvgViewModel.SvgFiles.ToList())
+            await UserSvgFiles.Instance.UnloadSvgFile(svg);
+        Globals.CurrentMachineType = _machineType;
+    }
+}
