@@ -12,12 +12,18 @@ namespace DorleLix.Tests.WorkspaceJobs;
 /// dialog answered from the test, and an SVG document made for it.</summary>
 public static class Shell
 {
-    public static CartesianViewModel Cartesian(IGcodeFileDialogService gcodeDialog = null)
+    /// <summary>App's services, with no machine search or reconnection at a window's start.</summary>
+    public static void Start()
     {
         new App().Initialize();
         var appSettings = DorleLix.Modules.Shared.Utils.Globals.UserSettings.AppSettings;
         appSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = false;
         appSettings.BuscarMaquinasAutomaticamenteAoAbrirPrograma = false;
+    }
+
+    public static CartesianViewModel Cartesian(IGcodeFileDialogService gcodeDialog = null)
+    {
+        Start();
         if (gcodeDialog is null)
             return App.Services.GetRequiredService<CartesianViewModel>();
         var gcode = ActivatorUtilities.CreateInstance<GCodeViewModel>(App.Services, gcodeDialog);
