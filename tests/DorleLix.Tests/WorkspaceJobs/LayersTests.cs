@@ -1,9 +1,7 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorleLix.Modules.Shared.Components.MaterialPicker;
@@ -26,9 +24,6 @@ public class LayersTests
     public async Task Layers_take_laser_parameters_and_a_material_into_the_document()
     {
         Common.CaminhosArquivos.Materials = Path.Combine(Directory.CreateTempSubdirectory("materials").FullName, "materials.json");
-        // App.axaml's resources that the picker takes as static resources.
-        Application.Current!.Resources["FontMono"] = new FontFamily("monospace");
-        Application.Current.Resources["RadiusSm"] = new CornerRadius(4);
         Globals.CurrentMachineType = "Cartesiano";
         var shell = Shell.Cartesian();
         shell.SvgViewModel.SelectedSvg = await Shell.OpenAsync(Shell.SquareSvg());

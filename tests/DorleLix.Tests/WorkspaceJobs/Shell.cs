@@ -12,10 +12,15 @@ namespace DorleLix.Tests.WorkspaceJobs;
 /// dialog answered from the test, and an SVG document made for it.</summary>
 public static class Shell
 {
-    /// <summary>App's services, with no machine search or reconnection at a window's start.</summary>
+    /// <summary>App's services and resources, with no machine search or reconnection at a window's
+    /// start.</summary>
     public static void Start()
     {
-        new App().Initialize();
+        var app = new App();
+        app.Initialize();
+        foreach (var key in app.Resources.Keys)
+            if (app.Resources.TryGetResource(key, null, out var value))
+                Avalonia.Application.Current!.Resources[key] = value;
         var appSettings = DorleLix.Modules.Shared.Utils.Globals.UserSettings.AppSettings;
         appSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = false;
         appSettings.BuscarMaquinasAutomaticamenteAoAbrirPrograma = false;
