@@ -122,4 +122,25 @@ public class MaterialsTests
         Assert.Contains(layers, l => l.LayerParameters.Potency == 100 && l.LayerParameters.Velocity == 80);
         await UserSvgFiles.Instance.UnloadAllSvgFiles();
     }
+
+    [Fact]
+    public void Catalog_seeds_a_model_once_keeps_edits_in_its_file_and_imports_by_identity()
+    {
+        Common.CaminhosArquivos.Materials = Path.Combine(Directory.CreateTempSubdirectory("materials").FullName, "materials.json");
+        var manager = new MaterialsManager();
+        var presets = manager.GetMaterials(MachineModel.DueFlow).ToList();
+        manager.Delete(MachineModel.DueFlow, presets[0].Id);
+
+        // A deleted preset does not come back on the next load.
+        var reloaded = new MaterialsManager();
+        Assert.Equal(presets.Count - 1, reloaded.GetMaterials(MachineModel.DueFlow).Count);
+        Assert.Equal(presets.Count, reloaded.GetFactoryDefaults(MachineModel.DueFlow).Count);
+
+        // Same name, type and spec replace the values (the preset becomes edited); otherwise added.
+        var same = presets[1];
+        var incoming = new Material { Name = same.Name, Spec = same.Spec, Type = same.Type, Power = same.Power + 1, Velocity = same.Velocity, Passes = same.Passes, QPulseUs = same.QPulseUs };
+        Assert.Equal((0, 1), reloaded.Import(MachineModel.DueFlow, [incoming], replaceExisting: true));
+        Assert.True(reloaded.GetMaterials(MachineModel.DueFlow).Single(m => m.Id == same.Id).IsEdited);
+        Assert.Equal((1, 0), reloaded.Import(MachineModel.DueFlow, [incoming], replaceExisting: false));
+    }
 }
