@@ -16,8 +16,12 @@ using GcodeMode = DorleLix.Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCo
 namespace DorleLix.Tests.WorkspaceJobs;
 
 [Collection("Globals")]
-public class LayersTests
+public class LayersTests : IDisposable
 {
+    private readonly (string, string) _saved = (Common.CaminhosArquivos.Materials, Globals.CurrentMachineType);
+
+    public void Dispose() => (Common.CaminhosArquivos.Materials, Globals.CurrentMachineType) = _saved;
+
     /// <summary>The layer panel of the Cartesian workspace: a new layer gets its laser parameters,
     /// the first layer takes a material from the picker, and both are written into the document.</summary>
     [AvaloniaFact(Timeout = 60000)]

@@ -16,8 +16,12 @@ namespace DorleLix.Tests.WorkspaceJobs;
 
 /// <summary>The Materials page of the Cartesian window, its JSON files answered from the test.</summary>
 [Collection("Globals")]
-public class MaterialsTests
+public class MaterialsTests : IDisposable
 {
+    private readonly string _materials = Common.CaminhosArquivos.Materials;
+
+    public void Dispose() => Common.CaminhosArquivos.Materials = _materials;
+
     private sealed class JsonFile(string path) : IFileDialogService
     {
         // The headless window's storage provider hands out the platform's own file object.

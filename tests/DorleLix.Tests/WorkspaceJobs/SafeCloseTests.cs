@@ -8,8 +8,12 @@ using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 namespace DorleLix.Tests.WorkspaceJobs;
 
 [Collection("Globals")]
-public class SafeCloseTests
+public class SafeCloseTests : IDisposable
 {
+    private readonly string _machineType = DorleLix.Modules.Shared.Utils.Globals.CurrentMachineType;
+
+    public void Dispose() => DorleLix.Modules.Shared.Utils.Globals.CurrentMachineType = _machineType;
+
     /// <summary>A layer edit still waiting for its delayed save is written when the window closes,
     /// and the document's folder reopens with it.</summary>
     [AvaloniaFact(Timeout = 60000)]

@@ -13,8 +13,12 @@ using Xunit;
 namespace DorleLix.Tests.WorkspaceJobs;
 
 [Collection("Globals")]
-public class StartTests
+public class StartTests : IDisposable
 {
+    private readonly string _machineType = Globals.CurrentMachineType;
+
+    public void Dispose() => Globals.CurrentMachineType = _machineType;
+
     /// <summary>The splash behind the sign-in panel (the card is pressed directly): the theme button
     /// switches the theme, the Flow card with "remember" ticked opens the Cartesian window, which
     /// follows the theme toggle, and the next start opens that window directly.</summary>
