@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
 using Avalonia.Styling;
@@ -31,6 +32,8 @@ public class ScreensTests
         var problems = new List<string>();
         var sink = Logger.Sink;
         Logger.Sink = new BindingSink(problems);
+        var handler = ReactiveUI.RxApp.DefaultExceptionHandler;
+        ReactiveUI.RxApp.DefaultExceptionHandler = System.Reactive.Observer.Create<Exception>(e => problems.Add($"{screen}: {e}"));
         var settings = Globals.UserSettings.AppSettings;
         var (scan, reconnect) = (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma);
         (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (false, false);
@@ -38,11 +41,21 @@ public class ScreensTests
         {
             LoadAppResources();
             Window window = null;
-            void Step(string name, Action open)
+            void Step(string name, Action open, bool parts = true)
             {
                 try { open?.Invoke(); Dispatcher.UIThread.RunJobs(); }
                 catch (Exception e) { problems.Add($"{screen}/{name}: {e.GetType().Name}: {e.Message}"); return; }
                 Check(window, $"{screen}/{name}", problems);
+                // The window's page host shows the view of the current page (its view locator
+                // drops a view that fails to build).
+                var host = window.GetVisualDescendants().OfType<Avalonia.ReactiveUI.ViewModelViewHost>().FirstOrDefault();
+                if (host?.ViewModel is { } page && (host.Content as ReactiveUI.IViewFor)?.ViewModel != page)
+                    problems.Add($"{screen}/{name}: {page.GetType().Name} shows no view");
+                // The page's tabs and side sections, each in turn.
+                foreach (var list in parts ? window.GetVisualDescendants().OfType<SelectingItemsControl>()
+                             .Where(c => c is TabControl || c.Classes.Contains("sidelist")).ToList() : new())
+                    for (var i = 0; i < list.ItemCount; i++)
+                        Step($"{name}/{list.GetType().Name}{i}", () => list.SelectedIndex = i, false);
             }
 
             Step("window", () =>
@@ -63,6 +76,11 @@ public class ScreensTests
                 dynamic vm = shell;
                 foreach (var tag in shell.NavigationHeader.Tabs.Select(t => t.Tag).ToList())
                     Step(tag, () => shell.NavigationHeader.OnTabSelectionChanged(tag));
+                Step("MachineSettings", () =>
+                {
+                    shell.NavigationHeader.OnTabSelectionChanged("ConnectionsView");
+                    vm.ConnectionsViewModel.IsMachineSettingsVisible = true;
+                });
                 Step("InkscapeView", () => ((IObservable<System.Reactive.Unit>)vm.GoToInkscapeView.Execute()).Subscribe());
                 Step("Feedback", () => shell.Feedback.Open());
                 Step("Updates", () => shell.Updates.OpenCommand.Execute().Subscribe());
@@ -70,14 +88,12 @@ public class ScreensTests
                 Step("Tutorial", () => vm.Tutorial.Start());
                 Step("ObjectTemplates", () => ((IObservable<System.Reactive.Unit>)vm.GCodeViewModel.OpenObjectTemplatePageCommand.Execute()).Subscribe());
             }
-            foreach (var tabs in window?.GetVisualDescendants().OfType<TabControl>().ToList() ?? new())
-                for (var i = 0; i < tabs.ItemCount; i++)
-                    Step($"{tabs.Name ?? tabs.Parent?.GetType().Name}#{i}", () => tabs.SelectedIndex = i);
             window?.Close();
         }
         finally
         {
             Logger.Sink = sink;
+            ReactiveUI.RxApp.DefaultExceptionHandler = handler;
             (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (scan, reconnect);
         }
         Assert.True(problems.Count == 0, string.Join("\n", problems.Distinct()));
@@ -126,7 +142,8 @@ public class ScreensTests
     });
 
     /// <summary>The headless app is a plain Fluent app: App.axaml's resources (theme
-    /// dictionaries included) are copied onto it, and App.Services is built as the app builds it.</summary>
+    /// dictionaries included) and styles are copied onto it, and App.Services is built as the app
+    /// builds it.</summary>
     private static void LoadAppResources()
     {
         var app = new App();
@@ -134,6 +151,11 @@ public class ScreensTests
         var source = (ResourceDictionary)app.Resources;
         var target = Application.Current!.Resources;
         if (target.ContainsKey("RadiusMd")) return;
+        foreach (var style in app.Styles.Skip(1).ToList())
+        {
+            app.Styles.Remove(style);
+            Application.Current.Styles.Add(style);
+        }
         foreach (var (key, value) in source) target[key] = value;
         foreach (var (theme, dictionary) in source.ThemeDictionaries)
         {

@@ -113,7 +113,7 @@ public partial class PluginsView
         var scrollViewer = new ScrollViewer();
         // This is the negation of the binding on the plugins area, so the notice and the catalog
         // never show together.
-        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("!PluginsAvailable"));
+        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("!IsPluginsEnabled"));
 
         var content = new StackPanel
         {
@@ -179,7 +179,7 @@ public partial class PluginsView
     private static Avalonia.Controls.Panel BuildPluginsArea()
     {
         var area = new Avalonia.Controls.Panel();
-        area.Bind(Visual.IsVisibleProperty, new Binding("PluginsAvailable"));
+        area.Bind(Visual.IsVisibleProperty, new Binding("IsPluginsEnabled"));
         area.Children.Add(BuildCatalog());
         area.Children.Add(BuildActivePlugin());
         return area;
@@ -190,7 +190,7 @@ public partial class PluginsView
         var scrollViewer = new ScrollViewer();
         // The catalog and the active plugin share one cell. IsCatalogVisible and its negation on
         // the plugin grid keep exactly one of them visible.
-        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("IsCatalogVisible"));
+        scrollViewer.Bind(Visual.IsVisibleProperty, new Binding("IsGalleryVisible"));
 
         var content = new StackPanel
         {
@@ -254,7 +254,7 @@ public partial class PluginsView
             ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(BuildCatalogItemsPanel),
             ItemTemplate = new FuncDataTemplate<PluginCatalogEntry>((_, _) => BuildCatalogEntryCard())
         };
-        catalog.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredPlugins"));
+        catalog.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredCatalog"));
         content.Children.Add(catalog);
 
         return scrollViewer;
@@ -267,7 +267,7 @@ public partial class PluginsView
             RowDefinitions = new RowDefinitions("Auto,*"),
             Margin = new Thickness(24, 20, 24, 20)
         };
-        grid.Bind(Visual.IsVisibleProperty, new Binding("!IsCatalogVisible"));
+        grid.Bind(Visual.IsVisibleProperty, new Binding("!IsGalleryVisible"));
 
         var backButton = new Button
         {
@@ -277,7 +277,7 @@ public partial class PluginsView
         Grid.SetRow(backButton, 0);
         backButton.Classes.Add("grayLabel");
         backButton.Classes.Add("sm");
-        backButton.Bind(Button.CommandProperty, new Binding("BackToCatalogCommand"));
+        backButton.Bind(Button.CommandProperty, new Binding("BackToGalleryCommand"));
         backButton.Content = BuildIconLabel(PackIconLucideKind.ArrowLeft, "Plugins");
         grid.Children.Add(backButton);
 
@@ -285,7 +285,7 @@ public partial class PluginsView
         Grid.SetRow(pluginHost, 1);
         // The view comes from the data templates registered on this control. A value of any other
         // type has no matching template here.
-        pluginHost.Bind(ContentControl.ContentProperty, new Binding("ActivePlugin"));
+        pluginHost.Bind(ContentControl.ContentProperty, new Binding("SelectedPagina"));
         grid.Children.Add(pluginHost);
 
         return grid;
