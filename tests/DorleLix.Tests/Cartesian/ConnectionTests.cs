@@ -1,9 +1,11 @@
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using DorleLix.Modules.Cartesian.Services.Machine;
+using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
 using Xunit;
+using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using static DorleLix.Tests.Cartesian.CartesianPages;
 
 namespace DorleLix.Tests.Cartesian;
@@ -40,6 +42,35 @@ public class ConnectionTests
         finally
         {
             app.ReestabelecerConexaoGalvoAoAbrirPrograma = reconnect;
+        }
+    }
+
+    /// <summary>The Cartesian window's lid and sensor alerts (App's services build it).</summary>
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task The_window_shows_the_open_lid_the_sensor_error_and_the_alarm_the_machine_reports()
+    {
+        using var machine = new GrblStandIn("--door-open");
+        var window = WorkspaceJobs.Shell.Cartesian();
+        var page = window.ConnectionsViewModel;
+        await page.ConnectCommand.Execute(new DiscoveredMachine("Due Flow 2", "127.0.0.1", MachineModel.DueFlow2, ConnectionType.WiFi));
+        try
+        {
+            await Until(() => window.IsDoorOpen && window.MachineStatusTitle == "Porta Aberta");
+            await window.OpenDoorWarningCommand.Execute();
+            Assert.True(window.DoorOpenDialog.IsOpen);
+
+            machine.Type("door close");
+            machine.Type("sensor 2");
+            await Until(() => !window.IsDoorOpen && window.IsSensorError);
+            Assert.StartsWith("Nível de água insuficiente", window.SensorErrorDialog.Message);
+
+            machine.Type("sensor 0");
+            machine.Type("alarm");
+            await Until(() => !window.IsSensorError && window.MachineStatusTitle == "Alarme");
+        }
+        finally
+        {
+            await page.DisconnectCommand.Execute(page.Machines.FirstOrDefault());
         }
     }
 }
