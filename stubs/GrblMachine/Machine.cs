@@ -118,6 +118,8 @@ public sealed class Machine
             sb.Append("|MPos:").Append(Join(pos));
             sb.Append("|FS:").Append(((_current?.Feed) ?? 0).ToString("0", Inv)).Append(',').Append(_spindle);
             if (_door) sb.Append("|Pn:D");
+            // Sensor readings: temperature (ºC), water level (1 = full), water flow (%, while the pump runs).
+            if (_sensorsOn) sb.Append("|Sen:24.5,1,").Append(_mist ? "80" : "0");
             sb.Append("|WCO:").Append(Join(wco));
             return sb.Append('>').ToString();
         }

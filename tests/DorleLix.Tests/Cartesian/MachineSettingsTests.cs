@@ -4,10 +4,14 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using System.Reactive.Threading.Tasks;
 using DorleLix.Modules.Cartesian.Pages.Connection;
 using DorleLix.Modules.Cartesian.Pages.Connection.Components;
 using DorleLix.Modules.Cartesian.Services.Machine;
+using DorleLix.Modules.Shared.Components.MachineTests;
+using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using static DorleLix.Modules.Shared.Services.Machine.Utils.Enums;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
@@ -16,7 +20,7 @@ using static DorleLix.Tests.Cartesian.CartesianPages;
 
 namespace DorleLix.Tests.Cartesian;
 
-/// <summary>The machine settings page of a machine connected over WiFi (stubs/GrblMachine).</summary>
+/// <summary>The machine settings page of a machine connected to stubs/GrblMachine.</summary>
 [Collection("GrblMachine")]
 public class MachineSettingsTests
 {
@@ -128,5 +132,71 @@ public class MachineSettingsTests
         Assert.Equal(50m, settings.RotaryAxis.DiameterMm);
         Assert.True(settings.MistOn && settings.IsCoolerPointerInJobMode);
         await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task Grbl_settings_are_exported_to_a_file_and_imported_back_onto_the_machine()
+    {
+        using var machine = new GrblStandIn();
+        var file = Path.Combine(Path.GetTempPath(), "parametros-grbl.nc");
+        var page = Connections(new AppSession(), files: new PickedFile(file));
+        var settings = await OpenAsync(page);
+        await settings.RefreshGrblCommand.Execute();
+        await Until(() => settings.GrblSettings.Any(s => s.Key == "$110"));
+
+        await settings.ExportGrblSettingsCommand.Execute();
+        var exported = File.ReadAllText(file);
+        Assert.Contains("$110=20000.000", exported);
+        File.WriteAllText(file, exported.Replace("$110=20000.000", "$110=1234"));
+        await settings.ImportGrblSettingsCommand.Execute();
+        Assert.Equal("1234", settings.GrblSettings.First(s => s.Key == "$110").Value);
+        await page.DisconnectCommand.Execute(page.Machines[0]);
+    }
+
+    /// <summary>The suite is reached as the page shows it once the account's gate opens; its
+    /// prompts are answered as the operator would (safety yes, lid opened and closed, seen).</summary>
+    [AvaloniaFact(Timeout = 120000)]
+    public async Task The_machine_test_suite_passes_every_test_on_a_machine_connected_by_usb()
+    {
+        using var machine = GrblStandIn.OverUsb("--speed", "1");
+        var page = Connections(new AppSession());
+        var usb = new DiscoveredMachine("Due Flow 2", machine.SerialPath, MachineModel.DueFlow2, ConnectionType.Usb);
+        await page.ConnectCommand.Execute(usb);
+        await page.OpenMachineSettingsCommand.Execute(usb);
+        var suite = page.MachineSettings.TestSuite;
+        await Until(() => suite.Tests.Any(t => t.Id == "comunicacao.handshake"));
+
+        var run = suite.RunAllTestsCommand.Execute().ToTask();
+        var lid = suite.Tests.Single(t => t.Id == "sensores.porta");
+        var lidOpened = false;
+        for (var end = DateTime.UtcNow.AddSeconds(90); !run.IsCompleted && DateTime.UtcNow < end; await Task.Delay(100))
+        {
+            if (suite.PhysicalTestsSafetyDialog.IsOpen) await suite.PhysicalTestsSafetyDialog.YesCommand.Execute();
+            if (suite.TestConfirmationDialog.IsOpen) await suite.TestConfirmationDialog.YesCommand.Execute();
+            if (lid.Status == MachineTestStatus.Executando && !lidOpened)
+            {
+                machine.Type("door open");
+                await Task.Delay(600);
+                machine.Type("door close");
+                lidOpened = true;
+            }
+        }
+        await run;
+        Assert.All(suite.Tests.Where(t => t.RunsInSequence), t => Assert.True(t.Status == MachineTestStatus.Passou, $"{t.Id}: {t.Detail}"));
+        await page.DisconnectCommand.Execute(usb);
+    }
+
+    [AvaloniaFact]
+    public void The_tests_tab_stays_hidden_for_an_account_without_the_test_suite_feature()
+    {
+        var settings = Connections(new AppSession()).MachineSettings;
+        Application.Current!.Resources["AccentColor"] = Colors.SteelBlue;
+        Application.Current.Resources["FontMono"] = FontFamily.Default;
+        var window = new Window { Content = new MachineSettingsView { DataContext = settings } };
+        window.Show();
+
+        Assert.False(settings.CanAccessTests);
+        Assert.False(window.GetLogicalDescendants().OfType<TabItem>().Single(t => Equals(t.Header, "Testes")).IsVisible);
+        window.Close();
     }
 }
