@@ -62,7 +62,7 @@ public class EspAndZAxisTests
         var session = new AppSession();
         var page = await ConnectedAsync(session);
         var settings = page.MachineSettings;
-        var execution = Execution(session);
+        var execution = ExecutionPage(session);
         try
         {
             settings.ZMachineBluetoothName = " Due Pulsa Z ";

@@ -53,7 +53,7 @@ public static class GalvoPages
     }
 
     /// <summary>The execution page over the same session, as the Galvo window holds it.</summary>
-    public static GCodeViewModel Execution(ISession session, AccountViewModel account = null)
+    public static GCodeViewModel ExecutionPage(ISession session, AccountViewModel account = null)
     {
         var camera = new CameraService();
         return new GCodeViewModel(session, new ProgressService(), t => new CameraExecutionSettingsViewModel(t, camera, camera),
