@@ -597,10 +597,10 @@ public class Engraving3DViewModel : ReactiveObject
 
         Api!.ClearFilesToMarkQueue();
 
-        // Every layer is queued with the layer-0 parameters. Per-layer power and speed are sent
-        // separately inside the loop.
+        // Layers are queued without parameters, so marking one does not send the layer-0 values
+        // again: per-layer power and speed are sent separately inside the loop.
         foreach (var gcode in GCodeLayers)
-            Api!.AddFileToMarkQueue(gcode, string.Empty, initialParams);
+            Api!.AddFileToMarkQueue(gcode);
 
         AddLog($"{GCodeLayers.Count} camadas enfileiradas. Iniciando job...");
         // A whole-mm step of at least 1 moves Z with MoveZAsync, when there is no controller or
