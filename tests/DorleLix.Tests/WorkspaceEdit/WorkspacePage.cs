@@ -6,6 +6,7 @@ using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using DorleLix.Modules.Shared.Services;
 using DorleLix.Modules.Shared.Utils;
 using Microsoft.Extensions.DependencyInjection;
+using Avalonia;
 using Svg;
 
 namespace DorleLix.Tests.WorkspaceEdit;
@@ -42,6 +43,23 @@ internal sealed class WorkspacePage : ISvgFileDialogService, IAsyncDisposable
 
     /// <summary>The objects of the document's layers, the top-level ones first.</summary>
     public List<SvgWorkspaceObject> Objects => Layers.AllObjectsRecursive.ToList();
+
+    /// <summary>Draws with a shape tool as the canvas does: press, drag, release (canvas mm).</summary>
+    public SvgElement Draw(SvgCanvasTool tool, double x1, double y1, double x2, double y2)
+    {
+        Editor.SetToolCommand.Execute(tool).Subscribe();
+        Editor.BeginShapeDrag(new Point(x1, y1));
+        Editor.UpdateShapeDrag(new Point(x2, y2), false);
+        Editor.CommitShapeDrag();
+        return Layers.SelectedObject.Element;
+    }
+
+    public void Select(params SvgElement[] elements) =>
+        Layers.ReplaceSelection(Objects.Where(o => elements.Contains(o.Element)));
+
+    /// <summary>Outline bounds in mm, as the editor measures objects.</summary>
+    public Rect Bounds(SvgElement element) => SvgElementGeometryBuilder.Build(element,
+        SvgElementGeometryBuilder.ComputeDocumentToMmMatrix(Document, Page.SelectedSvg.Formatter.SvgPath))!.Bounds;
 
     public Task<string> OpenDrawingFileAsync() => Task.FromResult(Picked);
     public Task<string> OpenImageFileAsync() => Task.FromResult(Picked);

@@ -126,7 +126,7 @@ public partial class SvgWorkspaceEditorViewModel
     public Func<ExternalClipboardContent>? ExternalClipboardReader { get; set; }
     public Func<byte[], Task<string?>>? EmfToSvgConverter { get; set; }
 
-    [Reactive] public SvgAlignReferenceOption SelectedAlignReference { get; set; }
+    [Reactive] public SvgAlignReferenceOption SelectedAlignReference { get; set; } = SvgAlignReferenceOption.All[0];
 
     public IReadOnlyList<SvgAlignReferenceOption> AlignReferenceOptions => SvgAlignReferenceOption.All;
     public ReactiveCommand<SvgAlignEdge, Unit> AlignSelectionCommand { get; }

@@ -173,6 +173,8 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace
             InitializeNodeEditing();
 
             _layerManager.SelectionChanged += OnSelectionSyncComplete;
+            // Replicate and copy take the selection's bounds, in content mm, from the workspace.
+            _layerManager.SelectionBoundsProvider = () => SelectionBoundsCanvasMm?.Translate(new Vector(-ContentOffsetX, -ContentOffsetY));
             _layerManager.HistoryChanged += RefreshHistoryFlags;
             this.WhenAnyValue(x => x.ContentOffsetX, x => x.ContentOffsetY).Subscribe(TriggerUpdate);
 
@@ -568,7 +570,7 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace
         [Reactive] public bool IsConvertingToPath { get; private set; }
 
         // Serviço que calcula o contorno do texto.
-        public Features.Svg.SvgWorkspace.ITextToPathConverter? TextToPathConverter { get; set; }
+        public Features.Svg.SvgWorkspace.ITextToPathConverter? TextToPathConverter { get; set; } = new Features.Svg.SvgWorkspace.InkscapeTextToPathConverter();
 
         public ReactiveCommand<Unit, Unit> ConvertToPathCommand { get; private set; } = null!;
     }
