@@ -1,5 +1,9 @@
 using System.Reactive.Linq;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DorleLix.Modules.Cartesian.Pages.Svg;
 using Avalonia.Headless.XUnit;
 using DorleLix.Modules.Shared.Components.SvgWorkspace;
 using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
@@ -112,5 +116,23 @@ public class EditTests
         Assert.Empty(page.Document.Descendants().OfType<SvgText>());
         var outline = Assert.IsType<SvgPath>(page.Layers.SelectedObject.Element);
         Assert.True(page.Bounds(outline).Height > 1);
+    }
+
+    [AvaloniaFact]
+    public async Task The_page_shows_the_dialogs_and_tools_the_editor_opens()
+    {
+        await using var page = new WorkspacePage();
+        var window = new Window { Content = new SvgView { DataContext = page.Page }, Width = 1500, Height = 900 };
+        window.Show();
+        page.Select(page.Draw(SvgCanvasTool.Rectangle, 10, 10, 30, 20));
+        await page.Editor.ReplicateSelectionCommand.Execute();
+        Dispatcher.UIThread.RunJobs();
+
+        var views = window.GetVisualDescendants().ToList();
+        Assert.True(views.OfType<ReplicateDialogView>().Single().IsVisible);
+        Assert.False(views.OfType<DistributeDialogView>().Single().IsVisible);
+        var mirror = views.OfType<Button>().Single(b => b.Content as string == "Espelhar ↔");
+        Assert.Same(page.Editor.MirrorSelectionCommand, mirror.Command);
+        window.Close();
     }
 }

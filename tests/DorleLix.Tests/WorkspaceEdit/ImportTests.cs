@@ -55,4 +55,14 @@ public class ImportTests
         Assert.Same(image.Parent, traced.Parent);
         Assert.NotEmpty(traced.Descendants().Append(traced).OfType<SvgPath>());
     }
+
+    [AvaloniaFact]
+    public async Task A_dxf_without_a_drawing_is_reported_and_nothing_is_imported()
+    {
+        await using var page = new WorkspacePage();
+        page.Picked = page.Write("vazio.dxf", "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n");
+        await page.Editor.ImportSvgCommand.Execute();
+        Assert.True(page.Editor.DxfImportDialog.IsOpen);
+        Assert.Empty(page.Objects);
+    }
 }
