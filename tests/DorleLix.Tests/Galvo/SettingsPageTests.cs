@@ -1,3 +1,5 @@
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -6,12 +8,14 @@ using DorleLix.Modules.Galvo.Pages.Settings;
 using DorleLix.Modules.Galvo.Pages.Settings.Components;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Modules.Shared.ViewModels.Tutorial;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DorleLix.Tests.Galvo;
 
 /// <summary>The Galvo settings page over its view model, built as the app's DI builds it (no
 /// updater, no account).</summary>
+[Collection("Globals")]
 public class SettingsPageTests
 {
     [AvaloniaFact]
@@ -38,5 +42,31 @@ public class SettingsPageTests
             Assert.Equal(123, vm.DefaultVelocity);
         }
         finally { vm.DefaultVelocity = before; }
+    }
+
+    [AvaloniaFact(Timeout = 30000)]
+    public async Task Leaving_a_section_saves_it_and_restoring_its_defaults_resets_and_saves_it()
+    {
+        var vm = new SettingsViewModel(null!, new TutorialViewModel(() => Globals.UserSettings.AppSettings, () => { }), null!);
+        int? Saved() => JObject.Parse(File.ReadAllText(Common.CaminhosArquivos.UserSettings))["GCodeSettingsGalvo"]!["DefaultVelocity"]!.Value<int?>();
+        var before = System.Text.Json.JsonSerializer.Serialize(Globals.UserSettings.GCodeSettingsGalvo);
+        try
+        {
+            vm.SelectedSection = vm.LayerDefaultsSection;
+            vm.DefaultVelocity = 123;
+            vm.SelectedSection = vm.ViewSection;
+            Assert.Equal(123, Saved());
+
+            var restoring = vm.LayerDefaultsSection.RestoreDefaultsCommand.Execute().ToTask();
+            vm.RestoreDefaultsConfirmationDialog.YesCommand.Execute().Subscribe();
+            await restoring;
+            Assert.Equal(new SettingsManager.GCodeSettings().DefaultVelocity, vm.DefaultVelocity);
+            Assert.Equal(vm.DefaultVelocity, Saved());
+        }
+        finally
+        {
+            Globals.UserSettings.GCodeSettingsGalvo = System.Text.Json.JsonSerializer.Deserialize<SettingsManager.GCodeSettings>(before);
+            SettingsManager.Instance.Save(Globals.UserSettings);
+        }
     }
 }

@@ -32,6 +32,8 @@ public class MachineSettingsViewTests
 
         settings.OpenTerminalOnly();
         Dispatcher.UIThread.RunJobs();
+        // The test suite's tab stays hidden without a company account.
+        Assert.False(tabs.Items.OfType<TabItem>().Single(t => "Testes".Equals(t.Header)).IsVisible);
         Assert.Equal("Terminal", ((TabItem)tabs.SelectedItem!).Header);
         settings.OpenDriverInstallOnly();
         Dispatcher.UIThread.RunJobs();
