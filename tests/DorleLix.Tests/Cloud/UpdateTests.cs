@@ -63,11 +63,14 @@ public class UpdateTests
             await Until(() => panel.Notes.Contains("canal beta"));
             Assert.Equal("beta", settings.CanalAtualizacao);
 
+            // The commands' can-execute follows the state on the UI thread, which a UI test may hold.
+            await Until(() => panel.CanDownload);
             await panel.DownloadCommand.Execute();
             Assert.Equal(UpdateState.Ready, panel.State);
             await panel.InstallOnExitCommand.Execute();
             panel.InstallConfirmationDialog.WhenAnyValue(d => d.IsOpen).Where(open => open)
                 .Subscribe(_ => panel.InstallConfirmationDialog.YesCommand.Execute().Subscribe());
+            await Until(() => panel.CanInstall);
             await panel.InstallNowCommand.Execute();
             Assert.Equal(["exit 2.1.0 True", "now 2.1.0 True"], installs);
 

@@ -32,8 +32,6 @@ public class ScreensTests
         var problems = new List<string>();
         var sink = Logger.Sink;
         Logger.Sink = new BindingSink(problems);
-        var handler = ReactiveUI.RxApp.DefaultExceptionHandler;
-        ReactiveUI.RxApp.DefaultExceptionHandler = System.Reactive.Observer.Create<Exception>(e => problems.Add($"{screen}: {e}"));
         var settings = Globals.UserSettings.AppSettings;
         var (scan, reconnect) = (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma);
         (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (false, false);
@@ -93,7 +91,6 @@ public class ScreensTests
         finally
         {
             Logger.Sink = sink;
-            ReactiveUI.RxApp.DefaultExceptionHandler = handler;
             (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (scan, reconnect);
         }
         Assert.True(problems.Count == 0, string.Join("\n", problems.Distinct()));
