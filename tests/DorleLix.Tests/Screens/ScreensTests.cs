@@ -175,9 +175,7 @@ public class ScreensTests
         public void Log(LogEventLevel level, string area, object source, string messageTemplate, params object[] values)
         {
             var text = $"{source?.GetType().Name}: {string.Join(" | ", values)}";
-            // The Galvo workspace page binds by name to members its view model does not all have
-            // yet (README).
-            if (Regex.IsMatch(text, "not find|not found") && !text.Contains(typeof(Modules.Galvo.Pages.Svg.SvgViewModel).FullName!))
+            if (Regex.IsMatch(text, "not find|not found"))
                 lock (problems) problems.Add($"log {area}: {text}");
         }
     }
