@@ -64,6 +64,8 @@ public class ConnectionTests
             await Until(() => !window.IsDoorOpen && window.IsSensorError);
             Assert.StartsWith("Nível de água insuficiente", window.SensorErrorDialog.Message);
 
+            // The connection unlocks the machine ($X) soon after it connects: the alarm comes later.
+            await Task.Delay(1000);
             machine.Type("sensor 0");
             machine.Type("alarm");
             await Until(() => !window.IsSensorError && window.MachineStatusTitle == "Alarme");

@@ -27,7 +27,7 @@ public class SdCardTests
         var selector = new GCodeSelectorViewModel(session);
         selector.ConfigureExecutionFileAccess(() => ("quadrado.gc", job, null),
             (name, content) => { opened = content; return Task.CompletedTask; });
-        await Until(() => ((DorleLix.Modules.Cartesian.Services.Machine.CartesianController)session.Controller).Context.Capabilities.HasSdCard);
+        await Until(() => page.MachineStatusTitle == "Operacional");
 
         await selector.UploadOpenGcodeCommand.Execute();
         Assert.Equal("quadrado.gc foi enviado para o cartão SD.", selector.StatusMessage);
