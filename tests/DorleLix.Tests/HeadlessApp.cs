@@ -5,6 +5,9 @@ using Avalonia.Themes.Fluent;
 using DorleLix.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(HeadlessApp))]
+// One UI thread for the whole run: view models keep posting to the dispatcher after their test ends,
+// and a dispatcher recreated per test can be caught half-built by such a post.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace DorleLix.Tests;
 
