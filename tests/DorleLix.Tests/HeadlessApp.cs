@@ -11,8 +11,8 @@ using DorleLix.Tests;
 
 namespace DorleLix.Tests;
 
-/// <summary>The UI thread for tests of view models that post to it (the app's own App class does
-/// not build yet): a plain application with the Fluent theme.</summary>
+/// <summary>The UI thread for tests of view models that post to it: a plain application with the
+/// Fluent theme (tests that show the app's views copy App's resources onto it).</summary>
 public class HeadlessApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
