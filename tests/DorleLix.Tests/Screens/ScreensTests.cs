@@ -37,7 +37,7 @@ public class ScreensTests
         (settings.BuscarMaquinasAutomaticamenteAoAbrirPrograma, settings.ReestabelecerConexaoGalvoAoAbrirPrograma) = (false, false);
         try
         {
-            LoadAppResources();
+            HeadlessApp.LoadAppResources();
             Window window = null;
             void Step(string name, Action open, bool parts = true)
             {
@@ -137,30 +137,6 @@ public class ScreensTests
         }
         return views;
     });
-
-    /// <summary>The headless app is a plain Fluent app: App.axaml's resources (theme
-    /// dictionaries included) and styles are copied onto it, and App.Services is built as the app
-    /// builds it.</summary>
-    private static void LoadAppResources()
-    {
-        var app = new App();
-        app.Initialize();
-        var source = (ResourceDictionary)app.Resources;
-        var target = Application.Current!.Resources;
-        if (target.ContainsKey("RadiusMd")) return;
-        foreach (var style in app.Styles.Skip(1).ToList())
-        {
-            app.Styles.Remove(style);
-            Application.Current.Styles.Add(style);
-        }
-        foreach (var (key, value) in source) target[key] = value;
-        foreach (var (theme, dictionary) in source.ThemeDictionaries)
-        {
-            var copy = new ResourceDictionary();
-            foreach (var (key, value) in (ResourceDictionary)dictionary) copy[key] = value;
-            ((ResourceDictionary)target).ThemeDictionaries[theme] = copy;
-        }
-    }
 
     /// <summary>Bindings to a member or a resource that is not there (a null on the way is the
     /// page's optional part, not an error).</summary>

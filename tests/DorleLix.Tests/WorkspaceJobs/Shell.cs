@@ -16,11 +16,7 @@ public static class Shell
     /// start.</summary>
     public static void Start()
     {
-        var app = new App();
-        app.Initialize();
-        foreach (var key in app.Resources.Keys)
-            if (app.Resources.TryGetResource(key, null, out var value))
-                Avalonia.Application.Current!.Resources[key] = value;
+        HeadlessApp.LoadAppResources();
         var appSettings = DorleLix.Modules.Shared.Utils.Globals.UserSettings.AppSettings;
         appSettings.ReestabelecerConexaoGalvoAoAbrirPrograma = false;
         appSettings.BuscarMaquinasAutomaticamenteAoAbrirPrograma = false;
