@@ -93,7 +93,7 @@ namespace DorleLix.Modules.Shared.Utils
             /// Application data that must survive: settings, materials, account, calibrations.
             /// </summary>
             public static string BaseAppData = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorleLix");
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "DorleLix");
 
             /// <summary>
             /// Working files that can be rebuilt: open documents, transforms, plugin runs.
