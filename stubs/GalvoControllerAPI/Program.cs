@@ -21,7 +21,18 @@ var parentPid = options.TryGetValue("parent-pid", out var pidText) ? int.Parse(p
 var markDuration = TimeSpan.FromMilliseconds(400);
 var gate = new object();
 
-var parameters = JsonNode.Parse("""{"controller":{"power":50,"mark_speed":1000,"light_speed":3000,"frequency":30}}""")!.AsObject();
+// Every section of the library's MachineParameters, with a backend's defaults, from the start.
+var parameters = JsonNode.Parse("""
+    {
+      "controller": {"power": 50, "mark_speed": 1000, "light_speed": 3000, "delay_laser_on": 100, "delay_laser_off": 100,
+                     "delay_polygon": 10, "delay_end": 300, "frequency": 30, "q_pulse_us": 2},
+      "general": {"use_contour": false, "convert_to_galvo_area": true, "area_size_mm": 200, "correction_x": 1, "correction_y": 1,
+                  "mark_offset_x": 0, "mark_offset_y": 0, "light_offset_x": 0, "light_offset_y": 0, "invert_xy": false,
+                  "flip_x": false, "flip_y": false, "execute_pin": 0, "comand_pin": 1, "draw_bbox": false},
+      "hatching": {"use_hatching": false, "hatching_type": 0, "line_spacing": 0.05},
+      "svg2gcode": {"arc_tolerance": 0.01}
+    }
+    """)!.AsObject();
 string settingsPath = "", correctionPath = "", gcodePath = "", markFile = "";
 var busyUntil = DateTime.MinValue;
 bool lightOn = false, lightPin = false, conveyorRunning = false;

@@ -21,7 +21,7 @@ public class MachineParametersTests
     private readonly GalvoApiService _backend = GalvoApiService.Instance;
 
     [AvaloniaFact(Timeout = 60000)]
-    public async Task Saves_picks_files_applies_the_cor_rows_restores_defaults_and_runs_the_light_offset_test()
+    public async Task Fills_on_connecting_saves_picks_files_applies_the_cor_rows_restores_defaults_and_runs_the_light_offset_test()
     {
         using var data = FreshAppData();
         var dir = Directory.CreateTempSubdirectory("galvo-files").FullName;
@@ -30,6 +30,11 @@ public class MachineParametersTests
         var settings = page.MachineSettings;
         try
         {
+            // Connecting fills the fields with every section the backend reports.
+            var reported = await _backend.GetParameters();
+            Assert.Equal((reported.Controller.Power, reported.General.AreaSizeMm, reported.Hatching.LineSpacing, reported.Svg2GCode.ArcTolerance),
+                (settings.Power, settings.AreaSizeMm, settings.LineSpacing, settings.ArcTolerance));
+
             settings.Power = 42;
             await settings.SaveSettingsCommand.Execute();
             Assert.Equal(42, (await _backend.GetParameters()).Controller.Power);
