@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Reactive;
 using System.Reactive.Linq;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -41,13 +40,9 @@ public class FeedbackTests
         // Renewed on another device: the server no longer takes the token this session holds.
         await new ApoloApiClient().RefreshAsync(session.Current.RefreshToken);
 
-        // FeedbackFunctionService has no setting or injection point for its address: the test
-        // points the service's own client at the stand-in before the first request.
-        var service = new FeedbackFunctionService();
-        var http = (HttpClient)typeof(FeedbackFunctionService).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
-        http.BaseAddress = new Uri(function.Url);
+        Environment.SetEnvironmentVariable(FeedbackFunctionService.BaseUrlVariable, function.Url);
 
-        var form = new FeedbackViewModel(service, new FixedContext(), new SessionAccount(session));
+        var form = new FeedbackViewModel(new FeedbackFunctionService(), new FixedContext(), new SessionAccount(session));
         var window = new Window { Content = new FeedbackModalView { DataContext = form } };
         window.Show();
         form.Open();

@@ -25,6 +25,12 @@ namespace DorleLix.Modules.Shared.Services.Feedback
         /// </summary>
         public const string BaseUrl = "https://faas-region.doserverless.co/api/v1/web/fn-YOUR-NAMESPACE-ID/";
 
+        public const string BaseUrlVariable = "DORLELIX_FEEDBACK_URL";
+
+        /// <summary>The address the variable gives, else BaseUrl.</summary>
+        public static string ResolveBaseUrl() =>
+            Environment.GetEnvironmentVariable(BaseUrlVariable) is { Length: > 0 } url ? url : BaseUrl;
+
         private const string Endpoint = "feedback/submit";
 
         private readonly HttpClient _http;
@@ -35,7 +41,7 @@ namespace DorleLix.Modules.Shared.Services.Feedback
             // TaskCanceledException, handled below.
             _http = new HttpClient
             {
-                BaseAddress = new Uri(BaseUrl),
+                BaseAddress = new Uri(ResolveBaseUrl()),
                 Timeout = TimeSpan.FromSeconds(30)
             };
         }

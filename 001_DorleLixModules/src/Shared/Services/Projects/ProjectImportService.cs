@@ -20,6 +20,12 @@ namespace DorleLix.Modules.Shared.Services.Projects
     {
         private const string ApiBaseUrl = "https://api.priderio.example/";
 
+        public const string BaseUrlVariable = "DORLELIX_PROJECTS_URL";
+
+        /// <summary>Fonte única do endereço do serviço.</summary>
+        public static string ResolveBaseUrl() =>
+            Environment.GetEnvironmentVariable(BaseUrlVariable) is { Length: > 0 } url ? url : ApiBaseUrl;
+
         private readonly HttpClient _http;
         private readonly AccountSession _session;
 
@@ -40,7 +46,7 @@ namespace DorleLix.Modules.Shared.Services.Projects
             // An injected handler replaces the HTTP layer; without one, the client creates its own
             // default handler.
             _http = handler != null ? new HttpClient(handler) : new HttpClient();
-            _http.BaseAddress = new Uri(ApiBaseUrl);
+            _http.BaseAddress = new Uri(ResolveBaseUrl());
             // SendAsync buffers the whole body before it returns, so this two-minute limit covers
             // the download and not just the headers. A timeout surfaces as an exception and ends
             // in the generic failure message.
