@@ -1,3 +1,8 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.VisualTree;
 using DorleLix.Modules.Shared.Components.Account;
 using DorleLix.Modules.Shared.Pages.Plugins;
 using DorleLix.Modules.Shared.Pages.Plugins.Recraft;
@@ -6,6 +11,7 @@ using DorleLix.Modules.Shared.Services.Plugins.Recraft;
 using DorleLix.Modules.Shared.Services.Plugins.Runtime;
 using System.Reactive.Linq;
 using DorleLix.Tests.Cloud;
+using IconPacks.Avalonia.Lucide;
 using Xunit;
 using static DorleLix.Modules.Shared.Utils.Common;
 using static DorleLix.Modules.Shared.Utils.Globals;
@@ -81,7 +87,49 @@ public class PluginGalleryTests
         Assert.Equal((pagina.CaminhoSvgGerado, 1), (inserido, concluidas));
     }
 
-    private static (PluginsViewModel, AccountViewModel) Galeria()
+    [AvaloniaFact]
+    public void A_gallery_card_shows_its_plugin_and_opens_its_page()
+    {
+        CaminhosDiretorios.PluginsEmbutidos = CaminhosDiretorios.PluginsInstalados = PluginFolders.Temp();
+        UserSettings.PluginsSettings.PastasDeDesenvolvimento = [PluginFolders.Sample()];
+        var (galeria, _) = Galeria();
+        var pagina = Pagina(galeria);
+
+        Assert.False(galeria.IsPluginsEnabled);
+        var cartao = Partes<Button>(pagina).Single(b => b.DataContext is PluginCatalogEntry { Id: "exemplo.retangulo" });
+        Assert.Equal(["Retângulo", "dev", "Desenha um retângulo com a largura e a altura pedidas."],
+            cartao.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+        Assert.Equal(PackIconLucideKind.Box, cartao.GetVisualDescendants().OfType<PackIconLucide>().Single().Kind);
+        Assert.Equal(Color.Parse("#4B5563"), ((ISolidColorBrush)cartao.GetVisualDescendants().OfType<Border>().Single(b => b.Height == 96).Background!).Color);
+        cartao.Command!.Execute(cartao.CommandParameter);
+        Assert.Same(galeria.Catalog.Single(e => e.Id == "exemplo.retangulo").Pagina, galeria.SelectedPagina);
+        Assert.Single(Partes<ScriptPluginView>(pagina));
+    }
+
+    /// <summary>The plugins page in a window, as the app shows it.</summary>
+    internal static PluginsView Pagina(PluginsViewModel galeria)
+    {
+        HeadlessApp.LoadAppResources();
+        var pagina = new PluginsView { DataContext = galeria };
+        new Window { Content = pagina, Width = 1600, Height = 1000 }.Show();
+        return pagina;
+    }
+
+    /// <summary>The page's controls of type T, the area behind the account's "plugins" gate
+    /// included: the gate keeps it hidden (and so unbuilt by the layout), so its templates are
+    /// applied here as the layout would apply them once the gate opens.</summary>
+    internal static List<T> Partes<T>(Visual raiz)
+    {
+        foreach (var filho in raiz.GetVisualChildren().OfType<Control>().ToList())
+        {
+            filho.ApplyStyling();
+            filho.ApplyTemplate();
+            Partes<T>(filho);
+        }
+        return raiz.GetVisualDescendants().OfType<T>().ToList();
+    }
+
+    internal static (PluginsViewModel, AccountViewModel) Galeria()
     {
         var api = new ApoloApiClient();
         var conta = new AccountViewModel(new AccountSession(api, new MemoryStore()), api);

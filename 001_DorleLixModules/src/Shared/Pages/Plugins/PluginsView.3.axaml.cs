@@ -47,7 +47,7 @@ public partial class PluginsView
             FontSize = 10,
             Foreground = Brushes.White
         };
-        connectedText.Bind(TextBlock.TextProperty, new Binding("AccountName") { StringFormat = "Conectado {0}" });
+        connectedText.Bind(TextBlock.TextProperty, new Binding("ConnectedTokenHint") { StringFormat = "Conectado {0}" });
 
         var connectedBadge = new Border
         {
@@ -57,7 +57,7 @@ public partial class PluginsView
         };
         connectedBadge.Bind(Border.BackgroundProperty, new DynamicResourceExtension("DueGreenBrush"));
         connectedBadge.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("RadiusSm"));
-        // The badge shows on IsConnected alone. AccountName only fills its text.
+        // The badge shows on IsConnected alone. ConnectedTokenHint only fills its text.
         connectedBadge.Bind(Visual.IsVisibleProperty, new Binding("IsConnected"));
 
         var titleRow = new StackPanel
@@ -123,9 +123,9 @@ public partial class PluginsView
             Watermark = "Cole aqui o token da sua conta Recraft"
         };
         Grid.SetColumn(tokenBox, 0);
-        // TextBox.Text binds two-way by default, so the typed token reaches ApiToken. PasswordChar
-        // masks only the display, and ApiToken still receives the full text.
-        tokenBox.Bind(TextBox.TextProperty, new Binding("ApiToken"));
+        // TextBox.Text binds two-way by default, so the typed token reaches TokenInput. PasswordChar
+        // masks only the display, and TokenInput still receives the full text.
+        tokenBox.Bind(TextBox.TextProperty, new Binding("TokenInput"));
 
         var connectButton = new Button
         {
@@ -175,9 +175,9 @@ public partial class PluginsView
         {
             Content = "Mostrar botão de atalho na Área de Trabalho"
         };
-        // The checkbox writes its state back to ShowDesktopShortcut, so toggling it changes the
+        // The checkbox writes its state back to ShowWorkspaceButton, so toggling it changes the
         // view-model flag directly.
-        shortcutCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowDesktopShortcut") { Mode = BindingMode.TwoWay });
+        shortcutCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowWorkspaceButton") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(shortcutCheckBox, "Adiciona um botão na barra de arquivo da Área de Trabalho que abre um popup para gerar e inserir direto no documento.");
 
         var shortcutHint = new TextBlock
@@ -248,7 +248,7 @@ public partial class PluginsView
             FontStyle = FontStyle.Italic
         };
         generatingText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DueTextFaintBrush"));
-        generatingText.Bind(Visual.IsVisibleProperty, new Binding("IsGenerating"));
+        generatingText.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
 
         var errorText = new TextBlock
         {
@@ -282,17 +282,17 @@ public partial class PluginsView
             FontStyle = FontStyle.Italic
         };
         emptyText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DueTextFaintBrush"));
-        // The empty hint and generationsList read HasGenerations with opposite sense. Only one of
+        // The empty hint and generationsList read HasHistory with opposite sense. Only one of
         // them shows, and the list is hidden rather than rendered empty.
-        emptyText.Bind(Visual.IsVisibleProperty, new Binding("!HasGenerations"));
+        emptyText.Bind(Visual.IsVisibleProperty, new Binding("!HasHistory"));
 
         var generationsList = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Avalonia.Controls.Panel?>(() => BuildRecraftGenerationsPanel()),
             ItemTemplate = new FuncDataTemplate<RecraftGenerationItem>((_, _) => BuildRecraftGenerationItem())
         };
-        generationsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Generations"));
-        generationsList.Bind(Visual.IsVisibleProperty, new Binding("HasGenerations"));
+        generationsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("History"));
+        generationsList.Bind(Visual.IsVisibleProperty, new Binding("HasHistory"));
 
         var generationsPanel = new StackPanel { Spacing = 10 };
         generationsPanel.Children.Add(new TextBlock

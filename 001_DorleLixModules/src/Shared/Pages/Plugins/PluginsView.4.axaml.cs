@@ -56,13 +56,13 @@ public partial class PluginsView
         // ViewUri serves as the base URI, so relative preview paths resolve against this view's
         // assets.
         var preview = new SvgImage(ViewUri);
-        preview.Bind(SvgImage.PathProperty, new Binding("PreviewPath"));
+        preview.Bind(SvgImage.PathProperty, new Binding("LocalSvgPath"));
         preview.Stretch = Stretch.Uniform;
         preview.Margin = new Thickness(6);
         previewFrame.Child = preview;
 
         var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Prompt"));
         name.FontSize = 11;
         name.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DueTextBrush"));
         name.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -78,7 +78,7 @@ public partial class PluginsView
         useButton.HorizontalContentAlignment = HorizontalAlignment.Center;
         // The card's DataContext is the plugin item, so the command is looked up on the enclosing
         // UserControl's view model instead.
-        useButton.Bind(Button.CommandProperty, new Binding("DataContext.Commands.UsePluginCommand")
+        useButton.Bind(Button.CommandProperty, new Binding("DataContext.Recraft.SendToWorkspaceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

@@ -36,7 +36,7 @@ public partial class PluginsView
             cartao.Classes.Add("pluginCard");
             // The card's own DataContext is the plugin item, so the command is looked up on the
             // DataContext of the nearest UserControl ancestor, the page.
-            cartao.Bind(Button.CommandProperty, new Binding("DataContext.AbrirPluginCommand")
+            cartao.Bind(Button.CommandProperty, new Binding("DataContext.OpenPluginCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -58,14 +58,14 @@ public partial class PluginsView
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            icone.Bind(PackIconLucide.KindProperty, new Binding("Icone"));
+            icone.Bind(PackIconLucide.KindProperty, new Binding("Icon"));
 
             var faixa = new Border
             {
                 Height = 96,
                 Child = icone
             };
-            faixa.Bind(Border.BackgroundProperty, new Binding("CorFundo"));
+            faixa.Bind(Border.BackgroundProperty, new Binding("AccentColor"));
             conteudo.Children.Add(faixa);
 
             var corpo = new StackPanel
@@ -87,7 +87,7 @@ public partial class PluginsView
                 FontSize = 14
             };
             titulo.Classes.Add("sectionTitle");
-            titulo.Bind(TextBlock.TextProperty, new Binding("Nome"));
+            titulo.Bind(TextBlock.TextProperty, new Binding("Title"));
             cabecalho.Children.Add(titulo);
 
             var selo = new Border
@@ -108,8 +108,8 @@ public partial class PluginsView
             {
                 selo.CornerRadius = cantos;
             }
-            // The badge appears only when EmDesenvolvimento is true.
-            selo.Bind(Visual.IsVisibleProperty, new Binding("EmDesenvolvimento"));
+            // The badge appears only when EhDeDesenvolvimento is true.
+            selo.Bind(Visual.IsVisibleProperty, new Binding("EhDeDesenvolvimento"));
             cabecalho.Children.Add(selo);
 
             // MinHeight 48 equals three lines at LineHeight 16, so every card reserves room for
@@ -122,7 +122,7 @@ public partial class PluginsView
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             descricao.Classes.Add("pluginDesc");
-            descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+            descricao.Bind(TextBlock.TextProperty, new Binding("Description"));
             corpo.Children.Add(descricao);
 
             return cartao;
