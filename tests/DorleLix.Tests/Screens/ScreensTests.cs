@@ -8,6 +8,8 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorleLix.Modules.Galvo;
+using DorleLix.Modules.Shared.Components.SvgWorkspace;
+using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Pages.Camera;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Views;
@@ -27,7 +29,7 @@ public class ScreensTests
 
     [AvaloniaTheory]
     [MemberData(nameof(Screens))]
-    public void Screen_opens_with_its_resources_controls_and_bindings(string screen)
+    public async Task Screen_opens_with_its_resources_controls_and_bindings(string screen)
     {
         var problems = new List<string>();
         var sink = Logger.Sink;
@@ -85,6 +87,33 @@ public class ScreensTests
                 Step("Account", () => shell.Account.OpenModalCommand.Execute().Subscribe());
                 Step("Tutorial", () => vm.Tutorial.Start());
                 Step("ObjectTemplates", () => ((IObservable<System.Reactive.Unit>)vm.GCodeViewModel.OpenObjectTemplatePageCommand.Execute()).Subscribe());
+                // The workspace's selection toolbar: a drawn rectangle under the node tool, then a text.
+                SvgWorkspaceEditorViewModel editor = vm.SvgViewModel.Workspace;
+                Step("SelectionToolbar", () =>
+                {
+                    shell.NavigationHeader.OnTabSelectionChanged("SvgView");
+                    ((IObservable<System.Reactive.Unit>)vm.SvgViewModel.NewSvgCommand.Execute()).Subscribe();
+                    editor.SetToolCommand.Execute(SvgCanvasTool.Rectangle).Subscribe();
+                    editor.BeginShapeDrag(new Point(10, 10));
+                    editor.UpdateShapeDrag(new Point(30, 20), false);
+                    editor.CommitShapeDrag();
+                    editor.SetToolCommand.Execute(SvgCanvasTool.EditNodes).Subscribe();
+                });
+                ToolbarShows(window, $"{screen}/SelectionToolbar", problems, [editor.ToggleKeepProportionsCommand, editor.ToggleFillCommand,
+                    editor.ToggleStrokeCommand, editor.ToggleSelectionLockCommand, editor.ResetSelectionTransformsCommand,
+                    editor.InvertColorsCommand, editor.NodeInsertCommand, editor.NodeSetKindCommand, editor.NodeAlignCommand]);
+                if (!window.GetVisualDescendants().OfType<NumericUpDown>().Any(n => n.IsEffectivelyVisible && n.Value == 20))
+                    problems.Add($"{screen}/SelectionToolbar: no field shows the width");
+                Step("TextToolbar", () =>
+                {
+                    editor.SetToolCommand.Execute(SvgCanvasTool.Text).Subscribe();
+                    editor.CommitTextClick(new Point(10, 40));
+                    editor.BeginTextContentEdit(editor.LayerManager.SelectedObject, true);
+                    editor.FieldTextContent = "A";
+                    editor.CommitTextContentEdit();
+                });
+                ToolbarShows(window, $"{screen}/TextToolbar", problems, [editor.ToggleFontBoldCommand, editor.ToggleFontItalicCommand]);
+                await UserSvgFiles.Instance.UnloadAllSvgFiles();
             }
             window?.Close();
         }
@@ -115,6 +144,13 @@ public class ScreensTests
                 if (control.FindControl<Control>(m.Groups[1].Value) is null)
                     problems.Add($"{where}: {control.GetType().Name} misses control {m.Groups[1].Value}");
         }
+    }
+
+    /// <summary>The window shows a button for each command.</summary>
+    private static void ToolbarShows(Window window, string where, List<string> problems, System.Windows.Input.ICommand[] commands)
+    {
+        var shown = window.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible).Select(b => b.Command).ToList();
+        problems.AddRange(commands.Where(c => !shown.Contains(c)).Select(c => $"{where}: no button for a toolbar command"));
     }
 
     private static readonly Regex ResourceKey = new(@"\{(?:Dynamic|Static)Resource\s+(?:ResourceKey=)?(?<k>\w+)\s*\}|FindResource\(""(?<k>\w+)""");

@@ -1,6 +1,7 @@
 using System.Reactive.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorleLix.Modules.Cartesian.Pages.Svg;
@@ -116,6 +117,42 @@ public class EditTests
         Assert.Empty(page.Document.Descendants().OfType<SvgText>());
         var outline = Assert.IsType<SvgPath>(page.Layers.SelectedObject.Element);
         Assert.True(page.Bounds(outline).Height > 1);
+    }
+
+    [AvaloniaFact]
+    public async Task The_toolbar_sets_size_position_rotation_paint_and_font_of_the_saved_svg()
+    {
+        await using var page = new WorkspacePage();
+        var rect = page.Draw(SvgCanvasTool.Rectangle, 10, 30, 30, 40);
+        // The toolbar's fields and buttons, as its controls set them.
+        page.Editor.FieldWidthMm = 40;
+        page.Editor.FieldXMm = 50;
+        page.Editor.FieldRotationDeg = 90;
+        page.Editor.FillColor = Colors.Red;
+        page.Editor.StrokeColor = Colors.Blue;
+        page.Editor.StrokeWidthMm = 0.5;
+        page.Editor.SetToolCommand.Execute(SvgCanvasTool.Text).Subscribe();
+        page.Editor.CommitTextClick(new Point(10, 60));
+        page.Editor.BeginTextContentEdit(page.Layers.SelectedObject, true);
+        page.Editor.FieldTextContent = "A";
+        page.Editor.CommitTextContentEdit();
+        var text = page.Layers.SelectedObject.Element;
+        page.Editor.FieldFontSizeMm = 12;
+        await page.Editor.ToggleFontBoldCommand.Execute();
+        await page.Page.SaveSvgCommand.Execute();
+
+        var saved = SvgDocument.FromSvg<SvgDocument>(page.Saved);
+        var savedRect = saved.GetElementById(rect.ID);
+        // 40 x 10 at x 50, turned a quarter round its centre (70, 35).
+        var bounds = SvgElementGeometryBuilder.Build(savedRect,
+            SvgElementGeometryBuilder.ComputeDocumentToMmMatrix(saved, page.Page.SelectedSvg.Formatter.SvgPath))!.Bounds;
+        Assert.Equal(new Rect(65, 15, 10, 40), new Rect(Math.Round(bounds.X, 2), Math.Round(bounds.Y, 2), Math.Round(bounds.Width, 2), Math.Round(bounds.Height, 2)));
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), ((SvgColourServer)savedRect.Fill).Colour.ToArgb());
+        Assert.Equal(System.Drawing.Color.Blue.ToArgb(), ((SvgColourServer)savedRect.Stroke).Colour.ToArgb());
+        Assert.Equal(0.5, savedRect.StrokeWidth.Value, 3);
+        var savedText = (SvgText)saved.GetElementById(text.ID);
+        Assert.Equal(12, savedText.FontSize.Value, 3);
+        Assert.Equal(SvgFontWeight.Bold, savedText.FontWeight);
     }
 
     [AvaloniaFact]

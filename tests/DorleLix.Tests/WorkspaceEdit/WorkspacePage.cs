@@ -63,7 +63,10 @@ internal sealed class WorkspacePage : ISvgFileDialogService, IAsyncDisposable
 
     public Task<string> OpenDrawingFileAsync() => Task.FromResult(Picked);
     public Task<string> OpenImageFileAsync() => Task.FromResult(Picked);
-    public Task<bool> SaveSvgFileAsync(string fileName, string svgContent) => Task.FromResult(true);
+    /// <summary>The SVG text the page last saved.</summary>
+    public string Saved { get; private set; }
+
+    public Task<bool> SaveSvgFileAsync(string fileName, string svgContent) { Saved = svgContent; return Task.FromResult(true); }
 
     public async ValueTask DisposeAsync()
     {

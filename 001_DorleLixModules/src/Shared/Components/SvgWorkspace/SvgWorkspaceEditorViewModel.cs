@@ -178,8 +178,10 @@ namespace DorleLix.Modules.Shared.Components.SvgWorkspace
             _layerManager.HistoryChanged += RefreshHistoryFlags;
             this.WhenAnyValue(x => x.ContentOffsetX, x => x.ContentOffsetY).Subscribe(TriggerUpdate);
 
-            // Edits of the toolbar fields reach the selection; each handler ignores the values the
+            // The toolbar fields show the selection's bounds (canvas mm, as the field handlers read
+            // them). Edits of the fields reach the selection; each handler ignores the values the
             // selection itself writes into the fields (_syncingFields).
+            this.WhenAnyValue(x => x.SelectionBoundsCanvasMm).Subscribe(SyncFieldsFromSelection);
             FieldChanges(x => x.FieldXMm).Subscribe(ApplyFieldX);
             FieldChanges(x => x.FieldYMm).Subscribe(ApplyFieldY);
             FieldChanges(x => x.FieldWidthMm).Subscribe(ApplyFieldWidth);
