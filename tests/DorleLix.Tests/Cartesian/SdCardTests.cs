@@ -1,7 +1,7 @@
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using Avalonia.Headless.XUnit;
-using DorleLix.Modules.Cartesian.Pages.Gcode.Components;
+using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
 using Xunit;
@@ -23,30 +23,34 @@ public class SdCardTests
 
         var job = Path.Combine(Path.GetTempPath(), "quadrado.gc");
         File.WriteAllText(job, "G21 G90\nM4 S300\nG1 X10 Y0 F3000\nG1 X10 Y10\nM5\n");
-        string opened = null;
-        var selector = new GCodeSelectorViewModel(session);
-        selector.ConfigureExecutionFileAccess(() => ("quadrado.gc", job, null),
-            (name, content) => { opened = content; return Task.CompletedTask; });
+        var execution = Execution(session);
+        var selector = execution.SelectorViewModel;
         await Until(() => page.MachineStatusTitle == "Operacional");
 
+        // The job open on the page goes to the card.
+        execution.LoadGcodeFile(job);
+        var loaded = execution.SelectedSvg;
         await selector.UploadOpenGcodeCommand.Execute();
-        Assert.Equal("quadrado.gc foi enviado para o cartão SD.", selector.StatusMessage);
+        Assert.Equal("quadrado.g foi enviado para o cartão SD.", selector.StatusMessage);
         // A refresh asked while the page's first listing still runs is dropped: list again.
         await Until(() => !selector.IsRefreshingFiles);
         await selector.RefreshSdFilesCommand.Execute();
-        var file = Assert.Single(selector.AvailableSdFiles, f => f.FileName.EndsWith("quadrado.gc"));
+        var file = Assert.Single(selector.AvailableSdFiles, f => f.FileName.EndsWith("quadrado.g"));
 
         await selector.OpenSdFileCommand.Execute(file);
-        Assert.Contains("G1 X10 Y10", opened);
+        // The card's copy is now the page's job.
+        Assert.NotSame(loaded, execution.SelectedSvg);
+        Assert.Equal("quadrado", execution.SelectedSvg.Name);
 
         await selector.ExecuteSdFileCommand.Execute(file);
-        Assert.Equal("quadrado.gc foi iniciado na máquina.", selector.StatusMessage);
+        Assert.Equal("quadrado.g foi iniciado na máquina.", selector.StatusMessage);
 
         var deleting = selector.DeleteSdFileCommand.Execute(file).ToTask();
         await Until(() => selector.DeleteSdFileDialog.IsOpen);
         await selector.DeleteSdFileDialog.YesCommand.Execute();
         await deleting;
-        Assert.DoesNotContain(selector.AvailableSdFiles, f => f.FileName.EndsWith("quadrado.gc"));
+        Assert.DoesNotContain(selector.AvailableSdFiles, f => f.FileName.EndsWith("quadrado.g"));
         await page.DisconnectCommand.Execute(page.Machines[0]);
+        UserGcodeFiles.Instance.ClearAll();
     }
 }

@@ -1,8 +1,12 @@
 using System.IO.Compression;
 using System.Reactive.Linq;
 using System.Windows.Input;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using DorleLix.Modules.Galvo.Pages.Engraving3D;
+using DorleLix.Modules.Shared.Components.Dialog;
 using DorleLix.Modules.Shared.Services.Session;
 using GalvoGarritixDLL;
 using Xunit;
@@ -37,10 +41,27 @@ public class Engraving3DTests
         var session = new AppSession();
         var page = await ConnectedAsync(session);
         var picks = new Picks();
+        var noParameters = Path.Combine(Directory.CreateTempSubdirectory("galvo-3d").FullName, "sem.zip");
+        using (var archive = ZipFile.Open(noParameters, ZipArchiveMode.Create))
+            archive.CreateEntry("camada00.gcode");
+        picks.Enqueue(noParameters);
         picks.Enqueue(LayeredZip());
         var engraving = new Engraving3DViewModel(picks, session);
         try
         {
+            // A zip without parametros.json: the page shows the error.
+            HeadlessApp.LoadAppResources();
+            var view = new Engraving3DView { DataContext = engraving };
+            var window = new Window { Content = view };
+            window.Show();
+            await engraving.LoadZipCommand.Execute();
+            Dispatcher.UIThread.RunJobs();
+            var error = view.GetLogicalDescendants().OfType<PopupDialogView>().Single(d => d.DataContext == engraving.ErrorDialog);
+            Assert.True(error.IsEffectivelyVisible);
+            Assert.Contains("parametros.json", engraving.ErrorDialog.Message);
+            engraving.ErrorDialog.OkCommand.Execute().Subscribe();
+            window.Close();
+
             await engraving.LoadZipCommand.Execute();
             Assert.Equal((4, 60, 30), (engraving.TotalLayers, engraving.Power, engraving.PowerEnd));
             await Until(() => ((ICommand)engraving.StartCommand).CanExecute(null));

@@ -4,10 +4,17 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
+using Avalonia.LogicalTree;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using DorleLix.Modules.Cartesian.Pages.Gcode.Components;
 using DorleLix.Modules.Galvo;
+using DorleLix.Modules.Shared.Components.ConveyorExecutionSettings;
+using DorleLix.Modules.Shared.Components.Dialog;
+using DorleLix.Modules.Shared.Components.FileDropdown;
+using DorleLix.Modules.Shared.Components.GCodeLayerParametersTable;
+using DorleLix.Modules.Shared.Components.SvgWorkspace;
 using DorleLix.Modules.Shared.Pages.Camera;
 using DorleLix.Modules.Shared.Utils;
 using DorleLix.Views;
@@ -49,6 +56,16 @@ public class ScreensTests
                 var host = window.GetVisualDescendants().OfType<Avalonia.ReactiveUI.ViewModelViewHost>().FirstOrDefault();
                 if (host?.ViewModel is { } page && (host.Content as ReactiveUI.IViewFor)?.ViewModel != page)
                     problems.Add($"{screen}/{name}: {page.GetType().Name} shows no view");
+                // The parts the page's view model offers, and each of its dialogs, are on the page.
+                if (host?.Content is Control view && Parts.TryGetValue($"{screen}/{name}", out var expected))
+                {
+                    var shown = view.GetLogicalDescendants().ToList();
+                    foreach (var part in expected.Where(t => !shown.Any(t.IsInstanceOfType)))
+                        problems.Add($"{screen}/{name}: shows no {part.Name}");
+                    foreach (var dialog in host.ViewModel.GetType().GetProperties().Where(p => p.PropertyType == typeof(PopupDialogViewModel)))
+                        if (!shown.OfType<PopupDialogView>().Any(d => d.DataContext == dialog.GetValue(host.ViewModel)))
+                            problems.Add($"{screen}/{name}: shows no {dialog.Name}");
+                }
                 // The page's tabs and side sections, each in turn.
                 foreach (var list in parts ? window.GetVisualDescendants().OfType<SelectingItemsControl>()
                              .Where(c => c is TabControl || c.Classes.Contains("sidelist")).ToList() : new())
@@ -95,6 +112,14 @@ public class ScreensTests
         }
         Assert.True(problems.Count == 0, string.Join("\n", problems.Distinct()));
     }
+
+    /// <summary>The parts of the pages that show jobs, by screen and tab.</summary>
+    private static readonly Dictionary<string, Type[]> Parts = new()
+    {
+        ["Cartesian/GCodeView"] = [typeof(FileDropdown), typeof(GCodeLayerParametersTable), typeof(GCodeSelectorView), typeof(ReplicateDialogView)],
+        ["Galvo/GCodeView"] = [typeof(FileDropdown), typeof(GCodeLayerParametersTable), typeof(ConveyorExecutionSettings), typeof(ReplicateDialogView)],
+        ["Galvo/Engraving3DView"] = [],
+    };
 
     /// <summary>The resource keys each view's markup and code-behind name, and the controls its
     /// code-behind finds by name, checked on the live view in both themes.</summary>

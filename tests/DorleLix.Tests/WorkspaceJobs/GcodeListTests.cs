@@ -59,24 +59,29 @@ public class GcodeListTests
         Assert.Contains("2 ladrilhos", toast);
         Assert.Equal(x0 + 25, Frame(File.ReadAllText(job.TempGcodePath)).X1, 3);
 
-        // Keep it in the list, rename it, save it through the dialog, remove it.
+        // Keep it in the list, rename it from the page's list, save it through the dialog.
         await gcode.SaveToGcodeListCommand.Execute();
         var listed = Assert.Single(gcode.GcodeFiles);
-        gcode.RenameGcodeCommand.Execute("Tampa").Subscribe();
+        var files = gcode.FileDropdownViewModel;
+        files.RenameSelectedCommand.Execute("Tampa").Subscribe();
         Assert.Equal("Tampa", listed.Name);
         gcode.SaveGcodeCommand.Execute().Subscribe();
         await Shell.Until(() => dialog.Saved != null);
         Assert.Equal(x0 + 25, Frame(dialog.Saved).X1, 3);
-        var removing = gcode.RemoveGcodeCommand.Execute(listed).ToTask();
-        gcode.UnsavedChangesDialog.FecharSemSalvarCommand.Execute().Subscribe();
-        await removing;
-        Assert.Empty(gcode.GcodeFiles);
 
-        // Load the saved job back from a file.
+        // Load the saved job back from a file, reopen the listed one from the list and remove it.
         dialog.OpenPath = Path.Combine(Directory.CreateTempSubdirectory("gcode").FullName, "Tampa.g");
         File.WriteAllText(dialog.OpenPath, dialog.Saved);
         await gcode.LoadGcodeCommand.Execute();
+        Assert.Equal(2, gcode.GcodeFiles.Count);
+        files.SelectedFile = listed;
+        files.OpenSelectedCommand.Execute().Subscribe();
+        Assert.Same(listed, gcode.SelectedSvg);
+        var removing = files.RemoveSelectedCommand.Execute(listed).ToTask();
+        gcode.UnsavedChangesDialog.FecharSemSalvarCommand.Execute().Subscribe();
+        await removing;
         Assert.Equal("Tampa", Assert.Single(gcode.GcodeFiles).Name);
+        Assert.Null(gcode.SelectedSvg);
         UserGcodeFiles.Instance.ClearAll();
         await UserSvgFiles.Instance.UnloadAllSvgFiles();
     }
