@@ -44,6 +44,23 @@ public class SettingsPageTests
         finally { vm.DefaultVelocity = before; }
     }
 
+    [AvaloniaFact]
+    public void A_new_startup_choice_offers_the_restart_with_yes_and_no()
+    {
+        var vm = new SettingsViewModel(null!, new TutorialViewModel(() => Globals.UserSettings.AppSettings, () => { }), null!);
+        var before = vm.StartupChoice;
+        try
+        {
+            vm.StartupChoice = before == "Ask" ? "LastLine" : "Ask";
+            var dialog = vm.RestartConfirmationDialog;
+            Assert.True(dialog.IsOpen);
+            Assert.True(dialog.ShowYesButton && dialog.ShowNoButton);
+            Assert.False(dialog.ShowOkButton);
+            dialog.NoCommand.Execute().Subscribe();
+        }
+        finally { Globals.UserSettings.AppSettings.StartupChoice = before; }
+    }
+
     [AvaloniaFact(Timeout = 30000)]
     public async Task Leaving_a_section_saves_it_and_restoring_its_defaults_resets_and_saves_it()
     {

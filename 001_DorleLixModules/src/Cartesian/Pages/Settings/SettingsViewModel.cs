@@ -695,7 +695,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Settings
             FillingResolutionList = Enum.GetValues<RasterResolution>().ToList();
             WindowStateList = Enum.GetValues<WindowState>().ToList();
             AppThemeList = new() { "Light", "Dark" };
-            RestartConfirmationDialog = new PopupDialogViewModel();
+            RestartConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
             RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
 
             GeneralSection = BuildSection("Geral", IconPacks.Avalonia.Lucide.PackIconLucideKind.Settings, ApplyGeneralDefaults);

@@ -517,7 +517,7 @@ public class SettingsViewModel : ViewModelBase
         FillingResolutionList = Enum.GetValues<RasterResolution>().ToList();
         WindowStateList = Enum.GetValues<WindowState>().ToList();
         AppThemeList = new() { "Light", "Dark" };
-        RestartConfirmationDialog = new PopupDialogViewModel();
+        RestartConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
         RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
 
         GeneralSection = BuildSection("Geral", PackIconLucideKind.Settings, ApplyGeneralDefaults);
