@@ -520,7 +520,6 @@ public partial class SvgWorkspaceCanvas
                 editor is not null ? () => PasteAtAsync(editor, clickCanvasMm) : null);
         }
 
-        canvas.ContextMenu = menu;
         menu.Open(canvas);
         e.Handled = true;
     }
