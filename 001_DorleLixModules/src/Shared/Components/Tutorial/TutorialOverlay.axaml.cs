@@ -162,10 +162,11 @@ public partial class TutorialOverlay : UserControl
         Card.Opacity = waiting ? 0 : 1;
         Card.IsHitTestVisible = !waiting;
         Card.MaxHeight = Math.Max(0, Bounds.Height - 32);
-        Card.Measure(new Size(Math.Max(0, Bounds.Width - 32), Card.MaxHeight));
         var margin = Card.Margin;
-        // Card.Margin carries the card's position, so DesiredSize includes the previous offset.
-        // Subtracting it gives the card's own size for placement and for the change check.
+        // Card.Margin carries the card's position, so it is added to the room given to Measure and
+        // subtracted from DesiredSize: the card's own size then does not depend on where it sits.
+        Card.Measure(new Size(Math.Max(0, Bounds.Width - 32) + margin.Left + margin.Right,
+                              Card.MaxHeight + margin.Top + margin.Bottom));
         var cardSize = new Size(Card.DesiredSize.Width - margin.Left - margin.Right,
                                 Card.DesiredSize.Height - margin.Top - margin.Bottom);
 
