@@ -214,6 +214,12 @@ public partial class SvgLayerManager
         {
             Setters = { new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent) }
         });
+        // The rows carry their own padding: the theme's item padding would set them off the
+        // column headers and leave the layer name no room in the panel.
+        Styles.Add(new Style(x => x.OfType<ListBox>().Class("layerList").Child().OfType<ListBoxItem>())
+        {
+            Setters = { new Setter(TemplatedControl.PaddingProperty, new Thickness(0)) }
+        });
 
         Styles.Add(new Style(x => x.OfType<Border>().Class("layerHeaderRow"))
         {
@@ -279,7 +285,9 @@ public partial class SvgLayerManager
         var panel = new CollapsibleSidePanel.CollapsibleSidePanel
         {
             Header = "CAMADAS DO TRABALHO",
-            ContentPadding = new Thickness(8)
+            ContentPadding = new Thickness(8),
+            // The workspace's 320 px side column less its 8 px right margin.
+            PanelWidth = 312
         };
 
         var countText = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
