@@ -34,6 +34,7 @@ namespace DorleLix.Modules.Shared.Services.Camera
         void LoadCameras();
         void SelectCamera(CameraInfo camera);
 
+        Task<(bool flipX, bool flipY)> GetFlipSettingsAsync();
         void UpdateFlipSettings(bool flipX, bool flipY);
 
         void SetFilters(FiltersSettings filtersSettings);

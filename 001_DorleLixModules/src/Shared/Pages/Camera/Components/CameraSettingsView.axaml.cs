@@ -12,6 +12,18 @@ public partial class CameraSettingsView : ReactiveUserControl<CameraSettingsView
     {
         InitializeComponent();
         DataContext = App.Services.GetRequiredService<CameraSettingsViewModel>();
+        _ = LoadFlipAsync();
+    }
+
+    // The boxes show the saved flip before their handler is wired, so loading them saves nothing.
+    private async Task LoadFlipAsync()
+    {
+        if (DataContext is not CameraSettingsViewModel vm) return;
+        var (flipX, flipY) = await vm.CameraService.GetFlipSettingsAsync();
+        FlipXCheckBox.IsChecked = flipX;
+        FlipYCheckBox.IsChecked = flipY;
+        FlipXCheckBox.IsCheckedChanged += Flip_Changed;
+        FlipYCheckBox.IsCheckedChanged += Flip_Changed;
     }
 
     private void CameraList_SelectionChanged(object? sender, SelectionChangedEventArgs e)
