@@ -75,6 +75,7 @@ public class SettingsPageTests
             Assert.Equal(123, Saved());
 
             var restoring = vm.LayerDefaultsSection.RestoreDefaultsCommand.Execute().ToTask();
+            Assert.True(vm.RestoreDefaultsConfirmationDialog.ShowYesButton && vm.RestoreDefaultsConfirmationDialog.ShowNoButton);
             vm.RestoreDefaultsConfirmationDialog.YesCommand.Execute().Subscribe();
             await restoring;
             Assert.Equal(new SettingsManager.GCodeSettings().DefaultVelocity, vm.DefaultVelocity);

@@ -696,7 +696,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Settings
             WindowStateList = Enum.GetValues<WindowState>().ToList();
             AppThemeList = new() { "Light", "Dark" };
             RestartConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
-            RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
+            RestoreDefaultsConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
 
             GeneralSection = BuildSection("Geral", IconPacks.Avalonia.Lucide.PackIconLucideKind.Settings, ApplyGeneralDefaults);
             MachineConnectionSection = BuildSection("Máquina / Conexão", IconPacks.Avalonia.Lucide.PackIconLucideKind.Cable, ApplyMachineConnectionDefaults);

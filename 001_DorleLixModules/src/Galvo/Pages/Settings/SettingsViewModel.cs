@@ -518,7 +518,7 @@ public class SettingsViewModel : ViewModelBase
         WindowStateList = Enum.GetValues<WindowState>().ToList();
         AppThemeList = new() { "Light", "Dark" };
         RestartConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
-        RestoreDefaultsConfirmationDialog = new PopupDialogViewModel();
+        RestoreDefaultsConfirmationDialog = new PopupDialogViewModel { Buttons = PopupDialogButtons.Sim | PopupDialogButtons.Nao };
 
         GeneralSection = BuildSection("Geral", PackIconLucideKind.Settings, ApplyGeneralDefaults);
         MachineConnectionSection = BuildSection("Máquina / Conexão", PackIconLucideKind.Cable, ApplyMachineConnectionDefaults);
