@@ -129,6 +129,16 @@ public class ScreensTests
                     editor.CommitTextContentEdit();
                 });
                 ToolbarShows(window, $"{screen}/TextToolbar", problems, [editor.ToggleFontBoldCommand, editor.ToggleFontItalicCommand]);
+                // A job's layer row on the execution page, with a speed above the number box's default maximum.
+                var layers = (Avalonia.Collections.AvaloniaList<Modules.Shared.Features.Gcode.GCodeLayerParameterSummary>)vm.GCodeViewModel.ActiveGcodeLayers;
+                Step("LayerRow", () =>
+                {
+                    shell.NavigationHeader.OnTabSelectionChanged("GCodeView");
+                    layers.Add(new() { SvgOrder = 3, LayerMode = Modules.Shared.Features.Svg.SvgGcodeConverter.GCodeCommon.GcodeMode.Preenchimento, PowerPercent = 50, VelocityPercent = 400 });
+                });
+                if (layers[0].VelocityPercent != 400 || !window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "3"))
+                    problems.Add($"{screen}/LayerRow: the row shows no layer number or changed the speed to {layers[0].VelocityPercent}");
+                layers.Clear();
                 await UserSvgFiles.Instance.UnloadAllSvgFiles();
             }
             window?.Close();

@@ -66,7 +66,7 @@ public partial class GCodeLayerParametersTable : UserControl
     {
         PropertyChangedEventHandler handler = (_, e) =>
         {
-            // Only these four values raise the flag, so toggling ShowInPreview through the
+            // Only these four values raise the flag, so toggling IsVisible through the
             // visibility button never shows the apply button.
             if (e.PropertyName is nameof(GCodeLayerParameterSummary.PowerPercent)
                 or nameof(GCodeLayerParameterSummary.VelocityPercent)
