@@ -2,7 +2,9 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Logging;
 using Avalonia.LogicalTree;
 using Avalonia.Styling;
@@ -125,8 +127,13 @@ public class ScreensTests
                     editor.SetToolCommand.Execute(SvgCanvasTool.Text).Subscribe();
                     editor.CommitTextClick(new Point(10, 40));
                     editor.BeginTextContentEdit(editor.LayerManager.SelectedObject, true);
-                    editor.FieldTextContent = "A";
-                    editor.CommitTextContentEdit();
+                    // Typed into the canvas's editor, laid over the text; Enter ends the edit.
+                    var typing = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "InlineTextEditor");
+                    if (typing.RenderTransform?.Value != editor.TextEditMatrix) problems.Add($"{screen}/TextToolbar: the text editor is not over the text");
+                    typing.Focus();
+                    typing.Text = "A";
+                    window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+                    if (editor.IsEditingTextContent) problems.Add($"{screen}/TextToolbar: Enter does not end the text edit");
                 });
                 ToolbarShows(window, $"{screen}/TextToolbar", problems, [editor.ToggleFontBoldCommand, editor.ToggleFontItalicCommand]);
                 await UserSvgFiles.Instance.UnloadAllSvgFiles();

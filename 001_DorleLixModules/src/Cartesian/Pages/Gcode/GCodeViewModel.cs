@@ -1664,7 +1664,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                     SelectedSvg.TempGcodePath,
                     layer.Index,
                     powerPercent,
-                    velocityPercent);
+                    velocityPercent, updateCommands: true);
 
                 if (!updatedSource)
                 {
@@ -1679,7 +1679,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                         SelectedSvg.TempModifiedGcodePath,
                         layer.Index,
                         powerPercent,
-                        velocityPercent);
+                        velocityPercent, updateCommands: true);
 
                     if (!updatedTransformed)
                     {
@@ -1699,7 +1699,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                         currentGcodePath,
                         layer.Index,
                         powerPercent,
-                        velocityPercent);
+                        velocityPercent, updateCommands: true);
                 }
 
                 layer.PowerPercent = powerPercent;
