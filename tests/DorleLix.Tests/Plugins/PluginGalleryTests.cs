@@ -120,13 +120,18 @@ public class PluginGalleryTests
     /// applied here as the layout would apply them once the gate opens.</summary>
     internal static List<T> Partes<T>(Visual raiz)
     {
+        Construir(raiz);
+        return raiz.GetVisualDescendants().OfType<T>().ToList();
+    }
+
+    private static void Construir(Visual raiz)
+    {
         foreach (var filho in raiz.GetVisualChildren().OfType<Control>().ToList())
         {
             filho.ApplyStyling();
             filho.ApplyTemplate();
-            Partes<T>(filho);
+            Construir(filho);
         }
-        return raiz.GetVisualDescendants().OfType<T>().ToList();
     }
 
     internal static (PluginsViewModel, AccountViewModel) Galeria()
