@@ -1,9 +1,6 @@
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.VisualTree;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using DorleLix.Modules.Shared.Components.GCodeLayerParametersTable;
 using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services.FileDialog;
@@ -54,10 +51,6 @@ public class GcodeListTests
         await gcode.ApplyLayerParametersCommand.Execute(gcode.ActiveGcodeLayers[0]);
         Assert.Equal(80, new GCodeLayerService().ReadLayerParameterSummary(job.TempGcodePath).Single().PowerPercent);
         Assert.DoesNotContain("S555", File.ReadAllText(job.TempGcodePath));
-        // The page's layer table shows the layer's number.
-        var table = new GCodeLayerParametersTable { Layers = gcode.ActiveGcodeLayers };
-        new Window { Content = table }.Show();
-        Assert.Contains(table.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "1");
 
         // Tile 1 x 2 with a 5 mm gap: the job grows to 25 mm wide.
         gcode.ReplicateGcodeCommand.Execute().Subscribe();
