@@ -1,6 +1,12 @@
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using DorleLix.Modules.Galvo.Pages.Gcode;
+using DorleLix.Modules.Shared.Components.SvgWorkspace;
+using DorleLix.Modules.Shared.Features.Gcode;
 using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services.Session;
 using GalvoGarritixDLL;
@@ -37,6 +43,16 @@ public class MarkingTests
         return path;
     }
 
+    /// <summary>The drawn job's bounds on the field, in field mm.</summary>
+    private static Rect Drawn(GCodeView view)
+    {
+        var field = view.GetVisualDescendants().OfType<Avalonia.Controls.Canvas>().First(c => c.Name == "InnerCanvas");
+        return view.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>()
+            .Where(p => p.DataContext is GCodePreviewLayerVisual && p.Data is not null)
+            .Select(p => p.Data.Bounds.TransformToAABB(p.TransformToVisual(field)!.Value))
+            .DefaultIfEmpty().Aggregate((a, b) => a.Union(b));
+    }
+
     [AvaloniaFact(Timeout = 90000)]
     public async Task Marks_the_workspace_layers_with_their_parameters_cancels_frames_and_runs_the_conveyor()
     {
@@ -44,7 +60,8 @@ public class MarkingTests
         void OnLog(string line) { if (line.StartsWith("INFO: marked ")) lock (marked) marked.Add(line[13..]); }
         var session = new AppSession();
         var page = await ConnectedAsync(session);
-        var execution = ExecutionPage(session);
+        var picks = new Picks();
+        var execution = ExecutionPage(session, files: picks);
         _backend.OnLog += OnLog;
         try
         {
@@ -83,6 +100,60 @@ public class MarkingTests
             await execution.StopConveyorMotorCommand.Execute();
             Assert.False((await _backend.GetConveyorStatusAsync()).Running);
             Assert.False(execution.ErrorDialog.IsOpen, execution.ErrorDialog.Message);
+
+            // The page as the window shows it: a file that isn't G-code is refused and leaves the
+            // list; a square centred on the field's (0,0) is then drawn around the field's centre,
+            // inside its selection box, and moves where it is dropped.
+            HeadlessApp.LoadAppResources();
+            var view = new GCodeView { DataContext = execution };
+            new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 }.Show();
+            string folder = Directory.CreateTempSubdirectory("galvo-load").FullName;
+            picks.Enqueue(Path.Combine(folder, "Lixo.g"));
+            picks.Enqueue(Path.Combine(folder, "Quadrado.g"));
+            File.WriteAllText(picks.First(), "isto não é um trabalho\n");
+            File.WriteAllText(picks.Last(), """
+                ;***** Nome Camada: layer1 *****
+                ;***** Potencia: 50% | Velocidade: 200 mm/s | Modo: Corte | Passes: 1 *****
+                M3 S0
+                G1X-20Y-20F5000
+                S500
+                G1X20Y-20F10000
+                G1X20Y20
+                G1X-20Y20
+                G1X-20Y-20
+                M5 S0
+                """);
+            await execution.LoadGcodeCommand.Execute();
+            Assert.True(execution.ErrorDialog.IsOpen);
+            Assert.DoesNotContain(execution.GcodeFiles, f => f.Name == "Lixo");
+            execution.ErrorDialog.OkCommand.Execute().Subscribe();
+            await execution.LoadGcodeCommand.Execute();
+            await Until(() => execution.ActiveGcodeLayers.Count == 1 && Drawn(view) is { Width: > 20 }, 30);
+            var field = new Point(execution.WorkArea.HalfWidthMm, execution.WorkArea.HalfHeightMm);
+            Assert.True(Point.Distance(Drawn(view).Center, field) < 1, $"drawn at {Drawn(view)}");
+            var editor = execution.CanvasEditor;
+            Assert.True(editor.PointerDown(field, 1));
+            editor.PointerUp(field);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var box = view.GetVisualDescendants().OfType<SvgSelectionLayer>().Single().SelectionBoundsMm;
+            Assert.True(box is { } b && Point.Distance(b.Center, Drawn(view).Center) < 1 && Math.Abs(b.Width - Drawn(view).Width) < 1, $"box {box}");
+            var dropped = field + new Point(10, 5);
+            editor.PointerDown(field, 1);
+            editor.PointerMove(dropped, false);
+            editor.PointerUp(dropped);
+            await Until(() => Point.Distance(Drawn(view).Center, dropped) < 1, 30);
+            Assert.False(execution.IsGcodeOutOfBounds);
+
+            // Dragged past the field's edge the job is out of bounds; removing all jobs ends the warning.
+            editor.PointerDown(dropped, 1);
+            editor.PointerMove(field * 2, false);
+            editor.PointerUp(field * 2);
+            await Until(() => execution.IsGcodeOutOfBounds, 30);
+            var removing = execution.RemoveAllGcodeCommand.Execute().ToTask();
+            execution.ClearAllDialog.YesCommand.Execute().Subscribe();
+            await removing;
+            Assert.Empty(execution.ActiveGcodeLayers);
+            Assert.False(execution.IsGcodeOutOfBounds);
         }
         finally
         {

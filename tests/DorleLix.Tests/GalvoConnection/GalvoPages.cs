@@ -53,11 +53,11 @@ public static class GalvoPages
     }
 
     /// <summary>The execution page over the same session, as the Galvo window holds it.</summary>
-    public static GCodeViewModel ExecutionPage(ISession session, AccountViewModel account = null)
+    public static GCodeViewModel ExecutionPage(ISession session, AccountViewModel account = null, IFileDialogService files = null)
     {
         var camera = new CameraService();
         return new GCodeViewModel(session, new ProgressService(), t => new CameraExecutionSettingsViewModel(t, camera, camera),
-            new GCodeLayerService(), new GcodeFileDialogService(new FileDialogService()), account ?? SignedOut());
+            new GCodeLayerService(), new GcodeFileDialogService(files ?? new FileDialogService()), account ?? SignedOut());
     }
 
     /// <summary>The app's data folder (machine file caches, calibration) moved to a fresh folder

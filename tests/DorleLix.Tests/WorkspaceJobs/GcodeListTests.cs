@@ -70,14 +70,23 @@ public class GcodeListTests
         await Shell.Until(() => dialog.Saved != null);
         Assert.Equal(x0 + 25, Frame(dialog.Saved).X1, 3);
 
-        // Load the saved job back from a file, reopen the listed one from the list and remove it.
-        dialog.OpenPath = Path.Combine(Directory.CreateTempSubdirectory("gcode").FullName, "Tampa.g");
+        // A file that isn't G-code is refused and leaves the list. Then load the saved job back
+        // from a file, reopen the listed one from the list and remove it.
+        string folder = Directory.CreateTempSubdirectory("gcode").FullName;
+        dialog.OpenPath = Path.Combine(folder, "Lixo.g");
+        File.WriteAllText(dialog.OpenPath, "isto não é um trabalho\n");
+        await gcode.LoadGcodeCommand.Execute();
+        Assert.True(gcode.ErrorDialog.IsOpen);
+        Assert.Single(gcode.GcodeFiles);
+        gcode.ErrorDialog.OkCommand.Execute().Subscribe();
+        dialog.OpenPath = Path.Combine(folder, "Tampa.g");
         File.WriteAllText(dialog.OpenPath, dialog.Saved);
         await gcode.LoadGcodeCommand.Execute();
         Assert.Equal(2, gcode.GcodeFiles.Count);
         files.SelectedFile = listed;
         files.OpenSelectedCommand.Execute().Subscribe();
         Assert.Same(listed, gcode.SelectedSvg);
+        Assert.Equal(80, Assert.Single(gcode.ActiveGcodeLayers).PowerPercent);
         var removing = files.RemoveSelectedCommand.Execute(listed).ToTask();
         gcode.UnsavedChangesDialog.FecharSemSalvarCommand.Execute().Subscribe();
         await removing;

@@ -548,9 +548,17 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                     {
                         FileDropdownViewModel.SelectedFile = facade;
 
-                        if (facade != null)
+                        try
                         {
-                            ApplyLoadedGcodeSelection(facade);
+                            if (facade != null)
+                            {
+                                ApplyLoadedGcodeSelection(facade);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // Caught here, so the subscription lives on for the next job.
+                            DropUnreadableGcode(facade!);
                         }
                     }
                 });
@@ -886,6 +894,15 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             ResetLoadedGcodeState();
         }
 
+        /// <summary>A listed file that can't be read as a job leaves the list and the page.</summary>
+        private void DropUnreadableGcode(SvgModuleFacade facade)
+        {
+            UserGcodeFiles.Instance.UnloadGcodeFile(facade);
+            ResetLoadedGcodeState();
+            ErrorDialog.Message = "Erro ao carregar arquivo Trabalho.";
+            ErrorDialog.Open();
+        }
+
         /// <summary>
         /// Clears state only when the closed SVG is the one shown here.
         /// </summary>
@@ -906,6 +923,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             SelectedSvg = null;
             LoadedGcodeName = null;
             PreviewWidthMm = 0;
+            IsGcodeOutOfBounds = false;
             ClearVectorPreview();
             ActiveGcodeLayers.Clear();
             _svgLayerParameters.Clear();

@@ -417,8 +417,16 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                         return;
 
                     FileDropdownViewModel.SelectedFile = facade;
-                    if (facade is not null)
-                        ApplyLoadedGcodeSelection(facade);
+                    try
+                    {
+                        if (facade is not null)
+                            ApplyLoadedGcodeSelection(facade);
+                    }
+                    catch (Exception)
+                    {
+                        // Caught here, so the subscription lives on for the next job.
+                        DropUnreadableGcode(facade!);
+                    }
                 });
 
             // Slider inicializa no índice 3 (10mm) 
@@ -647,12 +655,22 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             ResetLoadedGcodeState();
         }
 
+        /// <summary>A listed file that can't be read as a job leaves the list and the page.</summary>
+        private void DropUnreadableGcode(SvgModuleFacade facade)
+        {
+            UserGcodeFiles.Instance.UnloadGcodeFile(facade);
+            ResetLoadedGcodeState();
+            ErrorDialog.Message = "Erro ao carregar arquivo Trabalho.";
+            ErrorDialog.Open();
+        }
+
         private void ResetLoadedGcodeState()
         {
             SelectedSvg = null;
             LoadedGcodeName = null;
             PreviewWidthMm = 0;
             PreviewHeightMm = 0;
+            IsGcodeOutOfBounds = false;
             ClearVectorPreview();
             ActiveGcodeLayers.Clear();
             _svgLayerParameters.Clear();
