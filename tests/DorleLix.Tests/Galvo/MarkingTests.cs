@@ -43,13 +43,16 @@ public class MarkingTests
         return path;
     }
 
-    /// <summary>The drawn job's bounds on the field, in field mm.</summary>
+    /// <summary>The drawn job's bounds on the field, in field mm: each path's drawing, cut by the
+    /// boxes of the parts between it and the field that clip what they hold.</summary>
     private static Rect Drawn(GCodeView view)
     {
         var field = view.GetVisualDescendants().OfType<Avalonia.Controls.Canvas>().First(c => c.Name == "InnerCanvas");
+        Rect OnField(Visual v, Rect r) => r.TransformToAABB(v.TransformToVisual(field)!.Value);
         return view.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>()
             .Where(p => p.DataContext is GCodePreviewLayerVisual && p.Data is not null)
-            .Select(p => p.Data.Bounds.TransformToAABB(p.TransformToVisual(field)!.Value))
+            .Select(p => p.GetSelfAndVisualAncestors().TakeWhile(v => v != field).Where(v => v.ClipToBounds)
+                .Aggregate(OnField(p, p.Data.Bounds), (shown, v) => shown.Intersect(OnField(v, new Rect(v.Bounds.Size)))))
             .DefaultIfEmpty().Aggregate((a, b) => a.Union(b));
     }
 

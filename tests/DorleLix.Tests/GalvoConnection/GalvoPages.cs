@@ -1,5 +1,7 @@
 using System.Reactive.Linq;
 using Avalonia.Platform.Storage;
+using GalvoGarritixDLL;
+using Xunit;
 using DorleLix.Modules.Galvo.Pages.Connection;
 using DorleLix.Modules.Galvo.Pages.Gcode;
 using DorleLix.Modules.Shared.Components.CameraExecutionSettings;
@@ -84,3 +86,8 @@ public static class GalvoPages
         }
     }
 }
+
+/// <summary>One backend at a time, and the user's job list, which the execution page's "remove all"
+/// empties, shared with no other test.</summary>
+[CollectionDefinition(nameof(GalvoApiService), DisableParallelization = true)]
+public class GalvoBackendCollection;
