@@ -548,17 +548,16 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                     {
                         FileDropdownViewModel.SelectedFile = facade;
 
+                        if (facade == null)
+                            return;
                         try
                         {
-                            if (facade != null)
-                            {
-                                ApplyLoadedGcodeSelection(facade);
-                            }
+                            ApplyLoadedGcodeSelection(facade);
                         }
                         catch (Exception)
                         {
                             // Caught here, so the subscription lives on for the next job.
-                            DropUnreadableGcode(facade!);
+                            DropUnreadableGcode(facade);
                         }
                     }
                 });

@@ -417,15 +417,16 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                         return;
 
                     FileDropdownViewModel.SelectedFile = facade;
+                    if (facade is null)
+                        return;
                     try
                     {
-                        if (facade is not null)
-                            ApplyLoadedGcodeSelection(facade);
+                        ApplyLoadedGcodeSelection(facade);
                     }
                     catch (Exception)
                     {
                         // Caught here, so the subscription lives on for the next job.
-                        DropUnreadableGcode(facade!);
+                        DropUnreadableGcode(facade);
                     }
                 });
 
