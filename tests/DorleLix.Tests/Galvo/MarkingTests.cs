@@ -45,16 +45,35 @@ public class MarkingTests
 
     /// <summary>The drawn job's bounds on the field, in field mm: each path's drawing, cut by the
     /// boxes of the parts between it and the field that clip what they hold.</summary>
-    private static Rect Drawn(GCodeView view)
+    internal static Rect Drawn(Avalonia.Controls.Control view)
     {
-        var field = view.GetVisualDescendants().OfType<Avalonia.Controls.Canvas>().First(c => c.Name == "InnerCanvas");
-        Rect OnField(Visual v, Rect r) => r.TransformToAABB(v.TransformToVisual(field)!.Value);
+        var field = Field(view);
         return view.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>()
             .Where(p => p.DataContext is GCodePreviewLayerVisual && p.Data is not null)
             .Select(p => p.GetSelfAndVisualAncestors().TakeWhile(v => v != field).Where(v => v.ClipToBounds)
-                .Aggregate(OnField(p, p.Data.Bounds), (shown, v) => shown.Intersect(OnField(v, new Rect(v.Bounds.Size)))))
+                .Aggregate(OnField(field, p, p.Data.Bounds), (shown, v) => shown.Intersect(OnField(field, v, new Rect(v.Bounds.Size)))))
             .DefaultIfEmpty().Aggregate((a, b) => a.Union(b));
     }
+
+    /// <summary>The selection box where the page draws it on the field, in field mm.</summary>
+    internal static Rect Box(Avalonia.Controls.Control view)
+    {
+        var layer = view.GetVisualDescendants().OfType<SvgSelectionLayer>().Single();
+        return OnField(Field(view), layer, layer.SelectionBoundsMm ?? default);
+    }
+
+    /// <summary>A drag at a zoom where the handles of a selected job lie off its centre.</summary>
+    internal static void Drag(GCodeCanvasEditor editor, Point from, Point to)
+    {
+        editor.PointerDown(from, 20);
+        editor.PointerMove(to, false);
+        editor.PointerUp(to);
+    }
+
+    private static Avalonia.Controls.Canvas Field(Avalonia.Controls.Control view) =>
+        view.GetVisualDescendants().OfType<Avalonia.Controls.Canvas>().First(c => c.Name == "InnerCanvas");
+
+    private static Rect OnField(Visual field, Visual v, Rect r) => r.TransformToAABB(v.TransformToVisual(field)!.Value);
 
     [AvaloniaFact(Timeout = 90000)]
     public async Task Marks_the_workspace_layers_with_their_parameters_cancels_frames_and_runs_the_conveyor()
@@ -104,12 +123,28 @@ public class MarkingTests
             Assert.False((await _backend.GetConveyorStatusAsync()).Running);
             Assert.False(execution.ErrorDialog.IsOpen, execution.ErrorDialog.Message);
 
-            // The page as the window shows it: a file that isn't G-code is refused and leaves the
-            // list; a square centred on the field's (0,0) is then drawn around the field's centre,
-            // inside its selection box, and moves where it is dropped.
+            // The page as the window shows it: the workspace's job moved 10 mm right and 5 mm down
+            // and kept in the list stays where it was dropped, and its placement goes back to zero.
             HeadlessApp.LoadAppResources();
             var view = new GCodeView { DataContext = execution };
             new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 }.Show();
+            var editor = execution.CanvasEditor;
+            var placement = execution.CameraExecutionSettings;
+            await Until(() => Drawn(view) is { Width: > 20 }, 30);
+            var generated = Drawn(view).Center;
+            Drag(editor, generated, generated + new Point(10, 5));
+            await Until(() => Point.Distance(Drawn(view).Center, generated + new Point(10, 5)) < 1, 30);
+            await execution.SaveToGcodeListCommand.Execute();
+            await Task.Delay(600);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(Point.Distance(Drawn(view).Center, generated + new Point(10, 5)) < 1, $"kept job drawn at {Drawn(view)}");
+            Assert.Equal(GCodePlacement.Identity, placement.Placement);
+
+            // A file that isn't G-code is refused and leaves the list. With the kept job moved again
+            // (fields X 10, Y -5), a square centred on the field's (0,0) loads where the fields
+            // place it, inside its selection box, moves where it is dropped and is marked there.
+            Drag(editor, generated + new Point(10, 5), generated + new Point(20, 10));
+            await Until(() => Point.Distance(Drawn(view).Center, generated + new Point(20, 10)) < 1, 30);
             string folder = Directory.CreateTempSubdirectory("galvo-load").FullName;
             picks.Enqueue(Path.Combine(folder, "Lixo.g"));
             picks.Enqueue(Path.Combine(folder, "Quadrado.g"));
@@ -131,32 +166,31 @@ public class MarkingTests
             Assert.DoesNotContain(execution.GcodeFiles, f => f.Name == "Lixo");
             execution.ErrorDialog.OkCommand.Execute().Subscribe();
             await execution.LoadGcodeCommand.Execute();
-            await Until(() => execution.ActiveGcodeLayers.Count == 1 && Drawn(view) is { Width: > 20 }, 30);
             var field = new Point(execution.WorkArea.HalfWidthMm, execution.WorkArea.HalfHeightMm);
-            Assert.True(Point.Distance(Drawn(view).Center, field) < 1, $"drawn at {Drawn(view)}");
-            var editor = execution.CanvasEditor;
-            Assert.True(editor.PointerDown(field, 1));
-            editor.PointerUp(field);
+            var placed = field + new Point(10, 5);
+            await Until(() => execution.LoadedGcodeName == "Quadrado" && Drawn(view) is { Width: > 39 } d && Point.Distance(d.Center, placed) < 1, 30);
+            Assert.True(editor.PointerDown(placed, 1));
+            editor.PointerUp(placed);
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-            var box = view.GetVisualDescendants().OfType<SvgSelectionLayer>().Single().SelectionBoundsMm;
-            Assert.True(box is { } b && Point.Distance(b.Center, Drawn(view).Center) < 1 && Math.Abs(b.Width - Drawn(view).Width) < 1, $"box {box}");
-            var dropped = field + new Point(10, 5);
-            editor.PointerDown(field, 1);
-            editor.PointerMove(dropped, false);
-            editor.PointerUp(dropped);
+            Assert.True(Point.Distance(Box(view).Center, Drawn(view).Center) < 1 && Math.Abs(Box(view).Width - Drawn(view).Width) < 1, $"box {Box(view)}");
+            var dropped = placed + new Point(5, 0);
+            Drag(editor, placed, dropped);
             await Until(() => Point.Distance(Drawn(view).Center, dropped) < 1, 30);
+            Assert.Equal(15, placement.Placement.X, 1);
             Assert.False(execution.IsGcodeOutOfBounds);
+            var xs = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(execution.GetActiveGCodePath()), @"X(-?[\d.]+)")
+                .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            Assert.Equal(15, (xs.Min() + xs.Max()) / 2, 1);
 
             // Dragged past the field's edge the job is out of bounds; removing all jobs ends the warning.
-            editor.PointerDown(dropped, 1);
-            editor.PointerMove(field * 2, false);
-            editor.PointerUp(field * 2);
+            Drag(editor, dropped, field * 2);
             await Until(() => execution.IsGcodeOutOfBounds, 30);
             var removing = execution.RemoveAllGcodeCommand.Execute().ToTask();
             execution.ClearAllDialog.YesCommand.Execute().Subscribe();
             await removing;
             Assert.Empty(execution.ActiveGcodeLayers);
             Assert.False(execution.IsGcodeOutOfBounds);
+            placement.Placement = GCodePlacement.Identity;
         }
         finally
         {

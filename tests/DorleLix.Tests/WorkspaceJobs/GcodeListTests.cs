@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Headless.XUnit;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
@@ -6,6 +7,7 @@ using DorleLix.Modules.Shared.Features.Svg;
 using DorleLix.Modules.Shared.Services.FileDialog;
 using DorleLix.Modules.Shared.Services.GCode;
 using Xunit;
+using static DorleLix.Tests.Galvo.MarkingTests;
 
 namespace DorleLix.Tests.WorkspaceJobs;
 
@@ -60,15 +62,30 @@ public class GcodeListTests
         Assert.Contains("2 ladrilhos", toast);
         Assert.Equal(x0 + 25, Frame(File.ReadAllText(job.TempGcodePath)).X1, 3);
 
-        // Keep it in the list, rename it from the page's list, save it through the dialog.
+        // On the page as the window shows it, drag the job 40 mm right and 60 mm down, then keep it
+        // in the list: it stays where it was dropped and its placement goes back to zero.
+        var view = new DorleLix.Modules.Cartesian.Pages.Gcode.GCodeView { DataContext = gcode };
+        new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 800 }.Show();
+        await Shell.Until(() => Drawn(view) is { Width: > 24 });
+        var drop = Drawn(view).Center + new Point(40, 60);
+        Drag(gcode.CanvasEditor, Drawn(view).Center, drop);
+        await Shell.Until(() => Point.Distance(Drawn(view).Center, drop) < 1);
         await gcode.SaveToGcodeListCommand.Execute();
         var listed = Assert.Single(gcode.GcodeFiles);
+        await Task.Delay(600);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.True(Point.Distance(Drawn(view).Center, drop) < 1, $"kept job drawn at {Drawn(view)}");
+        Assert.Equal(GCodePlacement.Identity, gcode.CameraExecutionSettings.Placement);
+
+        // Rename it from the page's list, save it through the dialog (the file that is sent).
         var files = gcode.FileDropdownViewModel;
         files.RenameSelectedCommand.Execute("Tampa").Subscribe();
         Assert.Equal("Tampa", listed.Name);
         gcode.SaveGcodeCommand.Execute().Subscribe();
         await Shell.Until(() => dialog.Saved != null);
-        Assert.Equal(x0 + 25, Frame(dialog.Saved).X1, 3);
+        var xs = System.Text.RegularExpressions.Regex.Matches(dialog.Saved, @"X(-?[\d.]+)")
+            .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        Assert.Equal(x0 + 65, xs.Max(), 1);
 
         // A file that isn't G-code is refused and leaves the list. Then load the saved job back
         // from a file, reopen the listed one from the list and remove it.
@@ -87,6 +104,12 @@ public class GcodeListTests
         files.OpenSelectedCommand.Execute().Subscribe();
         Assert.Same(listed, gcode.SelectedSvg);
         Assert.Equal(80, Assert.Single(gcode.ActiveGcodeLayers).PowerPercent);
+        // Dragged past the work area's right edge it is out of bounds, its box still on it.
+        await Shell.Until(() => Point.Distance(Drawn(view).Center, drop) < 1);
+        Drag(gcode.CanvasEditor, drop, drop + new Point(350, 0));
+        await Shell.Until(() => gcode.IsGcodeOutOfBounds && Point.Distance(Drawn(view).Center, drop + new Point(350, 0)) < 1);
+        Assert.True(Point.Distance(Box(view).Center, Drawn(view).Center) < 1, $"box {Box(view)}, job {Drawn(view)}");
+        gcode.CameraExecutionSettings.Placement = GCodePlacement.Identity;
         var removing = files.RemoveSelectedCommand.Execute(listed).ToTask();
         gcode.UnsavedChangesDialog.FecharSemSalvarCommand.Execute().Subscribe();
         await removing;

@@ -1798,7 +1798,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
 
         /// <summary>
         /// A file already in the list is not added again. The execution path is used, so the saved
-        /// entry includes any active transform.
+        /// entry includes any active transform, and the manual placement is reset once it is saved.
         /// </summary>
         private async Task SaveToGcodeListAsync()
         {
@@ -1825,6 +1825,8 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             savedFacade.GcodeOffsetStrategy = GcodeOffsetStrategy.Manual;
             savedFacade.CanvasOffsetX = savedFacade.OriginalOffsetX;
             savedFacade.CanvasOffsetY = savedFacade.OriginalOffsetY;
+            // The saved entry holds the placement, so it goes back to zero before the entry opens.
+            CameraExecutionSettings.Placement = GCodePlacement.Identity;
             SelectedSvg = savedFacade;
         }
 

@@ -716,6 +716,10 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                 // Unlike newly generated jobs, which get a zeroed centre, loaded files get a
                 // centre computed from their content.
                 gcodeTransformService.CalculateAndSetCenter();
+
+                // As for a tiled job, the active camera or manual placement is re-applied.
+                if (CameraExecutionSettings.IsCameraActive || CameraExecutionSettings.HasManualTransform)
+                    CameraExecutionSettings.ReapplyTransform();
             }
         }
 
@@ -1519,6 +1523,8 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             var displayName = string.IsNullOrWhiteSpace(LoadedGcodeName) ? SelectedSvg.Name : LoadedGcodeName;
             var facade = UserGcodeFiles.Instance.LoadGcodeFile(activePath, MachineType.Galvo, displayName);
             facade.ProgressService = _progressService;
+            // The saved entry holds the placement, so it goes back to zero before the entry opens.
+            CameraExecutionSettings.Placement = GCodePlacement.Identity;
             SelectedSvg = facade;
             ToastRequested?.Invoke("Trabalho salvo na lista.");
         }
