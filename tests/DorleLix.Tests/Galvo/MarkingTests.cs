@@ -70,6 +70,11 @@ public class MarkingTests
         editor.PointerUp(to);
     }
 
+    /// <summary>The values of a G-code text's X words.</summary>
+    internal static List<double> XWords(string gcode) =>
+        System.Text.RegularExpressions.Regex.Matches(gcode, @"X(-?[\d.]+)")
+            .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+
     private static Avalonia.Controls.Canvas Field(Avalonia.Controls.Control view) =>
         view.GetVisualDescendants().OfType<Avalonia.Controls.Canvas>().First(c => c.Name == "InnerCanvas");
 
@@ -178,8 +183,7 @@ public class MarkingTests
             await Until(() => Point.Distance(Drawn(view).Center, dropped) < 1, 30);
             Assert.Equal(15, placement.Placement.X, 1);
             Assert.False(execution.IsGcodeOutOfBounds);
-            var xs = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(execution.GetActiveGCodePath()), @"X(-?[\d.]+)")
-                .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            var xs = XWords(File.ReadAllText(execution.GetActiveGCodePath()));
             Assert.Equal(15, (xs.Min() + xs.Max()) / 2, 1);
 
             // Dragged past the field's edge the job is out of bounds; removing all jobs ends the warning.

@@ -83,9 +83,7 @@ public class GcodeListTests
         Assert.Equal("Tampa", listed.Name);
         gcode.SaveGcodeCommand.Execute().Subscribe();
         await Shell.Until(() => dialog.Saved != null);
-        var xs = System.Text.RegularExpressions.Regex.Matches(dialog.Saved, @"X(-?[\d.]+)")
-            .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
-        Assert.Equal(x0 + 65, xs.Max(), 1);
+        Assert.Equal(x0 + 65, XWords(dialog.Saved).Max(), 1);
 
         // A file that isn't G-code is refused and leaves the list. Then load the saved job back
         // from a file, reopen the listed one from the list and remove it.
