@@ -463,31 +463,31 @@ namespace DorleLix.Modules.Cartesian
             switch (e.Tag)
             {
                 case "SvgView":
-                    GoToSvgView.Execute();
+                    GoToSvgView.Execute().Subscribe();
                     break;
                 case "GCodeView":
                     GoToGCodeView.Execute().Subscribe();
                     break;
                 case "ConnectionsView":
-                    GoToConnectionsView.Execute();
+                    GoToConnectionsView.Execute().Subscribe();
                     break;
                 case "MaterialsView":
-                    GoToMaterialsView.Execute();
+                    GoToMaterialsView.Execute().Subscribe();
                     break;
                 case "ProjectsView":
-                    GoToProjectsView.Execute();
+                    GoToProjectsView.Execute().Subscribe();
                     break;
                 case "PluginsView":
-                    GoToPluginsView.Execute();
+                    GoToPluginsView.Execute().Subscribe();
                     break;
                 case "SettingsView":
-                    GoToSettingsView.Execute();
+                    GoToSettingsView.Execute().Subscribe();
                     break;
                 case "InkscapeView":
-                    GoToInkscapeView.Execute();
+                    GoToInkscapeView.Execute().Subscribe();
                     break;
                 case "CameraView":
-                    GoToCameraView.Execute();
+                    GoToCameraView.Execute().Subscribe();
                     break;
             }
         }
