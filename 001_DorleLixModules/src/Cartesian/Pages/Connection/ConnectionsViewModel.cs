@@ -417,7 +417,18 @@ public class ConnectionsViewModel : ViewModelBase
         }
         catch (Exception)
         {
+            try
+            {
+                await DisconnectCurrentMachineAsync();
+            }
+            catch (Exception)
+            {
+                StopStateTracking();
+                _session.Controller = null;
+            }
+
             ClearConnectedMachines();
+            WarningToastRequested?.Invoke($"Não foi possível conectar à máquina '{machine.Name}'.");
         }
     }
 
