@@ -77,6 +77,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
         private const int TemporarySdGcodeId = -1;
         private bool _frameActive;
         private bool _jobStreaming;
+        private bool _layerParametersApplyFailed;
 
         [Reactive] public FileDropdownViewModel FileDropdownViewModel {get; private set;}
         [Reactive] public SvgModuleFacade SelectedSvg {get; set;}
@@ -1661,6 +1662,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
         /// </summary>
         private async Task ApplyAllLayerParametersAsync()
         {
+            _layerParametersApplyFailed = false;
             if (SelectedSvg == null || ActiveGcodeLayers.Count == 0)
                 return;
 
@@ -1687,6 +1689,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                 {
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId}.";
                     ErrorDialog.Open();
+                    _layerParametersApplyFailed = true;
                     return;
                 }
 
@@ -1702,6 +1705,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                     {
                         ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId} no Trabalho original.";
                         ErrorDialog.Open();
+                        _layerParametersApplyFailed = true;
                         return;
                     }
                 }
@@ -2041,7 +2045,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
 
                 await SendFrameCommand(Api, minX, maxX, minY, maxY);
 
-                _frameActive = !frameRunsUntilCanceled;
+                _frameActive = frameRunsUntilCanceled;
             }
             catch (Exception)
             {
@@ -2199,7 +2203,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
         }
 
         /// <summary>
-        /// Returns false only on cancel. "Sim" applies the edits and clears the change flag; "Nao"
+        /// Returns false on cancel or when applying fails. "Sim" applies the edits and clears the change flag; "Nao"
         /// sends the G-code as it is.
         /// </summary>
         private async Task<bool> ConfirmLayerParametersBeforeSendAsync()
@@ -2212,6 +2216,8 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             {
                 case PopupDialogResult.Sim:
                     await ApplyAllLayerParametersAsync();
+                    if (_layerParametersApplyFailed)
+                        return false;
                     HasLayerParameterChanges = false;
                     return true;
                 case PopupDialogResult.Nao:
