@@ -33,6 +33,8 @@ public class LandeVoApi : CartesianApi
     /// Guarded by _frameGate. It is true from a bounds update's cancel until the next loop starts.
     /// </summary>
     private bool _frameRestartPending;
+    // Guarded by _frameGate. Counts CancelJob calls, so a firmware frame can tell one arrived while it waited.
+    private int _cancelGeneration;
 
     // Over WiFi the whole rectangle goes out as one block per pass, drawn at this power.
     private const int FirmwareFramePower = 30;
@@ -355,10 +357,23 @@ public class LandeVoApi : CartesianApi
     /// </summary>
     private async Task FirmwareFrameAsync(WiFiConnection wifi)
     {
+        int cancelGeneration;
+        lock (_frameGate)
+        {
+            cancelGeneration = _cancelGeneration;
+        }
+
         // A previous cancel's cleanup must finish before this loop sends anything.
         await CancelCleanupTask;
-        // CancelJob clears this flag, which ends the loop below.
-        _frameLoopActive = true;
+        // CancelJob clears this flag, which ends the loop below. A CancelJob during the wait
+        // leaves it cleared.
+        lock (_frameGate)
+        {
+            if (_cancelGeneration == cancelGeneration)
+            {
+                _frameLoopActive = true;
+            }
+        }
         var deadline = DateTime.UtcNow + FrameLoopMaxDuration;
         // The feed of the last reported pass; each pass uses a distinct feed to tell them apart.
         var finishedFeed = 0;
@@ -469,6 +484,7 @@ public class LandeVoApi : CartesianApi
         {
             _frameRestartPending = false;
             _frameLoopActive = false;
+            _cancelGeneration++;
         }
 
         _fireOn = false;
