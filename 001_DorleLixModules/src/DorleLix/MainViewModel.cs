@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using DorleLix.Modules.Shared.ViewModels;
 using DorleLix.Modules.Shared.Utils;
@@ -14,13 +15,16 @@ public class MainViewModel : ViewModelBase
     /// A plain Subject replays nothing, so only current subscribers receive a destination.
     /// </summary>
     private readonly Subject<WindowDestination> _requestOpenWindow;
+    private readonly WindowDestination? _initialDestination;
     [Reactive]
     public string Theme { get; set; } = Globals.UserSettings.AppSettings.PreferredTheme;
 
     public ReactiveCommand<Unit, Unit> HandleCartesianButtonClick { get; }
     public ReactiveCommand<Unit, Unit> HandleGalvoButtonClick { get; }
 
-    public IObservable<WindowDestination> RequestOpenWindow => _requestOpenWindow;
+    public IObservable<WindowDestination> RequestOpenWindow => _initialDestination.HasValue
+        ? _requestOpenWindow.StartWith(_initialDestination.Value)
+        : _requestOpenWindow;
 
     /// <summary>
     /// Passes no destination, so construction emits nothing.
@@ -37,10 +41,10 @@ public class MainViewModel : ViewModelBase
         HandleCartesianButtonClick = ReactiveCommand.Create(() => OpenNewWindow(WindowDestination.Cartesian));
         HandleGalvoButtonClick = ReactiveCommand.Create(() => OpenNewWindow(WindowDestination.Galvo));
 
-        // Emitted during construction, when nothing outside can have subscribed yet.
+        // Held for subscribers, since nothing outside can have subscribed during construction.
         if (initialDestination.HasValue)
         {
-            OpenNewWindow(initialDestination.Value);
+            _initialDestination = initialDestination.Value;
         }
     }
 
