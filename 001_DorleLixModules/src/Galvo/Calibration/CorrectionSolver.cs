@@ -169,7 +169,7 @@ public static class CorrectionSolver
         {
             return Sample(field, pattern, x, y, 0);
         }
-        var sample = Sample(field, pattern, x * scale, y * scale, 0);
+        var sample = Sample(field, pattern, Math.Clamp(x * scale, -hx, hx), Math.Clamp(y * scale, -hy, hy), 0);
         double dx = sample.Dx;
         double dy = sample.Dy;
         // Dividing by scale grows the edge error with distance: a node twice as far out as the
