@@ -136,6 +136,8 @@ public sealed record PlateAlignmentResult(
             // Fallback order is this axis's own scale, then the sibling axis's scale, then the
             // printed grid scale. Anything but its own marks flags the axis as inferred.
             double by = br ?? kOther ?? gridK;
+            // Without a usable positive scale this axis has no offset.
+            if (!(by > 0)) return null;
             if (br is null) inferred = true;
             // A missing side is rebuilt from the entered size at scale "by" minus the opposite
             // side. The offset is half the difference between the two sides, in mm. For example,
