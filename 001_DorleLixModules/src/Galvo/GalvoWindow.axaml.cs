@@ -51,7 +51,7 @@ public partial class GalvoWindow : Window
         Closed += (_, _) => vm.Updates.NoticeRequested -= OnUpdateNotice;
         Closing += OnClosing;
 
-        vm.GoToSvgView.Execute();
+        vm.GoToSvgView.Execute().Subscribe();
         // Tutorial: roda só na 1ª vez.
         Opened += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(
             () => vm.Tutorial.StartIfFirstRun(),
@@ -80,6 +80,10 @@ public partial class GalvoWindow : Window
         {
             if (_viewModel.GCodeViewModel.CameraExecutionSettings.BeltActive && IsLaserReadyForConveyorStop())
                 await _viewModel.GCodeViewModel.StopConveyorForShutdownAsync();
+        }
+        catch
+        {
+            // A failed belt stop must not keep the window from closing.
         }
         finally
         {
