@@ -1240,7 +1240,16 @@ M5 S0
         {
             ApplyCorCalibration(setting);
         }
-        await SaveNowAsync();
+        try
+        {
+            await SaveNowAsync();
+        }
+        catch (Exception ex)
+        {
+            ErrorDialog.Message = $"Não foi possível salvar as configurações:\n{ex.Message}";
+            ErrorDialog.Open();
+            return;
+        }
         ToastRequested?.Invoke("Configuração do cálculo do .cor aplicada.");
     }
 
@@ -1584,7 +1593,17 @@ M5 S0
 
     private async Task SaveSettingsAsync()
     {
-        await SaveNowAsync();
+        try
+        {
+            await SaveNowAsync();
+        }
+        catch (Exception ex)
+        {
+            ErrorDialog.Message = $"Não foi possível salvar as configurações:\n{ex.Message}";
+            ErrorDialog.Open();
+            return;
+        }
+
         ToastRequested?.Invoke("Configurações salvas com sucesso.");
     }
 
@@ -1594,8 +1613,16 @@ M5 S0
     /// </summary>
     private async Task BackToMachineListAsync()
     {
-        await SaveNowAsync();
-        ToastRequested?.Invoke("Configurações salvas com sucesso.");
+        try
+        {
+            await SaveNowAsync();
+            ToastRequested?.Invoke("Configurações salvas com sucesso.");
+        }
+        catch (Exception ex)
+        {
+            ToastRequested?.Invoke($"Não foi possível salvar as configurações: {ex.Message}");
+        }
+
         Reset();
         _backToMachineList();
     }
@@ -2019,6 +2046,7 @@ M5 S0
         {
             await api.SetSettingsPathAsync(settingsPath);
             SettingsFilePath = settingsPath;
+            this.RaisePropertyChanged(nameof(SettingsFilePathDisplay));
         }
 
         var correctionPath = await ResolveCorrectionPathWithFallbackAsync(api, machineFiles);
@@ -2026,6 +2054,7 @@ M5 S0
         {
             await api.SetCorrectionFilePathAsync(correctionPath);
             CorrectionFilePath = correctionPath;
+            this.RaisePropertyChanged(nameof(CorrectionFilePathDisplay));
         }
     }
 
@@ -2398,7 +2427,8 @@ M5 S0
         }
         catch (Exception)
         {
-            // Mantem UI responsiva caso o controlador rejeite o comando ou a API oscile.
+            // Repassa a falha para quem chamou decidir como avisar o usuário.
+            throw;
         }
         finally
         {
