@@ -159,6 +159,8 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
         /// sets it, and every run resets it at its start.
         /// </summary>
         private bool _cancelRequestedByUser;
+        private Task _machineCommandDone = Task.CompletedTask;
+        private bool _layerParametersApplyFailed;
         private int? _configuredConveyorSpeedHz;
         private readonly CommandThrottler _conveyorSpeedThrottler = new CommandThrottler(minIntervalMs: 300, maxQueueSize: 1);
         /// <summary>
@@ -1570,6 +1572,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
         /// </summary>
         private async Task ApplyAllLayerParametersAsync()
         {
+            _layerParametersApplyFailed = false;
             if (SelectedSvg == null || ActiveGcodeLayers.Count == 0)
                 return;
 
@@ -1597,6 +1600,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
 
                 if (!_gcodeLayerService.UpdateLayerParameters(SelectedSvg.TempGcodePath, layer.Index, potency, velocity, false, frequencyKhz, qPulseUs))
                 {
+                    _layerParametersApplyFailed = true;
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId}.";
                     ErrorDialog.Open();
                     return;
@@ -1606,6 +1610,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                 if (File.Exists(SelectedSvg.TempModifiedGcodePath)
                     && !_gcodeLayerService.UpdateLayerParameters(SelectedSvg.TempModifiedGcodePath, layer.Index, potency, velocity, false, frequencyKhz, qPulseUs))
                 {
+                    _layerParametersApplyFailed = true;
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId} no Trabalho original.";
                     ErrorDialog.Open();
                     return;
@@ -2026,6 +2031,9 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                             ErrorDialog.Message = "Erro ao executar esteira. Verifique se a máquina está conectada.";
                             ErrorDialog.Open();
                         }
+                        catch (OperationCanceledException)
+                        {
+                        }
 
                         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
                             () => CameraExecutionSettings.ResetConveyorStatus());
@@ -2301,6 +2309,9 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                             ErrorDialog.Message = "Erro ao executar esteira. Verifique se a máquina está conectada.";
                             ErrorDialog.Open();
                         }
+                        catch (OperationCanceledException)
+                        {
+                        }
 
                         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
                             () => CameraExecutionSettings.ResetConveyorStatus());
@@ -2336,6 +2347,8 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             {
                 case PopupDialogResult.Sim:
                     await ApplyAllLayerParametersAsync();
+                    if (_layerParametersApplyFailed)
+                        return false;
                     HasLayerParameterChanges = false;
                     return true;
                 case PopupDialogResult.Nao:
@@ -2430,6 +2443,8 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                 return;
 
             IsMachineCommandInProgress = true;
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _machineCommandDone = done.Task;
             try
             {
                 await action();
@@ -2437,6 +2452,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             finally
             {
                 IsMachineCommandInProgress = false;
+                done.TrySetResult(true);
             }
         }
 
@@ -2589,11 +2605,11 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
 
                 if (!ControlsConveyor)
                 {
-                    // The flag is cleared here because Light and DueIt call this just before
+                    // The running command is awaited here because Light and DueIt call this just before
                     // RunMachineCommandWithProgressAsync, which returns silently while the flag is
-                    // set. The change to false also fires the frame refresher notification
+                    // set. Its end clears the flag, which also fires the frame refresher notification
                     // subscribed in the constructor.
-                    IsMachineCommandInProgress = false;
+                    await _machineCommandDone;
                     return;
                 }
 
@@ -2608,7 +2624,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
                 }
             }
 
-            IsMachineCommandInProgress = false;
+            await _machineCommandDone;
         }
 
         // Encerramento da página: para execução e esteira sem diálogos
