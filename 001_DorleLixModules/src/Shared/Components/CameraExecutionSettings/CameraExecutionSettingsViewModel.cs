@@ -43,6 +43,7 @@ public class CameraExecutionSettingsViewModel : ReactiveObject, IGCodePlacementH
     private int? _templateExpectedAreaMinPx;
     private int? _templateExpectedAreaMaxPx;
     private bool _isInitializingDetectionRotationSettings;
+    private bool _trackingTransformApplied;
 
     [Reactive] public bool IsCameraActive { get; set; }
     [Reactive] public bool IsCameraFeatureAvailable { get; set; } = true;
@@ -1388,6 +1389,7 @@ public class CameraExecutionSettingsViewModel : ReactiveObject, IGCodePlacementH
     /// </summary>
     private void ApplyTrackingTransformationsCore(TrackedObject obj)
     {
+        _trackingTransformApplied = false;
         if (!this.IsCameraActive)
         {
             DebugLog.WriteLine("[CÂMERA] Câmera não está ativa - transformações não serão aplicadas");
@@ -1527,6 +1529,7 @@ public class CameraExecutionSettingsViewModel : ReactiveObject, IGCodePlacementH
             FileTransform!.ScaleAbsolute((float)ManualScaleValue, (float)ManualScaleValue);
             FileTransform.RotateAbsolute(finalAngle);
             FileTransform.Apply();
+            _trackingTransformApplied = true;
             
             DebugLog.WriteLine("[CÂMERA] ✓ Transformações aplicadas!");
             DebugLog.WriteLine($"[CÂMERA]   Posição detectada: X={positionX:F2}, Y={positionY:F2}");
@@ -1608,6 +1611,10 @@ public class CameraExecutionSettingsViewModel : ReactiveObject, IGCodePlacementH
         }
 
         ApplyTrackingTransformations();
+        if (!_trackingTransformApplied)
+        {
+            return null;
+        }
         
         if (string.IsNullOrEmpty(gCodeService.OutputFilePath) || 
             !File.Exists(gCodeService.OutputFilePath))
@@ -1641,6 +1648,10 @@ public class CameraExecutionSettingsViewModel : ReactiveObject, IGCodePlacementH
 
         // Aplica transformações do objeto específico
         ApplyTrackingTransformationsCore(obj);
+        if (!_trackingTransformApplied)
+        {
+            return null;
+        }
         
         if (string.IsNullOrEmpty(gCodeService.OutputFilePath) || 
             !File.Exists(gCodeService.OutputFilePath))
