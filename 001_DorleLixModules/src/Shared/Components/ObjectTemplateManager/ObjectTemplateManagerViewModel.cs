@@ -902,8 +902,9 @@ public class ObjectTemplateManagerViewModel : ViewModelBase
                         // When these differ from the current form values, assigning them fires the
                         // options subscription. That subscription writes the same values back into
                         // the loaded template and refreshes the screen.
+                        var loadedMirrored = loaded.AllowMirrored;
                         ShapeTemplateThreshold = loaded.ScoreThreshold;
-                        AllowMirroredShape = loaded.AllowMirrored;
+                        AllowMirroredShape = loadedMirrored;
                   }
                   this.RaisePropertyChanged(nameof(HasShapeTemplate));
                   UpdateShapeTemplateSummary();
