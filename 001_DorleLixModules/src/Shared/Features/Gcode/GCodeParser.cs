@@ -118,7 +118,8 @@ namespace DorleLix.Modules.Shared.Features.Gcode
             // value restores the last mode set by a comment.
             if (line.StartsWith('S'))
             {
-                PLine.intensity = float.Parse(line.Substring(1), CultureInfo.InvariantCulture);
+                int sEnd = FindNumberEnd(line, 1);
+                PLine.intensity = float.Parse(line.Substring(1, sEnd - 1), CultureInfo.InvariantCulture);
                 if (PLine.intensity == 0)
                 {
                     PLine.mode = GcodeMode.None;
@@ -153,13 +154,13 @@ namespace DorleLix.Modules.Shared.Features.Gcode
 
                 // Arc commands only record the direction in tokG and add no segment. A bare
                 // coordinate line after one also adds none.
-                if (line.Contains("G2") || line.Contains("G02"))
+                if (HasCode(line, "G2") || line.Contains("G02"))
                 {
                     PLine.tokG = GcodeLineMode.Clockwise;
                     _lastG = "G2";
                 }
 
-                if (line.Contains("G3") || line.Contains("G03"))
+                if (HasCode(line, "G3") || line.Contains("G03"))
                 {
                     PLine.tokG = GcodeLineMode.Counterclockwise;
                     _lastG = "G3";
@@ -208,6 +209,18 @@ namespace DorleLix.Modules.Shared.Features.Gcode
                     line = _lastG + line;
                 }
             }
+        }
+
+        private static bool HasCode(string line, string code)
+        {
+            int idx = line.IndexOf(code, StringComparison.Ordinal);
+            while (idx != -1)
+            {
+                int end = idx + code.Length;
+                if (end >= line.Length || !char.IsDigit(line[end])) return true;
+                idx = line.IndexOf(code, idx + 1, StringComparison.Ordinal);
+            }
+            return false;
         }
 
         private static int FindNumberEnd(string line, int start)
