@@ -130,10 +130,10 @@ public class GCodePreview
         var padPreviewPixels = Math.Max(0f, strokePreview - 2f) / 2f;
         if (padPreviewPixels > 0f)
         {
-            minX -= padPreviewPixels;
-            minY -= padPreviewPixels;
-            maxX += padPreviewPixels;
-            maxY += padPreviewPixels;
+            minX -= padPreviewPixels / Scale;
+            minY -= padPreviewPixels / Scale;
+            maxX += padPreviewPixels / Scale;
+            maxY += padPreviewPixels / Scale;
             width = Math.Max(maxX - minX, 1f);
             height = Math.Max(maxY - minY, 1f);
             DrawingWidthMm = width;
