@@ -126,6 +126,11 @@ public static class GCodeTiler
             return new GCodeTileResult(GCodeTileFailure.None, working!, requestedLayout, 0, 0);
         }
 
+        if (working is null)
+        {
+            return Fail(GCodeTileFailure.NoArtwork, gcode, requestedLayout);
+        }
+
         var newline = DetectNewline(working!);
         var hadTrailingNewline = EndsWithNewline(working!);
         var lines = SplitLines(working!);
@@ -400,10 +405,80 @@ public static class GCodeTiler
                 maxX = Math.Max(maxX, px);
                 minV = Math.Min(minV, pv);
                 maxV = Math.Max(maxV, pv);
+
+                // An arc also reaches the axis extremes it sweeps past between its end points.
+                var motion = MotionWordRegex.Match(code);
+                if (motion.Success && motion.Groups[1].Value is "2" or "3")
+                {
+                    IncludeArcExtent(code, motion.Groups[1].Value == "2", px, pv, x.Value, v.Value,
+                        ref minX, ref maxX, ref minV, ref maxV);
+                }
             }
         }
 
         return found;
+    }
+
+    private static void IncludeArcExtent(
+        string code,
+        bool clockwise,
+        double sx,
+        double sv,
+        double ex,
+        double ev,
+        ref double minX,
+        ref double maxX,
+        ref double minV,
+        ref double maxV)
+    {
+        var axis = char.ToUpperInvariant(Globals.VerticalAxisLetter);
+        if (axis != 'Y' && axis != 'Z')
+        {
+            return;
+        }
+
+        var iMatch = Regex.Match(code, @"I([-+]?[0-9]*\.?[0-9]+)");
+        var jMatch = Regex.Match(code, (axis == 'Y' ? "J" : "K") + @"([-+]?[0-9]*\.?[0-9]+)");
+        if (!iMatch.Success && !jMatch.Success)
+        {
+            return;
+        }
+
+        var cx = sx + (iMatch.Success ? Parse(iMatch.Groups[1].Value) : 0);
+        var cv = sv + (jMatch.Success ? Parse(jMatch.Groups[1].Value) : 0);
+        // In the X-Z plane the arc direction is seen from the opposite side.
+        if (axis == 'Z')
+        {
+            clockwise = !clockwise;
+        }
+
+        var full = 2 * Math.PI;
+        static double Wrap(double a, double f) => ((a % f) + f) % f;
+        var r = Math.Sqrt((sx - cx) * (sx - cx) + (sv - cv) * (sv - cv));
+        var a0 = Math.Atan2(sv - cv, sx - cx);
+        var a1 = Math.Atan2(ev - cv, ex - cx);
+        var sweep = Wrap(clockwise ? a0 - a1 : a1 - a0, full);
+        if (sweep < Epsilon)
+        {
+            sweep = full;
+        }
+
+        for (var k = 0; k < 4; k++)
+        {
+            var theta = k * Math.PI / 2;
+            var d = Wrap(clockwise ? a0 - theta : theta - a0, full);
+            if (d > sweep)
+            {
+                continue;
+            }
+
+            var px = cx + r * Math.Cos(theta);
+            var pv = cv + r * Math.Sin(theta);
+            minX = Math.Min(minX, px);
+            maxX = Math.Max(maxX, px);
+            minV = Math.Min(minV, pv);
+            maxV = Math.Max(maxV, pv);
+        }
     }
 
     private static bool TryUntile(string? gcode, out string? untiled)
