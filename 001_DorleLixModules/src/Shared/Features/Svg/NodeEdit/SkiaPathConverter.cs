@@ -69,7 +69,10 @@ internal static class SkiaPathConverter
                 }
             }
 
-            path.Close();
+            if (subpath.Closed)
+            {
+                path.Close();
+            }
         }
 
         return path;
