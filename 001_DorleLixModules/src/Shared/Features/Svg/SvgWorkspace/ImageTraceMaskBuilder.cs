@@ -167,9 +167,9 @@ public static class ImageTraceMaskBuilder
         }
         if (opaquePixelCount == 0) return [];
 
-        // Integer division: 100,000 opaque pixels give stride 5. With 30,000, stride is 1, so
-        // sampling stops after the first 20,000 pixels in scan order.
-        var stride = Math.Max(1, opaquePixelCount / maxCentroidSamples);
+        // Rounded-up division: 100,000 opaque pixels give stride 5. With 30,000, stride is 2, so
+        // the samples are spread over the whole image.
+        var stride = Math.Max(1, (opaquePixelCount + maxCentroidSamples - 1) / maxCentroidSamples);
         var counter = 0;
         for (var y = 0; y < height && samples.Count < maxCentroidSamples; y++)
         for (var x = 0; x < width && samples.Count < maxCentroidSamples; x++)
