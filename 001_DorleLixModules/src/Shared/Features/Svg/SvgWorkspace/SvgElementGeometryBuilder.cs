@@ -862,6 +862,11 @@ public static class SvgElementGeometryBuilder
         {
             if (node is SvgContentNode content && IsRunContent(content.Content, includeSpaces))
                 yield return (element, content.Content);
+            else if (node is SvgTextBase span && element.Children.Contains(span))
+            {
+                foreach (var run in EnumerateTextRuns(span, includeSpaces))
+                    yield return run;
+            }
         }
         // Element-level content is a fallback, used only when there are neither content nodes nor
         // children.
@@ -869,6 +874,8 @@ public static class SvgElementGeometryBuilder
             yield return (element, element.Content);
         foreach (var child in element.Children.OfType<SvgTextBase>())
         {
+            if (element.Nodes.Contains(child))
+                continue;
             foreach (var run in EnumerateTextRuns(child, includeSpaces))
                 yield return run;
         }
