@@ -717,10 +717,12 @@ public static class SvgShapeFactory
 
     private static double ComputeUserUnitsPerMm(Matrix parentToMm)
     {
-        if (parentToMm.M11 == 0)
+        // The x basis vector (M11, M12) keeps its length under rotation, so its length is the scale.
+        var scale = Math.Sqrt(parentToMm.M11 * parentToMm.M11 + parentToMm.M12 * parentToMm.M12);
+        if (scale == 0)
             return 1.0;
 
-        return Math.Abs(1.0 / parentToMm.M11);
+        return 1.0 / scale;
     }
 
     /// <summary>
