@@ -45,6 +45,7 @@ namespace DorleLix.Modules.Shared.Services.Camera
         void ResetCalibration();
 
         void SaveCalibration(string filePath);
+        Task SaveCalibrationAsync(string filePath);
         /// <summary>
         /// Only the async loader reports whether loading succeeded.
         /// </summary>

@@ -644,10 +644,12 @@ namespace DorleLix.Modules.Shared.Pages.Camera.Components;
             var path = result.Path.LocalPath;
             try
             {
-                CameraService.SaveCalibration(path);
+                await CameraService.SaveCalibrationAsync(path);
             }
             catch (Exception exception)
             {
+                PointsErrorDialog.Message = $"Não foi possível salvar a calibração: {exception.Message}";
+                PointsErrorDialog.Open();
                 return Unit.Default;
             }
 
