@@ -407,7 +407,15 @@ namespace DorleLix.Modules.Shared.Services.Camera
                         // MaxDetectionFps.
                         _runningDetectionFps = fps;
                     }
-                    Service.StartStreaming(stream, FrameHandlerFor(stream), fps);
+                    try
+                    {
+                        Service.StartStreaming(stream, FrameHandlerFor(stream), fps);
+                    }
+                    catch (Exception)
+                    {
+                        // Not marked as running, so the next reconcile tries to start it again.
+                        _runningStreams.Remove(stream);
+                    }
                 }
             }
         }
