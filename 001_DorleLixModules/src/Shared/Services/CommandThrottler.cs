@@ -150,6 +150,12 @@ namespace DorleLix.Modules.Shared.Services
                 _isProcessing = false;
                 _semaphore.Release();
             }
+
+            // Comando enfileirado entre a última tentativa de retirada e a limpeza da flag
+            if (!_commandQueue.IsEmpty)
+            {
+                await ProcessQueueAsync();
+            }
         }
 
         /// <summary>
