@@ -369,21 +369,21 @@ public class GCodeTransformService : BaseTransformService
 
         if (hasX && hasY)
         {
-            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"X[-+]?[0-9]*\.?[0-9]+", $"X{sX}");
+            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"X[-+]?[0-9]*\.?[0-9]+\.?", $"X{sX}");
             // Any Y, Z or A word is rewritten with the configured vertical letter.
-            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"[YZA][-+]?[0-9]*\.?[0-9]+",
+            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"[YZA][-+]?[0-9]*\.?[0-9]+\.?",
                 $"{_outputVerticalAxis}{sY}");
         }
         else if (hasX)
         {
             // When only one axis was present, the other is added beside it, because the transform
             // can change both.
-            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"X[-+]?[0-9]*\.?[0-9]+",
+            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"X[-+]?[0-9]*\.?[0-9]+\.?",
                 $"X{sX} {_outputVerticalAxis}{sY}");
         }
         else if (hasY)
         {
-            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"[YZA][-+]?[0-9]*\.?[0-9]+",
+            newLine = System.Text.RegularExpressions.Regex.Replace(newLine, @"[YZA][-+]?[0-9]*\.?[0-9]+\.?",
                 $"X{sX} {_outputVerticalAxis}{sY}");
         }
 
