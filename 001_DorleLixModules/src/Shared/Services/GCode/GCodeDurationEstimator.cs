@@ -113,10 +113,10 @@ public static class GCodeDurationEstimator
             if (line.StartsWith(LayerHeaderPrefix, StringComparison.Ordinal))
             {
                 // A new layer closes any pending filling group so that its time is counted.
-                // Filling then stays off until a later line carries a "Modo:" text.
+                // Filling then follows the header's "Modo:" text, or stays off until a line carries one.
                 delayTotalSeconds += fillingMotion.Complete(parameters);
-                inFillingLayer = false;
-                useAxisAcceleration = parameters.UseAxisAcceleration;
+                TryDetectFillingLayer(rawLine, out inFillingLayer);
+                useAxisAcceleration = parameters.UseAxisAcceleration && !inFillingLayer;
                 continue;
             }
 
