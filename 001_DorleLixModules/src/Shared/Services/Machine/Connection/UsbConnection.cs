@@ -328,7 +328,11 @@ public class UsbConnection : IConnection, IDisposable
                         continue;
                     }
 
-                    if (_serial.BytesToRead > 0)
+                    // A failed size query (the device is gone) reads as -1 on Linux rather than throwing.
+                    var available = _serial.BytesToRead;
+                    if (available < 0)
+                        throw new IOException("USB port read failed.");
+                    if (available > 0)
                     {
                         // A chunk can hold part of a line or several lines. Subscribers receive it
                         // as is.
@@ -341,6 +345,11 @@ public class UsbConnection : IConnection, IDisposable
                         }
                     }
                 }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    if (!token.IsCancellationRequested) Disconnect();
+                    return;
+                }
                 catch
                 {
                 }
@@ -349,6 +358,8 @@ public class UsbConnection : IConnection, IDisposable
                 // up with the data.
                 await Task.Delay(IsDownloadInProgress ? 1 : 20, token);
             }
+
+            if (!token.IsCancellationRequested) Disconnect();
         }
         catch (OperationCanceledException)
         {
