@@ -102,10 +102,11 @@ namespace DorleLix.Modules.Shared.Services.Plugins.Runtime
                     .ThenByDescending(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-                // Any subfolder makes the slug count as versioned. A plugin placed directly in the
-                // slug folder that also contains a subfolder such as libs is therefore looked for
-                // in that subfolder instead.
-                if (disputantes.Count == 0)
+                // A slug with its own plugin.json and no subfolder holding one counts as
+                // unversioned, so subfolders such as libs are not taken for versions.
+                if (disputantes.Count == 0
+                    || (File.Exists(Path.Combine(pastaSlug, NomeManifesto))
+                        && !disputantes.Any(p => File.Exists(Path.Combine(p, NomeManifesto)))))
                 {
                     // sem camada de versão
                     CarregarUm(pastaSlug, PluginOrigem.Instalado, achados, falhas);
