@@ -147,6 +147,10 @@ namespace DorleLix.Modules.Shared.Services.Projects
                                 await SvgImported(localPath);
                             }
                         }
+                        catch (Exception)
+                        {
+                            ImportFailed?.Invoke("Não foi possível abrir o projeto baixado.");
+                        }
                         finally
                         {
                             StatusMessage = null;
