@@ -1,8 +1,12 @@
 using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using CameraDLL.Models.Filters;
+using DorleLix.Modules.Shared.Components.ObjectTemplateManager;
 using DorleLix.Modules.Shared.Pages.Camera.Components;
 using DorleLix.Modules.Shared.Pages.Camera.ViewModels;
 using DorleLix.Modules.Shared.Services.Camera;
+using DorleLix.Modules.Shared.Services.Conveyor;
 using Xunit;
 
 namespace DorleLix.Tests.Camera;
@@ -45,5 +49,18 @@ public class CameraAbsenceTests
         vm.Dx = 0;
 
         Assert.Equal(1, vm.Dy);
+    }
+
+    [AvaloniaFact]
+    public void Selecting_a_contour_template_keeps_its_stored_mirror_setting()
+    {
+        var camera = new CameraService();
+        var manager = new ObjectTemplateManagerViewModel(camera, camera);
+        manager.SelectedTemplate = new ObjectTemplate
+        {
+            Name = "Peça", ShapeTemplate = new ObjectShapeTemplate { ScoreThreshold = 0.6, AllowMirrored = true }
+        };
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(manager.AllowMirroredShape);
     }
 }

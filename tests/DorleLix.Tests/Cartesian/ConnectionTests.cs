@@ -1,6 +1,7 @@
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using DorleLix.Modules.Cartesian.Services.Machine;
+using DorleLix.Modules.Shared.Services.Machine.Connection;
 using DorleLix.Modules.Shared.Services.Machine.Discovery;
 using DorleLix.Modules.Shared.Services.Session;
 using DorleLix.Modules.Shared.Utils;
@@ -74,5 +75,27 @@ public class ConnectionTests
         {
             await page.DisconnectCommand.Execute(page.Machines.FirstOrDefault());
         }
+    }
+
+    /// <summary>A connection that fails leaves no controller behind and says so; a USB port that
+    /// goes away ends the connection.</summary>
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task A_failed_connection_leaves_no_controller_and_a_lost_usb_port_ends_the_connection()
+    {
+        var session = new AppSession();
+        var page = Connections(session);
+        string warning = null;
+        page.WarningToastRequested += m => warning = m;
+        await page.ConnectCommand.Execute(new DiscoveredMachine("Due Flow 2", "", MachineModel.DueFlow2, ConnectionType.Usb));
+        Assert.Null(session.Controller);
+        Assert.NotNull(warning);
+
+        var machine = GrblStandIn.OverUsb();
+        var usb = new UsbConnection(machine.SerialPath);
+        usb.Connect();
+        Assert.True(usb.IsConnected);
+        machine.Dispose();
+        await Until(() => !usb.IsConnected, 5);
+        usb.Dispose();
     }
 }

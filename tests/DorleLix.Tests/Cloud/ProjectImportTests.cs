@@ -72,4 +72,22 @@ public class ProjectImportTests
         Assert.EndsWith("Placa AB.svg", imported);
         Assert.StartsWith("<svg", File.ReadAllText(imported));
     }
+
+    [AvaloniaFact]
+    public async Task A_download_the_editor_cannot_open_is_reported_not_thrown()
+    {
+        using var apolo = new StandIn("apolo");
+        using var projects = new StandIn("projects", "--apolo", apolo.Url);
+        Environment.SetEnvironmentVariable(ApoloApiClient.BaseUrlVariable, apolo.Url);
+        Environment.SetEnvironmentVariable(ProjectImportService.BaseUrlVariable, projects.Url);
+        var session = new AccountSession(new ApoloApiClient(), new MemoryStore());
+        await session.LoginAsync("demo@example.com", "demo1234");
+        var service = new ProjectImportService(session);
+        string failed = null;
+        service.SvgImported += _ => Task.FromException(new InvalidDataException("arquivo corrompido"));
+        service.ImportFailed += m => failed = m;
+        Assert.True(await service.ImportAsync("142"));
+        await Until(() => failed != null);
+        Assert.Null(service.StatusMessage);
+    }
 }

@@ -202,4 +202,22 @@ public class MarkingTests
             await page.DisconnectCommand.Execute(page.Machines[0]);
         }
     }
+
+    /// <summary>"Sim" on the outdated-parameters question sends nothing when a layer can't be updated.</summary>
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task Apply_and_send_stops_when_a_layer_cannot_be_updated()
+    {
+        var execution = ExecutionPage(new AppSession());
+        execution.SetSvgAsGcodePreview(await UserSvgFiles.Instance.LoadSvgFileAsync(TwoLayerSvg(), MachineType.Galvo));
+        await Until(() => execution.ActiveGcodeLayers.Count == 2 || execution.ErrorDialog.IsOpen, 30);
+        File.WriteAllText(execution.SelectedSvg.TempGcodePath, "G0 X0 Y0\n");
+        execution.HasLayerParameterChanges = true;
+        execution.DueIt();
+        await Until(() => execution.LayerParametersOutdatedDialog.IsOpen);
+        execution.LayerParametersOutdatedDialog.YesCommand.Execute().Subscribe();
+        await Until(() => execution.ErrorDialog.IsOpen);
+        await Task.Delay(300);
+        Assert.StartsWith("Não foi possível atualizar a camada", execution.ErrorDialog.Message);
+        Assert.True(execution.HasLayerParameterChanges);
+    }
 }

@@ -100,6 +100,8 @@ public class CalibrationMathTests
         Assert.Equal((0, 0), (table.Dx[32, 40], table.Dy[32, 40]));
         var extended = CorrectionSolver.Solve(cor, new GalvoFieldMapping(100), errors, outsideGrid: OutsideGridMode.Proportional).File.Table;
         Assert.Equal((55, -27), (extended.Dx[32, 40], extended.Dy[32, 40]));
+        // A corner node whose projection onto the grid's edge rounds a hair past it.
+        Assert.Equal((157, -79), (extended.Dx[9, 9], extended.Dy[9, 9]));
 
         // Swapped axes and mirrored X move the bits to the other axis; gain scales them.
         var swapped = CorrectionSolver.Solve(cor, new GalvoFieldMapping(100, InvertXy: true, FlipX: true), errors, gain: 0.8).File.Table;

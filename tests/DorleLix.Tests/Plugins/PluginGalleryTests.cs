@@ -140,4 +140,15 @@ public class PluginGalleryTests
         var conta = new AccountViewModel(new AccountSession(api, new MemoryStore()), api);
         return (new PluginsViewModel(new RecraftPluginViewModel(new RecraftApiClient()), conta, new PythonPluginHost()), conta);
     }
+
+    [Fact]
+    public void An_unversioned_installed_plugin_with_a_libs_folder_is_loaded()
+    {
+        var instalados = Path.Combine(PluginFolders.Temp(), "instalados");
+        var pasta = PluginFolders.Copy(Path.Combine(instalados, "retangulo"));
+        Directory.CreateDirectory(Path.Combine(pasta, "libs"));
+        var resultado = PluginCatalog.Descobrir(pastaInstalados: instalados);
+        Assert.Equal(pasta, Assert.Single(resultado.Plugins).PastaRaiz);
+        Assert.Empty(resultado.Falhas);
+    }
 }

@@ -50,6 +50,16 @@ public class DxfAndGcodeToolsTests
         Assert.Contains("G1X25Y0F1050", tiled.Gcode);
         Assert.Equal(job.Replace("\n", ""), GCodeTiler.Untile(tiled.Gcode).Replace("\r", "").Replace("\n", ""));
         Assert.False(GCodeTiler.Tile("G91\nG1 X1 S10\n", 2, 2, 1).Succeeded);
+        Assert.Equal(GCodeTileFailure.NoArtwork, GCodeTiler.Tile(null, 2, 2, 1).Failure);
+        // A circle of radius 10 drawn as one arc is 20 mm wide.
+        Assert.Equal(45, GCodeTiler.Tile("G90\nG0 X0 Y0\nM3 S500\nG2 X0 Y0 I10 J0\nM5\n", 1, 2, 5).TotalWidthMm, 3);
+    }
+
+    [Fact]
+    public void The_preview_parser_reads_a_power_line_with_a_command_and_takes_g21_and_g30_for_no_arc()
+    {
+        var lines = new GCodeParser().Parse("G90\nS1000M3\nG1X1Y1\nG21\nX5Y5\nG30\nX7Y7\n");
+        Assert.Equal(7, lines[^1].posX);
     }
 
     [Fact]

@@ -172,4 +172,20 @@ public class EditTests
         Assert.Same(page.Editor.MirrorSelectionCommand, mirror.Command);
         window.Close();
     }
+
+    [Fact]
+    public void A_rectangle_drawn_in_a_rotated_group_gets_the_default_stroke_in_mm()
+    {
+        var parentToMm = Matrix.CreateScale(2, 2) * Matrix.CreateRotation(Math.PI / 2);
+        var rect = SvgShapeFactory.CreateRectangle(new Point(0, 0), new Point(10, 10), parentToMm)!;
+        Assert.Equal(SvgShapeFactory.StrokeWidthMm / 2, rect.StrokeWidth.Value, 4);
+    }
+
+    [Fact]
+    public void Text_runs_follow_document_order_around_a_tspan()
+    {
+        var doc = SvgDocument.FromSvg<SvgDocument>("<svg xmlns='http://www.w3.org/2000/svg'><text x='0' y='10'>a<tspan>b</tspan>c</text></svg>");
+        var text = doc.Children.OfType<SvgText>().Single();
+        Assert.Equal(["a", "b", "c"], SvgElementGeometryBuilder.EnumerateTextRuns(text).Select(r => r.Content.Trim()));
+    }
 }

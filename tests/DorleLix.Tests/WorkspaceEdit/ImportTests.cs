@@ -3,6 +3,7 @@ using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using SkiaSharp;
 using Svg;
+using DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 using Xunit;
 
 namespace DorleLix.Tests.WorkspaceEdit;
@@ -64,5 +65,24 @@ public class ImportTests
         await page.Editor.ImportSvgCommand.Execute();
         Assert.True(page.Editor.DxfImportDialog.IsOpen);
         Assert.Empty(page.Objects);
+    }
+
+    /// <summary>30,000 opaque pixels, the top two thirds red and the rest blue: both colours are found.</summary>
+    [Fact]
+    public void Colour_quantization_samples_the_whole_image()
+    {
+        const int w = 200, h = 150;
+        var rgba = new byte[w * h * 4];
+        for (var y = 0; y < h; y++)
+        for (var x = 0; x < w; x++)
+        {
+            var i = (y * w + x) * 4;
+            rgba[i] = (byte)(y < 100 ? 255 : 0);
+            rgba[i + 2] = (byte)(y < 100 ? 0 : 255);
+            rgba[i + 3] = 255;
+        }
+        var regions = ImageTraceMaskBuilder.BuildMasks(rgba, w, h,
+            new ImageTraceOptions { Method = ImageTraceMethod.ColorQuantization, ColorCount = 2 });
+        Assert.Contains(regions, r => r.FillHex == "#0000FF");
     }
 }
