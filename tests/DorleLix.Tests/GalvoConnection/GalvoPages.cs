@@ -22,7 +22,7 @@ using static DorleLix.Tests.Cartesian.CartesianPages;
 namespace DorleLix.Tests.GalvoConnection;
 
 /// <summary>The Galvo pages as the app's DI builds them behind the line gate, connected to the
-/// backend stand-in that 003 starts.</summary>
+/// backend stand-in that GalvoGarritixDLL starts.</summary>
 public static class GalvoPages
 {
     public static AccountViewModel SignedOut()

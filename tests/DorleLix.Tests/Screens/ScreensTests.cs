@@ -201,9 +201,9 @@ public class ScreensTests
     private static readonly Lazy<Dictionary<string, (string Markup, string Code)>> Sources = new(() =>
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir!.FullName, "001_DorleLixModules"))) dir = dir.Parent;
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "DorleLix"))) dir = dir.Parent;
         var views = new Dictionary<string, (string, string)>();
-        foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "001_DorleLixModules", "src"), "*.axaml", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(Path.Combine(dir.FullName, "DorleLix", "src"), "*.axaml", SearchOption.AllDirectories))
         {
             var markup = File.ReadAllText(file);
             var cls = Regex.Match(markup, @"x:Class=""([\w.]+)""").Groups[1].Value;
