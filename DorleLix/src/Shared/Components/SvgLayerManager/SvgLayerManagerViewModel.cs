@@ -1010,19 +1010,19 @@ public class SvgLayerManagerViewModel : ViewModelBase
     /// <summary>
     /// Takes the selection to the back of its parent, one history entry for the lot.
     /// </summary>
-    public void SendToBack(IReadOnlyList<SvgWorkspaceObject> objects) => ReorderToEdge(objects, toFront: true);
+    public void SendToBack(IReadOnlyList<SvgWorkspaceObject> objects) => ReorderToEdge(objects, toBack: true);
 
     /// <summary>
     /// Takes the selection to the front of its parent, one history entry.
     /// </summary>
-    public void BringToFront(IReadOnlyList<SvgWorkspaceObject> objects) => ReorderToEdge(objects, toFront: false);
+    public void BringToFront(IReadOnlyList<SvgWorkspaceObject> objects) => ReorderToEdge(objects, toBack: false);
 
     /// <summary>
     /// Takes every unlocked object of the selection to one edge of its
     /// parent's children, keeping their relative order. One history entry
     /// covers the whole batch.
     /// </summary>
-    private void ReorderToEdge(IReadOnlyList<SvgWorkspaceObject> objects, bool toFront)
+    private void ReorderToEdge(IReadOnlyList<SvgWorkspaceObject> objects, bool toBack)
     {
         if (SelectedSvg?.Formatter?.SvgDoc is null || objects.Count == 0) return;
         // Locked objects are left in place.
@@ -1042,14 +1042,14 @@ public class SvgLayerManagerViewModel : ViewModelBase
                 .Where(t => t.Index >= 0)
                 .OrderBy(t => t.Index);
 
-            foreach (var item in toFront ? ordered.Reverse() : ordered)
+            foreach (var item in toBack ? ordered.Reverse() : ordered)
             {
                 entries.Add(new ReorderToEdgeOperation.Entry(parent, item.Element, item.Index));
             }
         }
         if (entries.Count == 0) return;
 
-        var operation = new ReorderToEdgeOperation(entries, toFront);
+        var operation = new ReorderToEdgeOperation(entries, toBack);
         // The operation is applied here and recorded afterwards.
         operation.Redo();
         RecordHistory(operation);

@@ -4,7 +4,7 @@ namespace DorleLix.Modules.Shared.Features.Svg.SvgWorkspace;
 
 public sealed class ReorderToEdgeOperation(
     IReadOnlyList<ReorderToEdgeOperation.Entry> entries,
-    bool toFront)
+    bool toBack)
     : ISvgWorkspaceOperation
 {
     public void Undo()
@@ -23,9 +23,9 @@ public sealed class ReorderToEdgeOperation(
         foreach (Entry entry in entries)
         {
             entry.Parent.Children.Remove(entry.Element);
-            // Count is taken after removal. With toFront every entry goes to index 0, so the last
+            // Count is taken after removal. With toBack every entry goes to index 0, so the last
             // entry ends up first.
-            int index = toFront ? 0 : entry.Parent.Children.Count;
+            int index = toBack ? 0 : entry.Parent.Children.Count;
             SvgWorkspaceChildren.Insert(entry.Parent, index, entry.Element);
         }
     }
