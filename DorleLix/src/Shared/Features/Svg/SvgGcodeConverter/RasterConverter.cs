@@ -213,14 +213,14 @@ public class RasterConverter
 
             // The scan is serpentine: even line counts run along the direction vector, odd ones
             // run back along it.
-            bool directionPositive = _current_line % 2 != 0;
+            bool directionReversed = _current_line % 2 != 0;
             // Every emitted point is shifted back along the travel direction by this amount in
             // AppendLineG. It is 0 when the limit setting is off.
             _adjustLine = Globals.GCodeSettings.LimitarAjusteLinha ?
                 Globals.GCodeSettings.AjusteLinha.GetValueOrDefault() : 0;
 
-            double lineDirXMm = directionPositive ? -cosAngle : cosAngle;
-            double lineDirYMm = directionPositive ? -sinAngle : sinAngle;
+            double lineDirXMm = directionReversed ? -cosAngle : cosAngle;
+            double lineDirYMm = directionReversed ? -sinAngle : sinAngle;
             _adjustDirXMm = lineDirXMm;
             _adjustDirYMm = lineDirYMm;
             byte lastLevel = 0;
@@ -228,19 +228,19 @@ public class RasterConverter
             double lastEdgeX = 0,
                 lastEdgeY = 0,
                 overscanBaseY = 0;
-            double factorStep = directionPositive ? -1 : 1;
+            double factorStep = directionReversed ? -1 : 1;
             // Rounding inward keeps every sample inside the clipped segment, stepping one pixel at
             // a time.
-            double firstFactor = directionPositive ? Math.Floor(endFactor) : Math.Ceiling(startFactor);
-            double lastSampledFactor = directionPositive ? Math.Ceiling(startFactor) : Math.Floor(endFactor);
-            double travelDirXPx = directionPositive ? -dirXPx : dirXPx;
-            double travelDirYPx = directionPositive ? -dirYPx : dirYPx;
+            double firstFactor = directionReversed ? Math.Floor(endFactor) : Math.Ceiling(startFactor);
+            double lastSampledFactor = directionReversed ? Math.Ceiling(startFactor) : Math.Floor(endFactor);
+            double travelDirXPx = directionReversed ? -dirXPx : dirXPx;
+            double travelDirYPx = directionReversed ? -dirYPx : dirYPx;
             // Pixel x spans x to x+1. Travelling +X the entry edge is x; travelling -X it is x+1.
             double PixelEdgeX(double x) => x + 0.5 - 0.5 * travelDirXPx;
             double PixelEdgeY(double y) => y + 0.5 - 0.5 * travelDirYPx;
 
             for (double factor = firstFactor;
-                 (directionPositive ? factor >= lastSampledFactor : factor <= lastSampledFactor);
+                 (directionReversed ? factor >= lastSampledFactor : factor <= lastSampledFactor);
                  factor += factorStep)
             {
                 double samplePixelXFloat = originX + factor * dirXPx;
