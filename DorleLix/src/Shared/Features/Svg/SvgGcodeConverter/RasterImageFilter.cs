@@ -103,7 +103,7 @@ public static class RasterImageFilter
 
         int threshold = Math.Clamp(options.Threshold, 0, 255);
         // A detail of zero or below selects 8.
-        int detail = options.Detail > 0 ? Math.Clamp(options.Detail, 2, 32) : 8;
+        int detail = options.Detail > 0 ? Math.Clamp(options.Detail, LayerImageFilters.MinDetail, LayerImageFilters.MaxDetail) : LayerImageFilters.DefaultDetail;
         double[] tones = BuildToneTable(options.Brightness, options.Contrast);
 
         var pixelSpan = bitmap.GetPixelSpan();
@@ -171,7 +171,7 @@ public static class RasterImageFilter
     {
         // Contrast is clamped to ±100. Contrast 60 doubles distances from 128, and -100 scales
         // them by about 0.31.
-        double factor = Math.Pow(2.0, Math.Max(-100, Math.Min(100, contrast)) / 60.0);
+        double factor = Math.Pow(2.0, Math.Max(-LayerImageFilters.MaxAdjust, Math.Min(LayerImageFilters.MaxAdjust, contrast)) / 60.0);
         // Brightness 100 adds 255, enough to push any value to white.
         double offset = brightness * 2.55;
         var t = new double[256];
@@ -336,8 +336,8 @@ public static class RasterImageFilter
         double core = Math.Max(8, 255 - threshold);
         // These bands sit 1e-6 on each side of core squared. Squares clearly outside them decide
         // alone.
-        double gxg = Math.Pow(core * (1 - 1e-6), 2);
-        double gxl = Math.Pow(core * (1 + 1e-6), 2);
+        double bandLowSquared = Math.Pow(core * (1 - 1e-6), 2);
+        double bandHighSquared = Math.Pow(core * (1 + 1e-6), 2);
 
         for (int y = 0; y < h; y++)
         {
@@ -355,7 +355,7 @@ public static class RasterImageFilter
                 // dentro dela, a norma exata decide.
                 double sum = vx * vx + vy * vy;
                 // Only squares inside the band pay for the exact HypotV8 norm.
-                if (!(sum > gxl || (sum >= gxg && HypotV8(vx, vy) > core)))
+                if (!(sum > bandHighSquared || (sum >= bandLowSquared && HypotV8(vx, vy) > core)))
                     continue;
 
                 result[y * w + x] = 0;
