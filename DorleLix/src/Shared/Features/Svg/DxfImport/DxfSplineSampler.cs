@@ -171,22 +171,22 @@ internal static class DxfSplineSampler
     private static double[] BasisFunctions(int span, double u, int degree, double[] knots)
     {
         var value = new double[degree + 1];
-        var hps = new double[degree + 1];
-        var hms = new double[degree + 1];
+        var left = new double[degree + 1];
+        var right = new double[degree + 1];
         value[0] = 1.0;
         for (int j = 1; j <= degree; j++)
         {
-            hps[j] = u - knots[span + 1 - j];
-            hms[j] = knots[span + j] - u;
+            left[j] = u - knots[span + 1 - j];
+            right[j] = knots[span + j] - u;
             double saved = 0.0;
             for (int r = 0; r < j; r++)
             {
-                double denominator = hms[r + 1] + hps[j - r];
+                double denominator = right[r + 1] + left[j - r];
                 // Repeated knots make the denominator zero, and that term becomes 0 instead of
                 // NaN.
                 double temporary = Math.Abs(denominator) < 1e-15 ? 0.0 : value[r] / denominator;
-                value[r] = saved + hms[r + 1] * temporary;
-                saved = hps[j - r] * temporary;
+                value[r] = saved + right[r + 1] * temporary;
+                saved = left[j - r] * temporary;
             }
             value[j] = saved;
         }
