@@ -276,10 +276,10 @@ public partial class FieldCalibrationView : UserControl
         if (_checkDragging is null) return;
 
         var p = e.GetPosition(CheckLayer);
-        var tPh = (DataContext as FieldCalibrationViewModel)?.CheckMmPerPx ?? 1.0;
+        var checkMmPerPx = (DataContext as FieldCalibrationViewModel)?.CheckMmPerPx ?? 1.0;
         // This is the same 3-screen-pixel threshold as DragThresholdPx, expressed in photo pixels
         // using the check scale.
-        var threshold = 3.0 / Math.Max(1e-6, CheckCanvas.CurrentZoom * tPh);
+        var threshold = 3.0 / Math.Max(1e-6, CheckCanvas.CurrentZoom * checkMmPerPx);
         if (!_checkMoved && Math.Abs(p.X - _checkDragStart.X) + Math.Abs(p.Y - _checkDragStart.Y) < threshold) return;
 
         _checkMoved = true;
