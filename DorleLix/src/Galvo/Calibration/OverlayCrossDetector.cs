@@ -105,7 +105,7 @@ namespace DorleLix.Modules.Galvo.Calibration
 
             double classThreshold = pixels.Select(p => p.Total).OrderBy(v => v).ElementAt(pixels.Count / 2);
             double bg = bgSamples[bgSamples.Count / 2];
-            // The cross lies on the side of the pixel median facing away from the background level.
+            // The cross lies on the same side of the pixel median as the level sampled at 0.92 R.
             double polarity = bg >= classThreshold ? 1 : -1;
             double spread = Math.Abs(bg - classThreshold);
             // Spread is in grey levels (0–255).
@@ -118,14 +118,14 @@ namespace DorleLix.Modules.Galvo.Calibration
             {
                 // Only pixels more than 0.3·spread past the median contribute, weighted by their
                 // excess. With spread 60 that is 18 levels.
-                double below = polarity * (total - classThreshold) - 0.3 * spread;
-                if (below <= 0)
+                double excess = polarity * (total - classThreshold) - 0.3 * spread;
+                if (excess <= 0)
                 {
                     continue;
                 }
-                sumWeight += below;
-                sumX += below * (x + 0.5);
-                sumY += below * (y + 0.5);
+                sumWeight += excess;
+                sumX += excess * (x + 0.5);
+                sumY += excess * (y + 0.5);
             }
             // The required total weight grows with the search radius. Spread 40 with searchPx 15
             // needs 90.
