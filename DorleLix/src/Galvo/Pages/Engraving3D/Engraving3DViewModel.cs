@@ -1024,9 +1024,9 @@ public class Engraving3DViewModel : ReactiveObject
     {
         Controller = new ControllerParameters
         {
-            Power = (int)Math.Clamp(CleanPower, 1, 100),
-            MarkSpeed = (int)Math.Clamp(CleanSpeed, 1, int.MaxValue),
-            Frequency = (int)Math.Clamp(CleanFrequency, 1, int.MaxValue),
+            Power = Math.Clamp(CleanPower, 1, 100),
+            MarkSpeed = Math.Clamp(CleanSpeed, 1, int.MaxValue),
+            Frequency = Math.Clamp(CleanFrequency, 1, int.MaxValue),
         }
     };
 
@@ -1038,8 +1038,8 @@ public class Engraving3DViewModel : ReactiveObject
     {
         Controller = new ControllerParameters
         {
-            Power = (int)Math.Clamp(SurfaceCleanPower, 1, 100),
-            MarkSpeed = (int)Math.Clamp(SurfaceCleanSpeed, 1, int.MaxValue),
+            Power = Math.Clamp(SurfaceCleanPower, 1, 100),
+            MarkSpeed = Math.Clamp(SurfaceCleanSpeed, 1, int.MaxValue),
             Frequency = 70,
         }
     };
