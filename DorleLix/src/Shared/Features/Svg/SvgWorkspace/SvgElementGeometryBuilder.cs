@@ -989,7 +989,7 @@ public static class SvgElementGeometryBuilder
                 // A reused line that has y but no x gets the block x, so it starts at the block
                 // origin instead of continuing horizontally.
                 if (line.X.Count == 0 && line.Y.Count > 0)
-                    line.X = new SvgUnitCollection { new(SvgUnitType.User, (float)baseX) };
+                    line.X = new SvgUnitCollection { new(SvgUnitType.User, baseX) };
                 // baseY follows the last placed line, so appended lines stack below it.
                 baseY = ResolveRunCoordinate(line, e => e.Y);
             }
@@ -1000,7 +1000,7 @@ public static class SvgElementGeometryBuilder
                 var y = i == 0 ? baseY : baseY + lineHeight;
                 line = new SvgTextSpan
                 {
-                    X = new SvgUnitCollection { new(SvgUnitType.User, (float)baseX) },
+                    X = new SvgUnitCollection { new(SvgUnitType.User, baseX) },
                     Y = new SvgUnitCollection { new(SvgUnitType.User, (float)y) },
                     Text = newLines[i]
                 };
