@@ -23,7 +23,7 @@ namespace DorleLix.Modules.Cartesian.Services.Machine;
 public static class MachineTestRunner
 {
     /// <summary>
-    /// This value appears only in the pass message. The moves themselves use the literal 5f.
+    /// The jog test moves this far out and back, and the pass message names it.
     /// </summary>
     private const float JogTestDistanceMm = 5f;
     /// <summary>
@@ -453,11 +453,11 @@ public static class MachineTestRunner
         // detected afterwards through the machine state.
         try
         {
-            jog(api, 5f);
+            jog(api, JogTestDistanceMm);
             // Over WiFi the two moves take at least 4s, over USB at least 1.6s, before the
             // position is compared.
             await Task.Delay(settleDelay);
-            jog(api, -5f);
+            jog(api, -JogTestDistanceMm);
             await Task.Delay(settleDelay);
         }
         catch (Exception ex)
