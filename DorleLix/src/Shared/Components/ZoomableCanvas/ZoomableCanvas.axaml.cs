@@ -405,8 +405,8 @@ public partial class ZoomableCanvas : UserControl
         SetAndRaise(ZoomPercentProperty, ref _zoomPercent, Math.Round(z * 100.0));
         // The small tolerance disables the button once zoom sits at the limit, even with rounding
         // noise.
-        CanZoomIn  = z < MaxZoom - 0.0001;
-        CanZoomOut = z > MinZoom + 0.0001;
+        CanZoomIn  = z < MaxZoom - ZoomEpsilon;
+        CanZoomOut = z > MinZoom + ZoomEpsilon;
         UpdateOutsideStroke();
         EnforceZoomLimits(z);
         MarkInteracting();
@@ -440,7 +440,7 @@ public partial class ZoomableCanvas : UserControl
         // Only one clamp is queued at a time. The posted ApplyZoom raises ZoomBorder changes that
         // call back into here, and by then the zoom is inside the limits, so the loop stops.
         if (_clampingZoom) return;
-        if (zoom >= MinZoom - 0.0001 && zoom <= MaxZoom + 0.0001) return;
+        if (zoom >= MinZoom - ZoomEpsilon && zoom <= MaxZoom + ZoomEpsilon) return;
 
         _clampingZoom = true;
         // Posted at Render priority so the clamp runs after the ZoomBorder has finished its
