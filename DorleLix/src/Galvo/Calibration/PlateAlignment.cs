@@ -455,7 +455,7 @@ public static class PlateAlignment
     /// da borda sai do cruzamento do nivel medio entre as duas.
     /// </summary>
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification =
-        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     static double? FindEdge(
         byte[] gray, int width, int height, (double X, double Y) origin,
         (double X, double Y) dir, double start, int window, double contrast)
@@ -608,7 +608,7 @@ public static class PlateAlignment
     static (double X, double Y) Neg((double X, double Y) v) => (-v.X, -v.Y);
 
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification =
-        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     static double Bilinear(byte[] gray, int width, double x, double y)
     {
         // Pixel centres sit at integer + 0.5, so x = 10.5 returns pixel 10 unchanged.
@@ -623,7 +623,7 @@ public static class PlateAlignment
     }
 
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification =
-        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     static IEnumerable<double> SampleDisk(
         byte[] gray, int width, int height, (double X, double Y) center, double radius)
     {
@@ -643,7 +643,7 @@ public static class PlateAlignment
     }
 
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage(Justification =
-        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+        "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     static IEnumerable<double> SampleBorder(byte[] gray, int width, int height)
     {
         // Faixa de 2% da menor dimensão junto às bordas da imagem.

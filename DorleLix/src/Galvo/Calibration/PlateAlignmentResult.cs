@@ -5,7 +5,7 @@ using System.Linq;
 namespace DorleLix.Modules.Galvo.Calibration;
 
 /// <summary>
-/// Phase 3.2 — one measured plate edge: which side, its pixel direction and
+/// One measured plate edge: which side, its pixel direction and
 /// line.
 /// </summary>
 public sealed record PlateEdge(
@@ -26,7 +26,7 @@ public sealed record PlateEdge(
 }
 
 /// <summary>
-/// Phase 3.3 — the plate's true centre minus the measured bounding-box centre.
+/// The plate's true centre minus the measured bounding-box centre.
 /// Both in mm, both raw. Widths are as measured along the plate's own axes,
 /// so a rotated plate does not inflate the numbers.
 /// </summary>
@@ -49,7 +49,7 @@ public sealed record PlateOffset(
 }
 
 /// <summary>
-/// Phase 3.2 — plate orientation and pin side, from marks already proven. No
+/// Plate orientation and pin side, from marks already proven. No
 /// file I/O here, so this type stays a plain value.
 /// </summary>
 public sealed record PlateAlignmentResult(
@@ -113,7 +113,7 @@ public sealed record PlateAlignmentResult(
     }
 
     /// <summary>
-    /// Phase 3.3. Widths and centres are plate-positional: each width uses the
+    /// Widths and centres are plate-positional: each width uses the
     /// scale measured along that same positional axis. A sibling axis's scale
     /// may fill in for an axis that lacks one of its own marks; the result is
     /// then flagged Inferred.

@@ -6,7 +6,7 @@ using System.Linq;
 namespace DorleLix.Modules.Galvo.Calibration;
 
 /// <summary>
-/// Finds every mark of a scan and fits the grid into those marks (DS5-TS14).
+/// Finds every mark of a scan and fits the grid into those marks.
 ///
 /// The center of a confirmed mark is the best estimate available for its position: the
 /// calibration is a least-squares adjustment of a straight grid over those centers.
@@ -187,7 +187,7 @@ public static partial class ScanMarkDetector
     /// <remarks>
     /// The window MEAN, not a maximum brightness of the neighborhood.
     /// </remarks>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     internal static (bool[] Ink, float[] Weight) Binarize(byte[] gray, int width, int height, bool darkInk)
     {
         // BRADLEY-ROTH INTEGRAL IMAGE.
@@ -239,7 +239,7 @@ public static partial class ScanMarkDetector
     }
 
     /// <summary>Flood fill in 8-neighborhood, weighting each pixel by its contrast.</summary>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     internal static (List<Component> Components, int[] Labels) Label(bool[] ink, float[] weight, int width, int height)
     {
         var labels = new int[width * height];
@@ -303,7 +303,7 @@ public static partial class ScanMarkDetector
     /// </summary>
     /// <param name="labels">Index of the component of each position, 0 for background.</param>
     /// <param name="width">Image width in pixels.</param>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     internal static bool IsRingShaped(Component c, int[] labels, int width, byte[] gray, bool darkInk)
     {
         if (c.Count < MinComponentPixels || c.BoxW < 5 || c.BoxH < 5) return false;
@@ -328,7 +328,7 @@ public static partial class ScanMarkDetector
     /// Whether the component stands out from the backdrop around its box and its own
     /// middle falls back toward that backdrop — a hole that the threshold did not cut.
     /// </summary>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static bool HasGrayHole(Component c, int[] labels, int width, byte[] gray, bool darkInk)
     {
         // ink INVERTED for dark marks: the more ink, the higher the value.
@@ -394,7 +394,7 @@ public static partial class ScanMarkDetector
     /// <returns>
     /// The center IN PIXEL INDEX coordinates.
     /// </returns>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static ValueTuple<double, double> RefineCenter(Component c, byte[] gray, bool[] ink, int[] labels, int width, int height, bool darkInk)
     {
         var pad = 2;
@@ -461,7 +461,7 @@ public static partial class ScanMarkDetector
 
     /// <summary>
     /// A ring's geometry measured from the rings that BUILT the models, so that it
-    /// travels with them into the solver (DS5-688). The radius is the medians' own.
+    /// travels with them into the solver. The radius is the medians' own.
     /// </summary>
     private static RingShape RingGeometry(List<Component> rings)
     {
@@ -484,7 +484,7 @@ public static partial class ScanMarkDetector
     /// position it searches for the best ring, and takes the ring's annulus centroid when
     /// its score reaches half the median score of the marks already in the grid.
     /// </summary>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static void RecoverByTemplate(ValueTuple<double, double>?[,] grid, GridModel model, float[] weight, int width, int height, RingShape ring, List<ValueTuple<double, double>> points)
     {
         var onRing = RingCircle(ring.Radius);
@@ -611,7 +611,7 @@ public static partial class ScanMarkDetector
     }
 
     /// <summary>The ring's center refined from the weighted ink of its annulus, three times over.</summary>
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static ValueTuple<double, double> AnnulusCentroid(double cx, double cy, float[] weight, int width, int height, RingShape ring)
     {
         for (var iteration = 0; iteration < 3; iteration++)

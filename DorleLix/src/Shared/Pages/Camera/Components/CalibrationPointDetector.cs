@@ -29,7 +29,7 @@ public static class CalibrationPointDetector
         public double OuterRadius => HoleRadius + RingThickness;
     }
 
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     public static bool TryDecodeGray(Stream encoded, out byte[] gray, out int width, out int height)
     {
         gray = [];
@@ -178,7 +178,7 @@ public static class CalibrationPointDetector
 
     // One flood fill per connected region outside the ink. A dot's hole is such a
     // region enclosed by its ring, so regions that touch the image border are skipped.
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     internal static IReadOnlyList<Candidate> FindCandidates(byte[] gray, int width, int height, bool inverted, double threshold, bool smooth)
     {
         var ink = Binarize(gray, width, height, inverted, threshold, smooth);
@@ -260,7 +260,7 @@ public static class CalibrationPointDetector
         return found;
     }
 
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static Candidate? MeasureRing(bool[] ink, int width, int height, Point center, double holeRadius)
     {
         var distances = new List<double>(RayCount);
@@ -326,7 +326,7 @@ public static class CalibrationPointDetector
 
     // Marks pixels that are darker (or brighter, when inverted) than the mean of
     // the box around them by both the relative threshold and a minimum contrast.
-    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta (DS5-715)")]
+    [ExcludeFromCodeCoverage(Justification = "laço por pixel: contar cada pixel na cobertura deixava a suíte ~8x mais lenta")]
     private static bool[] Binarize(byte[] gray, int width, int height, bool inverted, double threshold, bool smooth)
     {
         // Summed area table lets any box be averaged in constant time.
