@@ -78,4 +78,21 @@ public class JobSendTests
             await page.DisconnectCommand.Execute(page.Machines.FirstOrDefault());
         }
     }
+
+    /// <summary>"Sim" on the outdated-parameters question sends nothing when a layer can't be updated.</summary>
+    [AvaloniaFact(Timeout = 60000)]
+    public async Task Apply_and_send_stops_when_a_layer_cannot_be_updated()
+    {
+        var execution = Execution(new AppSession());
+        execution.SetSvgAsGcodePreview(await WorkspaceJobs.Shell.OpenAsync(WorkspaceJobs.Shell.SquareSvg()));
+        await Until(() => execution.ActiveGcodeLayers.Count == 1 || execution.ErrorDialog.IsOpen, 30);
+        File.WriteAllText(execution.SelectedSvg.TempGcodePath, "G0 X0 Y0\n");
+        execution.HasLayerParameterChanges = true;
+        var send = execution.DueIt();
+        await Until(() => execution.LayerParametersOutdatedDialog.IsOpen);
+        execution.LayerParametersOutdatedDialog.YesCommand.Execute().Subscribe();
+        await send;
+        Assert.StartsWith("Não foi possível atualizar a camada", execution.ErrorDialog.Message);
+        Assert.True(execution.HasLayerParameterChanges);
+    }
 }
