@@ -1240,16 +1240,8 @@ M5 S0
         {
             ApplyCorCalibration(setting);
         }
-        try
-        {
-            await SaveNowAsync();
-        }
-        catch (Exception ex)
-        {
-            ErrorDialog.Message = $"Não foi possível salvar as configurações:\n{ex.Message}";
-            ErrorDialog.Open();
+        if (!await SaveNowOrShowErrorAsync())
             return;
-        }
         ToastRequested?.Invoke("Configuração do cálculo do .cor aplicada.");
     }
 
@@ -1593,16 +1585,8 @@ M5 S0
 
     private async Task SaveSettingsAsync()
     {
-        try
-        {
-            await SaveNowAsync();
-        }
-        catch (Exception ex)
-        {
-            ErrorDialog.Message = $"Não foi possível salvar as configurações:\n{ex.Message}";
-            ErrorDialog.Open();
+        if (!await SaveNowOrShowErrorAsync())
             return;
-        }
 
         ToastRequested?.Invoke("Configurações salvas com sucesso.");
     }
@@ -1625,6 +1609,24 @@ M5 S0
 
         Reset();
         _backToMachineList();
+    }
+
+    /// <summary>
+    /// False after a failed save, which the error dialog then reports.
+    /// </summary>
+    private async Task<bool> SaveNowOrShowErrorAsync()
+    {
+        try
+        {
+            await SaveNowAsync();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            ErrorDialog.Message = $"Não foi possível salvar as configurações:\n{ex.Message}";
+            ErrorDialog.Open();
+            return false;
+        }
     }
 
     /// <summary>
