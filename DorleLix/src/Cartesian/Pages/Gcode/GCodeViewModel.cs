@@ -77,7 +77,6 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
         private const int TemporarySdGcodeId = -1;
         private bool _frameActive;
         private bool _jobStreaming;
-        private bool _layerParametersApplyFailed;
 
         [Reactive] public FileDropdownViewModel FileDropdownViewModel {get; private set;}
         [Reactive] public SvgModuleFacade SelectedSvg {get; set;}
@@ -1659,12 +1658,12 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
         /// exists. It is also written into the execution file when that is a third file. The first
         /// failed layer stops the loop, and earlier layers stay written. HasLayerParameterChanges
         /// is not cleared here.
+        /// Returns false when a layer could not be written.
         /// </summary>
-        private async Task ApplyAllLayerParametersAsync()
+        private async Task<bool> ApplyAllLayerParametersAsync()
         {
-            _layerParametersApplyFailed = false;
             if (SelectedSvg == null || ActiveGcodeLayers.Count == 0)
-                return;
+                return true;
 
             string currentGcodePath = GetGCodePathForExecution();
 
@@ -1689,8 +1688,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                 {
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId}.";
                     ErrorDialog.Open();
-                    _layerParametersApplyFailed = true;
-                    return;
+                    return false;
                 }
 
                 if (File.Exists(SelectedSvg.TempModifiedGcodePath))
@@ -1705,8 +1703,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
                     {
                         ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId} no Trabalho original.";
                         ErrorDialog.Open();
-                        _layerParametersApplyFailed = true;
-                        return;
+                        return false;
                     }
                 }
 
@@ -1730,6 +1727,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             // Re-read from the execution file so the list shows what was written.
             RefreshActiveLayerParameters(forceRebuild: true);
             RefreshEstimatedDuration();
+            return true;
         }
 
         private void OpenReplicateDialog()
@@ -2215,8 +2213,7 @@ namespace DorleLix.Modules.Cartesian.Pages.Gcode
             switch (response)
             {
                 case PopupDialogResult.Sim:
-                    await ApplyAllLayerParametersAsync();
-                    if (_layerParametersApplyFailed)
+                    if (!await ApplyAllLayerParametersAsync())
                         return false;
                     HasLayerParameterChanges = false;
                     return true;

@@ -160,7 +160,6 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
         /// </summary>
         private bool _cancelRequestedByUser;
         private Task _machineCommandDone = Task.CompletedTask;
-        private bool _layerParametersApplyFailed;
         private int? _configuredConveyorSpeedHz;
         private readonly CommandThrottler _conveyorSpeedThrottler = new CommandThrottler(minIntervalMs: 300, maxQueueSize: 1);
         /// <summary>
@@ -1569,12 +1568,12 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
         /// then to the active file when that is a third file. A failure in the first two writes
         /// stops the loop with the earlier layers already written; the result of the third write is
         /// not checked.
+        /// Returns false when a layer could not be written.
         /// </summary>
-        private async Task ApplyAllLayerParametersAsync()
+        private async Task<bool> ApplyAllLayerParametersAsync()
         {
-            _layerParametersApplyFailed = false;
             if (SelectedSvg == null || ActiveGcodeLayers.Count == 0)
-                return;
+                return true;
 
             var activePath = GetActiveGCodePath();
             var hasUvParams = MachineFeatures.Instance.SupportsUvLaserParameters;
@@ -1600,20 +1599,18 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
 
                 if (!_gcodeLayerService.UpdateLayerParameters(SelectedSvg.TempGcodePath, layer.Index, potency, velocity, false, frequencyKhz, qPulseUs))
                 {
-                    _layerParametersApplyFailed = true;
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId}.";
                     ErrorDialog.Open();
-                    return;
+                    return false;
                 }
 
                 // Mantém o arquivo original em sincronia para que futuras transformações partam da versão atualizada
                 if (File.Exists(SelectedSvg.TempModifiedGcodePath)
                     && !_gcodeLayerService.UpdateLayerParameters(SelectedSvg.TempModifiedGcodePath, layer.Index, potency, velocity, false, frequencyKhz, qPulseUs))
                 {
-                    _layerParametersApplyFailed = true;
                     ErrorDialog.Message = $"Não foi possível atualizar a camada {layer.LayerId} no Trabalho original.";
                     ErrorDialog.Open();
-                    return;
+                    return false;
                 }
 
                 if (!string.IsNullOrEmpty(activePath) && activePath != SelectedSvg.TempGcodePath
@@ -1638,6 +1635,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             RefreshActiveLayerParameters(true);
             await RefreshEstimatedDurationAsync();
             ToastRequested?.Invoke("Parâmetros de todas as camadas atualizados.");
+            return true;
         }
 
         /// <summary>Propaga os parâmetros da UI para o _svgLayerParameters, casando pelo nome e usando ordem como fallback</summary>
@@ -2346,8 +2344,7 @@ namespace DorleLix.Modules.Galvo.Pages.Gcode
             switch (result)
             {
                 case PopupDialogResult.Sim:
-                    await ApplyAllLayerParametersAsync();
-                    if (_layerParametersApplyFailed)
+                    if (!await ApplyAllLayerParametersAsync())
                         return false;
                     HasLayerParameterChanges = false;
                     return true;
