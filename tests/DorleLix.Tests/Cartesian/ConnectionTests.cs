@@ -90,7 +90,9 @@ public class ConnectionTests
         Assert.Null(session.Controller);
         Assert.NotNull(warning);
 
-        var machine = GrblStandIn.OverUsb();
+        using var machine = GrblStandIn.OverUsb();
+        // Disposed only once the loss is seen: closing the port while its reader still polls the
+        // dead device can block.
         var usb = new UsbConnection(machine.SerialPath);
         usb.Connect();
         Assert.True(usb.IsConnected);
