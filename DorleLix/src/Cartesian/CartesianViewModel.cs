@@ -359,9 +359,9 @@ namespace DorleLix.Modules.Cartesian
         }
 
         /// <summary>
-        /// Async void, so a load exception after the finally reaches the UI synchronization
-        /// context, and the view does not change. The finally always clears the overlay. Test files
-        /// are loaded fitted to the area, unlike project and plugin SVGs.
+        /// A load that fails is shown as a warning, and the view does not change. The finally
+        /// always clears the overlay. Test files are loaded fitted to the area, unlike project and
+        /// plugin SVGs.
         /// </summary>
         private async void OpenSvgTestFile(string filePath)
         {
@@ -370,6 +370,11 @@ namespace DorleLix.Modules.Cartesian
             {
                 SvgViewModel.SelectedSvg = await UserSvgFiles.Instance.LoadSvgFileAsync(
                     filePath, MachineType.Cartesian, fitContentToArea: true);
+            }
+            catch (Exception ex)
+            {
+                OnWarningToastRequested($"Não foi possível abrir o arquivo de teste: {ex.Message}");
+                return;
             }
             finally
             {

@@ -305,8 +305,8 @@ public class GalvoViewModel : ViewModelBase, IShellViewModel
     }
 
     /// <summary>
-    /// The status is cleared even when loading throws. Navigation happens only after a load that
-    /// finishes.
+    /// The status is cleared even when loading throws. A load that fails is shown as a warning and
+    /// the view does not change; navigation happens only after a load that finishes.
     /// </summary>
     private async void OpenSvgTestFile(string filePath)
     {
@@ -316,6 +316,11 @@ public class GalvoViewModel : ViewModelBase, IShellViewModel
             // Abre sem adicionar à sessão de trabalho.
             var svg = await UserSvgFiles.Instance.LoadSvgFileAsync(filePath, MachineType.Galvo, false);
             SvgViewModel.SelectedSvg = svg;
+        }
+        catch (Exception ex)
+        {
+            OnWarningToastRequested($"Não foi possível abrir o arquivo de teste: {ex.Message}");
+            return;
         }
         finally
         {
