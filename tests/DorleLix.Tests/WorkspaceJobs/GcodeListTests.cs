@@ -113,6 +113,23 @@ public class GcodeListTests
         await removing;
         Assert.Equal("Tampa", Assert.Single(gcode.GcodeFiles).Name);
         Assert.Null(gcode.SelectedSvg);
+
+        // A loaded half circle turned a quarter and doubled: its centre offset turns and grows with
+        // its end points, so the saved arc still ends on its circle (start 20,-40, end 20,0, centre 20,-20).
+        dialog.OpenPath = Path.Combine(folder, "Arco.g");
+        File.WriteAllText(dialog.OpenPath, "M3 S0\nG0X0Y0\nS500\nG2X20Y0I10J0F1000\nM5 S0\n");
+        await gcode.LoadGcodeCommand.Execute();
+        gcode.CameraExecutionSettings.Placement = new GCodePlacement(0, 0, 90, 2);
+        dialog.Saved = null;
+        await Task.Delay(600);
+        gcode.SaveGcodeCommand.Execute().Subscribe();
+        await Shell.Until(() => dialog.Saved != null);
+        var arc = System.Text.RegularExpressions.Regex.Match(dialog.Saved, @"G2X20\.000Y0\.000I(-?[\d.]+)J(-?[\d.]+)");
+        double W(int i) => double.Parse(arc.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+        Assert.True(arc.Success, dialog.Saved);
+        Assert.Equal(0, W(1), 3);
+        Assert.Equal(20, W(2), 3);
+        gcode.CameraExecutionSettings.Placement = GCodePlacement.Identity;
         UserGcodeFiles.Instance.ClearAll();
         await UserSvgFiles.Instance.UnloadAllSvgFiles();
     }

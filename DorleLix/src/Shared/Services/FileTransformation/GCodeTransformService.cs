@@ -313,6 +313,7 @@ public class GCodeTransformService : BaseTransformService
         bool hasX = xMatch.Success;
         bool hasY = yMatch.Success;
 
+        line = TransformArcOffsets(line);
         if (!hasX && !hasY) return line;
 
         // Coordinates are modal: an axis missing from this line keeps its last value. Both axes
@@ -322,6 +323,34 @@ public class GCodeTransformService : BaseTransformService
 
         var (newX, newY) = Transform(_currentX, _currentY);
         return RebuildLine(line, hasX, hasY, newX, newY);
+    }
+
+    /// <summary>
+    /// An arc's I and J words are its centre relative to the start point, so they take the scale
+    /// and rotation but not the shift: the offset becomes Transform(I, J) minus Transform(0, 0).
+    /// When only one word is present the other counts as 0 and is added beside it.
+    /// </summary>
+    private string TransformArcOffsets(string line)
+    {
+        var iMatch = System.Text.RegularExpressions.Regex.Match(line, @"I([-+]?[0-9]*\.?[0-9]+)");
+        var jMatch = System.Text.RegularExpressions.Regex.Match(line, @"J([-+]?[0-9]*\.?[0-9]+)");
+        if (!iMatch.Success && !jMatch.Success) return line;
+
+        float i = iMatch.Success ? float.Parse(iMatch.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+        float j = jMatch.Success ? float.Parse(jMatch.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+        var (endX, endY) = Transform(i, j);
+        var (originX, originY) = Transform(0, 0);
+        string sI = (endX - originX).ToString("F3", CultureInfo.InvariantCulture);
+        string sJ = (endY - originY).ToString("F3", CultureInfo.InvariantCulture);
+
+        if (iMatch.Success && jMatch.Success)
+        {
+            line = System.Text.RegularExpressions.Regex.Replace(line, @"I[-+]?[0-9]*\.?[0-9]+\.?", $"I{sI}");
+            return System.Text.RegularExpressions.Regex.Replace(line, @"J[-+]?[0-9]*\.?[0-9]+\.?", $"J{sJ}");
+        }
+
+        return System.Text.RegularExpressions.Regex.Replace(line,
+            iMatch.Success ? @"I[-+]?[0-9]*\.?[0-9]+\.?" : @"J[-+]?[0-9]*\.?[0-9]+\.?", $"I{sI} J{sJ}");
     }
 
     /// <summary>
