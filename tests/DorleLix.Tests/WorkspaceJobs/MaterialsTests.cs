@@ -146,5 +146,9 @@ public class MaterialsTests : IDisposable
         Assert.Equal((0, 1), reloaded.Import(MachineModel.DueFlow, [incoming], replaceExisting: true));
         Assert.True(reloaded.GetMaterials(MachineModel.DueFlow).Single(m => m.Id == same.Id).IsEdited);
         Assert.Equal((1, 0), reloaded.Import(MachineModel.DueFlow, [incoming], replaceExisting: false));
+
+        // The Pro's 3 mm plywood cut is slow at full power, as the other model's is.
+        foreach (var model in new[] { MachineModel.RalneLin, MachineModel.RalneLinPro })
+            Assert.Equal((8d, 100d), reloaded.GetFactoryDefaults(model).Where(m => m.Spec == "3mm, Amapá").Select(m => (m.Velocity, m.Power)).Single());
     }
 }

@@ -375,7 +375,7 @@ public class MaterialsManager
         new Material { Name = "Papel", Spec = "180g, Kraft ou colorido", Type = "Preenchimento", Velocity = 200, Power = 60},
         new Material { Name = "XPS", Spec = "3mm",                       Type = "Corte", Velocity = 80, Power = 40, Passes = 6},
         new Material { Name = "XPS",                                     Type = "Contorno", Velocity = 20, Power = 40},
-        new Material { Name = "Compensado", Spec = "3mm, Amapá",         Type = "Corte", Velocity = 100, Power = 8, Passes = 2},
+        new Material { Name = "Compensado", Spec = "3mm, Amapá",         Type = "Corte", Velocity = 8, Power = 100, Passes = 2},
         new Material { Name = "Compensado",                              Type = "Preenchimento", Velocity = 150, Power = 50},
         new Material { Name = "Sintético PU", Spec = "1mm, Bege",        Type = "Corte", Velocity = 80, Power = 18},
         new Material { Name = "Sintético PU", Spec = "1mm, Marrom escuro", Type = "Corte", Velocity = 80, Power = 25},
