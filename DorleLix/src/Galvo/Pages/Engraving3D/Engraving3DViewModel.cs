@@ -415,9 +415,10 @@ public class Engraving3DViewModel : ReactiveObject
         GalvoMachineStates.IsConnected(Controller.States.CurrentStatus);
 
     /// <summary>
-    /// Executes a machine operation that returns void, with standardized error handling.
+    /// Executes a machine operation that returns void, with standardized error handling: a failure
+    /// is shown in the error dialog and false is returned.
     /// </summary>
-    private async Task ExecuteWithMachineCheck(Action<GalvoApi> action, string errorContext)
+    private async Task<bool> ExecuteWithMachineCheck(Action<GalvoApi> action, string errorContext)
     {
         // Api is read once, so the check and the call use the same instance.
         var api = Api;
@@ -425,34 +426,42 @@ public class Engraving3DViewModel : ReactiveObject
         {
             ErrorDialog.Message = "Nenhuma maquina conectada.";
             ErrorDialog.Open();
-            return;
+            return false;
         }
 
         try
         {
             action(api);
+            return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorDialog.Message = $"Erro em {errorContext}:\n{ex.Message}";
+            ErrorDialog.Open();
+            return false;
         }
     }
 
-    private async Task ExecuteWithMachineCheck(Func<GalvoApi, Task> action, string errorContext)
+    private async Task<bool> ExecuteWithMachineCheck(Func<GalvoApi, Task> action, string errorContext)
     {
         var api = Api;
         if (api is null || !IsMachineConnected)
         {
             ErrorDialog.Message = "Nenhuma maquina conectada.";
             ErrorDialog.Open();
-            return;
+            return false;
         }
 
         try
         {
             await action(api);
+            return true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorDialog.Message = $"Erro em {errorContext}:\n{ex.Message}";
+            ErrorDialog.Open();
+            return false;
         }
     }
 
@@ -474,9 +483,9 @@ public class Engraving3DViewModel : ReactiveObject
     /// <summary>
     /// Ensures the machine parameters are set before job execution.
     /// </summary>
-    private async Task EnsureMachineInitializedAsync(MachineParameters machineParams)
+    private async Task<bool> EnsureMachineInitializedAsync(MachineParameters machineParams)
     {
-        await ExecuteWithMachineCheck(api => api.SetParametersAsync(machineParams),
+        return await ExecuteWithMachineCheck(api => api.SetParametersAsync(machineParams),
             "SetParametersAsync");
     }
 
@@ -593,7 +602,8 @@ public class Engraving3DViewModel : ReactiveObject
 
         // Set parameters before starting job
         var initialParams = BuildMachineParameters(0);
-        await EnsureMachineInitializedAsync(initialParams);
+        if (!await EnsureMachineInitializedAsync(initialParams))
+            return;
 
         Api!.ClearFilesToMarkQueue();
 
@@ -899,10 +909,10 @@ public class Engraving3DViewModel : ReactiveObject
             IsLightRunning = true;
 
             var initialParams = BuildMachineParameters(0);
-            await EnsureMachineInitializedAsync(initialParams);
-
-            await ExecuteWithMachineCheck(api => api.SetGCodePath(LightGCodePath), "SetGCodePath");
-            await ExecuteWithMachineCheck(async api => await api.ExecuteLightAsync(), "ExecuteLightAsync");
+            if (!await EnsureMachineInitializedAsync(initialParams)
+                || !await ExecuteWithMachineCheck(api => api.SetGCodePathAsync(LightGCodePath), "SetGCodePath")
+                || !await ExecuteWithMachineCheck(async api => await api.ExecuteLightAsync(), "ExecuteLightAsync"))
+                return;
             if (!_cancelledByUser)
                 AddLog("Light concluido.");
         }
