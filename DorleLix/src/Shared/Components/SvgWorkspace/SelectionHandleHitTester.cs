@@ -17,7 +17,7 @@ public static class SelectionHandleHitTester
     public const double HandleHitRadiusPx = 6;
 
     /// <summary>
-    /// Only Full mode without cornersOnly gives all eight handles. Every other case gives the four
+    /// Only Scale mode without cornersOnly gives all eight handles. Every other case gives the four
     /// corners.
     /// </summary>
     public static IReadOnlyList<HandlePosition> GetActiveHandles(
