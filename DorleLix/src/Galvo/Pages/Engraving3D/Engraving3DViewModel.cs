@@ -415,35 +415,12 @@ public class Engraving3DViewModel : ReactiveObject
         GalvoMachineStates.IsConnected(Controller.States.CurrentStatus);
 
     /// <summary>
-    /// Executes a machine operation that returns void, with standardized error handling: a failure
-    /// is shown in the error dialog and false is returned.
+    /// Executes a machine operation with standardized error handling: a failure is shown in the
+    /// error dialog and false is returned.
     /// </summary>
-    private async Task<bool> ExecuteWithMachineCheck(Action<GalvoApi> action, string errorContext)
-    {
-        // Api is read once, so the check and the call use the same instance.
-        var api = Api;
-        if (api is null || !IsMachineConnected)
-        {
-            ErrorDialog.Message = "Nenhuma maquina conectada.";
-            ErrorDialog.Open();
-            return false;
-        }
-
-        try
-        {
-            action(api);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            ErrorDialog.Message = $"Erro em {errorContext}:\n{ex.Message}";
-            ErrorDialog.Open();
-            return false;
-        }
-    }
-
     private async Task<bool> ExecuteWithMachineCheck(Func<GalvoApi, Task> action, string errorContext)
     {
+        // Api is read once, so the check and the call use the same instance.
         var api = Api;
         if (api is null || !IsMachineConnected)
         {
