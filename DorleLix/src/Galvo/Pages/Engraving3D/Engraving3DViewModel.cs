@@ -436,7 +436,7 @@ public class Engraving3DViewModel : ReactiveObject
         }
         catch (Exception ex)
         {
-            ErrorDialog.Message = $"Erro em {errorContext}:\n{ex.Message}";
+            ErrorDialog.Message = $"Erro ao executar {errorContext}:\n{ex.Message}";
             ErrorDialog.Open();
             return false;
         }
